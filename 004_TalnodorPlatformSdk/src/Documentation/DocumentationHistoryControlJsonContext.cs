@@ -1,0 +1,12 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace Talnodor.Platform.Sdk.Documentation;
+
+[JsonSerializable(typeof(DocumentationHistoryStatus))]
+[JsonSerializable(typeof(DocumentationHistoryRecords))]
+[JsonSerializable(typeof(DocumentationHistorySyncPreference))]
+[JsonSerializable(typeof(DocumentationHistorySyncReceipt))]
+[JsonSerializable(typeof(DocumentationHistoryProducerStatuses))]
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase, UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow, MaxDepth = 16)]
+internal partial class DocumentationHistoryControlJsonContext : JsonSerializerContext;

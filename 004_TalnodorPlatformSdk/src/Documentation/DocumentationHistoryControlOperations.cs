@@ -1,0 +1,1 @@
+namespace Talnodor.Platform.Sdk.Documentation;

@@ -1,0 +1,11 @@
+namespace Talnodor.TopDown.Aldeto;
+
+/// <summary>
+/// Phases of a swing; an unset stage reads as Windup.
+/// </summary>
+public enum SwingStage
+{
+    Windup,
+    Strike,
+    Recovery,
+}

@@ -1,0 +1,33 @@
+namespace GameAgent.Abstractions;
+
+public enum ConversationMessageKind : byte
+{
+    Speech = 0,
+    Emote = 1,
+    Receipt = 2,
+    Directory = 3,
+    Administration = 4,
+}
+
+/// <summary>
+/// None (0) is the default and means no outcome at all.
+/// </summary>
+public enum ConversationDisposition : byte
+{
+    None = 0,
+    Queued = 1,
+    Processed = 2,
+    Declined = 3,
+    Unavailable = 4,
+    Applied = 5,
+}
+
+/// <summary>
+/// The cancellation token lets a slow model call be abandoned.
+/// </summary>
+public interface IAgentConversationModel
+{
+    Task<AgentConversationModelResult> ConverseAsync(
+        AgentConversationContext context,
+        CancellationToken cancellationToken);
+}

@@ -1,0 +1,5 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace GameAgent.Abstractions;

@@ -1,0 +1,3 @@
+using System.Security.Cryptography;
+
+namespace GameAgent.Abstractions;

@@ -1,0 +1,22 @@
+namespace Talnodor.TopDown.ElvoLin;
+
+/// <summary>
+/// Binds one art asset to a bone; RenderOrder sets draw order.
+/// </summary>
+public readonly record struct RigAssetSlot(
+    int BoneIndex,
+    string BoneName,
+    string AssetId,
+    int RenderOrder,
+    bool RequiresSkin
+);
+
+public readonly record struct RigPoseBone(
+    string Name,
+    float WorldX,
+    float WorldY,
+    float QuatX,
+    float QuatY,
+    float QuatZ,
+    float QuatW
+);

@@ -1,0 +1,12 @@
+namespace Talnodor.TopDown.Core;
+
+/// <summary>
+/// Shapes available to an effect.
+/// </summary>
+public enum EffectShape
+{
+    Point,
+    Line,
+    Box,
+    Circle
+}

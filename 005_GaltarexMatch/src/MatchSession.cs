@@ -78,10 +78,9 @@ public sealed class MatchSession : IDisposable
         {
             var worker = new BrileTec.Social.RelationshipWorker(
                 simulation.Enqueue, social.CommandLeadTicks, social.MoraleTtlTicks,
-                onCommandPublished: null,
                 // The server mints this, not the worker: a command without it carries the
                 // same value as its predecessor and is dropped as a replay.
-                nextCommandId: simulation.NextCommandId);
+                commandIdAllocator: simulation.NextCommandId);
             _social = new MatchSocialBinding(simulation, World.Arena, worker, social.CadenceTicks);
         }
 

@@ -1021,8 +1021,7 @@ public static class SkillEffectRecipes
     /// </summary>
     private static EffectColor A(this EffectColor color, float alpha)
     {
-        color.A = Math.Clamp(alpha, 0, 1);
-        return color;
+        return color with { A = Math.Clamp(alpha, 0, 1) };
     }
 
     /// <summary>

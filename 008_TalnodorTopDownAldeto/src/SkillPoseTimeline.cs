@@ -52,7 +52,7 @@ public static class SkillPoseTimeline
             var stage = renderTick < hitTick ? SwingStage.Windup : renderTick <= hitTick ? SwingStage.Strike : SwingStage.Recovery;
             float progress = stage == SwingStage.Windup ? (renderTick - startTick) / Math.Max(1f, frames) : stage == SwingStage.Strike ? 1f : (renderTick - hitTick) / Math.Max(1, endTick - hitTick);
             // Offset from long.MinValue to place the identifier in the castId domain.
-            return new(new(clip, "idle", ImplicitValue: null, float.NaN), new(long.MinValue + castId, stage, Math.Clamp(progress, 0f, 1f)));
+            return new(new(clip, "idle", Gait: null, float.NaN), new(long.MinValue + castId, stage, Math.Clamp(progress, 0f, 1f)));
         }
         // Strike begins 60% of the way to the hit. Start 0 and hit 10 put it at 6, so render 3 is
         // windup 0.5 and render 8 is strike 0.5.
@@ -62,14 +62,9 @@ public static class SkillPoseTimeline
         if (renderTick < strikeStart) { stageChosen = SwingStage.Windup; progressChosen = (renderTick - startTick) / Math.Max(0.001f, strikeStart - startTick); }
         else if (renderTick <= hitTick) { stageChosen = SwingStage.Strike; progressChosen = frames <= 0 ? 1f : (renderTick - strikeStart) / Math.Max(0.001f, hitTick - strikeStart); }
         else { stageChosen = SwingStage.Recovery; progressChosen = (renderTick - hitTick) / Math.Max(1, endTick - hitTick); if (PresentationCatalog.Current.TryGetSkill(skillId, out var skill) && skill.Presentation.HoldAtImpact) { stageChosen = SwingStage.Strike; progressChosen = 1f; } }
-        return new(new(clip, "idle", ImplicitValue: null, float.NaN), new(long.MinValue + castId, stageChosen, Math.Clamp(progressChosen, 0f, 1f)));
+        return new(new(clip, "idle", Gait: null, float.NaN), new(long.MinValue + castId, stageChosen, Math.Clamp(progressChosen, 0f, 1f)));
     }
 }
-
-/// <summary>
-/// Members are matched to SkillPresentationFamily by name. A name with no match here maps to None.
-/// </summary>
-public enum SkillVisualFamily : byte { None, BladeBurst, RunicSweep, FrostControl, VerdantProjectile, ReversalAmbush, CelestialPhalanx }
 
 public readonly record struct SkillVisualSample(SkillVisualFamily Family, float Progress, bool Impact);
 

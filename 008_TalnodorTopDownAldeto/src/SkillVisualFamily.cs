@@ -1,7 +1,8 @@
 namespace Talnodor.TopDown.Aldeto;
 
 /// <summary>
-/// None is the zero default, so an unset family reads as None.
+/// None is the zero default, so an unset family reads as None. Members are matched to
+/// SkillPresentationFamily by name (SkillVisualProfiles); a name with no match maps to None.
 /// </summary>
 public enum SkillVisualFamily
 {
@@ -24,4 +25,9 @@ public enum SkillVisualFamily
     Meteors,
     Summon,
     Web,
+    Cone,
+    Sweep,
+    Breath,
+    SingleArcMelee,
+    DualArcMelee,
 }

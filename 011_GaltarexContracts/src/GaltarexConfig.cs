@@ -71,3 +71,51 @@ public sealed record GaltarexServerConfig
     public int SnapshotIntervalTicks { get; init; } = 2;
     public int MaxClients { get; init; } = 5;
 }
+
+/// <summary>
+/// The whole <c>galtarex.config.json</c>, one section per part. A section or key the file leaves
+/// out keeps its default, and a missing file is all defaults.
+/// </summary>
+public sealed record GaltarexConfig
+{
+    private const string FileName = "galtarex.config.json";
+
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web)
+    {
+        ReadCommentHandling = JsonCommentHandling.Skip,
+        AllowTrailingCommas = true,
+        RespectNullableAnnotations = true,
+    };
+
+    public GaltarexLoggingConfig Logging { get; init; } = new();
+    public GaltarexTelemetryConfig Telemetry { get; init; } = new();
+    public GaltarexSocialConfig Social { get; init; } = new();
+    public GaltarexServerConfig Server { get; init; } = new();
+    public GaltarexClientConfig Client { get; init; } = new();
+    public GaltarexPilotsConfig Pilots { get; init; } = new();
+    public GaltarexAccountsConfig Accounts { get; init; } = new();
+
+    /// <summary>
+    /// Reads the config beside the binaries (or <paramref name="path"/>). A file that can't be
+    /// read or parsed gives the defaults and a warning, so a bad config never stops a start; the
+    /// caller emits the warnings once its logging is up.
+    /// </summary>
+    public static (GaltarexConfig Config, IReadOnlyList<string> Warnings) Load(string? path = null)
+    {
+        path ??= Path.Combine(AppContext.BaseDirectory, FileName);
+        if (!File.Exists(path))
+            return (new GaltarexConfig(), []);
+
+        try
+        {
+            var config = JsonSerializer.Deserialize<GaltarexConfig>(File.ReadAllText(path), JsonOptions);
+            if (config is not null)
+                return (config, []);
+            return (new GaltarexConfig(), [$"Config '{path}' is empty (null); using defaults."]);
+        }
+        catch (Exception e) when (e is JsonException or IOException or UnauthorizedAccessException)
+        {
+            return (new GaltarexConfig(), [$"Config '{path}' could not be read ({e.Message}); using defaults."]);
+        }
+    }
+}

@@ -99,7 +99,7 @@ public sealed record ScenarioPrizePolicy
 /// spelling in the code as they do in data. Wire shapes (generator.md §4):
 /// <c>region:&lt;name&gt;</c>, <c>cursor</c>, <c>xz:&lt;x&gt;,&lt;z&gt;</c>.
 /// </summary>
-public readonly record struct PlacementRef(PlacementKind Kind, string Region, float X, float Z)
+public readonly record struct PlacementRef(PlacementKind Kind, string Region, float X = 0f, float Z = 0f)
 {
     /// <summary>
     /// Parse a wire placement expression; lenient about case and insignificant whitespace.

@@ -19,3 +19,9 @@ public sealed record AgentAdministrationView(
     public AgentMemoryReceipt? MemoryReceipt { get; init; }
     public AgentWorldCharacter[] Characters { get; init; } = [];
 }
+
+/// <summary>One agent's memory, as the administration view lists it.</summary>
+public sealed record AgentMemoryView(string AgentKey, string Name, AgentMemoryDocument Memory);
+
+/// <summary>One character an agent plays in the world.</summary>
+public sealed record AgentWorldCharacter(string AgentKey, int ActorId, string Name);

@@ -31,3 +31,9 @@ public interface IAgentConversationModel
         AgentConversationContext context,
         CancellationToken cancellationToken);
 }
+
+/// <summary>What a conversation model is asked: who speaks, as whom, and what was said.</summary>
+public sealed record AgentConversationContext(ConversationRecipient Recipient, string Persona, string Message);
+
+/// <summary>A conversation model's answer: what became of the message and the reply, if any.</summary>
+public sealed record AgentConversationModelResult(ConversationDisposition Disposition, string? Reply);

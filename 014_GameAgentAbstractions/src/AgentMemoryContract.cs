@@ -18,6 +18,10 @@ public enum AgentMemoryOperation
     Transfer,
     Reset,
     Destroy,
+    Save,
+    Replace,
+    Forget,
+    Clear,
 }
 
 /// <summary>

@@ -23,7 +23,7 @@ public static class AgentMemoryOperations
     {
         // A document that fails Valid is treated as empty at revision 0 and generation 0, so the
         // caller must then expect 0 and 0.
-        var current = Valid(document) ? document : new AgentMemoryDocument(0, 0, Array.Empty<AgentMemoryEntry>(), 0);
+        var current = Valid(document) ? document : new AgentMemoryDocument(0, 0);
         (AgentMemoryDocument, AgentMemoryReceipt) Failure(string reason) => (current, new AgentMemoryReceipt(request.OperationId, false, reason, current.Revision, current.Generation, "session only"));
         // Transfers need two documents and go through AgentMemoryTransfer instead.
         if (request.Operation == AgentMemoryOperation.Transfer) return Failure("invalid_request");
@@ -57,7 +57,7 @@ public static class AgentMemoryOperations
             if (request.Id == null && revision < 0) return Failure("revision_exhausted");
             // The default TTL is 900 s, capped at 30 days (2,592,000 s). An explicit ExpiresUtc is
             // used as given.
-            entries.Add(new(request.Id ?? id, request.Source, request.Category!.Value, request.Text!, revision, request.ExpiresUtc ?? now.AddSeconds(Math.Min(request.TtlSeconds ?? 900, 86400 * 30)), request.EvidenceIds?.Distinct(StringComparer.Ordinal).Take(MaxEntries).ToArray()));
+            entries.Add(new(request.Id ?? id, request.Category!.Value, request.Text!, request.Source, revision, request.ExpiresUtc ?? now.AddSeconds(Math.Min(request.TtlSeconds ?? 900, 86400 * 30)), request.EvidenceIds?.Distinct(StringComparer.Ordinal).Take(MaxEntries).ToArray()));
             var ids = entries.Select(e => e.Id).ToHashSet(StringComparer.Ordinal);
             // Past 256 entries, the lowest revisions are dropped first, with ties broken by
             // ordinal id. The new entry holds the highest revision.

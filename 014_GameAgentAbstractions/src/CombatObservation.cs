@@ -63,3 +63,15 @@ public sealed record CombatObservation
 /// All four values are simulation ticks, so WindupTicks 6 at TicksPerSecond 30 is 0.2 seconds.
 /// </summary>
 public sealed record AttackTimingObservation(int StartTick, int WindupTicks, int StrikeTicks, int RecoveryTicks);
+
+/// <summary>One skill: its declared purpose and whether it can be used now.</summary>
+public sealed record SkillAvailabilityObservation(int SkillId, SkillPurpose Purpose, bool Ready, int? CooldownRemainingTicks);
+
+/// <summary>The damage the next hit may deal, and the condition that decides it, when known.</summary>
+public sealed record ConditionalDamageObservation(float Minimum, float Maximum, string? Condition);
+
+/// <summary>One enemy within reach.</summary>
+public sealed record NearbyEnemy(int EntityId, int TemplateId, float Distance, float HealthPercent);
+
+/// <summary>A skill being channelled, in simulation ticks.</summary>
+public sealed record SkillChannelObservation(int Slot, int StartTick, int EndTick);

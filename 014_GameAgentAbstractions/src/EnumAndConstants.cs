@@ -63,6 +63,9 @@ public enum PrivilegeLevel : byte
     Elevated = 1,
     Admin = 2,
     TestOnly = 3,
+
+    // The capability default's name for no elevated privilege.
+    None = Normal,
 }
 
 /// <summary>

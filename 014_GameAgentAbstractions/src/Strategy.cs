@@ -11,6 +11,9 @@ public enum StrategyStepKind
     Retreat,
     Attack,
     Skill,
+    Cast,
+    CastSlotAtActor,
+    CastSlotAtPosition,
 }
 
 /// <summary>

@@ -9,6 +9,7 @@ using BrileTec.Simulation.World;
 using SFML.Graphics;
 using SFML.System;
 using Stride.Core.Mathematics;
+using Color = SFML.Graphics.Color;
 namespace Talnodor.TopDown.ElvoLin;
 
 /// <summary>Aldeto arena surface: tiled floor detail, material wall sides, door leaves, and solid wall occluders.</summary>

@@ -53,7 +53,7 @@ public static class ArmPoseIk
         Vector2 target = shoulder + unitDirection * Math.Clamp(direction.Length(), Reach(max), Reach(min));
         global::ElvoLin.Core.Math.Vec3 e = default, w = default;
         if (!TwoBoneIk.Solve(new(shoulder.X, shoulder.Y, 0), new(target.X, target.Y, 0), upper, lower,
-            new global::ElvoLin.Core.Math.Vec3(-unitDirection.Y * side, unitDirection.X * side, 0), ref e, ref w))
+            new global::ElvoLin.Core.Math.Vec3(-unitDirection.Y * side, unitDirection.X * side, 0), out e, out w))
             throw new ArgumentOutOfRangeException(nameof(upper), "Arm segments must be finite and positive.");
         Vector2 elbow = new(e.X, e.Y), wrist = new(w.X, w.Y);
         // The solved end becomes the palm, and the wrist sits hand-length back along the elbow→end
@@ -103,7 +103,7 @@ public static class ArmPoseIk
                 // A solve whose end misses the wrist target by 1e-4 or more is dropped, so
                 // unreachable targets are skipped rather than approximated.
                 if (!TwoBoneIk.Solve(new(shoulder.X, shoulder.Y, 0), new(wristTarget.X, wristTarget.Y, 0),
-                    upper, lower, pole, ref solvedElbow, ref solvedWrist) ||
+                    upper, lower, pole, out solvedElbow, out solvedWrist) ||
                     Vector2.Distance(wristTarget, new(solvedWrist.X, solvedWrist.Y)) >= 1e-4f)
                     continue;
                 var solution = new Vector2(solvedElbow.X, solvedElbow.Y);
@@ -411,7 +411,7 @@ public static class ArmPoseIk
             foreach (float pole in new[] { -1f, 1f })
             {
                 if (!TwoBoneIk.Solve(new(shoulder.X, shoulder.Y, 0), new(wanted.X, wanted.Y, 0), upper, fore,
-                    new global::ElvoLin.Core.Math.Vec3(-outward.Y * pole, outward.X * pole, 0), ref solved, ref end) ||
+                    new global::ElvoLin.Core.Math.Vec3(-outward.Y * pole, outward.X * pole, 0), out solved, out end) ||
                     Vector2.Distance(wanted, new(end.X, end.Y)) > 1e-4f)
                     continue;
                 var elbow = new Vector2(solved.X, solved.Y);

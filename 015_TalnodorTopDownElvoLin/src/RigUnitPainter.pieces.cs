@@ -10,11 +10,11 @@ namespace Talnodor.TopDown.ElvoLin;
 
 public sealed partial class RigUnitPainter
 {
-    readonly record struct PlacedPiece(ModularRigPart Part, RigPartPlace Place, Vector2f Position,
-        float Rotation, Color Tint, bool Held, bool Head, int Layer, int Order, byte RarityTier);
-
-    /// <summary>Whether composed pieces supplied and drew the figure.</summary>
-    bool TryPaintPieces(ElvoLinRigAdapter rig, ModularRigKit? kit, RigPoseFrame frame, in RigPaint paint, float ppm)
+    /// <summary>
+    /// Whether composed pieces supplied and drew the figure. With <paramref name="requireAll"/> every live
+    /// slot must resolve; without it, slots that do not are left out of the figure.
+    /// </summary>
+    bool TryPaintPieces(ElvoLinRigAdapter rig, ModularRigKit? kit, RigPoseFrame frame, in RigPaint paint, float ppm, bool requireAll)
     {
         var catalog = Catalog;
         var bones = frame.Bones;
@@ -22,6 +22,7 @@ public sealed partial class RigUnitPainter
         if (catalog is null || _atlas is null || kit is null || liveSlots.Count == 0 || _target is null) return false;
         // Any slot with a bone outside the frame, or a skinned slot that is neither omitted nor
         // skinned by the kit, rejects the whole figure and sends it to bone lines.
+        if (requireAll)
         foreach (var slot in liveSlots)
             if (slot.BoneIndex < 0 || slot.BoneIndex >= bones.Count ||
                 (slot.RequiresSkin && !kit.OmittedSlots.Contains(slot.AssetId, System.StringComparer.OrdinalIgnoreCase) &&
@@ -35,7 +36,8 @@ public sealed partial class RigUnitPainter
         if (parts.Count == 0) return false;
         var attachmentBySlot = new Dictionary<string, RigAssetSlot>(liveSlots.Count, System.StringComparer.OrdinalIgnoreCase);
         foreach (var slot in liveSlots)
-            attachmentBySlot[slot.AssetId] = slot;
+            if (slot.BoneIndex >= 0 && slot.BoneIndex < bones.Count)
+                attachmentBySlot[slot.AssetId] = slot;
         // Pending bone lines are drawn first so they stay beneath these sprites in draw order.
         Flush();
         var scale = ppm / catalog.PixelsPerRigMetre;
@@ -73,10 +75,7 @@ public sealed partial class RigUnitPainter
                     rig.BoneIndices.TryGetValue(prefix + "_frontarm", out var arm))
                 {
                     bone = bones[hand];
-                    var mirrored = bone;
-                    mirrored.WorldX = bone.WorldX * 2 - bones[arm].WorldX;
-                    mirrored.WorldY = bone.WorldY * 2 - bones[arm].WorldY;
-                    aim = mirrored;
+                    aim = bone with { WorldX = bone.WorldX * 2 - bones[arm].WorldX, WorldY = bone.WorldY * 2 - bones[arm].WorldY };
                     aimed = true;
                 }
             }
@@ -124,7 +123,7 @@ public sealed partial class RigUnitPainter
                 frame.VirtualHeight > 0 && effect == RigPartEffect.Arm
                     ? selected.BoneSlot.EndsWith("left", System.StringComparison.Ordinal) ? 65 : 75
                     : part.Layer,
-                selected.AuthoredOrder, selected.RarityTier));
+                selected.AuthoredOrder, selected.RarityTier, selected.BoneSlot));
         }
         if (frame.VirtualHeight > 0)
         {
@@ -169,86 +168,13 @@ public sealed partial class RigUnitPainter
             DrawQuad(piece.Part.Source, new Vector2f(piece.Part.OriginX, piece.Part.OriginY),
                 piece.Position, piece.Place.ScaleX, piece.Place.ScaleY, piece.Rotation, piece.Tint, piece.Part.AtlasPage);
         }
-        return true;
-    }
-
-    void DrawSilhouette(in PlacedPiece piece, int outlinePixels, Color color)
-    {
-        if (!Presentation.DrawContours || outlinePixels <= 0 || !piece.Part.HasOutline) return;
-        DrawQuad(piece.Part.OutlineSource(outlinePixels),
-            new Vector2f(piece.Part.OriginX + outlinePixels, piece.Part.OriginY + outlinePixels),
-            piece.Position, piece.Place.ScaleX, piece.Place.ScaleY, piece.Rotation, color, piece.Part.AtlasPage);
-    }
-
-    void DrawConnectedOutline(float width, byte alpha)
-    {
-        if (!Presentation.DrawContours || width <= 0)
-            return;
-        foreach (var page in _atlasPages)
+        // The accepted geometry is kept, so a later frame whose keys do not all resolve can borrow it.
+        if (requireAll && frame.ActorId is { } paintedActor && _naturalActors.TryGetValue(paintedActor, out var painted))
         {
-            var count = 0;
-            foreach (var piece in _placed)
-            {
-                if (piece.Held || piece.Part.AtlasPage != page.Key) continue;
-                // Each piece adds 16 vertices, four offset quads for the four outline directions.
-                // The buffer doubles whenever it could overflow.
-                if (count + 16 > _outlineVertices.Length)
-                    System.Array.Resize(ref _outlineVertices, _outlineVertices.Length * 2);
-                var radians = piece.Rotation * System.MathF.PI / 180f;
-                var cos = System.MathF.Cos(radians);
-                var sin = System.MathF.Sin(radians);
-                var source = piece.Part.Source;
-                var color = new Color(0, 0, 0, (byte)(alpha * .72f));
-                for (var dir = 0; dir < 4; dir++)
-                {
-                    var dx = dir == 0 ? width : dir == 1 ? -width : 0;
-                    var dy = dir == 2 ? width : dir == 3 ? -width : 0;
-                    void Corner(float x, float y)
-                    {
-                        var sx = (x - piece.Part.OriginX) * piece.Place.ScaleX;
-                        var sy = (y - piece.Part.OriginY) * piece.Place.ScaleY;
-                        _outlineVertices[count++] = new Vertex(
-                            new Vector2f(piece.Position.X + sx * cos - sy * sin + dx,
-                                         piece.Position.Y + sx * sin + sy * cos + dy),
-                            color, new Vector2f(source.Left + x, source.Top + y));
-                    }
-                    Corner(0, 0);
-                    Corner(source.Width, 0);
-                    Corner(source.Width, source.Height);
-                    Corner(0, source.Height);
-                }
-            }
-            if (count == 0) continue;
-            // One draw per atlas page, because a single draw can bind only one texture.
-            _target!.Draw(_outlineVertices, 0, (uint)count, PrimitiveType.Quads,
-                new RenderStates(_bodyTransform) { Texture = page.Value.Texture });
-            Pieces += count / 4;
-            Vertices += count;
+            painted.Painted = frame;
+            painted.PaintedLoadout = paint.Loadout;
         }
-    }
-
-    void DrawQuad(IntRect source, Vector2f origin, Vector2f position, float scaleX, float scaleY, float rotation, Color tint, string? page = null)
-    {
-        // A null page uses the main atlas. A named page must already be loaded, or the lookup
-        // throws.
-        var sprite = page is null ? _atlas! : _atlasPages[page];
-        sprite.TextureRect = source;
-        sprite.Origin = origin;
-        sprite.Position = position;
-        sprite.Scale = new Vector2f(scaleX, scaleY);
-        sprite.Rotation = rotation;
-        sprite.Color = tint;
-        _target!.Draw(sprite, new RenderStates(_bodyTransform));
-        Pieces++; Vertices += 4;
-    }
-
-    private static Color ContactTint(Color color, float recoil)
-    {
-        // The flash starts only above a recoil of 0.86 and reaches 38 percent at 1, blending the
-        // colour toward a warm white.
-        var strength = System.Math.Clamp((recoil - .86f) / .14f, 0, 1) * .38f;
-        return new Color((byte)(color.R + (255 - color.R) * strength),
-            (byte)(color.G + (248 - color.G) * strength),
-            (byte)(color.B + (225 - color.B) * strength), color.A);
+        LastPaintedPose = frame;
+        return true;
     }
 }

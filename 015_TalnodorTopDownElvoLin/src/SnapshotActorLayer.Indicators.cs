@@ -72,7 +72,7 @@ public sealed partial class SnapshotActorLayer : IClientLayer, IDisposable
         {
             // A single stays at the classic 1.0; elite and boss are drawn heavier, because the thing
             // that must not be missed is not the thing that is ubiquitous.
-            var frameThickness = overlay.Tier == UnitTier.Common ? 1f : 1.5f;
+            var frameThickness = overlay.Tier == UnitTier.Normal ? 1f : 1.5f;
             _barFrame.Position = new(rect.Left, rect.Top);
             _barFrame.Size = new(rect.Width, rect.Height);
             _barFrame.FillColor = Color.Transparent;

@@ -896,7 +896,7 @@ public sealed partial class SnapshotActorLayer : IClientLayer, IDisposable
         var theme = _style.Indicators;
         // The theme may classify tiers; otherwise only bosses rise above common.
         var tier = theme.Tier?.Invoke(agent, _scene)
-            ?? (boss ? UnitTier.Boss : UnitTier.Common);
+            ?? (boss ? UnitTier.Boss : UnitTier.Normal);
         DrawUnit(id, drawX, drawZ, radius, color, agent.Health, agent.MaxHealth, in state,
             drawClip, drawSwing, poseSeconds, posed, visible, 0f, now, tier, agent.TeamId != _style.FriendlyTeam,
             theme.Name?.Invoke(agent, _scene, tier));
@@ -950,7 +950,7 @@ public sealed partial class SnapshotActorLayer : IClientLayer, IDisposable
     private void DrawUnit(
         int actorId, float worldX, float worldZ, float radiusMetres, Color color, float health, float maxHealth,
         in ActorRenderState state, ClipChoice clip, SwingSample? swing, float poseDelta, bool posed, bool visible,
-        float jumpHeightMetres, float now, UnitTier tier = UnitTier.Common, bool hostile = false, string? name = null)
+        float jumpHeightMetres, float now, UnitTier tier = UnitTier.Normal, bool hostile = false, string? name = null)
     {
         var centreScreen = _projection.ToScreen(worldX, worldZ);
         var radius = ToPixels(radiusMetres);

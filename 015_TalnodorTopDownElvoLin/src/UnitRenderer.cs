@@ -43,7 +43,13 @@ public enum RigPoseKind
     /// hovering above the low high-heel support, sustained two-handed bow tension (same static phase every
     /// tick). Does not map to the general <see cref="Idle"/> breathing cast — distinct high-heel idle path.
     /// </summary>
-    BowHold
+    BowHold,
+
+    // The names the invariant check and the rig lab use for the same kinds.
+    None = Other,
+    Clean = Other,
+    StrikeHold = Hit,
+    DrawHold = BowHold
 }
 
 /// <summary>

@@ -4,7 +4,12 @@ public enum ActorKind
 {
     Player,
     Creature,
-    Projectile
+    Projectile,
+
+    // The names other parts use for the same kinds (008 SnapshotActors, 015 layers).
+    Character = Player,
+    Agent = Creature,
+    WorldAgent = Creature,
 }
 
 /// <summary>

@@ -8,5 +8,9 @@ public enum EffectShape
     Point,
     Line,
     Box,
-    Circle
+    Circle,
+
+    // The recipes' names for the same shapes (008 effect recipes).
+    Rectangle = Box,
+    Disc = Circle,
 }

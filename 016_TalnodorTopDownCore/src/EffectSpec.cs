@@ -13,7 +13,10 @@ public enum EffectStop
 public enum EffectAttachment
 {
     World,
-    Local
+    Local,
+
+    // The recipes' name for the same attachment (008 SkillEffectRecipes).
+    Follow = Local,
 }
 
 /// <summary>
@@ -22,5 +25,8 @@ public enum EffectAttachment
 public enum EffectBlend
 {
     Alpha,
-    Additive
+    Additive,
+
+    // The recipes' name for plain alpha drawing of full-alpha colours (008 GeneralEffectRecipes).
+    Opaque = Alpha,
 }

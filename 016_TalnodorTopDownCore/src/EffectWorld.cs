@@ -214,7 +214,7 @@ public sealed class EffectWorld
         {
             EffectShape.Line => new((r0 - .5f) * spec.Extent.X, 0),
             EffectShape.Box => new((r0 - .5f) * spec.Extent.X, (r1 - .5f) * spec.Extent.Y),
-            EffectShape.Circle => new(MathF.Cos(r1 * MathF.Tau), MathF.Sin(r1 * MathF.Tau)) *
+            EffectShape.Circle => new Vector2(MathF.Cos(r1 * MathF.Tau), MathF.Sin(r1 * MathF.Tau)) *
                 MathF.Sqrt(spec.Extent.Y * spec.Extent.Y + r0 * (spec.Extent.X * spec.Extent.X - spec.Extent.Y * spec.Extent.Y)),
             _ => Vector2.Zero
         };

@@ -37,6 +37,11 @@ public sealed partial class InspectionState
         if(!source||_absence>=grace+DepartureSeconds)Hovered=null;
     }
     public void Select(UnitKey? key)=>Selected=key==Selected?null:key;
+    /// <summary>
+    /// Drops selection and hover; true only when a selection was dropped, so a mere hover never
+    /// swallows the key that asked for it.
+    /// </summary>
+    public bool Dismiss(){var had=Selected!=null;Selected=null;Hovered=null;_absence=0;return had;}
 }
 public sealed class CameraFollowState
 {

@@ -58,6 +58,9 @@ public sealed record UnitPresentation(
 
 public readonly record struct InputConsumption(bool Pointer, bool Wheel, bool Keyboard)
 {
+    /// <summary>Nothing consumed.</summary>
+    public static InputConsumption None => default;
+
     /// <summary>
     /// A modal takes all input, and the gesture takes only the pointer.
     /// </summary>

@@ -1,6 +1,7 @@
 using System.Numerics;
 using TalvoVia;
 using Talnodor.TopDown.Core;
+using SFML.System;
 using SFML.Window;
 
 namespace Talnodor.TopDown.Talnodor;

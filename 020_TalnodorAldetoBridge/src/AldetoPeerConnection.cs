@@ -6,7 +6,6 @@ using System.Text.Json;
 using Talnodor.Aldeto.Bridge.Hmac;
 using Talnodor.Aldeto.Bridge.Instances;
 using Talnodor.Aldeto.Bridge.Requests;
-using Talnodor.Aldeto.Bridge.Rts;
 using Talnodor.Aldeto.Bridge.Wire;
 
 namespace Talnodor.Aldeto.Bridge;
@@ -250,7 +249,7 @@ public sealed class AldetoPeerConnection : IAldetoBridgeClient, IAsyncDisposable
         SendRtsAsync(GameCommandTypeV2.RtsProvisionArena, spec, cancellationToken);
 
     public Task SetInstanceStateAsync(InstanceLifecycleState state, CancellationToken cancellationToken = default) =>
-        SendRtsAsync(GameCommandTypeV2.RtsLifecycleCommand, new
+        SendRtsAsync(GameCommandTypeV2.RtsInstanceLifecycle, new
         {
             InstanceSeed = _options.Seed().ToDeterministicSeed(),
             LifecycleOperation = state.ToString(),

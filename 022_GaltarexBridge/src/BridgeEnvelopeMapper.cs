@@ -16,10 +16,10 @@ public static class BridgeEnvelopeMapper
     /// </summary>
     public static GameCommandEnvelopeV2 ToEnvelope(WireOpcode opcode, ReadOnlySpan<byte> body, int commandId, int issuedTick)
     {
-        if ((byte)opcode < Envelope.FirstGamePayloadOpcode)
-            throw new ArgumentOutOfRangeException(nameof(opcode), opcode, $"only game-private opcodes ({Envelope.FirstGamePayloadOpcode}..255) may ride the bridge as Galtarex traffic");
+        if ((byte)opcode < RtsOpcodes.GamePrivateRangeStart)
+            throw new ArgumentOutOfRangeException(nameof(opcode), opcode, $"only game-private opcodes ({RtsOpcodes.GamePrivateRangeStart}..255) may ride the bridge as Galtarex traffic");
         if (body.Length > MaximumBridgeBodyLength)
             throw new ArgumentOutOfRangeException(nameof(body), body.Length, $"a direct bridge body may not exceed {MaximumBridgeBodyLength} bytes");
-        return new GameCommandEnvelopeV2(opcode, commandId, issuedTick, body.ToArray());
+        return new GameCommandEnvelopeV2((GameCommandTypeV2)opcode, commandId, issuedTick, body.ToArray());
     }
 }

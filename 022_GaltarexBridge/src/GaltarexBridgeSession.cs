@@ -30,7 +30,7 @@ public sealed class GaltarexBridgeSession : IAsyncDisposable
     private Task? disposeTask;
     private readonly object lifecycle = new();
 
-    public GaltarexBridgeSession(IBridgeLink link, GaltarexBridgeBinding binding, bool matchSide, TimeProvider? clock = null)
+    public GaltarexBridgeSession(IBridgeLink link, GaltarexBridgeBinding binding, bool matchSide = true, TimeProvider? clock = null)
     {
         this.link = link ?? throw new ArgumentNullException(nameof(link));
         this.clock = clock ?? TimeProvider.System;

@@ -16,6 +16,11 @@ public enum MatchPhase
     Fighting,
     Breather,
     Settled,
+
+    // The match runner's names for the same phases.
+    Initializing = Idle,
+    Wave = Fighting,
+    Result = Settled,
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter<MatchOutcome>))]
@@ -25,6 +30,11 @@ public enum MatchOutcome
     Victory,
     Defeat,
     Aborted,
+
+    // The host's names for the same outcomes.
+    ChallengerVictory = Victory,
+    MasterVictory = Defeat,
+    Undecided = InProgress,
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter<PlacementKind>))]
@@ -33,6 +43,11 @@ public enum PlacementKind
     Region,
     Cursor,
     World,
+
+    // The spawn resolver's names for the same kinds.
+    Here = Cursor,
+    Point = World,
+    Direction = Region,
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter<TriggerEventKind>))]

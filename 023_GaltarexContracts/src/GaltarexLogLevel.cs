@@ -14,4 +14,7 @@ public enum GaltarexLogLevel
     Warn,
     Error,
     Off,
+
+    // The host's name for the most verbose level.
+    Verbose = Trace,
 }

@@ -14,4 +14,10 @@ public enum ChallengerInputFlags : byte
     Run = 1,
     Jump = 2,
     Attack = 4,
+
+    // The host's and the client's names for the same bits.
+    Stop = Run,
+    Dash = Jump,
+    Reset = Jump,
+    TaggedActionWindow = Attack,
 }

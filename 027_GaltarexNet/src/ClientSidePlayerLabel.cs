@@ -1,5 +1,3 @@
-using TalvoVia.Protocol;
-
 namespace Galtarex.Net;
 
 /// <summary>
@@ -8,4 +6,4 @@ namespace Galtarex.Net;
 public readonly record struct SeatIntent(SeatIntentKind Kind, string? ClassId, string? Difficulty);
 
 /// <summary>Normalized seat identity: kind plus optional Talnodor user id.</summary>
-public readonly record struct NormalizedIdentity(string Kind, string? TalnodorUserId);
+public readonly record struct NormalizedIdentity(string Kind, string? TalnodorUserId = null);

@@ -12,4 +12,14 @@ public enum ConnectionPhase
     AwaitingWorld = 3,
     Live = 4,
     Failed = 5,
+    /// <summary>Nothing dialled yet.</summary>
+    Idle = 6,
+    /// <summary>The hello was accepted and the join sent; no seat has been given yet.</summary>
+    AwaitingSeat = 7,
+
+    // The client's names for the same phases.
+    Connected = Live,
+    DirectoryVerified = Live,
+    Online = Live,
+    ServerRefused = Failed,
 }

@@ -72,6 +72,9 @@ public sealed record RoomCreateSpec
 
     public string RoomName { get; init; } = string.Empty;
 
+    /// <summary>The seat the creator takes as LAN owner (master or challenger); empty for none.</summary>
+    public string OwnerRole { get; init; } = string.Empty;
+
     public string ScenarioName { get; init; } = string.Empty;
 
     public string Seats { get; init; } = string.Empty;

@@ -16,6 +16,10 @@ public interface IRoomDirectory : IDisposable
     IReadOnlyList<RoomDescriptor> Rooms { get; }
     int ListingVersion { get; }
     RoomDescriptor? CreatedRoom { get; }
+    /// <summary>The LAN owner grant that came with <see cref="CreatedRoom"/>; null when none did.</summary>
+    string? CreatedOwnerGrant => null;
+    /// <summary>True when the directory hands room creators a LAN owner grant.</summary>
+    bool SupportsLanOwnerControl => false;
     IReadOnlyList<JoinIssue> LastRefusal { get; }
     string Host { get; }
 

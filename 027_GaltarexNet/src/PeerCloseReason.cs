@@ -11,4 +11,10 @@ public enum PeerCloseReason
     Remote,
     Backpressure,
     Protocol,
+
+    // The host's names for the same reasons.
+    RemoteClosed = Remote,
+    SlowPeer = Backpressure,
+    FramingStall = Backpressure,
+    ProtocolError = Protocol,
 }

@@ -30,6 +30,13 @@ public sealed record ServerHello
     /// </summary>
     public string? ServerKind { get; init; }
 
+    /// <summary>True when the server hands a LAN owner grant to the room's creator.</summary>
+    public bool LanOwnerControl { get; init; }
+
+    /// <summary>Accepted, and on this build's wire version. Not carried on the wire.</summary>
+    [JsonIgnore]
+    public bool AgreesWithCurrentWire => Accepted && WireVersion == WireProtocol.Version;
+
     [JsonExtensionData]
     public Dictionary<string, JsonElement>? Extra { get; init; }
 }

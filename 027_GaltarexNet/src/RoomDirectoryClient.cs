@@ -56,6 +56,12 @@ public sealed class RoomDirectoryClient : IRoomDirectory, IDisposable
     /// <summary>The room a create answer announced, until it is consumed. Null otherwise.</summary>
     public RoomDescriptor? CreatedRoom { get; private set; }
 
+    /// <summary>The LAN owner grant of the created room, until it is consumed with the room.</summary>
+    public string? CreatedOwnerGrant { get; private set; }
+
+    /// <summary>What the battlefield's hello said about LAN owner grants.</summary>
+    public bool SupportsLanOwnerControl { get; private set; }
+
     public string Host => _host;
 
     /// <summary>Throws out the last create refusal.</summary>
@@ -117,7 +123,11 @@ public sealed class RoomDirectoryClient : IRoomDirectory, IDisposable
         return SendVerb(new RoomDirectoryRequest { Verb = "create", Spec = spec });
     }
 
-    public void ConsumeCreatedRoom() => CreatedRoom = null;
+    public void ConsumeCreatedRoom()
+    {
+        CreatedRoom = null;
+        CreatedOwnerGrant = null;
+    }
 
     public void Dispose()
     {
@@ -190,7 +200,7 @@ public sealed class RoomDirectoryClient : IRoomDirectory, IDisposable
                 Volatile.Write(ref _handshakeDeadlineUtcTicks, (DateTime.UtcNow + HandshakeDeadline).Ticks);
                 Phase = ConnectionPhase.Handshaking;
                 connection.Start();
-                connection.Send(WireProtocol.EncodeClientHello(new ClientHello { WireVersion = 1 }));
+                connection.Send(WireProtocol.EncodeClientHello(new ClientHello { WireVersion = WireProtocol.Version }));
             }
         }
         catch (Exception)
@@ -245,6 +255,7 @@ public sealed class RoomDirectoryClient : IRoomDirectory, IDisposable
                 return;
             }
 
+            SupportsLanOwnerControl = hello.LanOwnerControl;
             // Live is the only phase SendVerb accepts, so the listing request below is the first
             // request the battlefield can receive.
             Phase = ConnectionPhase.Live;
@@ -270,6 +281,7 @@ public sealed class RoomDirectoryClient : IRoomDirectory, IDisposable
 
             case "created":
                 CreatedRoom = reply.Room;
+                CreatedOwnerGrant = reply.LanOwnerGrant;
                 break;
 
             case "refused":

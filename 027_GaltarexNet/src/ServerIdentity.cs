@@ -5,14 +5,14 @@ namespace Galtarex.Net
 {
     // What a client learns about the server it reached when joining:
     //   { wireVersion, simCoreToken, scenarioId, scenarioRevision,
-    //     masterSeated, matchStarted, challengerSeatsOpen, availableClasses? }
+    //     masterSeatFree, matchInProgress, openSeatsRemaining, availableClasses? }
     // SimCoreToken is an opaque fingerprint of the loaded simulation constants.
     public readonly record struct ServerIdentity(int WireVersion,
                                                  string SimCoreToken,
                                                  string ScenarioId,
                                                  int ScenarioRevision,
-                                                 bool MasterSeated,
-                                                 bool MatchStarted,
-                                                 int ChallengerSeatsOpen,
+                                                 bool MasterSeatFree,
+                                                 bool MatchInProgress,
+                                                 int OpenSeatsRemaining,
                                                  IReadOnlyList<string>? AvailableClasses = null);
 }

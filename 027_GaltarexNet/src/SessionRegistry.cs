@@ -30,6 +30,16 @@ namespace Galtarex.Net
     /// <summary>A directory reply.</summary>
     public sealed record RoomDirectoryReply
     {
+        /// <summary>The room states a reply's descriptors carry.</summary>
+        public static class States
+        {
+            public const string Spawning = RoomStates.Spawning;
+            public const string Lobby = RoomStates.Lobby;
+            public const string Running = RoomStates.Running;
+            public const string Finished = RoomStates.Finished;
+            public const string Dead = RoomStates.Dead;
+        }
+
         public string Kind { get; init; } = string.Empty;
 
         /// <summary>
@@ -38,6 +48,9 @@ namespace Galtarex.Net
         public System.Collections.Generic.IReadOnlyList<RoomDescriptor> Rooms { get; init; } = Array.Empty<RoomDescriptor>();
 
         public RoomDescriptor Room { get; init; }
+
+        /// <summary>The LAN owner grant, handed only to the creator in its "created" reply.</summary>
+        public string? LanOwnerGrant { get; init; }
 
         public System.Collections.Generic.IReadOnlyList<JoinIssue> Issues { get; init; } = Array.Empty<JoinIssue>();
 

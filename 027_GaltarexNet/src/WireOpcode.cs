@@ -57,4 +57,15 @@ public enum WireOpcode : byte
     /// The byte backing caps values at 255, leaving 248 to 255 for further opcodes.
     /// </summary>
     PlaceTrap = 247,
+
+    // The host's names for the same opcodes.
+    JoinCompatReport = JoinRejected,
+    InitialSnapshotResponse = SnapshotKeyframe,
+    ServerWorldSnapshot = Snapshot,
+    Release = ReleasePossession,
+    Attack = AttackNow,
+    SpawnPlacement = SpawnUnit,
+    TrapPlacement = PlaceTrap,
+    Request = RoomDirectoryRequest,
+    Reply = RoomDirectoryReply,
 }

@@ -186,6 +186,20 @@ public static class WirePayloads
         return body;
     }
 
+    /// The checked form for an int slot: false, with an empty body, for a slot outside the hotbar
+    /// or a non-finite target — a body TryReadCastSkill would refuse.
+    public static bool TryWriteCastSkill(int hotbarSlot, float targetX, float targetZ, out byte[] body)
+    {
+        if (hotbarSlot < 0 || hotbarSlot >= WireLoadout.SkillSlots || !Finite(targetX, targetZ))
+        {
+            body = Array.Empty<byte>();
+            return false;
+        }
+
+        body = WriteCastSkill((byte)hotbarSlot, targetX, targetZ);
+        return true;
+    }
+
     public static bool TryReadCastSkill(ReadOnlySpan<byte> body, out byte hotbarSlot, out float targetX, out float targetZ)
     {
         hotbarSlot = 0;

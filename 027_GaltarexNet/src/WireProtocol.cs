@@ -11,7 +11,7 @@ namespace Galtarex.Net;
 /// </summary>
 public static class WireProtocol
 {
-    public const int WireVersion = 1;
+    public const int Version = 2;
     public const int DefaultPort = 47777;
 
     public const char HelloCode = 'H';
@@ -19,17 +19,17 @@ public static class WireProtocol
     public const char EnvelopeCode = 'W';
 
     /// Upper bound on ANY verb body: the GameCommandEnvelopeV2 cap of 64 KiB.
-    public const int MaxBodyBytes = 64 * 1024;
+    public const int MaxFrameBodyLength = 64 * 1024;
 
     /// One typed command, encoded in the Golgedar-framed record. The body's size is validated
     /// HERE — the producing end — so a caller knows immediately whether the verb can leave.
     public static byte[] EncodeEnvelope(WireOpcode opcode, ReadOnlySpan<byte> body)
     {
-        if (body.Length > MaxBodyBytes)
+        if (body.Length > MaxFrameBodyLength)
             throw new ArgumentOutOfRangeException(
                 nameof(body),
                 body.Length,
-                $"a wire body may not exceed {MaxBodyBytes} bytes (the GameCommandEnvelopeV2 cap)");
+                $"a wire body may not exceed {MaxFrameBodyLength} bytes (the GameCommandEnvelopeV2 cap)");
 
         // The payload is the opcode byte followed by the body, so a 9-byte FireTrigger body gives
         // a 10-byte payload.
@@ -50,7 +50,7 @@ public static class WireProtocol
     {
         // The cap is tested here first, so the throwing path in EncodeEnvelope is never reached
         // from this method.
-        if (body.Length > MaxBodyBytes)
+        if (body.Length > MaxFrameBodyLength)
         {
             frame = Array.Empty<byte>();
             return false;
@@ -80,7 +80,7 @@ public static class WireProtocol
 
         // The read-side counterpart to EncodeEnvelope's cap: an oversize envelope is refused
         // rather than parsed.
-        if (frame.Payload.Length - 1 > MaxBodyBytes)
+        if (frame.Payload.Length - 1 > MaxFrameBodyLength)
             return false;
 
         // An opcode byte below the first wire opcode is refused, not cast.

@@ -22,6 +22,12 @@ public static class RoomDirectoryVerbs
     public const string List = "list";
     public const string Create = "create";
     public const string Announce = "announce";
+
+    // The reply kinds and the server kind, under the names the host reads them by.
+    public const string Listing = RoomDirectoryReplyKinds.Listing;
+    public const string Created = RoomDirectoryReplyKinds.Created;
+    public const string Refused = RoomDirectoryReplyKinds.Refused;
+    public const string BattlefieldKind = ServerKinds.Battlefield;
 }
 
 /// <summary>

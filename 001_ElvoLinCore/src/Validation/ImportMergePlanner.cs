@@ -2,6 +2,8 @@ using ElvoLin.Core.Models;
 
 namespace ElvoLin.Core.Validation;
 
+using Math = System.Math;
+
 public static class ImportMergePlanner
 {
     public static ImportReviewResult Review(ElvoLinProject incomingProject, ElvoLinProject? currentProject = null)

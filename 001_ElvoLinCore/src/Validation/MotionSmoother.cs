@@ -3,6 +3,8 @@ using ElvoLin.Core.Models;
 
 namespace ElvoLin.Core.Validation;
 
+using Math = System.Math;
+
 /// <summary>
 /// Deterministic motion tidy-up pass that runs during ingestion.
 ///

@@ -9,6 +9,8 @@ using ElvoLin.Core.Validation;
 
 namespace ElvoLin.Core.Animation;
 
+using Math = System.Math;
+
 /// <summary>Deterministically selects, verifies and budget-boundedly recreates a measured animation review recipe.</summary>
 public static class AnimationReviewRunner
 {

@@ -47,8 +47,8 @@ public static class BoneMaskHierarchy
             children.Add(name);
         }
 
-        bool includeUp = direction is BoneMaskFalloffDirection.Up or BoneMaskFalloffDirection.Both;
-        bool includeDown = direction is BoneMaskFalloffDirection.Down or BoneMaskFalloffDirection.Both;
+        bool includeUp = direction is BoneMaskFalloffDirection.Ancestors or BoneMaskFalloffDirection.Both;
+        bool includeDown = direction is BoneMaskFalloffDirection.Descendants or BoneMaskFalloffDirection.Both;
         var result = new Dictionary<string, float>(StringComparer.Ordinal);
         var distance = new Dictionary<string, int>(StringComparer.Ordinal);
         var queue = new Queue<string>();

@@ -3,6 +3,8 @@ using ElvoLin.Core.Models;
 
 namespace ElvoLin.Core.Interop;
 
+using Math = System.Math;
+
 public static class LegacyEulerCompat
 {
     private const float DegToRad = MathF.PI / 180f;

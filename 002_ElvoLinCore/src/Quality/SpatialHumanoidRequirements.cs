@@ -2,6 +2,8 @@ using ElvoLin.Core.Models;
 
 namespace ElvoLin.Core.Quality;
 
+using Math = System.Math;
+
 public static class SpatialHumanoidRequirements
 {
     /// <summary>

@@ -6,6 +6,8 @@ using ElvoLin.Core.Validation;
 
 namespace ElvoLin.Core.Serialization;
 
+using Math = System.Math;
+
 /// <summary>
 /// Generates the engine-neutral elvolin.baked format.
 /// </summary>

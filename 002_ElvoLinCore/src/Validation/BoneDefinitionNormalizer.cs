@@ -2,6 +2,8 @@ using ElvoLin.Core.Models;
 
 namespace ElvoLin.Core.Validation;
 
+using Math = System.Math;
+
 /// <summary>
 /// Rebuilds project.Bones. It drops null, unnamed and duplicate bones, repairs offsets, rest
 /// rotations and lengths, and roots platform rigs under a shared origin. Each repair adds a warning

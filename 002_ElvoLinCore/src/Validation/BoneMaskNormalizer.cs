@@ -2,6 +2,8 @@ using ElvoLin.Core.Models;
 
 namespace ElvoLin.Core.Validation;
 
+using Math = System.Math;
+
 /// <summary>
 /// Rebuilds project.BoneMasks with trimmed names, finite 0..1 weights and at most one entry per
 /// bone.

@@ -2,6 +2,8 @@ using ElvoLin.Core.Models;
 
 namespace ElvoLin.Core.Validation;
 
+using Math = System.Math;
+
 /// <summary>
 /// Rebuilds project.Clips with trimmed names, positive durations and phase fractions that sum to 1.
 /// </summary>

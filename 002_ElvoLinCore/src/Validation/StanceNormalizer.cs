@@ -2,6 +2,8 @@ using ElvoLin.Core.Models;
 
 namespace ElvoLin.Core.Validation;
 
+using Math = System.Math;
+
 /// <summary>
 /// Repairs stances in place and replaces project.Stances with a new map keyed by trimmed names.
 /// Null bones, stances or maps are treated as empty.

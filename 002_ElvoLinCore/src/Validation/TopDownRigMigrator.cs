@@ -2,6 +2,8 @@ using ElvoLin.Core.Models;
 
 namespace ElvoLin.Core.Validation;
 
+using Math = System.Math;
+
 /// <summary>
 /// Splits the legacy single "shoulders" bone into mirrored left and right shoulders and adds grip
 /// tips. A second run finds no "shoulders" and returns false.

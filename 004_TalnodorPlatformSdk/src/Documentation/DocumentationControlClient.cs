@@ -201,3 +201,36 @@ public sealed record DocumentationSourceIdentity(string Engine, string? Profile,
     /// </summary>
     public bool IsValid => Engine is "psa" or "documenter" && Profile?.Length is > 0 and <= 100 && Profile.All(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '.' or '_') && DocumentationCounterpartIdentity.IsSha256(PublicationSha256) && DocumentationCounterpartIdentity.IsSha256(RuntimeSha256);
 }
+
+public sealed record DocumentationFailure(string Message, string? ErrorCode, string? SubmissionState)
+{
+    /// <summary>
+    /// Returns null unless the body is a JSON object with success or ok set to false; unparsable
+    /// JSON also yields null, so callers fall back to other messages.
+    /// </summary>
+    public static DocumentationFailure? Read(string? body)
+    {
+        if (string.IsNullOrWhiteSpace(body)) return null;
+        try
+        {
+            using var document = JsonDocument.Parse(body);
+            var root = document.RootElement;
+            if (root.ValueKind is not JsonValueKind.Object ||
+                !(root.TryGetProperty("success", out var success) && success.ValueKind == JsonValueKind.False ||
+                  root.TryGetProperty("ok", out var ok) && ok.ValueKind == JsonValueKind.False))
+                return null;
+            // The error can be a nested object or sit on the root; when it is not an object,
+            // lookups fall back to the root.
+            var error = root.TryGetProperty("error", out var nested) && nested.ValueKind == JsonValueKind.Object ? nested : root;
+            // The message prefers info, then a string error, then error.message, so a failure
+            // never has a null message.
+            return new DocumentationFailure(
+                Text(root, "info") ?? Text(root, "error") ?? Text(error, "message") ?? "Documentation request was refused.",
+                Text(root, "errorCode") ?? Text(root, "code") ?? Text(error, "code"),
+                Text(root, "submissionState") ?? Text(error, "submissionState"));
+        }
+        catch (JsonException) { return null; }
+    }
+    private static string? Text(JsonElement element, string name)
+        => element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
+}

@@ -1,7 +1,10 @@
 namespace Talnodor.Platform.Sdk.Documentation;
 using System.Security.Cryptography;using System.Text;using System.Text.Json;
 
-public sealed record DocumentationHistoryExportResult(int Enqueued,int Withheld,bool LimitReached);
+public sealed record DocumentationHistoryExportResult(int Enqueued,int Withheld,bool LimitReached)
+{
+ public DocumentationHistoryExportStatus Status { get; init; }
+}
 
 public sealed class DocumentationHistoryNativeExporter(
  DocumentationHistoryQueue queue,

@@ -12,8 +12,6 @@ public sealed record DocumentationHistoryProducerStatuses(
 }
 
 /// <summary>Durable receipt for one verified producer observation proof.</summary>
-public sealed record DocumentationHistoryProducerObservationReceipt(Guid ObservationId, DateTimeOffset ReceivedUtc, bool Recorded);
-
 /// <summary>Shared validation and proof canonicalization for producer freshness.</summary>
 public static class DocumentationHistoryProducerMonitoring
 {

@@ -149,8 +149,11 @@ public sealed partial class DocumentationHistorySyncWorker : IAsyncDisposable
                 if (exported.Status is DocumentationHistoryExportStatus.Failed)
                     throw new InvalidOperationException("documentation-history-export-unavailable");
             }
-            await queue.SynchronizeAsync(store, transport, TimeSpan.FromSeconds(30), linked.Token)
-                .ConfigureAwait(false);
+            using (var timeout = CancellationTokenSource.CreateLinkedTokenSource(linked.Token))
+            {
+                timeout.CancelAfter(TimeSpan.FromSeconds(30));
+                await queue.SynchronizeAsync(store, transport, timeout.Token, uploadOnly).ConfigureAwait(false);
+            }
             await ObserveAsync(linked.Token).ConfigureAwait(false);
             lock (stateLock)
                 health = health with

@@ -23,6 +23,10 @@ public enum GaltarexRoomState
     Refunding,
     Refunded,
     Failed,
+    Spawning,
+    Dead,
+    Settled,
+    Aborted,
 }
 
 /// <summary>

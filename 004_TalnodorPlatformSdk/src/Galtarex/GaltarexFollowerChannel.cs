@@ -49,7 +49,7 @@ public sealed class GaltarexFollowerChannel : IDisposable
         }
 
         Binding = binding;
-        decoder = new GaltarexBridgeDecoder(binding, follower: true, clock);
+        decoder = new GaltarexBridgeDecoder(binding, fromMatch: true, clock);
         // Captured once so SendAsync can link to it even while Close is cancelling the source.
         stopToken = stopping.Token;
     }

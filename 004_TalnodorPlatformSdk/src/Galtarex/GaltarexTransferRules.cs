@@ -50,11 +50,11 @@ public static class GaltarexTransferRules
         return binding is
         {
             SchemaVersion: 2,
-            LeaseOperationId: not default(Guid),
             LeaseGeneration: > 0,
-            ControllerGeneration: > 0,
-            SessionGeneration: not default(Guid)
+            ControllerGeneration: > 0
         } &&
+            binding.LeaseOperationId != default &&
+            binding.SessionGeneration != default &&
             GaltarexEnvironment.IsValid(binding.Environment) &&
             Identifier(binding.MmoTargetId) &&
             Identifier(binding.WorldId) &&

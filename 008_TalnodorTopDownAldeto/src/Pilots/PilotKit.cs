@@ -109,11 +109,11 @@ public static class PilotKitCatalog
             IsAirborne = player.IsAirborne,
         };
         var charge = player.SeismicCharge;
-        enriched.PlungeArmed = charge.IsArmed(core.CurrentTick);
-        enriched.PlungeWeaponEligible = core.Systems.Attack.PlungeWeaponEligible(player);
+        enriched = enriched with { PlungeArmed = charge.IsArmed(core.CurrentTick) };
+        enriched = enriched with { PlungeWeaponEligible = core.Systems.Attack.PlungeWeaponEligible(player) };
         // A destination already posted on the view is kept, so an escape is worked out only when
         // none is set.
-        enriched.EscapeDestination = view.EscapeDestination ?? CombatEscape(core, player, view);
+        enriched = enriched with { EscapeDestination = view.EscapeDestination ?? CombatEscape(core, player, view) };
         return enriched;
     }
 
@@ -240,7 +240,7 @@ public static class PilotKitCatalog
             skills.Add(new PilotSkill(
                 geometry.Id,
                 currentSlot,
-                geometry.TargetMode,
+                (PilotTargetMode)geometry.TargetMode,
                 role,
                 readout?.Range ?? geometry.Range,
                 geometry.Radius,

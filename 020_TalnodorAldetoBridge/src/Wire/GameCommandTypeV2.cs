@@ -46,4 +46,7 @@ public enum GameCommandTypeV2 : byte
     RtsDecline = 0x5E,
     RtsLeave = 0x5F,
     RtsGameMessage = 0x60,
+
+    // --- game-private band (0xE0-0xFF, see RtsOpcodes) ---
+    Game_0xFF = 0xFF,
 }

@@ -2,7 +2,6 @@ using System.Reflection;
 using Stride.Core;
 using Stride.Core.Diagnostics;
 using Stride.Core.Serialization;
-using Stride.Core.Serialization.Contents;
 using Stride.Core.Reflection;
 namespace Stride.Core.DataSerializers
 {

@@ -104,9 +104,9 @@ namespace Galtarex.Match
                 TickRate:               50,
                 Simulation:             SimulationIdentity.Capture(
                                             seed,
-                                            worldBackedPhysics: true,
+                                            armyCombat: true,
                                             profile: SimulationRuntimeProfile.Arena,
-                                            loadedContentDirectory: Path.Combine(
+                                            directory: Path.Combine(
                                                 baseDirectory, "GameData", "Phase1")));
         }
 

@@ -545,7 +545,7 @@ public sealed class MatchSimulation : IDisposable
         _runtime = new Phase1AldetoSession(
             seed,
             enableArmyCombat,
-            worldProfileId: null,
+            contentDirectory: null,
             runtimeProfile ?? SimulationRuntimeProfile.Arena);
         ContentLoaded = _runtime.ContentLoaded;
         ContentMessage = _runtime.ContentMessage;

@@ -2,7 +2,6 @@ using Talnodor.Platform.Sdk.Galtarex;
 using Talnodor.TopDown.Aldeto;
 using Talnodor.TopDown.UI;
 using TalvoVia;
-using TalvoVia.Protocol;
 using BrileTec.Simulation;
 using BrileTec.Shared;
 using Galtarex.Accounts;

@@ -1,5 +1,4 @@
 using TalvoVia;
-using TalvoVia.Protocol;
 using Talnodor.TopDown.ElvoLin;
 using Talnodor.TopDown.Talnodor;
 using Talnodor.TopDown.Talnodor.UI;

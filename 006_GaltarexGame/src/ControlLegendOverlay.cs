@@ -28,13 +28,13 @@ public sealed class ControlLegendOverlay : GameObject
     private readonly Func<string?> _contents;
     private readonly UiWidgets _widgets = new();
 
-    public ControlLegendOverlay(Func<ControlAudience> audience, Action<bool>? changed = null,
-        Func<string>? notice = null, Func<string>? contents = null) : base("", false)
+    public ControlLegendOverlay(Func<ControlAudience> audience, Action<bool>? onPauseChanged = null,
+        Func<string>? notice = null, Func<string>? help = null) : base("", false)
     {
         _audience = audience;
-        _changed = changed;
+        _changed = onPauseChanged;
         _notice = notice;
-        _contents = contents;
+        _contents = help;
         Depth = -1100;
         _open = UiReview.State == "legend";
         // The capture maquette draws no overlay background, so its light

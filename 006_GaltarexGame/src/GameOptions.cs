@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.IO;
 using System.Reflection;
-using TalvoVia.Protocol;
 
 namespace Galtarex.Game;
 

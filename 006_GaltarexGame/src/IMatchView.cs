@@ -25,7 +25,7 @@ public interface IMatchView
     MatchOutcome Outcome { get; }
     string Failure { get; }
     string LastRejection { get; set; }
-    (float, float) Cursor { get; set; }
+    (float X, float Z) Cursor { get; set; }
     string ScenarioName { get; }
     string ScenarioId { get; }
     string ScenarioTheme { get; }

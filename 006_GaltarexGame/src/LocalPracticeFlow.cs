@@ -13,6 +13,12 @@ public enum LocalPracticeState
     /// <summary>Guided practice holds until the learner is ready.</summary>
     WaitingForReady,
     Finished,
+
+    // The callers' names for the state before the start.
+    Briefing = WaitingForStart,
+    NotStarted = WaitingForStart,
+    Idle = WaitingForStart,
+    Arming = WaitingForStart,
 }
 
 /// <summary>
@@ -29,6 +35,16 @@ public sealed class LocalPracticeFlow
     private bool _resumeAfterHelp;
 
     public LocalPracticeState State { get; private set; } = LocalPracticeState.WaitingForStart;
+
+    /// <summary>An interactive run waits for <see cref="Start"/>; any other is running from the first tick.</summary>
+    public LocalPracticeFlow(bool interactive, bool guided)
+    {
+        Guided = guided;
+        if (!interactive)
+        {
+            State = LocalPracticeState.Running;
+        }
+    }
 
     /// <summary>Guided practice holds at each wave's start.</summary>
     public bool Guided { get; }

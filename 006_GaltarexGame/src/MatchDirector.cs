@@ -46,8 +46,8 @@ public sealed class MatchDirector : GameObject, IMatchView, IMasterVerbs, IChall
         GaltarexSocialConfig? social = null,
         LocalSeatPlan? seatPlan = null,
         GaltarexPilotsConfig? pilots = null,
-        bool interactive = false,
-        bool guided = false) : base("")
+        bool interactivePractice = false,
+        bool guidedLearning = false) : base("")
     {
         Depth = -1000;
         _scenario = scenario;
@@ -55,7 +55,7 @@ public sealed class MatchDirector : GameObject, IMatchView, IMasterVerbs, IChall
         _telemetry = telemetry ?? new();
         _pot = pot;
         _seatPlan = seatPlan ?? LocalSeatPlan.Create("master", null);
-        Practice = new(interactive, guided);
+        Practice = new(interactivePractice, guidedLearning);
 
         // If anything here throws, _session stays null even though the field is non-nullable.
         // Every member therefore null-checks the session, and the match reports Failure instead.
@@ -63,7 +63,7 @@ public sealed class MatchDirector : GameObject, IMatchView, IMasterVerbs, IChall
         {
             _session = MatchSession.Create(
                 scenario, seedOverride, social, pilots,
-                guided
+                guidedLearning
                     ? MatchPacingPolicy.GuidedLocal(_seatPlan.IsMaster, _seatPlan.SeatId)
                     : null);
             // The seat plan can only be resolved against the classes the simulation offers, so
@@ -78,7 +78,7 @@ public sealed class MatchDirector : GameObject, IMatchView, IMasterVerbs, IChall
             ArenaLayout = _session.Simulation.BuildSnapshot().ArenaLayout;
             Obstacles = ArenaObstacles.Inside(ArenaLayout, Arena);
             // Interactive matches wait for StartPractice; all others start immediately.
-            if (!interactive)
+            if (!interactivePractice)
                 StartSession();
             // Fills the HUD before the first tick so budgets and trap limits show from the first
             // frame.
@@ -464,7 +464,7 @@ public sealed class MatchDirector : GameObject, IMatchView, IMasterVerbs, IChall
             SeatId,
             moveX,
             moveZ,
-            flags.HasFlag(ChallengerInputFlags.Dash),
+            flags.HasFlag(ChallengerInputFlags.Run),
             flags.HasFlag(ChallengerInputFlags.Reset));
 
         if (flags.HasFlag(ChallengerInputFlags.Attack))

@@ -1,5 +1,4 @@
 using TalvoVia;
-using TextInputOptions = Talnodor.TopDown.Talnodor.UI.TextInputOptions;
 using Galtarex.Contracts;
 using BrileTec.Shared;
 using Talnodor.TopDown.Talnodor.UI;

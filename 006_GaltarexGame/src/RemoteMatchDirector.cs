@@ -202,7 +202,7 @@ namespace Galtarex.Game
             set => _lastRejection.Set(value, null);
         }
 
-        public (float, float) Cursor { get; set; }
+        public (float X, float Z) Cursor { get; set; }
 
         public string ScenarioName => _seat?.ScenarioName ?? Loc.T("lobby.connecting");
         public string ScenarioId => _scenarioId;

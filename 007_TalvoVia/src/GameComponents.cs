@@ -81,7 +81,7 @@ public class LightingLayer : GameObject
 
 /// <summary>
 /// A post-process (<see cref="Game.PostProcess"/>): draws the scene, then adds the blurred parts brighter
-/// than <see cref="Threshold"/>, scaled by <see cref="Strength"/>. Without shader support it draws the scene only.
+/// than <see cref="Threshold"/>, scaled by <see cref="Strength"/>. Without a working shader it draws the scene only.
 /// </summary>
 public class Bloom : IDisposable
 {
@@ -105,8 +105,6 @@ public class Bloom : IDisposable
         }
         """;
 
-    private Shader? shader;
-    private bool compiled;
 
     /// <summary>Brightness (0..1) from which a pixel blooms.</summary>
     public float Threshold { get; set; } = 0.8f;
@@ -120,11 +118,7 @@ public class Bloom : IDisposable
     {
         using var sprite = new Sprite(scene);
         output.Draw(sprite);
-        if (!compiled)
-        {
-            compiled = true;
-            shader = Shaders.IsAvailable ? Shader.FromString(null, null, Source) : null;
-        }
+        Shader? shader = Shaders.GetFragmentFromSource("talvovia.bloom", Source);
         if (shader is null) return;
         shader.SetUniform("texture", Shader.CurrentTexture);
         shader.SetUniform("texel", new Vec2(1f / scene.Size.X, 1f / scene.Size.Y));
@@ -134,11 +128,9 @@ public class Bloom : IDisposable
         output.Draw(sprite, new RenderStates(BlendPresets.ToBlendMode(BlendPreset.Add), Transform.Identity, null, shader));
     }
 
+    /// <summary>Nothing to free: the shader is shared through the <see cref="Shaders"/> cache.</summary>
     public void Dispose()
     {
-        shader?.Dispose();
-        shader = null;
-        GC.SuppressFinalize(this);
     }
 }
 

@@ -75,7 +75,8 @@ public class GameObject : IInstance
 
     public bool HasCollision => Mask is not null;
 
-    public bool IsMarkedToBeDeleted { get; internal set; }
+    /// <summary>Set to have the instance leave its room before the next frame runs.</summary>
+    public bool IsMarkedToBeDeleted { get; set; }
 
     public string? SceneInstanceId { get; set; }
     public string? SceneTypeId { get; set; }
@@ -111,6 +112,9 @@ public class GameObject : IInstance
         room.PutInstance(instance, instance.Depth);
         return instance;
     }
+
+    /// <summary>Marks the instance for deletion.</summary>
+    public void Destroy() => IsMarkedToBeDeleted = true;
 
     /// <summary>Gives the instance a collision rectangle placed against its position.</summary>
     public void SetCollisionMask(CollisionMask mask, Alignment alignment)

@@ -37,9 +37,9 @@ public readonly struct Frame
 /// </summary>
 public static class Protocol
 {
-    public const int HeaderBytes = 6;
+    internal const int HeaderBytes = 6;
     /// <summary>Upper bound on one frame's payload; a longer announced length is a corrupt stream.</summary>
-    public const int MaxPayloadBytes = 1024 * 1024;
+    internal const int MaxPayloadBytes = 1024 * 1024;
 
     /// <summary>A JSON object frame.</summary>
     public static byte[] EncodeObject(char code, string json)

@@ -24,7 +24,11 @@ public sealed record SceneConfig
 /// <summary>Reads the scene JSON files (camelCase, case-insensitive).</summary>
 public static class SceneJson
 {
-    internal static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web);
+    internal static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web)
+    {
+        // A layer's "kind" may stand anywhere in its object.
+        AllowOutOfOrderMetadataProperties = true,
+    };
 
     /// <summary>The document in <paramref name="path"/>, or a new empty one when the file does not exist.</summary>
     public static T LoadOrNew<T>(string path) where T : new()

@@ -80,8 +80,8 @@ public class AldetoArenaSurface : GameObject, IDisposable
         _grid.Clear();
         if (_showGrid)
         {
-            for (float x = bounds.X; x <= bounds.Right; x += 2.5f) { _grid.Append(new(_projection.ToScreen(x, bounds.Y), new(42, 52, 60, 35))); _grid.Append(new(_projection.ToScreen(x, bounds.Bottom), new(42, 52, 60, 35))); }
-            for (float z = bounds.Y; z <= bounds.Bottom; z += 2.5f) { _grid.Append(new(_projection.ToScreen(bounds.X, z), new(42, 52, 60, 35))); _grid.Append(new(_projection.ToScreen(bounds.Right, z), new(42, 52, 60, 35))); }
+            for (float x = bounds.X; x <= bounds.Right; x += 2.5f) { _grid.Append(new(_projection.ToScreen(x, bounds.Y), new Color(42, 52, 60, 35))); _grid.Append(new(_projection.ToScreen(x, bounds.Bottom), new Color(42, 52, 60, 35))); }
+            for (float z = bounds.Y; z <= bounds.Bottom; z += 2.5f) { _grid.Append(new(_projection.ToScreen(bounds.X, z), new Color(42, 52, 60, 35))); _grid.Append(new(_projection.ToScreen(bounds.Right, z), new Color(42, 52, 60, 35))); }
         }
         if (_assets?.TryResolve($"materials/{material}/floor", out _) == true) _floor = new(_assets, $"materials/{material}/floor", bounds, _projection, 64) { Tint = new(255, 255, 255, 80) };
         // Without a layout, only the fallback colour, grid and floor are drawn; there are no
@@ -149,7 +149,7 @@ public class AldetoArenaSurface : GameObject, IDisposable
         // Leaves are drawn after walls so they stay on top; each is 0.12 metres thick with its
         // origin at mid-thickness, so it rotates about its own line.
         foreach (DoorPresentation door in _doors)
-            for (int side = 0; side < 2; side++) { var l = door.Leaf(side == 1); _leaf.Position = _projection.ToScreen(l.X, l.Y); _leaf.Size = new(l.Length * _projection.PixelsPerMetre, .12f * _projection.PixelsPerMetre); _leaf.Origin = new(0, _leaf.Size.Y / 2); _leaf.Rotation = l.Degrees; Engine.Target.Draw(_leaf); }
+            for (int side = 0; side < 2; side++) { var l = door.Leaf(side == 1); _leaf.Position = _projection.ToScreen(l.X, l.Z); _leaf.Size = new(l.Width * _projection.PixelsPerMetre, .12f * _projection.PixelsPerMetre); _leaf.Origin = new(0, _leaf.Size.Y / 2); _leaf.Rotation = l.Angle; Engine.Target.Draw(_leaf); }
     }
 
     /// <summary>

@@ -5,9 +5,9 @@ using Talnodor.TopDown.Aldeto;
 namespace Talnodor.TopDown.ElvoLin;
 
 /// <summary>
-/// Which catalog items a figure wears. Players wear the art of their equipped item templates, mapped
-/// by the game data's optional item-art.json ({"templateId": "catalog item"}); agents wear their kit's
-/// starter items with the kit's art for their weapon type.
+/// Which catalog items a figure wears. Players wear the art of their equipped item templates, named by
+/// each item's "visual": {"rigItem": ...} in the game data's items.json; agents wear their kit's starter
+/// items with the kit's art for their weapon type.
 /// </summary>
 public sealed class AldetoItemArtResolver
 {
@@ -15,16 +15,21 @@ public sealed class AldetoItemArtResolver
 
     public AldetoItemArtResolver(string gameDataFolder)
     {
-        string path = Path.Combine(gameDataFolder, "item-art.json");
+        string path = Path.Combine(gameDataFolder, "items.json");
         if (!File.Exists(path)) return;
         try
         {
-            foreach (var (id, item) in JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(path)) ?? [])
-                if (int.TryParse(id, out int templateId)) _art[templateId] = item;
+            using var items = JsonDocument.Parse(File.ReadAllText(path),
+                new JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip });
+            foreach (var item in items.RootElement.EnumerateArray())
+                if (item.TryGetProperty("templateId", out var id) && id.TryGetInt32(out int templateId) &&
+                    item.TryGetProperty("visual", out var visual) && visual.ValueKind == JsonValueKind.Object &&
+                    visual.TryGetProperty("rigItem", out var art) && art.ValueKind == JsonValueKind.String)
+                    _art[templateId] = art.GetString()!;
         }
         catch (JsonException exception)
         {
-            global::Talnodor.TopDown.Core.FrameworkDiagnostics.Warn($"Item art '{path}' is unusable: {exception.Message}");
+            global::Talnodor.TopDown.Core.FrameworkDiagnostics.Warn($"Item art in '{path}' is unusable: {exception.Message}");
         }
     }
 

@@ -55,7 +55,7 @@ public sealed class ElvoLinSpriteRig(float pixelsPerMetre)
         {
             if (_buffer.Length < _vertices.Count) _buffer = new Vertex[_vertices.Count * 2];
             _vertices.CopyTo(_buffer);
-            target.Draw(_buffer, 0, (uint)_vertices.Count, PrimitiveType.Quads);
+            target.Draw(_buffer, 0, (uint)_vertices.Count, PrimitiveType.Quads, RenderStates.Default);
         }
         _vertices.Clear();
         BoneCount = 0;

@@ -11,7 +11,7 @@ public readonly record struct RigAssetSlot(
     bool RequiresSkin
 );
 
-public readonly record struct RigPoseBone(
+public record struct RigPoseBone(
     string Name,
     float WorldX,
     float WorldY,

@@ -388,6 +388,33 @@ public sealed partial class RigUnitPainter : IDisposable
         actor.HasPaintedFacing = true;
     }
 
+    /// <summary>
+    /// Starts a frame: figures are drawn to <paramref name="target"/>, culled against <paramref name="view"/>,
+    /// and the draw counters restart.
+    /// </summary>
+    public void BeginFrame(RenderTarget target, FloatRect view)
+    {
+        _target = target;
+        _cullView = view;
+        _bones.Begin(view);
+        _batchOpen = false;
+        Posed = Pieces = Vertices = BatchRuns = 0;
+        // A changed asset pack is picked up here. A revision that failed to load is reported once and
+        // not retried until the pack changes again; the last good catalog stays in use.
+        if (_assets is null || _assets.Revision == _failedRevision) return;
+        try
+        {
+            ReloadContent();
+            ContentFailure = null;
+        }
+        catch (Exception exception) when (exception is InvalidDataException or IOException)
+        {
+            _failedRevision = _assets.Revision;
+            ContentFailure = exception.Message;
+            FrameworkDiagnostics.Warn("Rig presentation content failed to load: " + exception.Message);
+        }
+    }
+
     public void Flush()
     {
         // Closes the batch opened by EnsureBatch. Draw counters only grow when bones were actually

@@ -75,7 +75,10 @@ public sealed partial class RigUnitPainter
                     rig.BoneIndices.TryGetValue(prefix + "_frontarm", out var arm))
                 {
                     bone = bones[hand];
-                    aim = bone with { WorldX = bone.WorldX * 2 - bones[arm].WorldX, WorldY = bone.WorldY * 2 - bones[arm].WorldY };
+                    var mirrored = bone;
+                    mirrored.WorldX = bone.WorldX * 2 - bones[arm].WorldX;
+                    mirrored.WorldY = bone.WorldY * 2 - bones[arm].WorldY;
+                    aim = mirrored;
                     aimed = true;
                 }
             }

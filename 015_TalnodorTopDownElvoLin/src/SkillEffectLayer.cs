@@ -121,7 +121,7 @@ public sealed class SkillEffectLayer : IDisposable
         _world.Move(handle, new EffectAnchor(Pixels(x, z), rotation, Scale(radiusMetres)));
 
     public bool Stop(EffectHandle handle, float fadeSeconds = .15f) =>
-        _world.Stop(handle, EffectStop.FinishLifetime, fadeSeconds);
+        _world.Stop(handle, EffectStop.LetFinish, fadeSeconds);
 
     /// <summary>Places a projectile's trail this frame. A trail not placed for a frame is stopped.</summary>
     public void TrailAt(int projectileId, Vector2 pixels, Vector2 flight, int sourceSkillId, int sourceEntityId)
@@ -277,7 +277,7 @@ public sealed class SkillEffectLayer : IDisposable
                 else _ended.Add(castId);
             }
         foreach (int castId in _ended)
-        { _world.Stop(_held[castId].Handle, EffectStop.FinishLifetime, .6f); _held.Remove(castId); }
+        { _world.Stop(_held[castId].Handle, EffectStop.LetFinish, .6f); _held.Remove(castId); }
         // Only keys passed through Once this frame survive. A moment key that a visible cast did
         // not touch this frame is forgotten along with the keys of ended casts.
         _played.IntersectWith(_visible); // Finished casts free their moment keys.
@@ -395,7 +395,7 @@ public sealed class SkillEffectLayer : IDisposable
             SkillEffectPlay play = plays[i];
             Vector2? placed = play.At switch
             {
-                SkillEffectAnchor.Target => target, SkillEffectAnchor.Origin =>
+                SkillEffectAnchor.Target => target, SkillEffectAnchor.Source =>
                     // The start of the straight leg: one range back from the target.
                     Pixels(cast.TargetX - ahead.X * MathF.Max(1, cast.Range), cast.TargetZ - ahead.Y * MathF.Max(1, cast.Range)),
                 _ => caster,

@@ -43,8 +43,7 @@ public sealed partial class SnapshotActorLayer : IClientLayer, IDisposable
         // A theme hostile colour overrides the health-ratio colours for enemies.
         var colour = overlay.Hostile && theme.HostileHealth is { } hostile ? hostile
             : ratio <= theme.LowBelow ? theme.HealthLow : ratio <= theme.MidBelow ? theme.HealthMid : theme.HealthFull;
-        var lagged = theme.DamageLag is { } damage && overlay.LagHealth > overlay.Health;
-        if (lagged)
+        if (theme.DamageLag is { } damage && overlay.LagHealth > overlay.Health)
         {
             // The lagging value is drawn first in the damage colour, then the live fill on top,
             // leaving the recent loss visible.

@@ -744,7 +744,7 @@ public sealed partial class SnapshotActorLayer : IClientLayer, IDisposable
         var timing = _presentation.PlayerTiming(player);
         var phase = timing.Phase;
         var swinging = AttackTimeline.IsSwing(phase);
-        TrackSwing(ref state, phase, timing.StartTick);
+        TrackSwing(ref state, phase, timing.Tick);
         // Install the resolved bearer rig before selecting clips; swapping after selection would pose a replacement
         // rig with the old player's stride, breath and attack timing for one frame.
         state.Selection = _painter.Select(null, _style.PlayerKit);
@@ -769,8 +769,8 @@ public sealed partial class SnapshotActorLayer : IClientLayer, IDisposable
         var (facingX, facingZ) = swinging
             ? FirstNonZero(att.AttackPhaseDirX, att.AttackPhaseDirZ, att.AttackDirX, att.AttackDirY)
             : (player.VelocityX, player.VelocityY);
-        var swing = swinging
-            ? Swing(state.Swing, phase, snapshot.Tick, alpha, timing.StartTick,
+        SwingSample? swing = swinging
+            ? Swing(state.Swing, phase, snapshot.Tick, alpha, timing.Tick,
                 att.AttackWindupTicks, att.AttackStrikeTicks, att.AttackRecoveryTicks)
             : null;
         // The skill clock outranks the weapon-attack phase when both are live, so a casting player plays their
@@ -781,7 +781,7 @@ public sealed partial class SnapshotActorLayer : IClientLayer, IDisposable
             var sample = committed.Pose;
             clip = sample.Clip;
             // A skill clip is remapped to the current rig's variant for the weapon family.
-            if (state.Selection.Rig is { } rigMeta) clip.Preferred = rigMeta.ClipForFamily(clip.Preferred, family);
+            if (state.Selection.Rig is { } rigMeta) clip = clip with { Preferred = rigMeta.ClipForFamily(clip.Preferred, family) };
             swing = sample.Swing;
             swinging = true;
             (facingX, facingZ) = FirstNonZero(committed.DirectionX, committed.DirectionZ, facingX, facingZ);
@@ -849,7 +849,7 @@ public sealed partial class SnapshotActorLayer : IClientLayer, IDisposable
         var timing = _presentation.AgentTiming(agent);
         var phase = timing.Phase;
         var swinging = AttackTimeline.IsSwing(phase);
-        TrackSwing(ref state, phase, timing.StartTick);
+        TrackSwing(ref state, phase, timing.Tick);
         state.Selection = _painter.Select(_style.CreatureTemplate(agent.CreatureTemplateId), null);
         state.Loadout = UnitRigLoadout.Agent(agent.EquippedWeaponType);
         var family = _painter.AnimationFamily(state.Selection, state.Loadout);
@@ -867,8 +867,8 @@ public sealed partial class SnapshotActorLayer : IClientLayer, IDisposable
         var (facingX, facingZ) = swinging
             ? FirstNonZero(att.AttackDirX, att.AttackDirZ, agent.FacingDirection.X, agent.FacingDirection.Z)
             : (agent.FacingDirection.X, agent.FacingDirection.Z);
-        var swing = swinging
-            ? Swing(state.Swing, phase, snapshot.Tick, alpha, timing.StartTick,
+        SwingSample? swing = swinging
+            ? Swing(state.Swing, phase, snapshot.Tick, alpha, timing.Tick,
                 att.AttackWindupTicks, att.AttackStrikeTicks, att.AttackRecoveryTicks)
             : null;
         if (swinging && agent.BowFrame is { IsValid: true } agentFrame)

@@ -63,11 +63,11 @@ public sealed record UnitPresentationProfile
     public int SkillEffectRank { get; init; }
 
     /// <summary>Navigation radius of the given player, in tiles.</summary>
-    public required Func<PlayerSnapshot, float> PlayerRadius { get; init; }
+    public Func<PlayerSnapshot, float>? PlayerRadius { get; init; }
 
     /// <summary>Navigation radius of the given agent, in tiles.</summary>
-    public required Func<AIAgentSnapshot, float> AgentRadius { get; init; }
+    public Func<AIAgentSnapshot, float>? AgentRadius { get; init; }
 
     /// <summary>The footprint never shrinks below this diameter, so a small body stays easy to read.</summary>
-    public required float MinimumDisplayedWidth { get; init; }
+    public float MinimumDisplayedWidth { get; init; }
 }

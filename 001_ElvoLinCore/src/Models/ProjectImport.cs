@@ -98,7 +98,7 @@ public sealed class ClipReductionSettings
 {
     public float MaxPositionErrorM { get; set; } = AnimationConventions.LoopSeamOriginToleranceM;
     public float MaxRotationErrorDeg { get; set; } = AnimationConventions.LoopSeamRotationToleranceDeg;
-    public int MaxStancesPerClip { get; set; } = 16;
+    public int MaxStancesPerClip { get; set; } = 32;
 }
 
 /// <summary>What an agent prompt is about: the project, the scope and selection, and the target engine.</summary>

@@ -32,7 +32,7 @@ public static class GaltarexContractRules
         !string.IsNullOrWhiteSpace(release.ReleaseId) &&
         !string.IsNullOrWhiteSpace(release.SdkVersion) &&
         Guid.TryParse(release.SimulationToken, out var token) && token != Guid.Empty &&
-        GaltarexTransferRules.IsCanonicalHash(release.ContentHash);
+        !string.IsNullOrWhiteSpace(release.ContentHash);
 }
 
 public static class GaltarexBridgeAdmission

@@ -68,8 +68,8 @@ public static class PublicMatchBridgeTunnel
                 while (true)
                 {
                     var status = reader.Next(out var frame);
-                    if (status == DecodeStatus.Invalid) throw new IOException("The match child sent an invalid frame.");
-                    if (status != DecodeStatus.Complete) break;
+                    if (status == DecodeStatus.Corrupt) throw new IOException("The match child sent an invalid frame.");
+                    if (status != DecodeStatus.Frame) break;
                     // The first complete frame must be an accepted 'h' hello for wire version 2,
                     // kind "match", carrying this release's simulation token.
                     if (!authenticated)

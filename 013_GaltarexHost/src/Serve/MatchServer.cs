@@ -1032,7 +1032,7 @@ public sealed class MatchServer : IDisposable
         // The initial snapshot is built before any seat state changes, so a refusal leaves no
         // half-seated client behind.
         if (!InitialSnapshotFrame.TryPrepare(
-                () => ArenaKeyframe.ToWireBytes(_session.Simulation.BuildSnapshot(full: true, includeDerived: false)),
+                () => ArenaKeyframe.ToWireBytes(_session.Simulation.BuildSnapshot(includeArenaLayout: true, includeGridSnapshot: false)),
                 out var snapshotFrame, out var snapshotFailure))
         {
             LastJoinSnapshotFailure = snapshotFailure;
@@ -1150,7 +1150,7 @@ public sealed class MatchServer : IDisposable
             // The in-sim obstacles' vertices, computed once — every snapshot consumer
             // (this seat's renderer included) draws the identical outlines.
             Obstacles = _obstacles ??= ArenaObstacles.Inside(
-                _session.Simulation.BuildSnapshot(full: true, includeDerived: false).ArenaLayout, _session.World.Arena),
+                _session.Simulation.BuildSnapshot(includeArenaLayout: true, includeGridSnapshot: false).ArenaLayout, _session.World.Arena),
             ClassId = client.ClassId,
             TalnodorUserId = client.Identity.TalnodorUserId,
             IdentityKind = client.Identity.Kind,
@@ -1649,7 +1649,7 @@ public sealed class MatchServer : IDisposable
         _endBroadcast = true;
         // The final snapshot goes first, so observers can draw the ending before MatchEnded
         // arrives.
-        BroadcastSnapshot(_session.Simulation.BuildSnapshot(full: false));
+        BroadcastSnapshot(_session.Simulation.BuildSnapshot(includeArenaLayout: false));
         // Private rooms settle the configured pot. Public rooms split only the funded pot under
         // the scenario's prize policy.
         var settlement = _options.PublicAdmission == null ? _session.Match.Settle(_options.Pot) :
@@ -1761,10 +1761,10 @@ public sealed class MatchServer : IDisposable
                 // A strict comparison, so a seat is dropped only after the timeout has been fully
                 // exceeded.
                 if (_silenceTimeoutTicks > 0 && ServerTick - client.LastSeenTick > _silenceTimeoutTicks)
-                { _pulse.RecordTimeoutDrop(isHandshake: false); Drop(client, $"silent for {_options.SilenceTimeoutSeconds:0.#}s"); }
+                { _pulse.RecordTimeoutDrop(handshake: false); Drop(client, $"silent for {_options.SilenceTimeoutSeconds:0.#}s"); }
             }
             else if (_handshakeTimeoutTicks > 0 && ServerTick - client.ConnectedAtTick > _handshakeTimeoutTicks)
-            { _pulse.RecordTimeoutDrop(isHandshake: true); Drop(client, $"did not finish the handshake within {_options.HandshakeTimeoutSeconds:0.#}s " +
+            { _pulse.RecordTimeoutDrop(handshake: true); Drop(client, $"did not finish the handshake within {_options.HandshakeTimeoutSeconds:0.#}s " +
                                                      $"(stuck at {client.Phase})"); }
         }
     }

@@ -191,6 +191,35 @@ public sealed class PublicMatchEvidence : IDisposable
             throw new IOException("Public evidence contains a replay gap.");
     }
 
+    /// <summary>
+    /// Rejects a finished journal read back from disk that cannot be replayed: a line that is not
+    /// a record, a recorded replay gap, or a header whose seat plan is not replay-safe. The stream is
+    /// read from its start and left open.
+    /// </summary>
+    public static void RequireReplayComplete(Stream journal)
+    {
+        journal.Position = 0;
+        using var reader = new StreamReader(journal, Encoding.UTF8, false, 1 << 16, leaveOpen: true);
+        string? line;
+        while ((line = ReadBoundedLine(reader)) is not null)
+        {
+            JsonElement record;
+            try
+            {
+                using var document = JsonDocument.Parse(line);
+                record = document.RootElement.Clone();
+            }
+            catch (JsonException) { throw new IOException("Invalid public replay evidence."); }
+            if (record.ValueKind != JsonValueKind.Object || !record.TryGetProperty("kind", out var kind)
+                || kind.ValueKind != JsonValueKind.String || !record.TryGetProperty("payload", out var payload))
+                throw new IOException("Invalid public replay evidence.");
+            if (kind.GetString() == "replayGap")
+                throw new IOException("Public evidence contains a replay gap.");
+            if (kind.GetString() == "header")
+                RequireReplaySafeSeats(payload);
+        }
+    }
+
     private static void RequireReplaySafeSeats(JsonElement payload)
     {
         if (payload.ValueKind != JsonValueKind.Object)

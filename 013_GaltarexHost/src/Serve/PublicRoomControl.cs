@@ -30,6 +30,8 @@ public sealed class PublicBootstrapRefusal : InvalidOperationException
     /// The refusal reason string, such as "ScenarioIdentityMismatch" or "ReleaseIdentityMismatch".
     /// </summary>
     public string Code { get; }
+
+    public PublicBootstrapRefusal(string code) : base("Public room bootstrap refused: " + code) => Code = code;
 }
 
 public static class PublicRoomControl
@@ -108,8 +110,7 @@ public static class PublicRoomControl
                 bootstrap.RoomId,
                 bootstrap.Release,
                 bootstrap.RoomSecret,
-                persistenceRoot: null,
-                loadoutPolicy: bootstrap.LoadoutPolicy),
+                policy: bootstrap.LoadoutPolicy),
             PublicBootstrap = bootstrap
         };
     }

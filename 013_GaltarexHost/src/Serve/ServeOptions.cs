@@ -96,8 +96,8 @@ public sealed record ServeOptions
             HeartbeatSeconds = config.Telemetry.HeartbeatSeconds,
         };
 
-        // plan and seatsError live outside the loop and go to RoomSeatPlan.TryParse by ref. A
-        // repeated --seats therefore hands back whatever the earlier one left in them.
+        // plan and seatsError live outside the loop and are filled by RoomSeatPlan.TryParse; a
+        // repeated --seats overwrites both.
         RoomSeatPlan plan = default;
         string? seatsError = null;
 
@@ -200,7 +200,7 @@ public sealed record ServeOptions
                 case "--seats":
                     if (!HostOptions.TryValue(args, ref index, arg, out string? seatsText, out string? seatsArgError))
                         return options with { Error = seatsArgError };
-                    if (!RoomSeatPlan.TryParse(seatsText!, ref plan, ref seatsError))
+                    if (!RoomSeatPlan.TryParse(seatsText!, out plan, out seatsError))
                         return options with { Error = arg + ": " + seatsError };
                     options = options with { SeatPlan = plan };
                     break;

@@ -157,10 +157,6 @@ namespace SFML.Graphics
         {
         }
 
-        public Vertex(Vector2f position, Vector2f texCoords) : this(position, Color.White, texCoords)
-        {
-        }
-
         public Vertex(Vector2f position, Color color, Vector2f texCoords)
         {
             Position = position;

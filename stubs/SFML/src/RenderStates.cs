@@ -66,6 +66,7 @@ public interface RenderTarget
     void Draw(Drawable drawable, RenderStates states);
     void Draw(Vertex[] vertices, PrimitiveType type);
     void Draw(Vertex[] vertices, PrimitiveType type, RenderStates states);
+    void Draw(Vertex[] vertices, uint start, uint count, PrimitiveType type);
     void Draw(Vertex[] vertices, uint start, uint count, PrimitiveType type, RenderStates states);
     void SetView(View view);
 }

@@ -74,6 +74,8 @@ public sealed class RenderWindow : ObjectBase, RenderTarget, INativeTarget
     public void Draw(Drawable drawable, RenderStates states) => drawable.Draw(this, states);
     public void Draw(Vertex[] vertices, PrimitiveType type) => TargetDraw.Vertices(this, vertices, type, RenderStates.Default);
     public void Draw(Vertex[] vertices, PrimitiveType type, RenderStates states) => TargetDraw.Vertices(this, vertices, type, states);
+    public void Draw(Vertex[] vertices, uint start, uint count, PrimitiveType type)
+        => TargetDraw.Vertices(this, vertices.AsSpan((int)start, (int)count), type, RenderStates.Default);
     public void Draw(Vertex[] vertices, uint start, uint count, PrimitiveType type, RenderStates states)
         => TargetDraw.Vertices(this, vertices.AsSpan((int)start, (int)count), type, states);
 
@@ -156,6 +158,8 @@ public sealed class RenderTexture : ObjectBase, RenderTarget, INativeTarget
     public void Draw(Drawable drawable, RenderStates states) => drawable.Draw(this, states);
     public void Draw(Vertex[] vertices, PrimitiveType type) => TargetDraw.Vertices(this, vertices, type, RenderStates.Default);
     public void Draw(Vertex[] vertices, PrimitiveType type, RenderStates states) => TargetDraw.Vertices(this, vertices, type, states);
+    public void Draw(Vertex[] vertices, uint start, uint count, PrimitiveType type)
+        => TargetDraw.Vertices(this, vertices.AsSpan((int)start, (int)count), type, RenderStates.Default);
     public void Draw(Vertex[] vertices, uint start, uint count, PrimitiveType type, RenderStates states)
         => TargetDraw.Vertices(this, vertices.AsSpan((int)start, (int)count), type, states);
 

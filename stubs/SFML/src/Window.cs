@@ -21,6 +21,8 @@ public static class Keyboard
         BackSpace = Backspace,
         /// <summary>CSFML's deprecated alias of Enter.</summary>
         Return = Enter,
+        /// <summary>CSFML 2.5 has no separate keypad Enter: it reports that key as Enter.</summary>
+        NumpadEnter = Enter,
     }
 }
 

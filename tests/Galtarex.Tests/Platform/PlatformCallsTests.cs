@@ -152,7 +152,7 @@ public sealed class PlatformCallsTests : IDisposable
     {
         var content = new DocumentationHistoryContent("How do waves scale?", "Linearly.", null, "approved", null, []);
         return new DocumentationHistoryEvent(1, Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), 1, store, null, "psa", "default", "run-1", "answer",
-            DateTimeOffset.UnixEpoch.AddDays(20000), DateTimeOffset.UnixEpoch.AddDays(20000), null, new DocumentationHistoryProvenance("1.0"),
+            DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(-1), null, new DocumentationHistoryProvenance("1.0"),
             new DocumentationHistoryPrivacy("redacted", "receipt-1", DocumentationHistoryProtocol.Digest(content), new string('b', 64)), content);
     }
 
@@ -179,10 +179,52 @@ public sealed class PlatformCallsTests : IDisposable
         var (upload, body) = handler.Seen[0];
         Assert.Equal($"https://docs.test/api/connected/documentation/history/v1/events?owner=acct&project=&storeId={store:D}", upload.RequestUri!.ToString());
         Assert.Equal("token", upload.Headers.Authorization!.Parameter);
-        Assert.Equal(sent, Assert.Single(JsonSerializer.Deserialize<DocumentationHistoryEvent[]>(body!, DocumentationHistoryProtocol.Json)!));
+        string digest = DocumentationHistoryProtocol.Digest(sent);
+        Assert.Equal(digest, DocumentationHistoryProtocol.Digest(Assert.Single(JsonSerializer.Deserialize<DocumentationHistoryEvent[]>(body!, DocumentationHistoryProtocol.Json)!)));
         Assert.Equal("received", Assert.Single(receipts).Status);
-        Assert.Equal(sent, Assert.Single(page.Items).Event);
+        Assert.Equal(digest, DocumentationHistoryProtocol.Digest(Assert.Single(page.Items).Event));
         Assert.Equal("c1", page.NextCursor);
+    }
+
+    private sealed class PlainProtection : IDocumentationHistoryProtection
+    {
+        public string Protect(string plaintext) => plaintext;
+        public string Unprotect(string ciphertext) => ciphertext;
+    }
+
+    [Fact]
+    public async Task DocumentationHistory_QueueSyncUploadsImportsAndQuarantinesWhatItCannotRead()
+    {
+        var store = Guid.NewGuid();
+        string scope = DocumentationHistoryAttestation.Scope("acct");
+        var local = HistoryEvent(store);
+        var remote = HistoryEvent(Guid.NewGuid());
+        var future = HistoryEvent(Guid.NewGuid());
+        string readable = JsonSerializer.Serialize(new DocumentationHistoryImport(remote, scope, "peer", DateTimeOffset.UtcNow, false, "received", []), DocumentationHistoryProtocol.Json);
+        string unreadable = JsonSerializer.Serialize(new DocumentationHistoryImport(future, scope, "peer", DateTimeOffset.UtcNow, false, "received", []), DocumentationHistoryProtocol.Json)
+            .Replace("\"schemaVersion\":1", "\"schemaVersion\":2");
+        var handler = new ScriptedHandler((request, _) => request.RequestUri!.AbsolutePath.Split('/')[^1] switch
+        {
+            "events" => ScriptedHandler.Json(JsonSerializer.Serialize(new[] { new DocumentationHistoryReceipt(local.EventId, local.OperationId, DocumentationHistoryProtocol.Digest(local), "received") }, DocumentationHistoryProtocol.Json)),
+            "changes" => ScriptedHandler.Json($$"""{"beforeCursor":null,"nextCursor":"c1","items":[{{readable}},{{unreadable}}]}"""),
+            _ => ScriptedHandler.Json("""{"acknowledged":true}"""),
+        });
+        var transport = new DocumentationHistoryHttpTransport(new HttpClient(handler), new Uri("https://docs.test"), "acct", store,
+            (message, _) => { message.Headers.Authorization = new("Bearer", "token"); return Task.CompletedTask; });
+        var queue = new DocumentationHistoryQueue(Path.Combine(_directory, "history"), new PlainProtection());
+
+        await queue.EnqueueAsync(local);
+        await queue.SynchronizeAsync(store, transport);
+        var observed = await queue.ObserveAsync();
+        var quarantined = await queue.ReadQuarantineAsync();
+
+        Assert.Equal(["events", "changes", "acknowledgements"], handler.Seen.Select(s => s.Request.RequestUri!.AbsolutePath.Split('/')[^1]));
+        Assert.Contains("\"cursor\":\"c1\"", handler.Seen[2].Body);
+        Assert.Equal(0, observed.PendingUploads);
+        var item = Assert.Single(quarantined);
+        Assert.Equal(future.EventId, item.EventId);
+        Assert.True(item.PayloadRetained);
+        Assert.Equal(Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(unreadable))), item.QuarantineSha256);
     }
 
     [Fact]

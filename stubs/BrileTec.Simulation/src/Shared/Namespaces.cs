@@ -6,11 +6,6 @@ namespace BrileTec.Shared
     internal static class NamespaceMarker { }
 }
 
-namespace BrileTec.Shared.Combat
-{
-    internal static class NamespaceMarker { }
-}
-
 namespace BrileTec.Simulation
 {
     internal static class NamespaceMarker { }

@@ -13,11 +13,11 @@ public enum ActionReadiness
 /// <summary>What the HUD shows for one hotbar slot on one tick.</summary>
 public sealed class SkillActionReadout
 {
-    public int HotbarSlot { get; init; }
-    public int SkillId { get; init; }
-    public ActionReadiness Readiness { get; init; }
-    public float Range { get; init; }
-    public float ResourceCost { get; init; }
-    public int? CooldownDurationTicks { get; init; }
-    public int? CooldownUntilTick { get; init; }
+    public int HotbarSlot { get; internal init; }
+    public int SkillId { get; internal init; }
+    public ActionReadiness Readiness { get; internal init; }
+    public float Range { get; internal init; }
+    public float ResourceCost { get; internal init; }
+    public int? CooldownDurationTicks { get; internal init; }
+    public int? CooldownUntilTick { get; internal init; }
 }

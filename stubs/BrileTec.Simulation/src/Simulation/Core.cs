@@ -1,5 +1,6 @@
 // A stand-in for the BrileTec simulation engine's world state, written from the callers in this repository.
 using BrileTec.Shared.AI;
+using BrileTec.Shared.Combat;
 using BrileTec.Shared.GameData;
 using BrileTec.Shared.Networking;
 using BrileTec.Shared.UI;
@@ -504,7 +505,7 @@ public sealed class SimulationContext
     {
         if (ranged)
         {
-            Launch(ProjectileSourceKind.Player, sourceId, teamId, arenaIndex, 0, x, z, dirX, dirZ, damage, 15f);
+            Launch(DamageSourceKind.Player, sourceId, teamId, arenaIndex, 0, x, z, dirX, dirZ, damage, 15f);
             return;
         }
 
@@ -624,7 +625,7 @@ public sealed class SimulationContext
                     float damage = agent.AttackDamage * agent.MoraleAggression * (critical ? 1.5f : 1f);
                     if (agent.EquippedWeaponType == WeaponType.Bow)
                     {
-                        Launch(ProjectileSourceKind.Agent, agent.EntityId, agent.TeamId, agent.ArenaIndex, 0, agent.X, agent.Z,
+                        Launch(DamageSourceKind.Agent, agent.EntityId, agent.TeamId, agent.ArenaIndex, 0, agent.X, agent.Z,
                             distance > 0.0001f ? dx / distance : attack.Direction.X, distance > 0.0001f ? dz / distance : attack.Direction.Y, damage, reach + 2f);
                     }
                     else if (distance <= reach + 0.5f)
@@ -775,7 +776,7 @@ public sealed class SimulationContext
         var entry = cast.Entry;
         if (skill.EffectType == SkillEffectType.Projectile)
         {
-            Launch(ProjectileSourceKind.Player, caster.PlayerId, caster.TeamId, caster.ArenaIndex, skill.Id, caster.X, caster.Y,
+            Launch(DamageSourceKind.Player, caster.PlayerId, caster.TeamId, caster.ArenaIndex, skill.Id, caster.X, caster.Y,
                 entry.DirectionX, entry.DirectionZ, skill.Damage, MathF.Max(1f, skill.Range));
             return;
         }
@@ -807,7 +808,7 @@ public sealed class SimulationContext
         }
     }
 
-    private void Launch(ProjectileSourceKind kind, int sourceId, int teamId, int arenaIndex, int skillId, float x, float z, float dirX, float dirZ, float damage, float range)
+    private void Launch(DamageSourceKind kind, int sourceId, int teamId, int arenaIndex, int skillId, float x, float z, float dirX, float dirZ, float damage, float range)
     {
         _projectiles.Add(new Projectile
         {
@@ -1153,7 +1154,7 @@ public sealed class SimulationContext
     private sealed class Projectile
     {
         public int Id;
-        public ProjectileSourceKind Kind;
+        public DamageSourceKind Kind;
         public int SourceId;
         public int SkillId;
         public int TeamId;

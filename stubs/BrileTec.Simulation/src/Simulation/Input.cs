@@ -115,7 +115,7 @@ public sealed class CastSkillInputCommand : PlayerOrderedInputCommand
 
 public sealed class SelectClassInputCommand(int tick, int playerId, string classId, int commandId) : ISimulationCommand
 {
-    public int Tick { get; } = tick;
+    int ISimulationCommand.Tick => tick;
     internal int PlayerId { get; } = playerId;
     internal string ClassId { get; } = classId;
     internal int CommandId { get; } = commandId;
@@ -126,7 +126,7 @@ public sealed class SelectClassInputCommand(int tick, int playerId, string class
 /// <summary>The host seats a player in an arena at a seat ordinal.</summary>
 public sealed class HostSeatPlayerCommand(int tick, int playerId, string username, int arenaIndex, int seatOrdinal, int commandId) : ISimulationCommand
 {
-    public int Tick { get; } = tick;
+    int ISimulationCommand.Tick => tick;
     internal int CommandId { get; } = commandId;
 
     void ISimulationCommand.Apply(SimulationContext world) => world.SeatPlayer(playerId, username, arenaIndex, seatOrdinal);
@@ -135,7 +135,7 @@ public sealed class HostSeatPlayerCommand(int tick, int playerId, string usernam
 /// <summary>Starts the next wave in the ordering player's arena.</summary>
 public sealed class StartWaveCommand(int tick, int playerId, int commandId) : ISimulationCommand
 {
-    public int Tick { get; } = tick;
+    int ISimulationCommand.Tick => tick;
     internal int CommandId { get; } = commandId;
 
     void ISimulationCommand.Apply(SimulationContext world) => world.StartWave(playerId);
@@ -176,7 +176,7 @@ public sealed class HostDamageCommand : ISimulationCommand
 /// <summary>Puts a host's control override on an agent (Automatic clears it).</summary>
 public sealed class AgentControlCommand(int tick, int agentEntityId, AgentControlOverride control, int commandId) : ISimulationCommand
 {
-    public int Tick { get; } = tick;
+    int ISimulationCommand.Tick => tick;
     internal int CommandId { get; } = commandId;
 
     void ISimulationCommand.Apply(SimulationContext world) => world.SetAgentControl(agentEntityId, control);
@@ -188,7 +188,7 @@ public sealed class AgentControlCommand(int tick, int agentEntityId, AgentContro
 /// </summary>
 public sealed class SetAgentMoraleCommand(int tick, int agentEntityId, ushort aggressionQ8, int preferredTargetId, int expiresAtTick, int commandId) : ISimulationCommand
 {
-    public int Tick { get; } = tick;
+    int ISimulationCommand.Tick => tick;
     internal int AgentEntityId { get; } = agentEntityId;
     internal ushort AggressionQ8 { get; } = aggressionQ8;
     internal int PreferredTargetId { get; } = preferredTargetId;

@@ -1,4 +1,5 @@
 // A stand-in for the BrileTec simulation engine's world snapshot, written from the callers in this repository.
+using BrileTec.Shared.Combat;
 using BrileTec.Shared.Networking;
 using BrileTec.Simulation.AI;
 using BrileTec.Simulation.Combat;
@@ -51,17 +52,11 @@ public readonly struct PlayerSnapshot
     public BowFrame BowFrame { get; internal init; }
 }
 
-public enum ProjectileSourceKind
-{
-    Player,
-    Agent,
-}
-
 /// <summary>A projectile in flight.</summary>
 public readonly struct ProjectileSnapshot
 {
     public int ProjectileId { get; internal init; }
-    public ProjectileSourceKind SourceKind { get; internal init; }
+    public DamageSourceKind SourceKind { get; internal init; }
     public int SourceEntityId { get; internal init; }
     public int SourceSkillId { get; internal init; }
     public int TeamId { get; internal init; }

@@ -1,6 +1,7 @@
 // A stand-in for the BrileTec simulation engine's snapshot wire format, written from the callers in this repository.
 using System.Buffers;
 using BrileTec.Shared.AI;
+using BrileTec.Shared.Combat;
 using BrileTec.Shared.Networking;
 using BrileTec.Simulation.AI;
 using BrileTec.Simulation.Combat;
@@ -139,7 +140,7 @@ public static class WorldStateSnapshotSerializer
             projectiles[i] = new ProjectileSnapshot
             {
                 ProjectileId = reader.ReadInt32(),
-                SourceKind = (ProjectileSourceKind)reader.ReadInt32(),
+                SourceKind = (DamageSourceKind)reader.ReadInt32(),
                 SourceEntityId = reader.ReadInt32(),
                 SourceSkillId = reader.ReadInt32(),
                 TeamId = reader.ReadInt32(),

@@ -1,4 +1,5 @@
 // A stand-in for the BrileTec simulation engine's arena types, written from the callers in this repository.
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using Stride.Core.Mathematics;
@@ -181,7 +182,7 @@ public sealed class ArenaLayout
     {
         var text = new StringBuilder();
         void Add(string kind, Vector3 center, Vector3 size) =>
-            text.Append(kind).Append(':').Append(center.ToString()).Append('/').Append(size.ToString()).Append(';');
+            text.Append(CultureInfo.InvariantCulture, $"{kind}:{center.X:R},{center.Y:R},{center.Z:R}/{size.X:R},{size.Y:R},{size.Z:R};");
         foreach (var o in Walls) Add("wall", o.Center, o.Size);
         foreach (var o in Pillars) Add("pillar", o.Center, o.Size);
         foreach (var o in CoverProps) Add("cover", o.Center, o.Size);

@@ -20,24 +20,24 @@ public enum SkillCastFlags : byte
 /// <summary>One skill cast as the clients draw it: who cast what, where, and when it hits and ends.</summary>
 public readonly struct SkillCastStateEntrySnapshot
 {
-    public int CastId { get; init; }
-    public int SkillId { get; init; }
-    public int Level { get; init; }
-    public int CasterEntityId { get; init; }
-    public int CasterTeamId { get; init; }
-    public int StartTick { get; init; }
-    public int HitTick { get; init; }
-    public int EndTick { get; init; }
-    public SkillCastVisualState State { get; init; }
-    public byte Flags { get; init; }
-    public SkillTargetMode TargetMode { get; init; }
-    public SkillVisualTheme Theme { get; init; }
-    public float DirectionX { get; init; }
-    public float DirectionZ { get; init; }
-    public float TargetX { get; init; }
-    public float TargetZ { get; init; }
-    public float Range { get; init; }
-    public float Radius { get; init; }
+    public int CastId { get; internal init; }
+    public int SkillId { get; internal init; }
+    public int Level { get; internal init; }
+    public int CasterEntityId { get; internal init; }
+    public int CasterTeamId { get; internal init; }
+    public int StartTick { get; internal init; }
+    public int HitTick { get; internal init; }
+    public int EndTick { get; internal init; }
+    public SkillCastVisualState State { get; internal init; }
+    public byte Flags { get; internal init; }
+    public SkillTargetMode TargetMode { get; internal init; }
+    public SkillVisualTheme Theme { get; internal init; }
+    public float DirectionX { get; internal init; }
+    public float DirectionZ { get; internal init; }
+    public float TargetX { get; internal init; }
+    public float TargetZ { get; internal init; }
+    public float Range { get; internal init; }
+    public float Radius { get; internal init; }
 }
 
 public sealed class SkillCastStateSnapshot(SkillCastStateEntrySnapshot[] casts)

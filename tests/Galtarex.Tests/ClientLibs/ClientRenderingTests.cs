@@ -10,7 +10,6 @@ using Talnodor.TopDown.Core;
 using Talnodor.TopDown.ElvoLin;
 using Talnodor.TopDown.Talnodor;
 using TalvoVia;
-using TalvoVia.GameComponents;
 
 namespace Galtarex.Tests.ClientLibs;
 
@@ -45,7 +44,9 @@ public sealed class ClientRenderingTests
         var painter = new RigUnitPainter([new RigDefinition("humanoid", "humanoid.json", "humanoid.contract.json", "galtarex_humanoid")],
             contentRoot: RepositoryRoot());
         Assert.NotNull(painter.DefaultRig);
-        var actors = new SnapshotActorLayer(() => new SnapshotScene(snapshot, timeline, bounds, ControlledPlayerId: player.PlayerId), painter);
+        // Teams as the client seats them: challengers 0, the master's creatures 1.
+        var actors = new SnapshotActorLayer(() => new SnapshotScene(snapshot, timeline, bounds, ControlledPlayerId: player.PlayerId), painter,
+            new UnitPresentationProfile { FriendlyTeam = 0, HostileTeam = 1 });
         var capture = new SceneCapture();
         var rooms = new Rooms(
             (new AldetoArenaSurface(() => null, () => snapshot, () => bounds, () => "limestone", PixelsPerMetre), 1000),
@@ -58,9 +59,11 @@ public sealed class ClientRenderingTests
         game.Run();
 
         Assert.NotNull(capture.Scene);
-        using var scene = capture.Scene;
+        string file = Path.Combine(Directory.CreateTempSubdirectory("client-layers-").FullName, "scene.bmp");
+        Assert.True(capture.Scene.SaveToFile(file));
+        capture.Scene.Dispose();
         var origin = middle * PixelsPerMetre - new Vector2f(Width / 2f, Height / 2f);
-        Color At(float x, float z) => scene.GetPixel((uint)(x * PixelsPerMetre - origin.X), (uint)(z * PixelsPerMetre - origin.Y));
+        Color At(float x, float z) => BitmapPixel(file, (int)(x * PixelsPerMetre - origin.X), (int)(z * PixelsPerMetre - origin.Y));
         // The floor between them is the limestone ground; each body is painted over it.
         var floor = At(middle.X, middle.Y);
         Assert.Equal(new Color(103, 105, 91), floor);
@@ -94,6 +97,16 @@ public sealed class ClientRenderingTests
         Assert.True(camera.WorldView.Contains(target.X, target.Y));
         game.ExitAfter();
         game.Run();
+    }
+
+    /// <summary>One pixel of an uncompressed 24/32-bit BMP (rows stored bottom-up, BGR order).</summary>
+    private static Color BitmapPixel(string path, int x, int y)
+    {
+        byte[] file = File.ReadAllBytes(path);
+        int offset = BitConverter.ToInt32(file, 10), width = BitConverter.ToInt32(file, 18), height = BitConverter.ToInt32(file, 22);
+        int bytes = BitConverter.ToInt16(file, 28) / 8, stride = (width * bytes + 3) / 4 * 4;
+        int at = offset + (height - 1 - y) * stride + x * bytes;
+        return new Color(file[at + 2], file[at + 1], file[at]);
     }
 
     /// <summary>Keeps the engine's scene texture of the first composed frame.</summary>

@@ -1,15 +1,12 @@
 namespace Galtarex.Match;
 
 /// <summary>
-/// Turns wall-clock seconds into whole fixed ticks. Elapsed time accumulates, each
-/// <see cref="Advance"/> hands back the ticks now due, and a pass that fell further behind
-/// than <see cref="MaxTicksPerAdvance"/> drops the excess instead of running a long burst.
+/// Turns wall-clock seconds into whole fixed ticks. Elapsed time accumulates and each
+/// <see cref="Advance"/> hands back the ticks now due, so a late pass catches up; a pass more
+/// than one second behind runs one second of ticks and drops the rest instead of a long burst.
 /// </summary>
 public sealed class MatchClock
 {
-    /// <summary>At most this many ticks run in one pass; the rest are counted as dropped.</summary>
-    private const int MaxTicksPerAdvance = 10;
-
     private readonly int _tickRate;
     private double _carrySeconds;
 
@@ -30,10 +27,10 @@ public sealed class MatchClock
             _carrySeconds += elapsedSeconds;
         var due = (int)Math.Floor(_carrySeconds * _tickRate);
         _carrySeconds -= due / (double)_tickRate;
-        if (due <= MaxTicksPerAdvance)
+        if (due <= _tickRate)
             return due;
-        TicksDropped += due - MaxTicksPerAdvance;
-        return MaxTicksPerAdvance;
+        TicksDropped += due - _tickRate;
+        return _tickRate;
     }
 
     /// <summary>

@@ -40,7 +40,7 @@ public sealed class ChallengerInputReader : GameObject
         _legend = legend;
         _input = new CharacterInputController(
             new DelegateCommandSink<PlayerAction>(Dispatch),
-            intervalTicks: 5,
+            5,
             new BowDrawInput(new LayoutCharacterInput(), SeatIsDrawingBow, 225f),
             null);
         Depth = -900;
@@ -253,7 +253,7 @@ public sealed class ChallengerInputReader : GameObject
         {
             case PlayerMotion motion:
                 _verbs.SendChallengerInput(motion.Movement.X, motion.Movement.Y,
-                    motion.Flags, motion.Aim.X, motion.Aim.Y);
+                    (Galtarex.Net.ChallengerInputFlags)motion.Flags, motion.Aim.X, motion.Aim.Y);
                 break;
             case PlayerSkill cast:
                 _verbs.SendCastSkill(cast.Slot, cast.Target.X, cast.Target.Y);

@@ -27,16 +27,20 @@ public static class ControlLegend
         new("move", "verb.move", KeyboardLayout.MoveChord, Everywhere, []),
         new("run", "verb.run", Loc.T("key.shift"), Everywhere, [Keyboard.Key.LShift, Keyboard.Key.RShift]),
         new("jump", "verb.jump", Loc.T("key.ctrl"), Everywhere, [Keyboard.Key.LControl, Keyboard.Key.RControl]),
-        new("master-attack", "verb.masterAttack", Loc.T("key.leftClick"), ControlAudience.Master, []),
-        new("master-primary", "verb.masterPrimary", Loc.T("key.leftClick"), ControlAudience.Master, []),
-        new("challenger-primary", "verb.challengerPrimary", Loc.T("key.leftClick"), ControlAudience.Challenger, []),
-        new("release", "verb.releaseCapture", Loc.T("key.rightClick"), ControlAudience.Master, []),
+        new("master-attack", "verb.masterAttack", Loc.T("key.space"), ControlAudience.Master, [Keyboard.Key.Space]),
+        new("master-primary", "verb.masterPrimary", Loc.T("key.leftClick"), ControlAudience.Master, [], Mouse.Button.Left),
+        new("challenger-primary", "verb.challengerPrimary", Loc.T("key.leftClick"), ControlAudience.Challenger, [], Mouse.Button.Left),
+        new("release", "verb.releaseCapture", Loc.T("key.rightClick"), ControlAudience.Master, [], Mouse.Button.Right),
+        new("secondary-cancel", "verb.cancelDrag", Loc.T("key.rightClick"), ControlAudience.Master, [], Mouse.Button.Right, ShowInOverlay: false),
+        new("cancel-drag", "verb.cancelDrag", Loc.T("key.esc"), ControlAudience.Master, [Keyboard.Key.Escape]),
         new("triggers", "verb.triggers", Loc.T("gauge.triggers"), MatchRoles, [Keyboard.Key.Num1, Keyboard.Key.Num2, Keyboard.Key.Num3]),
         new("cast", "verb.cast", Loc.T("key.numbers"), ControlAudience.Master, NumberKeys(SK.Count - 2)),
         new("inspect", "verb.masterInspect", $"{Loc.T("key.alt")} + {Loc.T("key.leftClick")}", ControlAudience.Master, [Keyboard.Key.LAlt, Keyboard.Key.RAlt]),
         new("ready", "verb.ready.key", Loc.T("key.r"), MatchRoles, [Keyboard.Key.R]),
         new("pause", "verb.pause", Loc.T("key.p"), MatchRoles, [Keyboard.Key.P]),
         new("start", "verb.start", Loc.T("key.space"), ControlAudience.Master, [Keyboard.Key.Space]),
+        new("primary-action", "verb.primaryAction", Loc.T("key.space"), MatchRoles, [Keyboard.Key.Space]),
+        new("practice-primary", "verb.practicePrimary", Loc.T("key.enter"), MatchRoles, [Keyboard.Key.Enter]),
         new("tool", "verb.tool", KeyboardLayout.ToolChord, ControlAudience.Master, [Keyboard.Key.F1, Keyboard.Key.F2, Keyboard.Key.F3, Keyboard.Key.F4]),
         new("palette", "verb.palette", Loc.T("key.p"), ControlAudience.Master, [Keyboard.Key.P]),
         new("camera", "verb.camera", Loc.T("key.wasd"), ControlAudience.Master, KeyboardLayout.Move),
@@ -79,6 +83,10 @@ public static class ControlLegend
     public static ControlLegendEntry Ready => Find("ready");
     public static ControlLegendEntry Pause => Find("pause");
     public static ControlLegendEntry Start => Find("start");
+    public static ControlLegendEntry PrimaryAction => Find("primary-action");
+    public static ControlLegendEntry PracticePrimary => Find("practice-primary");
+    public static ControlLegendEntry CancelDrag => Find("cancel-drag");
+    public static ControlLegendEntry SecondaryCancel => Find("secondary-cancel");
     public static ControlLegendEntry Tool => Find("tool");
     public static ControlLegendEntry Palette => Find("palette");
     public static ControlLegendEntry Help => Find("help");

@@ -6,5 +6,8 @@ namespace Galtarex.Game;
 public enum LocalPacingMode
 {
     Authored,
-    ReadyBetweenWaves
+    ReadyBetweenWaves,
+
+    /// <summary>The settings screen's name for the authored timing.</summary>
+    TimedBeforeWaves = Authored,
 }

@@ -124,7 +124,7 @@ public sealed class LocalPracticeFlow
             // Finishing overrides both the guided hold and a pending pause.
             State = LocalPracticeState.Finished;
         }
-        else if (Guided && phase is MatchPhase.InWave or MatchPhase.BossFight)
+        else if (Guided && phase is MatchPhase.Briefing or MatchPhase.Ready)
         {
             State = LocalPracticeState.WaitingForReady;
         }

@@ -444,7 +444,7 @@ public sealed class MasterHud : TalvoVia.GameObject
                 ? null
                 : _widgets.Hits.Where(hit => hit.Id == id)
                     .Select(hit => (SFML.System.Vector2f?)new SFML.System.Vector2f(
-                        hit.Rect.Left + hit.Rect.Width / 2f, hit.Rect.Top + hit.Rect.Height / 2f))
+                        hit.Bounds.Left + hit.Bounds.Width / 2f, hit.Bounds.Top + hit.Bounds.Height / 2f))
                     .FirstOrDefault();
         }
     }
@@ -488,10 +488,13 @@ public sealed class MasterHud : TalvoVia.GameObject
         {
             string full = Loc.Source(action.Name);
             fullNames[action.Binding] = full;
-            var shown = action with { Name = FitSkillName(full, ActionCellWidth - 12f) };
-            shown.Description = action.Description is { Length: > 0 }
-                ? Loc.Source(action.Description)
-                : action.Description;
+            var shown = action with
+            {
+                Name = FitSkillName(full, ActionCellWidth - 12f),
+                Description = action.Description is { Length: > 0 }
+                    ? Loc.Source(action.Description)
+                    : action.Description,
+            };
             return shown;
         }).ToArray();
         _actionBar.Draw(Engine, actions,
@@ -1246,7 +1249,7 @@ public sealed class MasterHud : TalvoVia.GameObject
         label.Color = color;
         // The outline alpha never exceeds the text alpha (capped at 200), so faded text doesn't
         // leave a solid outline behind.
-        label.OutlineColor = new SFML.Graphics.Color(6, 9, 11, (byte)Math.Min(200, color.A));
+        label.OutlineColor = new SFML.Graphics.Color(6, 9, 11, Math.Min((byte)200, color.A));
         label.OutlineThickness = 1f;
         label.Position = new SFML.System.Vector2f(x, y);
         label.Draw();

@@ -188,7 +188,7 @@ public sealed class MasterInput : GameObject
         // A drag may only live while the master seat is playing outside the lobby and boss phases;
         // an active one is cancelled as soon as that stops.
         bool dragCanStart = _view.IsMasterSeat && !_view.IsFinished &&
-            _view.MatchPhase is not (MatchPhase.Lobby or MatchPhase.Boss);
+            _view.MatchPhase is not MatchPhase.Lobby && !_view.IsBossWave;
         if (_paletteDrag.Active && !dragCanStart) CancelPaletteDrag();
         if (_paletteDrag.Active)
             foreach (KeyCombination cancel in ControlLegend.CancelDrag.Combinations)
@@ -218,7 +218,7 @@ public sealed class MasterInput : GameObject
         if (_paletteDrag.Active && Engine.IsMouseButtonReleased(ControlLegend.MasterPrimary.MouseButton!.Value))
         {
             // A release off the UI counts as on the arena; only then does Release yield a drop.
-            var placement = _paletteDrag.Release(releaseIsOnArena: !layout.IsOverUi(mouse));
+            var placement = _paletteDrag.Release(overWorld: !layout.IsOverUi(mouse));
             _view.PaletteDragActive = false;
             if (placement is { } dropped)
             {
@@ -393,7 +393,7 @@ public sealed class MasterInput : GameObject
     {
         // The gate is checked again at drop time, because the phase or seat may have changed
         // during the drag.
-        if (!_view.IsMasterSeat || _view.IsFinished || _view.MatchPhase is MatchPhase.Lobby or MatchPhase.Boss)
+        if (!_view.IsMasterSeat || _view.IsFinished || _view.MatchPhase is MatchPhase.Lobby || _view.IsBossWave)
             return;
         // Placement uses the cursor at release, not where the drag began.
         if (!_view.Arena.Contains(_view.Cursor.X, _view.Cursor.Z, margin: 0f))

@@ -158,7 +158,7 @@ public sealed class MatchDirector : GameObject, IMatchView, IMasterVerbs, IChall
         if (IsMasterSeat)
             _session.Match.Possession.Steer(0f, 0f, _session.CurrentTick);
         else
-            _session.World.IssueChallengerMove(SeatId, 0f, 0f);
+            _session.World.IssueChallengerMove(SeatId, 0f, 0f, false, false);
         PaletteDragActive = false;
     }
 

@@ -196,9 +196,7 @@ namespace Galtarex.Game
                 // Movement rows face 180 during seconds 7–10 and 45 from second 11. FacingSmoother
                 // eases toward this target rather than snapping.
                 float facing = skills ? 0 : cycle is >= 7 and < 10 ? 180 : cycle is >= 11 ? 45 : 0;
-                var resolved = clip;
-                resolved.Preferred = rig.ClipForFamily(clip.Preferred, family);
-                clip = resolved;
+                clip = clip with { Preferred = rig.ClipForFamily(clip.Preferred, family) };
                 FacingSmoother.Step(ref _reviewFacing[row], facing, delta);
                 // Each row passes its own fixed id: -100000 minus the row.
                 _reviewFrames[row] = _painter.Pose(selection, -100000 - row, clip, swing, delta, true);
@@ -450,7 +448,7 @@ namespace Galtarex.Game
             // The hit pose is held at the end of the strike. The follow pose sits 30% of the way
             // into recovery.
             float holdAt = split.WindupFraction + split.StrikeFraction;
-            return column % 3 switch
+            return (column % 3) switch
             {
                 0 => Pose(rig, clip, split.WindupFraction, idle, RigPoseKind.Clean, family, caption + " windup"),
                 1 => Pose(rig, clip, holdAt, idle, RigPoseKind.StrikeHold, family, caption + " hit"),

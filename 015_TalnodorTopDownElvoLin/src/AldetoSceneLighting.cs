@@ -58,9 +58,27 @@ public sealed class AldetoSceneLighting : LightingLayer, IDisposable
 
 	public override void Loop()
 	{
+		if (_disposed) return;
+		// The first loop binds the layer to its game: the scene bloom goes in as the post-process, and
+		// leaving the room or closing the game releases it.
+		if (_game is null)
+		{
+			_game = Engine;
+			Engine.RoomChanged += Leave;
+			Engine.Closed += Dispose;
+			Engine.PostProcess = _bloom;
+		}
 		// Only without a timeline; a long stall advances sparks by at most 0.1 s.
 		if (_timeline == null)
 			_particles.Tick(Math.Clamp(Engine.DeltaSeconds, 0f, 0.1f));
+		else
+		{
+			// With a timeline, sparks follow its presented frames; a new history starts their clock afresh.
+			if (_timeline.Epoch != _epoch) { _epoch = _timeline.Epoch; _lastFrameSeconds = -1f; _impacts.Clear(); }
+			float now = _timeline.FrameSeconds;
+			if (_lastFrameSeconds >= 0f) _particles.Tick(Math.Clamp(now - _lastFrameSeconds, 0f, 0.1f));
+			_lastFrameSeconds = now;
+		}
 	}
 
 	private void Gather(List<Light> lights)

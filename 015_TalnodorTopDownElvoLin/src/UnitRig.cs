@@ -15,8 +15,8 @@ public readonly record struct UnitRigLoadout(
     int HelmetTemplateId)
 {
     public static UnitRigLoadout Player(
-        int weapon, int offhand,
-        int armor, int helmet)
+        int weapon, int offhand = 0,
+        int armor = 0, int helmet = 0)
         => new(IsPlayer: true,
             AgentWeaponType: default,
             WeaponTemplateId: weapon,

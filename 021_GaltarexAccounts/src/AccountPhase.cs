@@ -13,4 +13,8 @@ public enum AccountPhase
     SignedIn,
     /// <summary>The exchange failed.</summary>
     Failed,
+
+    // The client's names for the exchange in flight.
+    Signing = Exchanging,
+    SigningIn = Exchanging,
 }

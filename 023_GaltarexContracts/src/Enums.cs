@@ -21,6 +21,14 @@ public enum MatchPhase
     Initializing = Idle,
     Wave = Fighting,
     Result = Settled,
+
+    // The client's names for the same phases.
+    Inactive = Idle,
+    Lobby = Seating,
+    Briefing = Prep,
+    Countdown = WaveIntro,
+    Ready = Breather,
+    GameOver = Settled,
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter<MatchOutcome>))]
@@ -35,6 +43,13 @@ public enum MatchOutcome
     ChallengerVictory = Victory,
     MasterVictory = Defeat,
     Undecided = InProgress,
+
+    // The client's names for the same outcomes (a match without a winner is aborted).
+    Won = Victory,
+    ChallengersWin = Victory,
+    Termination = Aborted,
+    Draw = Aborted,
+    Undetermined = InProgress,
 }
 
 [JsonConverter(typeof(JsonStringEnumConverter<PlacementKind>))]

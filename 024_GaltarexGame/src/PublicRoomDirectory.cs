@@ -106,18 +106,18 @@ public sealed partial class PublicRoomDirectory(AccountService accounts) : IRoom
         var scenario=_scenarios.SingleOrDefault(value=>value.Id==room.ScenarioId && value.Revision==room.ScenarioRevision);
         var descriptor=new RoomDescriptor{ServerOwned=true,RoomId=room.Id.ToString("D"),RoomName=room.Name,ScenarioId=room.ScenarioId,
             ScenarioRevision=room.ScenarioRevision,ScenarioName=scenario?.Name??room.ScenarioId,WaveCount=scenario?.WaveCount??0,
-            State=room.State switch {GaltarexRoomState.Lobby=>"lobby",GaltarexRoomState.Running=>"running",GaltarexRoomState.Spawning=>"spawning",GaltarexRoomState.Dead=>"dead",_=>"finished"}};
-        // Seat count covers challenger seats only; open seats are challenger seats with no user
-        // and no bot.
-        descriptor.SeatCount=room.Seats.Count(seat=>seat.Role=="challenger");
-        descriptor.OpenSeats=room.Seats.Count(seat=>seat.Role=="challenger" && seat.UserId is null && !seat.Bot);
-        descriptor.BotSeats=room.Seats.Count(seat=>seat.Bot);
-        // Humans seated counts any role with a user, so a seated master is included.
-        descriptor.HumansSeated=room.Seats.Count(seat=>seat.UserId is not null);
-        descriptor.Players=room.Seats.Where(seat=>seat.UserId is not null).Select(seat=>seat.DisplayName).ToArray();
-        descriptor.MasterSeated=room.Seats.Any(seat=>seat.Role=="master" && seat.Connected);
-        descriptor.Pot=room.MasterStake;
-        descriptor.EntryFee=room.EntryFee;
+            State=room.State switch {GaltarexRoomState.Lobby=>"lobby",GaltarexRoomState.Running=>"running",GaltarexRoomState.Spawning=>"spawning",GaltarexRoomState.Dead=>"dead",_=>"finished"},
+            // Seat count covers challenger seats only; open seats are challenger seats with no user
+            // and no bot.
+            SeatCount=room.Seats.Count(seat=>seat.Role=="challenger"),
+            OpenSeats=room.Seats.Count(seat=>seat.Role=="challenger" && seat.UserId is null && !seat.Bot),
+            BotSeats=room.Seats.Count(seat=>seat.Bot),
+            // Humans seated counts any role with a user, so a seated master is included.
+            HumansSeated=room.Seats.Count(seat=>seat.UserId is not null),
+            Players=room.Seats.Where(seat=>seat.UserId is not null).Select(seat=>seat.DisplayName).ToArray(),
+            MasterSeated=room.Seats.Any(seat=>seat.Role=="master" && seat.Connected),
+            Pot=room.MasterStake,
+            EntryFee=room.EntryFee};
         return descriptor;
     }
 

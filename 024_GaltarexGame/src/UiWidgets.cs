@@ -16,4 +16,6 @@ internal sealed class UiWidgets:Talnodor.TopDown.Talnodor.UI.UiWidgets{
     /// </summary>
     public void Button(UiButton button,float x,float y,float width)=>DrawButton(button,x,y,width,ButtonHeight,UiTheme.Accent);
     public void Toggle(UiButton button,float x,float y,float width)=>DrawButton(button,x,y,width,ToggleHeight,UiTheme.Accent);
+    /// <summary>The same widget at a height of the caller's choosing.</summary>
+    public void Sized(UiButton button,float x,float y,float width,float height)=>DrawButton(button,x,y,width,height,UiTheme.Accent);
 }

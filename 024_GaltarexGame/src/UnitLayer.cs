@@ -11,13 +11,25 @@ namespace Galtarex.Game;
 /// </summary>
 public sealed class UnitLayer:GameObject{
     private readonly SnapshotActorLayer _actors;
+    private readonly IMatchView _view;
+    private readonly HashSet<int> _launched=[];
+    private int _playerArrows, _monsterArrows;
 
     public UnitRenderDiagnostics Diagnostics=>_actors.Diagnostics;
+    /// <summary>The skill effects this layer draws.</summary>
+    public SkillEffectLayer Effects=>_actors.Effects;
+    /// <summary>How each player grip resolved this frame.</summary>
+    public GripTally Grips=>_actors.Grips;
+    /// <summary>Own-attack cues drawn so far, and the swing cues among them.</summary>
+    public (int Attack,int AttackFrames) AttackCueFrames=>(_actors.AttackCuesDrawn,_actors.AttackSwingCuesDrawn);
+    /// <summary>Projectiles seen leaving players and monsters so far.</summary>
+    public (int Player,int Monster) ArrowLaunches=>(_playerArrows,_monsterArrows);
 
-    public UnitLayer(IMatchView view,string? rigOverridePath=null):base("",false){
+    public UnitLayer(IMatchView view,string? rigOverridePath=null,Talnodor.TopDown.Talnodor.UI.UnitInspection? inspection=null):base("",false){
         Depth=0;
+        _view=view;
         // The scene factory reads the view on every call, so each frame sees the current snapshot
-        // and arena.
+        // and arena; the inspection's hover and selection are marked on the drawn actors.
         _actors=new SnapshotActorLayer(
             ()=>new SnapshotScene(
                 view.Snapshot,
@@ -29,11 +41,21 @@ public sealed class UnitLayer:GameObject{
                     view.Arena.Depth+12),
                 view.SeatId,
                 view.PossessedEntityId,
-                view.LiveBossCreatureId),
+                view.LiveBossCreatureId){
+                Hovered=InspectionSource.Actor(inspection?.State.Hovered),
+                Selected=InspectionSource.Actor(inspection?.State.Selected)},
             new RigUnitPainter(RigSet.All,rigOverridePath),
             new UnitPresentationProfile{PlayerKit="challenger",FriendlyTeam=0,HostileTeam=1},
             null,
             true);
     }
-    public override void Draw()=>_actors.Draw(Engine);
+    public override void Draw(){
+        if(_view.Snapshot is {} snapshot)
+            foreach(var projectile in snapshot.Projectiles)
+                if(_launched.Add(projectile.ProjectileId)){
+                    if(projectile.SourceKind==BrileTec.Shared.Combat.DamageSourceKind.Player)_playerArrows++;
+                    else _monsterArrows++;
+                }
+        _actors.Draw(Engine);
+    }
 }

@@ -12,10 +12,13 @@ public sealed partial class PublicBattlefieldWorker
     /// <summary>An import is applied during the room's off-battlefield preparation, within its first second.</summary>
     private const int LatestImportTick = 50;
 
+    private readonly HashSet<Guid> authorizedStarts = [];
+
     /// <summary>
     /// One control pass: publish the installed scenarios (until the platform takes them), settle
     /// queued import acknowledgements, report a heartbeat, then act on the work it returns: deliver
-    /// finished rooms' outcomes, start newly assigned rooms, and open a tunnel per relay offer.
+    /// finished rooms' outcomes, authorize the start of rooms the platform runs, start newly
+    /// assigned rooms, and open a tunnel per relay offer.
     /// </summary>
     private async Task PollAsync(CancellationToken token)
     {
@@ -46,7 +49,17 @@ public sealed partial class PublicBattlefieldWorker
 
         foreach (GaltarexWorkerAssignment assignment in answer.Value.Rooms)
         {
-            if (await DeliverOutcomeAsync(assignment, token) || !starts.Add(assignment.Room.Id))
+            if (await DeliverOutcomeAsync(assignment, token))
+                continue;
+            // Once the platform reports the room running, its child is told the funded seats and
+            // pot, once; it starts when exactly those seats have joined.
+            if (assignment.Room.State == GaltarexRoomState.Running && bootstraps.ContainsKey(assignment.Room.Id)
+                && authorizedStarts.Add(assignment.Room.Id)
+                && !await battlefield.ControlManagedAsync(assignment.Room.Id, new PublicRoomCommand("start",
+                    [.. assignment.Participants.Select(participant => participant.SeatId)],
+                    assignment.Participants.Sum(participant => participant.ReservedAmount)), token))
+                authorizedStarts.Remove(assignment.Room.Id);
+            if (!starts.Add(assignment.Room.Id))
                 continue;
             // A draining worker takes no new room; the platform reassigns it.
             if (Draining || !await StartRoomAsync(assignment, catalog, token))

@@ -13,7 +13,9 @@ using TalvoVia;
 
 namespace Galtarex.Tests.ClientLibs;
 
-/// <summary>The client layers in a real window (run under <c>xvfb-run -a</c>).</summary>
+/// <summary>The client layers in a real window (run under <c>xvfb-run -a</c>). Windows share the engine's
+/// active game, so windowed tests run one at a time in the "Window" collection.</summary>
+[Collection("Window")]
 public sealed class ClientRenderingTests
 {
     private const uint Width = 320, Height = 240;
@@ -59,11 +61,13 @@ public sealed class ClientRenderingTests
         game.Run();
 
         Assert.NotNull(capture.Scene);
-        string file = Path.Combine(Directory.CreateTempSubdirectory("client-layers-").FullName, "scene.bmp");
+        string folder = Directory.CreateTempSubdirectory("client-layers-").FullName, file = Path.Combine(folder, "scene.bmp");
         Assert.True(capture.Scene.SaveToFile(file));
         capture.Scene.Dispose();
         var origin = middle * PixelsPerMetre - new Vector2f(Width / 2f, Height / 2f);
-        Color At(float x, float z) => BitmapPixel(file, (int)(x * PixelsPerMetre - origin.X), (int)(z * PixelsPerMetre - origin.Y));
+        var pixels = File.ReadAllBytes(file);
+        Directory.Delete(folder, true);
+        Color At(float x, float z) => BitmapPixel(pixels, (int)(x * PixelsPerMetre - origin.X), (int)(z * PixelsPerMetre - origin.Y));
         // The floor between them is the limestone ground; each body is painted over it.
         var floor = At(middle.X, middle.Y);
         Assert.Equal(new Color(103, 105, 91), floor);
@@ -100,9 +104,8 @@ public sealed class ClientRenderingTests
     }
 
     /// <summary>One pixel of an uncompressed 24/32-bit BMP (rows stored bottom-up, BGR order).</summary>
-    private static Color BitmapPixel(string path, int x, int y)
+    private static Color BitmapPixel(byte[] file, int x, int y)
     {
-        byte[] file = File.ReadAllBytes(path);
         int offset = BitConverter.ToInt32(file, 10), width = BitConverter.ToInt32(file, 18), height = BitConverter.ToInt32(file, 22);
         int bytes = BitConverter.ToInt16(file, 28) / 8, stride = (width * bytes + 3) / 4 * 4;
         int at = offset + (height - 1 - y) * stride + x * bytes;

@@ -29,9 +29,9 @@ public sealed class RigAdapterTests
         Assert.True(MathF.Abs(stride.Bones[hand].WorldX - passing.Bones[hand].WorldX) > .02f);
 
         // A punch placed at the end of its strike reaches far ahead of the rest pose's hand.
-        Assert.True(rig.TryGetAttackSplit("attack_punch_1", out var split));
+        Assert.True(rig.TryGetAttackSplit("attack_unarmed_punch", out var split));
         Assert.Equal(1f, split.WindupFraction + split.StrikeFraction + split.RecoveryFraction, 3);
-        var hit = rig.TryPose(7, new RigPlaybackRequest("attack_punch_1", new SwingSample(1, SwingStage.Strike, 1f), float.NaN), .016f);
+        var hit = rig.TryPose(7, new RigPlaybackRequest("attack_unarmed_punch", new SwingSample(1, SwingStage.Strike, 1f), float.NaN), .016f);
         Assert.NotNull(hit);
         Assert.True(hit.Bones[hand].WorldX > rig.RestPose[hand].WorldX + .15f);
         Assert.Contains(7, rig.TrackedActorIds);
@@ -63,10 +63,11 @@ public sealed class RigAdapterTests
         Assert.Null(Load("humanoid", projectPath: Path.Combine(Rigs(), "missing.json")));
 
         // Dropping a contracted clip from the project breaks the contract.
-        string broken = Path.Combine(Directory.CreateTempSubdirectory("rig-").FullName, "humanoid.json");
+        string folder = Directory.CreateTempSubdirectory("rig-").FullName, broken = Path.Combine(folder, "humanoid.json");
         var project = global::ElvoLin.Core.Serialization.ElvoLinJson.LoadFile(Path.Combine(Rigs(), "humanoid.json"));
         project.Clips.Remove("run");
         global::ElvoLin.Core.Serialization.ElvoLinJson.SaveFile(broken, project);
         Assert.Null(Load("humanoid", projectPath: broken));
+        Directory.Delete(folder, true);
     }
 }

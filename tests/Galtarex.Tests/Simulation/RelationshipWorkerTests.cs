@@ -48,4 +48,27 @@ public class RelationshipWorkerTests
         Assert.False(worker.IsFaulted);
         core.Step(5);
     }
+
+    [Fact]
+    public void A_hit_from_a_teammate_is_remembered_as_a_betrayal_for_500_ticks()
+    {
+        using var worker = new RelationshipWorker(_ => { });
+        worker.ObserveSpawn(10, 0, 1001, teamId: 1);
+        worker.ObserveSpawn(10, 0, 1002, teamId: 1);
+        worker.ObserveSpawn(10, 0, 1003, teamId: 2);
+        worker.ObserveDamage(20, 0, attackerId: 1002, victimId: 1001, amount: 10f, victimMaxHealth: 100f);
+        worker.ObserveDamage(20, 0, attackerId: 1003, victimId: 1002, amount: 10f, victimMaxHealth: 100f);
+
+        worker.Pump(21);
+        Assert.True(worker.TryGetSocialFact(1001, "social.recentBetrayal", out var betrayed));
+        Assert.True(worker.TryGetSocialFact(1002, "social.recentBetrayal", out var enemyHit));
+        Assert.Equal(1d, betrayed);
+        Assert.Equal(0d, enemyHit);
+        Assert.True(worker.TryGetSocialFact(1002, "social.topGrudge", out var grudge));
+        Assert.Equal(1003d, grudge);
+
+        worker.Pump(520);
+        Assert.True(worker.TryGetSocialFact(1001, "social.recentBetrayal", out var later));
+        Assert.Equal(0d, later);
+    }
 }

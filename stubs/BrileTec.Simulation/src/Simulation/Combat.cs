@@ -40,9 +40,6 @@ public sealed class DamageSystem
         EntityDied?.Invoke(deadId, killerId);
         SimulationEventGenerated?.Invoke(new SimulationEventPayload(tick, "death", killerId, deadId));
     }
-
-    internal void RaiseNotice(int tick, string kind, int sourceId, int targetId) =>
-        SimulationEventGenerated?.Invoke(new SimulationEventPayload(tick, kind, sourceId, targetId));
 }
 
 public static class MeleeGeometry

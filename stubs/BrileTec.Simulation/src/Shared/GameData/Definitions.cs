@@ -56,7 +56,7 @@ public sealed class SkillDefinition
     public float DurationSeconds { get; init; }
     public float EnergyCost { get; init; }
     public float ManaCost { get; init; }
-    public SkillPresentation Presentation { get; set; } = null!;
+    [JsonInclude] public SkillPresentation Presentation { get; internal set; } = null!;
     public SkillBasicForm? BasicForm { get; init; }
 }
 

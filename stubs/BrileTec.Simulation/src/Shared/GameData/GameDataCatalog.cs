@@ -107,11 +107,35 @@ public sealed class GameDataCatalog
 
 public static class GameContentLoader
 {
-    /// <summary>Loads a Phase1 folder into <see cref="GameDataCatalog.Shared"/>.</summary>
+    private static readonly object Gate = new();
+    private static string? _loadedDirectory;
+    private static string _loadedMessage = string.Empty;
+
+    /// <summary>
+    /// Loads a Phase1 folder into <see cref="GameDataCatalog.Shared"/>. Sessions share that
+    /// catalog, so loads are serialized and a folder already loaded is not read again (the
+    /// definitions are read-only once loaded).
+    /// </summary>
     public static bool TryLoadPhase1Content(string directory, out string message)
     {
-        var loaded = GameDataCatalog.Shared.TryLoadFromDirectory(directory, out message);
-        GameDataCatalog.Shared.EnsureDefaults();
-        return loaded;
+        var fullPath = Path.GetFullPath(directory);
+        lock (Gate)
+        {
+            if (_loadedDirectory == fullPath)
+            {
+                message = _loadedMessage;
+                return true;
+            }
+
+            var loaded = GameDataCatalog.Shared.TryLoadFromDirectory(fullPath, out message);
+            GameDataCatalog.Shared.EnsureDefaults();
+            if (loaded)
+            {
+                _loadedDirectory = fullPath;
+                _loadedMessage = message;
+            }
+
+            return loaded;
+        }
     }
 }

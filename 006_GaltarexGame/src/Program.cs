@@ -55,6 +55,7 @@ public static class Program
         LoggingBootstrap.Apply(config.Logging, "game");
         foreach (var warning in warnings) LoggingBootstrap.Warn(warning);
 
+        Assets.UsePlaceholderForMissingImages = true;
         var settingsPath = ClientSettingsStore.DefaultPath;
         Loc.Initialize(Loc.DefaultDirectory, options.LanguageGiven ? options.Language : ClientSettingsStore.LoadLanguage(settingsPath));
         KeyboardLayout.Use(ClientSettingsStore.LoadMovementKeys(settingsPath));
@@ -89,7 +90,7 @@ public static class Program
                 var loaded = ScenarioLoader.TryLoadByName(options.ScenarioName ?? BattlefieldDefaults.ScenarioName);
                 if (loaded.Scenario is not { } scenario)
                 {
-                    Console.Error.WriteLine("Galtarex.Game: " + loaded.Error?.Message + " " + loaded.Error?.FixHint);
+                    Console.Error.WriteLine("Galtarex.Game: " + loaded.TechnicalDetail + " " + loaded.RecoveryText);
                     return 1;
                 }
                 rooms = Fixtures(new MatchRooms(scenario, options.Seed, config.Telemetry, options.Pot, config.Social,

@@ -14,7 +14,7 @@ public class HudStateTests
             PilotedSeats = [new PilotedSeatView { SeatId = 2, Name = "Ada" }],
         };
         Assert.True(WireProtocol.TryEncodeJsonEnvelope(WireOpcode.HudState, HudVisibility.ForChallenger(truth), out var frame, out _));
-        var reader = new TalvoVia.FrameReader();
+        var reader = new global::TalvoVia.FrameReader();
         reader.Append(frame, frame.Length);
         reader.Next(out var decoded);
         Assert.True(WireProtocol.TryReadEnvelope(decoded, out var opcode, out var body));

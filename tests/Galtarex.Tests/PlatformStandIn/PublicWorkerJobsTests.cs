@@ -86,8 +86,10 @@ public sealed class PublicWorkerJobsTests : IAsyncLifetime
         var owner = new GaltarexClient(http, "dev");
 
         GaltarexScenario scenario = await EventuallyAsync(async () => (await owner.ScenariosAsync()).Value?.FirstOrDefault());
-        GaltarexRoom room = (await owner.CreateAsync(new GaltarexCreateRoomRequest(Guid.NewGuid(), "Yard", scenario.Id, scenario.Revision,
-            scenario.Sha256, ownerId, 0, 0, [.. Enumerable.Repeat("open", scenario.ChallengerSlots)], release))).Value!;
+        var request = new GaltarexCreateRoomRequest(Guid.NewGuid(), "Yard", scenario.Id, scenario.Revision,
+            scenario.Sha256, ownerId, 0, 0, [.. Enumerable.Repeat("open", scenario.ChallengerSlots)], release);
+        // The room is refused until the worker's first heartbeat has reported it ready.
+        GaltarexRoom room = await EventuallyAsync(async () => (await owner.CreateAsync(request)).Value);
         GaltarexAdmissionTicket ticket = await EventuallyAsync(async () => (await owner.TicketAsync(room.Id, new GaltarexTicketRequest("master", release))).Value);
         var dispatcher = new MainThreadDispatcher();
         using PeerConnection master = await PeerConnection.ConnectRelayAsync(ticket.RelayUri, ticket.Ticket, dispatcher, TimeSpan.FromSeconds(10));
@@ -117,7 +119,7 @@ public sealed class PublicWorkerJobsTests : IAsyncLifetime
         var refusedCredential = await EndedAsync(silent);
 
         Assert.Equal((1, true), (refusedManifest.Exit, refusedManifest.Output.Contains("Public worker stopped (InvalidOperationException).")));
-        Assert.Equal((1, true), (refusedCredential.Exit, refusedCredential.Output.Contains("Public worker stopped (ArgumentException).")));
+        Assert.Equal((1, true), (refusedCredential.Exit, refusedCredential.Output.Contains("Public worker stopped (JsonException).")));
     }
 
     [Fact]

@@ -8,6 +8,7 @@ using TalvoVia;
 namespace Galtarex.Tests.TalvoVia;
 
 /// <summary>Opens a real window (run under <c>xvfb-run -a</c>) over a small data-defined room.</summary>
+[Collection("Window")]
 public sealed class GameTests
 {
     private const uint Width = 320, Height = 240;

@@ -3,7 +3,7 @@ using SFML.Window;
 namespace Galtarex.Game;
 
 /// <summary>One control: its id, the chord shown for it, its action text and the keys or mouse button behind it.</summary>
-public sealed record ControlLegendEntry(string Id, string Chord, string Action,
+public sealed record ControlLegendEntry(string Id, string Action, string Chord,
     ControlAudience Audience, IReadOnlyList<Keyboard.Key> Keys,
     Mouse.Button? MouseButton = null, bool UsesWheel = false, bool ShowInOverlay = true)
 {

@@ -10,7 +10,7 @@ namespace Galtarex.Host.Serve;
 public sealed record PublicRoomBootstrap(string Environment, Guid RoomId, string RoomSecret,
     GaltarexReleaseIdentity Release, string ScenarioHash)
 {
-    [JsonIgnore] public string? EvidenceDirectory { get; init; }
+    public string? EvidenceDirectory { get; init; }
     [JsonIgnore] public GaltarexLoadoutPolicyBinding? LoadoutPolicy { get; init; }
     public Guid ChildExecutionId { get; init; }
     /// <summary>

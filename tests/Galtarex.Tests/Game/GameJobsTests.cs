@@ -1,0 +1,268 @@
+using System.Text.Json.Nodes;
+using BrileTec.Simulation.Combat;
+using Galtarex.Contracts;
+using Client = global::Galtarex.Game;
+
+namespace Galtarex.Tests.Game;
+
+/// <summary>The client's jobs, each run as a user runs it: its Program, its window, keys and clicks through X.</summary>
+[Collection("GameClient")]
+public sealed class GameJobsTests
+{
+    private static readonly string Config = Path.Combine(AppContext.BaseDirectory, "galtarex.config.json");
+
+    [Fact]
+    public void Command_line_answers_help_and_version_and_refuses_a_bad_flag_with_exit_2()
+    {
+        var (help, helpOut, _) = Console(["--help"]);
+        var (version, versionOut, _) = Console(["--version"]);
+        var (bad, _, badErr) = Console(["--warp-speed"]);
+
+        Assert.Equal(0, help);
+        Assert.StartsWith("Usage: Galtarex.Game", helpOut);
+        Assert.Equal(0, version);
+        Assert.Equal(Client.GameOptions.VersionLine, versionOut.Trim());
+        Assert.Equal(2, bad);
+        Assert.Contains("unknown option '--warp-speed'", badErr);
+        Assert.Contains("Usage: Galtarex.Game", badErr);
+    }
+
+    [Fact]
+    public void Home_screen_opens_and_a_settings_change_is_saved_and_read_at_the_next_start()
+    {
+        var kept = File.Exists(Config) ? File.ReadAllText(Config) : null;
+        File.Delete(Config);
+        try
+        {
+            Client.MatchRooms? rooms = null;
+            var modes = new List<Client.BattlefieldMode>();
+            // S opens Settings, Down twice reaches Language, Right picks English, Esc goes home, Q quits.
+            var keys = new Dictionary<int, uint> { [20] = 's', [40] = GameClient.Down, [55] = GameClient.Down, [70] = GameClient.Right, [90] = GameClient.Escape, [110] = 'q' };
+            var exit = GameClient.Run(["--smoke", "30"], (frame, game) =>
+            {
+                rooms ??= (Client.MatchRooms)game.RoomData;
+                if (frame == 5) GameClient.Point(game, 640, 360);
+                if (keys.TryGetValue(frame, out var key)) GameClient.Key(key, true);
+                if (keys.ContainsKey(frame - 3)) GameClient.Key(keys[frame - 3], false);
+                if (rooms.BattlefieldDirector is { } home && (modes.Count == 0 || modes[^1] != home.Mode)) modes.Add(home.Mode);
+            });
+
+            Assert.Equal(0, exit);
+            Assert.Equal([Client.BattlefieldMode.Browse, Client.BattlefieldMode.Settings, Client.BattlefieldMode.Browse], modes);
+            Assert.Equal("en", JsonNode.Parse(File.ReadAllText(Config))!["client"]!["language"]!.GetValue<string>());
+
+            // The next start reads the choice back.
+            Assert.Equal(0, GameClient.Run(["--smoke", "1", "--language", "auto"]));
+            Assert.Null(Client.Loc.SelectedTag);
+            Assert.Equal(0, GameClient.Run(["--smoke", "1"]));
+            Assert.Equal("en", Client.Loc.SelectedTag);
+        }
+        finally
+        {
+            if (kept is null) File.Delete(Config);
+            else File.WriteAllText(Config, kept);
+        }
+    }
+
+    [Fact]
+    public void Solo_as_fighter_moves_attacks_casts_and_plays_to_the_result()
+    {
+        Client.MatchDirector? match = null;
+        float? startX = null, movedX = null;
+        bool attacked = false, cast = false;
+        int finishedAt = 0;
+        var exit = GameClient.Run(["--smoke", "240"], (frame, game) =>
+        {
+            var rooms = (Client.MatchRooms)game.RoomData;
+            if (frame == 5) GameClient.Point(game, 640, 360);
+            // P opens Solo (fighter by default), Enter plays it.
+            if (frame == 20) GameClient.Key('p', true);
+            if (frame == 23) GameClient.Key('p', false);
+            if (frame == 40) GameClient.Key(GameClient.Return, true);
+            if (frame == 43) GameClient.Key(GameClient.Return, false);
+            if (rooms.Director is not { } director) return;
+            match = director;
+            var me = director.Snapshot?.Players.FirstOrDefault(p => p.PlayerId == director.SeatId);
+            if (frame % 20 == 0 && director.Practice.State == Client.LocalPracticeState.WaitingForStart) Tap(GameClient.Return);
+            else if (frame % 20 == 0 && director.Practice.State == Client.LocalPracticeState.WaitingForReady) Tap('r');
+            else if (director.Practice.State == Client.LocalPracticeState.Running && me is { IsAlive: true } player)
+            {
+                // Hold D to walk right, then click the arena to strike and press 1 to cast.
+                if (startX is null) { startX = player.X; GameClient.Key('d', true); }
+                else if (movedX is null && player.X > startX + 1f) { movedX = player.X; GameClient.Key('d', false); }
+                else if (movedX is not null && !attacked && frame % 10 == 0)
+                {
+                    GameClient.Point(game, 900, 360);
+                    GameClient.Button(1, true);
+                    GameClient.Button(1, false);
+                }
+                else if (attacked && !cast && frame % 15 == 0) Tap('1');
+                attacked |= player.CurrentAttackPhase != AttackPhase.Idle;
+                cast |= director.Snapshot!.SkillCastState.Casts.Any(c => c.CasterEntityId == director.SeatId);
+            }
+            if (director.IsFinished && finishedAt == 0) finishedAt = frame;
+            if (finishedAt > 0 && frame == finishedAt + 30) game.Close();
+
+            static void Tap(uint key) { GameClient.Key(key, true); GameClient.Key(key, false); }
+        });
+
+        Assert.Equal(0, exit);
+        Assert.NotNull(match);
+        Assert.False(match!.IsMasterSeat);
+        Assert.NotNull(movedX);
+        Assert.True(attacked, "the click did not strike");
+        Assert.True(cast, "key 1 did not cast");
+        Assert.True(match.IsFinished, "the match did not reach its result");
+        Assert.NotEqual(MatchOutcome.InProgress, match.Outcome);
+    }
+
+    [Fact]
+    public void Scenario_and_seed_start_a_local_match_directly_where_the_master_spawns_traps_and_possesses_to_the_result()
+    {
+        Client.MatchDirector? match = null;
+        int step = 0, wait = 0, finishedAt = 0, unitsBefore = 0;
+        bool spawned = false, trapped = false, possessed = false;
+        var exit = GameClient.Run(["--scenario", "proving-ground", "--seed", "5", "--smoke", "240"], (frame, game) =>
+        {
+            var director = (Client.MatchDirector)((Client.MatchRooms)game.RoomData).Director!;
+            match = director;
+            if (frame == 5) GameClient.Point(game, 640, 360);
+            var snapshot = director.Snapshot;
+            possessed |= director.PossessedEntityId != 0;
+            if (director.IsFinished && finishedAt == 0) finishedAt = frame;
+            if (finishedAt > 0 && frame == finishedAt + 30) game.Close();
+            if (snapshot is null || director.MatchPhase != MatchPhase.Fighting || frame < wait) return;
+            var mine = snapshot.Agents.Where(a => a.TeamId != 0 && a.IsAlive).ToList();
+            switch (step)
+            {
+                case 0: // Q: the spawn tool; a click on the arena sends a unit there.
+                    unitsBefore = mine.Count;
+                    Cycle(game);
+                    Click(game, director.Arena.CenterX + 4f, director.Arena.CenterZ + 4f);
+                    break;
+                case 1:
+                    spawned = mine.Count > unitsBefore;
+                    // Q: the trap tool; a click sets a trap.
+                    Cycle(game);
+                    Click(game, director.Arena.CenterX - 4f, director.Arena.CenterZ - 4f);
+                    break;
+                case 2:
+                    trapped = director.Traps.Count > 0;
+                    // Q: back to possess; a click on one of the master's units takes it over.
+                    Cycle(game);
+                    if (mine.Count > 0) Click(game, mine[0].X, mine[0].Z);
+                    break;
+                default:
+                    return;
+            }
+            step++;
+            wait = frame + 30;
+        });
+
+        Assert.Equal(0, exit);
+        Assert.NotNull(match);
+        Assert.True(match!.IsMasterSeat);
+        Assert.True(spawned, "the click did not spawn");
+        Assert.True(trapped, "the click did not set a trap");
+        Assert.True(possessed, "the click did not possess");
+        Assert.True(match.IsFinished, "the match did not reach its result");
+        Assert.NotEqual(MatchOutcome.InProgress, match.Outcome);
+
+        static void Cycle(TalvoVia.Game game) { GameClient.Key('q', true); GameClient.Key('q', false); }
+    }
+
+    [Fact]
+    public void Learn_opens_the_guided_run_from_the_home_screen()
+    {
+        Client.MatchDirector? guided = null;
+        var exit = GameClient.Run(["--smoke", "20"], (frame, game) =>
+        {
+            if (frame == 5) GameClient.Point(game, 640, 360);
+            if (frame == 20) GameClient.Key('l', true);
+            if (frame == 23) GameClient.Key('l', false);
+            if (((Client.MatchRooms)game.RoomData).Director is { } director && guided is null)
+            {
+                guided = director;
+                game.ExitAfter(0.5f);
+            }
+        });
+
+        Assert.Equal(0, exit);
+        Assert.NotNull(guided);
+        Assert.True(guided!.Practice.Guided);
+        Assert.False(guided.IsMasterSeat);
+        Assert.Equal(Client.LocalPracticeState.WaitingForStart, guided.Practice.State);
+    }
+
+    [Fact]
+    public void Rig_lab_pages_and_writes_a_numbered_sequence_and_the_effect_lab_opens()
+    {
+        var pages = new List<int>();
+        var lab = GameClient.Run(["--rig-lab", "--smoke", "10"], (frame, game) =>
+        {
+            var rooms = (Client.RigLabRooms)game.RoomData;
+            if (pages.Count == 0 || pages[^1] != rooms.Page) pages.Add(rooms.Page);
+            if (frame == 5) GameClient.Point(game, 640, 360);
+            if (frame == 20) GameClient.Key(0xff56, true); // Page Down
+            if (frame == 23) GameClient.Key(0xff56, false);
+            if (frame == 40) game.Close();
+        });
+        var sequence = Directory.CreateTempSubdirectory("galtarex-lab-").FullName;
+        var review = GameClient.Run(["--rig-lab", "101", "--lab-sequence", sequence]);
+        var effects = Path.Combine(sequence, "effects.png");
+        var effectLab = GameClient.Run(["--effect-lab", "--smoke", "2", "--screenshot", effects]);
+
+        Assert.Equal(0, lab);
+        Assert.Equal([0, 1], pages);
+        Assert.Equal(0, review);
+        Assert.Equal(120, Directory.GetFiles(sequence, "????.png").Length);
+        Assert.True(File.Exists(Path.Combine(sequence, "0119.png")));
+        Assert.Equal(0, effectLab);
+        Assert.True(new FileInfo(effects).Length > 0);
+        Directory.Delete(sequence, true);
+    }
+
+    [Fact]
+    public void Smoke_ends_by_itself_and_writes_the_screenshot()
+    {
+        var shot = Path.Combine(Path.GetTempPath(), $"galtarex-smoke-{Guid.NewGuid():N}.png");
+        var started = DateTime.UtcNow;
+
+        var exit = GameClient.Run(["--smoke", "3", "--screenshot", shot]);
+
+        Assert.Equal(0, exit);
+        Assert.InRange(DateTime.UtcNow - started, TimeSpan.FromSeconds(3), TimeSpan.FromSeconds(60));
+        Assert.Equal(new byte[] { 137, 80, 78, 71 }, File.ReadAllBytes(shot)[..4]);
+        File.Delete(shot);
+    }
+
+    private static (int Exit, string Out, string Err) Console(string[] args)
+    {
+        var (output, error) = (new StringWriter(), new StringWriter());
+        var (oldOut, oldErr) = (System.Console.Out, System.Console.Error);
+        System.Console.SetOut(output);
+        System.Console.SetError(error);
+        try
+        {
+            return (Client.Program.Main(args), output.ToString(), error.ToString());
+        }
+        finally
+        {
+            System.Console.SetOut(oldOut);
+            System.Console.SetError(oldErr);
+        }
+    }
+
+    private static void Click(TalvoVia.Game game, float x, float z)
+    {
+        // Arena metres to world pixels, then through the camera's view to window pixels.
+        var view = game.Camera.WorldView;
+        var viewport = game.Camera.Viewport;
+        var size = game.Window!.Size;
+        var px = (x * 32f - view.Left) / view.Width * viewport.Width * size.X + viewport.Left * size.X;
+        var py = (z * 32f - view.Top) / view.Height * viewport.Height * size.Y + viewport.Top * size.Y;
+        GameClient.Point(game, (int)px, (int)py);
+        GameClient.Button(1, true);
+        GameClient.Button(1, false);
+    }
+}

@@ -19,11 +19,13 @@ public sealed class LocalBattlefieldHost
     public async Task<string?> StartAsync(int port, string simCoreToken)
     {
         Stop();
-        var host = Path.Combine(AppContext.BaseDirectory, "Galtarex.Host.dll");
+        // The host's own executable: its battlefield starts each room by running itself again.
+        var host = Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "Galtarex.Host.exe" : "Galtarex.Host");
         if (!File.Exists(host))
             return Loc.T("friends.hostMissing");
-        var start = new ProcessStartInfo("dotnet") { UseShellExecute = false };
-        foreach (var argument in new[] { host, "--battlefield", "--port", port.ToString(System.Globalization.CultureInfo.InvariantCulture) })
+        // --parent-stdin: the directory stops when this client's end of its stdin closes.
+        var start = new ProcessStartInfo(host) { UseShellExecute = false, RedirectStandardInput = true };
+        foreach (var argument in new[] { "--battlefield", "--port", port.ToString(System.Globalization.CultureInfo.InvariantCulture), "--parent-stdin" })
             start.ArgumentList.Add(argument);
         try
         {

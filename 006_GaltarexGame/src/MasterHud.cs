@@ -457,7 +457,7 @@ public sealed class MasterHud : TalvoVia.GameObject
 
     private void DrawFighterTray(ResponsiveHudLayout layout)
     {
-        var rect = layout.Tray;
+        var rect = layout.Palette;
         _widgets.Face(rect, UiTheme.Surface, 16f, null, 1.5f, false);
         var healthRect = new SFML.Graphics.FloatRect(rect.Left + 12f, rect.Top + 12f, rect.Width - 24f, 20f);
         var own = OwnSeat();
@@ -848,8 +848,8 @@ public sealed class MasterHud : TalvoVia.GameObject
         };
         var chordWidth = _widgets.MeasureVerbChip(chord, string.Empty);
         var width = Math.Min(layout.SafeArea.Width, chordWidth + Measure(_body, text) + 44f);
-        // Sits 8 px above the tray.
-        var rect = new SFML.Graphics.FloatRect((Engine.UiSize.X - width) / 2f, layout.Tray.Top - 8f - 44f, width, 44f);
+        // Sits 8 px above the fighter's tray.
+        var rect = new SFML.Graphics.FloatRect((Engine.UiSize.X - width) / 2f, layout.Palette.Top - 8f - 44f, width, 44f);
         _widgets.Face(rect, UiTheme.SurfaceRaised, 22f, null, 1.5f, true);
         _widgets.VerbChip(null, rect.Left + 16f, rect.Top + 9f, chord, string.Empty);
         Write(_body, UiText.Ellipsize(_body, text, rect.Width - chordWidth - 40f), rect.Left + 22f + chordWidth, rect.Top + 11f, UiTheme.Text);

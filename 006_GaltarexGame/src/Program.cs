@@ -104,6 +104,8 @@ public static class Program
                     ScenarioLoader.ListAvailable(), config.Telemetry, config.Social, config.Client, config.Pilots)
                 {
                     HostRequested = options.HostCoop,
+                    // A named directory opens its room browser at once.
+                    BrowseRequested = options.DirectoryHost is not null,
                 }, options);
                 first = MatchRooms.Battlefield;
                 break;

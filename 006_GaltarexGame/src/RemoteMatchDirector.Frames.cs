@@ -104,13 +104,21 @@ namespace Galtarex.Game
 
                 case WireOpcode.MatchEnded:
                     Result = WireProtocol.ReadJson<MatchEnded>(body);
-                    if (Result is not null) LastRejection = null;
+                    if (Result is not null)
+                    {
+                        LastRejection = null;
+                        Log.Info($"Match ended: {Result.Outcome}, {Result.WavesCleared} wave(s) cleared, pot {Result.Pot}.");
+                    }
                     break;
 
                 case WireOpcode.ServerNotice:
                     // A hint, never a verdict: it shows on the transient line for 12 s.
                     var notice = WireProtocol.ReadJson<ServerNotice>(body);
-                    if (notice is not null) _lastRejection.Set(notice.Message, TimeSpan.FromSeconds(12));
+                    if (notice is not null)
+                    {
+                        _lastRejection.Set(notice.Message, TimeSpan.FromSeconds(12));
+                        Log.Info($"Server notice — {notice.Code}: {notice.Message}");
+                    }
                     break;
 
                 case WireOpcode.Pong:

@@ -108,11 +108,6 @@ public sealed class PlatformState(long startingBalance = 0)
         }
     }
 
-    public long Balance(string userId)
-    {
-        lock (_gate) return BalanceOf(userId);
-    }
-
     private long BalanceOf(string userId) => _wallets.TryGetValue(userId, out long balance) ? balance : startingBalance;
 
     private void Book(string userId, long amount) => _wallets[userId] = BalanceOf(userId) + amount;
@@ -284,7 +279,7 @@ public sealed class PlatformState(long startingBalance = 0)
                 || scenario.Scenario.Sha256 != request.ScenarioHash)
                 return GaltarexResponse<GaltarexRoom>.Refused("scenario_unpublished", "This scenario revision is not published.");
             if (request.MasterStake is < 0 or > 1000 || request.EntryFee is < 0 or > 100 || string.IsNullOrWhiteSpace(request.Name) || request.Name.Length > 64
-                || request.Seats.Count != scenario.Scenario.ChallengerSlots || request.Seats.Any(seat => seat is not ("open" or "bot")))
+                || request.Seats.Count is 0 || request.Seats.Count > scenario.Scenario.ChallengerSlots || request.Seats.Any(seat => seat is not ("open" or "bot")))
                 return GaltarexResponse<GaltarexRoom>.Refused("scenario_or_price_invalid", "This scenario or price is unavailable.");
             if (!GaltarexContractRules.SameRelease(request.Release, scenario.Scenario.Release))
                 return GaltarexResponse<GaltarexRoom>.Refused("release_unsupported", "Public rooms of this release are not served; update the client.");

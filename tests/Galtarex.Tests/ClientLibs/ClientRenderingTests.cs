@@ -55,7 +55,7 @@ public sealed class ClientRenderingTests
             (new Drawing(game => actors.Draw(game)), 0),
             (new Drawing(game => { if (capture.Scene is not null) game.ExitAfter(); }), -1));
 
-        var game = new Game(rooms, Width, Height, "client layers") { PostProcess = capture };
+        var game = new global::TalvoVia.Game(rooms, Width, Height, "client layers") { PostProcess = capture };
         game.Camera.Position = middle * PixelsPerMetre;
         game.LoadRoom("arena");
         game.Run();
@@ -81,7 +81,7 @@ public sealed class ClientRenderingTests
     [Fact]
     public void FollowCameraKeepsTheTargetInView()
     {
-        var game = new Game(new Rooms(), Width, Height, "follow camera");
+        var game = new global::TalvoVia.Game(new Rooms(), Width, Height, "follow camera");
         var camera = game.Camera;
         camera.Size = new Vector2f(1024f, 832f);
         var follow = new FollowCamera();
@@ -125,7 +125,7 @@ public sealed class ClientRenderingTests
         }
     }
 
-    private sealed class Drawing(Action<Game> draw) : GameObject("", false)
+    private sealed class Drawing(Action<global::TalvoVia.Game> draw) : GameObject("", false)
     {
         public override void Draw() => draw(Engine);
     }

@@ -1,7 +1,7 @@
 using System.Runtime.InteropServices;
 using Client = global::Galtarex.Game;
 
-namespace Galtarex.Tests.Game;
+namespace Galtarex.Tests.ClientJobs;
 
 /// <summary>
 /// The client's windows share TalvoVia's static game and the config file beside the binaries, so these tests run
@@ -42,6 +42,8 @@ internal static class GameClient
         {
             done.Cancel();
             watcher.Wait();
+            // A key still held when the game quit would auto-repeat into the next run.
+            foreach (var key in Held.ToArray()) Key(key, false);
         }
     }
 
@@ -55,8 +57,13 @@ internal static class GameClient
     }
 
     /// <summary>A key by its X keysym ('s', 0xff54 Down ...), pressed or released as a keyboard would.</summary>
-    public static void Key(uint keysym, bool press) =>
+    public static void Key(uint keysym, bool press)
+    {
+        if (press) Held.Add(keysym); else Held.Remove(keysym);
         X(display => XTestFakeKeyEvent(display, XKeysymToKeycode(display, (UIntPtr)keysym), press ? 1 : 0, UIntPtr.Zero));
+    }
+
+    private static readonly HashSet<uint> Held = [];
 
     /// <summary>A mouse button (1 left, 3 right) pressed or released.</summary>
     public static void Button(uint button, bool press) =>

@@ -3,7 +3,7 @@ using BrileTec.Simulation.Combat;
 using Galtarex.Contracts;
 using Client = global::Galtarex.Game;
 
-namespace Galtarex.Tests.Game;
+namespace Galtarex.Tests.ClientJobs;
 
 /// <summary>The client's jobs, each run as a user runs it: its Program, its window, keys and clicks through X.</summary>
 [Collection("GameClient")]
@@ -70,7 +70,7 @@ public sealed class GameJobsTests
         Client.MatchDirector? match = null;
         float? startX = null, movedX = null;
         bool attacked = false, cast = false;
-        int finishedAt = 0;
+        int finishedAt = 0, runningSince = 0;
         var exit = GameClient.Run(["--smoke", "240"], (frame, game) =>
         {
             var rooms = (Client.MatchRooms)game.RoomData;
@@ -85,9 +85,10 @@ public sealed class GameJobsTests
             var me = director.Snapshot?.Players.FirstOrDefault(p => p.PlayerId == director.SeatId);
             if (frame % 20 == 0 && director.Practice.State == Client.LocalPracticeState.WaitingForStart) Tap(GameClient.Return);
             else if (frame % 20 == 0 && director.Practice.State == Client.LocalPracticeState.WaitingForReady) Tap('r');
-            else if (director.Practice.State == Client.LocalPracticeState.Running && me is { IsAlive: true } player)
+            else if (director.Practice.State == Client.LocalPracticeState.Running && me is { IsAlive: true } player
+                && (runningSince = runningSince == 0 ? frame : runningSince) < frame - 15)
             {
-                // Hold D to walk right, then click the arena to strike and press 1 to cast.
+                // Once the start keys are let go: hold D to walk right, then click the arena to strike and press 1 to cast.
                 if (startX is null) { startX = player.X; GameClient.Key('d', true); }
                 else if (movedX is null && player.X > startX + 1f) { movedX = player.X; GameClient.Key('d', false); }
                 else if (movedX is not null && !attacked && frame % 10 == 0)
@@ -114,49 +115,72 @@ public sealed class GameJobsTests
         Assert.True(cast, "key 1 did not cast");
         Assert.True(match.IsFinished, "the match did not reach its result");
         Assert.NotEqual(MatchOutcome.InProgress, match.Outcome);
+        Assert.NotNull(match.Result);
     }
 
     [Fact]
     public void Scenario_and_seed_start_a_local_match_directly_where_the_master_spawns_traps_and_possesses_to_the_result()
     {
         Client.MatchDirector? match = null;
-        int step = 0, wait = 0, finishedAt = 0, unitsBefore = 0;
+        int step = 0, wait = 0, finishedAt = 0, budgetBefore = 0, trapsBefore = 0;
         bool spawned = false, trapped = false, possessed = false;
+        string? refusal = null;
+        Func<(float X, float Z)?>? aim = null;
+        var pointer = new SFML.System.Vector2f(640, 360);
         var exit = GameClient.Run(["--scenario", "proving-ground", "--seed", "5", "--smoke", "240"], (frame, game) =>
         {
-            var director = (Client.MatchDirector)((Client.MatchRooms)game.RoomData).Director!;
+            var director = ((Client.MatchRooms)game.RoomData).Director!;
             match = director;
             if (frame == 5) GameClient.Point(game, 640, 360);
-            var snapshot = director.Snapshot;
-            possessed |= director.PossessedEntityId != 0;
+            spawned |= step == 1 && director.LiveBudget < budgetBefore;
+            trapped |= step == 2 && director.Traps.Count > trapsBefore;
+            possessed |= step == 3 && director.PossessedEntityId != 0;
+            if (step == 3 && !possessed) refusal ??= director.LastRejection;
             if (director.IsFinished && finishedAt == 0) finishedAt = frame;
             if (finishedAt > 0 && frame == finishedAt + 30) game.Close();
-            if (snapshot is null || director.MatchPhase != MatchPhase.Fighting || frame < wait) return;
-            var mine = snapshot.Agents.Where(a => a.TeamId != 0 && a.IsAlive).ToList();
+            if (director.Snapshot is not { } snapshot || director.MatchPhase != MatchPhase.Fighting || frame < wait) return;
+            if (aim is not null)
+            {
+                // The pointer is brought onto the goal by reading the cursor back through the game, then clicked.
+                if (aim() is not { } goal) return;
+                var (dx, dz) = (goal.X - director.Cursor.X, goal.Z - director.Cursor.Z);
+                if (dx * dx + dz * dz > 0.25f)
+                {
+                    var perMetre = Pixel(game, 1f, 1f) - Pixel(game, 0f, 0f);
+                    pointer += new SFML.System.Vector2f(dx * perMetre.X, dz * perMetre.Y);
+                    GameClient.Point(game, (int)pointer.X, (int)pointer.Y);
+                    wait = frame + 3;
+                    return;
+                }
+                GameClient.Button(1, true);
+                GameClient.Button(1, false);
+                aim = null;
+                step++;
+                wait = frame + 30;
+                return;
+            }
+            var (x, z) = (director.Arena.CenterX, director.Arena.CenterZ);
+            var mine = snapshot.Agents.FirstOrDefault(a => a.TeamId != 0 && a.IsAlive).EntityId;
             switch (step)
             {
                 case 0: // Q: the spawn tool; a click on the arena sends a unit there.
-                    unitsBefore = mine.Count;
-                    Cycle(game);
-                    Click(game, director.Arena.CenterX + 4f, director.Arena.CenterZ + 4f);
+                    budgetBefore = director.LiveBudget;
+                    aim = () => (x + 4f, z + 4f);
                     break;
-                case 1:
-                    spawned = mine.Count > unitsBefore;
-                    // Q: the trap tool; a click sets a trap.
-                    Cycle(game);
-                    Click(game, director.Arena.CenterX - 4f, director.Arena.CenterZ - 4f);
+                case 1: // Q: the trap tool; a click sets a trap.
+                    trapsBefore = director.Traps.Count;
+                    aim = () => (x - 4f, z - 4f);
                     break;
-                case 2:
-                    trapped = director.Traps.Count > 0;
-                    // Q: back to possess; a click on one of the master's units takes it over.
-                    Cycle(game);
-                    if (mine.Count > 0) Click(game, mine[0].X, mine[0].Z);
+                case 2: // Q: back to possess; a click on one of the master's units takes it over.
+                    if (mine == 0) return;
+                    aim = () => director.Snapshot?.Agents.FirstOrDefault(a => a.EntityId == mine && a.IsAlive) is { EntityId: > 0 } unit
+                        ? (unit.X, unit.Z) : null;
                     break;
                 default:
                     return;
             }
-            step++;
-            wait = frame + 30;
+            GameClient.Key('q', true);
+            GameClient.Key('q', false);
         });
 
         Assert.Equal(0, exit);
@@ -164,11 +188,10 @@ public sealed class GameJobsTests
         Assert.True(match!.IsMasterSeat);
         Assert.True(spawned, "the click did not spawn");
         Assert.True(trapped, "the click did not set a trap");
-        Assert.True(possessed, "the click did not possess");
+        Assert.True(possessed, "the click did not possess: " + refusal);
         Assert.True(match.IsFinished, "the match did not reach its result");
         Assert.NotEqual(MatchOutcome.InProgress, match.Outcome);
-
-        static void Cycle(TalvoVia.Game game) { GameClient.Key('q', true); GameClient.Key('q', false); }
+        Assert.NotNull(match.Result);
     }
 
     [Fact]
@@ -253,16 +276,13 @@ public sealed class GameJobsTests
         }
     }
 
-    private static void Click(TalvoVia.Game game, float x, float z)
+    /// <summary>Arena metres to world pixels, then through the camera's view to window pixels.</summary>
+    private static SFML.System.Vector2f Pixel(TalvoVia.Game game, float x, float z)
     {
-        // Arena metres to world pixels, then through the camera's view to window pixels.
         var view = game.Camera.WorldView;
         var viewport = game.Camera.Viewport;
         var size = game.Window!.Size;
-        var px = (x * 32f - view.Left) / view.Width * viewport.Width * size.X + viewport.Left * size.X;
-        var py = (z * 32f - view.Top) / view.Height * viewport.Height * size.Y + viewport.Top * size.Y;
-        GameClient.Point(game, (int)px, (int)py);
-        GameClient.Button(1, true);
-        GameClient.Button(1, false);
+        return new((x * 32f - view.Left) / view.Width * viewport.Width * size.X + viewport.Left * size.X,
+            (z * 32f - view.Top) / view.Height * viewport.Height * size.Y + viewport.Top * size.Y);
     }
 }

@@ -2,6 +2,7 @@ using System.Net.WebSockets;
 using System.Text.Json;
 using Galtarex.Accounts;
 using Galtarex.Contracts;
+using Galtarex.Game;
 using Galtarex.Host.Battlefield;
 using Galtarex.Net;
 using Talnodor.Aldeto.Bridge;
@@ -27,14 +28,15 @@ public sealed class PlatformJobsTests : IAsyncLifetime
         Directory.Delete(_directory, recursive: true);
     }
 
-    private static GaltarexWorkerHeartbeat Beat(bool bridgeReady = false) => new("worker-1", Release, 2, 0, false, true, bridgeReady);
+    private static GaltarexWorkerHeartbeat Beat(bool bridgeReady = false, GaltarexReleaseIdentity? release = null) =>
+        new("worker-1", release ?? Release, 2, 0, false, true, bridgeReady);
 
-    private async Task<(PublicWorkerClient Worker, string PeerSecret)> WorkerAsync(bool bridgeReady = false)
+    private async Task<(PublicWorkerClient Worker, string PeerSecret)> WorkerAsync(bool bridgeReady = false, GaltarexReleaseIdentity? release = null)
     {
         var (keyId, _, secret, peerSecret) = await _platform.RegisterWorkerAsync("worker-1");
         var worker = new PublicWorkerClient(_platform.Address, "dev", "worker-1", keyId, secret);
-        Assert.True((await worker.PublishScenariosAsync([new GaltarexScenarioPublication(Scenario, Release, null)], default)).IsSuccess);
-        Assert.True((await worker.HeartbeatAsync(Beat(bridgeReady), default)).IsSuccess);
+        Assert.True((await worker.PublishScenariosAsync([new GaltarexScenarioPublication(Scenario, release ?? Release, null)], default)).IsSuccess);
+        Assert.True((await worker.HeartbeatAsync(Beat(bridgeReady, release), default)).IsSuccess);
         return (worker, peerSecret);
     }
 
@@ -76,49 +78,88 @@ public sealed class PlatformJobsTests : IAsyncLifetime
         Assert.Equal("guest", accounts.Snapshot.Identity.Kind);
     }
 
-    [Fact]
-    public async Task PublicRoom_IsCreatedJoinedRelayedToTheWorkerStartedAndSettled()
+    private async Task<AccountService> SignedInAsync(string name)
     {
-        (PublicWorkerClient worker, _) = await WorkerAsync();
-        using var owned = worker;
-        var (masterId, masterHttp) = await _platform.SignInAsync("Ada");
-        var (challengerId, challengerHttp) = await _platform.SignInAsync("Bo");
-        var master = new GaltarexClient(masterHttp, "dev");
-        var challenger = new GaltarexClient(challengerHttp, "dev");
+        var accounts = new AccountService(new GaltarexAccountsConfig
+        {
+            Environment = "dev", PublicMatches = true, PlatformBaseUrl = _platform.Address.ToString(), DataDirectory = Path.Combine(_directory, name),
+        });
+        accounts.BeginSignIn(await _platform.DeviceCodeAsync(accounts.DeviceCodeUrl, name));
+        for (int i = 0; i < 200 && accounts.Snapshot.Phase != AccountPhase.SignedIn; i++) await Task.Delay(25);
+        return accounts;
+    }
 
-        GaltarexRoom room = await CreateAsync(master, masterId, stake: 50, fee: 10);
-        GaltarexWorkerAssignment assignment = Assert.Single((await worker.HeartbeatAsync(Beat(), default)).Value!.Rooms);
-        var joined = await challenger.JoinAsync(room.Id, new GaltarexJoinRoomRequest(Guid.NewGuid(), challengerId, Release, 10, true));
+    /// <summary>Runs the directories' main-thread work (as the game's frame loop does) until the value shows up.</summary>
+    private static async Task<T> UntilAsync<T>(Func<T?> probe, params PublicRoomDirectory[] directories)
+    {
+        for (int i = 0; i < 400; i++)
+        {
+            foreach (PublicRoomDirectory directory in directories)
+            {
+                directory.Pump();
+                if (i % 10 == 0) directory.RequestListing();
+            }
+            if (probe() is { } value && !value.Equals(false)) return value;
+            await Task.Delay(25);
+        }
+        throw new TimeoutException("The directory did not get there in time.");
+    }
+
+    [Fact]
+    public async Task PublicRoom_TheGameCreatesAndJoinsItTheWorkerServesItThroughTheRelayAndTheResultSettles()
+    {
+        GaltarexReleaseIdentity release = StandIn.ThisBuild();
+        (PublicWorkerClient worker, _) = await WorkerAsync(release: release);
+        using var owned = worker;
+        using AccountService ada = await SignedInAsync("Ada"), bo = await SignedInAsync("Bo");
+        using var master = new PublicRoomDirectory(ada);
+        using var fighter = new PublicRoomDirectory(bo);
+        master.Connect();
+        fighter.Connect();
+        await UntilAsync(() => master.IdentityVerified && fighter.IdentityVerified, master, fighter);
+
+        bool asked = master.CreateRoom(new RoomCreateSpec { RoomName = "Yard", ScenarioName = "proving-ground", Pot = 50, EntryFee = 10 });
+        RoomDescriptor created = await UntilAsync(() => master.CreatedRoom, master);
+        GaltarexWorkerAssignment assignment = Assert.Single((await worker.HeartbeatAsync(Beat(release: release), default)).Value!.Rooms);
+        RoomDescriptor listed = await UntilAsync(() => fighter.Rooms.FirstOrDefault(room => room.State == "lobby"), fighter);
+        var admissions = new[]
+        {
+            await master.AdmitAsync(created, "master", true, default),
+            await fighter.AdmitAsync(listed, "challenger", true, default),
+        };
         var dispatcher = new MainThreadDispatcher();
         var players = new List<PeerConnection>();
         var relayed = new List<(GaltarexVerifiedSeat Seat, byte[] FirstBytes)>();
-        foreach (var (client, role) in new[] { (master, "master"), (challenger, "challenger") })
+        foreach (GaltarexAdmissionTicket ticket in admissions.Select(admission => admission.Value!))
         {
-            GaltarexAdmissionTicket ticket = (await client.TicketAsync(room.Id, new GaltarexTicketRequest(role, Release))).Value!;
             PeerConnection player = await PeerConnection.ConnectRelayAsync(ticket.RelayUri, ticket.Ticket, dispatcher, TimeSpan.FromSeconds(10));
             players.Add(player);
             player.Start();
             player.Send(WireProtocol.EncodeClientHello(new ClientHello { WireVersion = 2 }));
-            GaltarexRelayOffer offer = Assert.Single((await worker.HeartbeatAsync(Beat(), default)).Value!.Connections);
+            GaltarexRelayOffer offer = Assert.Single((await worker.HeartbeatAsync(Beat(release: release), default)).Value!.Connections);
             (ClientWebSocket socket, GaltarexVerifiedSeat seat) = await worker.ConnectAsync(offer, default);
             relayed.Add((seat, await ReceiveAsync(socket)));
         }
-        var started = await master.StartAsync(room.Id, Guid.NewGuid());
-        GaltarexWorkerAssignment running = Assert.Single((await worker.HeartbeatAsync(Beat(), default)).Value!.Rooms);
-        Guid challengerSeat = joined.Value!.Seats.Single(seat => seat.UserId == challengerId).Id;
-        var settled = await worker.ResultAsync(new GaltarexSettlementRequest(Guid.NewGuid(), room.Id, 0, "dev", "victory", room.ScenarioHash,
-            Release, new string('e', 64), 1200, 60, [new GaltarexAward(challengerSeat, challengerId, challengerId, 45)], 15, 0, 0), default);
-        var listing = await master.RoomsAsync();
+        var started = await ada.Matches.StartAsync(Guid.Parse(created.RoomId), Guid.NewGuid());
+        GaltarexWorkerAssignment running = Assert.Single((await worker.HeartbeatAsync(Beat(release: release), default)).Value!.Rooms);
+        GaltarexVerifiedSeat fighterSeat = relayed[1].Seat;
+        var settled = await worker.ResultAsync(new GaltarexSettlementRequest(Guid.NewGuid(), assignment.Room.Id, 0, "dev", "victory",
+            assignment.Room.ScenarioHash, release, new string('e', 64), 1200, 60,
+            [new GaltarexAward(fighterSeat.SeatId, fighterSeat.UserId, fighterSeat.UserId, 45)], 15, 0, 0), default);
+        bo.SignOut();
+        await UntilAsync(() => !fighter.IdentityVerified, fighter);
         players.ForEach(player => player.Dispose());
 
+        Assert.True(asked);
+        Assert.Equal(("Yard", 50, 10), (created.RoomName, created.Pot, created.EntryFee));
         Assert.Equal(GaltarexRoomState.Lobby, assignment.Room.State);
-        Assert.Equal(GaltarexRoomState.Lobby, joined.Value.State);
+        Assert.All(admissions, admission => Assert.True(admission.IsSuccess, admission.Error?.Message));
         Assert.Equal([("master", "Ada"), ("challenger", "Bo")], relayed.Select(value => (value.Seat.Role, value.Seat.DisplayName)));
         Assert.All(relayed, value => Assert.Equal(WireProtocol.EncodeClientHello(new ClientHello { WireVersion = 2 }), value.FirstBytes));
         Assert.Equal(GaltarexRoomState.Running, started.Value!.State);
         Assert.Equal([50, 10], running.Participants.Select(participant => participant.ReservedAmount));
         Assert.Equal(GaltarexRoomState.Settled, settled.Value!.State);
-        Assert.Empty(listing.Value!);
+        Assert.Empty((await ada.Matches.RoomsAsync()).Value!);
     }
 
     [Fact]

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 using System.Text.Json;
 using Galtarex.Accounts;
 using Galtarex.Match;
@@ -13,23 +12,21 @@ namespace Galtarex.Tests.PlatformStandIn;
 public sealed class PublicWorkerJobsTests : IAsyncLifetime
 {
     private readonly string _directory = Directory.CreateTempSubdirectory("galtarex-worker-").FullName;
+    private readonly List<Process> _hosts = [];
     private StandIn _platform = null!;
 
     public async Task InitializeAsync() => _platform = await StandIn.StartAsync();
 
     public async Task DisposeAsync()
     {
+        // A failed test leaves no host (or room child) running.
+        foreach (Process host in _hosts)
+        {
+            if (!host.HasExited) host.Kill(entireProcessTree: true);
+            host.Dispose();
+        }
         await _platform.DisposeAsync();
         Directory.Delete(_directory, recursive: true);
-    }
-
-    /// <summary>This build's release, as the client and the host compute it from the files beside them.</summary>
-    private static GaltarexReleaseIdentity ThisBuild()
-    {
-        MatchIdentity identity = MatchIdentity.Load(AppContext.BaseDirectory, 0, null);
-        using JsonDocument manifest = JsonDocument.Parse(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "GameData", "Phase1", "content-manifest.json")));
-        return new GaltarexReleaseIdentity("galtarex-test", identity.SdkVersion, MatchSimulation.SimCoreToken, identity.ContentHash,
-            manifest.RootElement.GetProperty("protocolVersion").GetInt32(), identity.ContentSchemaVersion);
     }
 
     private string Manifest(string keyId, GaltarexReleaseIdentity release)
@@ -43,14 +40,16 @@ public sealed class PublicWorkerJobsTests : IAsyncLifetime
         return path;
     }
 
-    private static Process Host(params string[] args)
+    private Process Host(params string[] args)
     {
         var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "Galtarex.Host.exe" : "Galtarex.Host"))
         {
             RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
         };
         foreach (string arg in args) start.ArgumentList.Add(arg);
-        return Process.Start(start)!;
+        Process host = Process.Start(start)!;
+        _hosts.Add(host);
+        return host;
     }
 
     private static async Task<(int Exit, string Output)> EndedAsync(Process host)
@@ -59,9 +58,6 @@ public sealed class PublicWorkerJobsTests : IAsyncLifetime
         await host.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(60));
         return (host.ExitCode, await output + await error);
     }
-
-    [DllImport("libc", EntryPoint = "kill")]
-    private static extern int Signal(int pid, int signal);
 
     private static async Task<T> EventuallyAsync<T>(Func<Task<T?>> probe, MainThreadDispatcher? dispatcher = null) where T : class
     {
@@ -79,8 +75,8 @@ public sealed class PublicWorkerJobsTests : IAsyncLifetime
     {
         if (!OperatingSystem.IsLinux()) return;
         var (keyId, credential, _, _) = await _platform.RegisterWorkerAsync("worker-1");
-        GaltarexReleaseIdentity release = ThisBuild();
-        using Process worker = Host("--worker", Manifest(keyId, release));
+        GaltarexReleaseIdentity release = StandIn.ThisBuild();
+        Process worker = Host("--worker", Manifest(keyId, release));
         await worker.StandardInput.WriteLineAsync(credential);
         var (ownerId, http) = await _platform.SignInAsync("Ada");
         var owner = new GaltarexClient(http, "dev");
@@ -98,7 +94,8 @@ public sealed class PublicWorkerJobsTests : IAsyncLifetime
         master.Start();
         master.Send(WireProtocol.EncodeClientHello(new ClientHello { WireVersion = 2 }));
         await EventuallyAsync(() => Task.FromResult(hello), dispatcher);
-        Signal(worker.Id, 2);
+        // Ctrl+C, as a terminal sends it.
+        using (Process interrupt = Process.Start("kill", ["-INT", worker.Id.ToString()])) await interrupt.WaitForExitAsync();
         var (exit, output) = await EndedAsync(worker);
 
         Assert.True(hello!.Accepted);
@@ -111,8 +108,8 @@ public sealed class PublicWorkerJobsTests : IAsyncLifetime
     public async Task Worker_ABadManifestOrAMissingCredentialIsRefused()
     {
         var (keyId, _, _, _) = await _platform.RegisterWorkerAsync("worker-1");
-        using Process foreign = Host("--worker", Manifest(keyId, ThisBuild() with { SimulationToken = Guid.NewGuid().ToString("N") }));
-        using Process silent = Host("--worker", Manifest(keyId, ThisBuild()));
+        Process foreign = Host("--worker", Manifest(keyId, StandIn.ThisBuild() with { SimulationToken = Guid.NewGuid().ToString("N") }));
+        Process silent = Host("--worker", Manifest(keyId, StandIn.ThisBuild()));
         silent.StandardInput.Close();
 
         var refusedManifest = await EndedAsync(foreign);
@@ -128,7 +125,7 @@ public sealed class PublicWorkerJobsTests : IAsyncLifetime
         var (keyId, _, _, _) = await _platform.RegisterWorkerAsync("worker-1");
         string evidence = Path.Combine(_directory, "evidence");
 
-        var (exit, output) = await EndedAsync(Host("--certify", "proving-ground", Manifest(keyId, ThisBuild()), evidence));
+        var (exit, output) = await EndedAsync(Host("--certify", "proving-ground", Manifest(keyId, StandIn.ThisBuild()), evidence));
         using JsonDocument outcome = JsonDocument.Parse(File.ReadAllText(Path.Combine(evidence, "outcome.json")));
 
         // The stand-in simulation is not the module the evidence projection attests, so every

@@ -3,7 +3,9 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Builder;
+using Galtarex.Match;
 using Talnodor.Platform.Sdk.Auth;
+using Talnodor.Platform.Sdk.Galtarex;
 using Talnodor.Platform.StandIn;
 using Server = Talnodor.Platform.StandIn.PlatformStandIn;
 
@@ -59,6 +61,15 @@ internal sealed partial class StandIn : IAsyncDisposable
         using JsonDocument secrets = JsonDocument.Parse(credential);
         return (answer.RootElement.GetProperty("workerKeyId").GetString()!, credential,
             secrets.RootElement.GetProperty("workerSecret").GetString()!, secrets.RootElement.GetProperty("peerSecret").GetString()!);
+    }
+
+    /// <summary>This build's release, as the client and the host compute it from the files beside them.</summary>
+    public static GaltarexReleaseIdentity ThisBuild()
+    {
+        MatchIdentity identity = MatchIdentity.Load(AppContext.BaseDirectory, 0, null);
+        using JsonDocument manifest = JsonDocument.Parse(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "GameData", "Phase1", "content-manifest.json")));
+        return new GaltarexReleaseIdentity("galtarex-test", identity.SdkVersion, MatchSimulation.SimCoreToken, identity.ContentHash,
+            manifest.RootElement.GetProperty("protocolVersion").GetInt32(), identity.ContentSchemaVersion);
     }
 
     public async ValueTask DisposeAsync()

@@ -1,7 +1,7 @@
 using System.Text;
 using TalvoVia;
 
-namespace Galtarex.Tests.TalvoVia;
+namespace Galtarex.Tests.Engine;
 
 public sealed class FrameReaderTests
 {

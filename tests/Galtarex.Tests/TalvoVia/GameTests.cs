@@ -5,7 +5,7 @@ using SFML.Graphics;
 using SFML.Window;
 using TalvoVia;
 
-namespace Galtarex.Tests.TalvoVia;
+namespace Galtarex.Tests.Engine;
 
 /// <summary>Opens a real window (run under <c>xvfb-run -a</c>) over a small data-defined room.</summary>
 [Collection("Window")]
@@ -16,7 +16,7 @@ public sealed class GameTests
     [Fact]
     public void RunsRoomFramesInDepthOrderWithKeyEdgesAndScreenshots()
     {
-        string root = Directory.CreateTempSubdirectory("talvovia-game-").FullName;
+        string root = Directory.CreateTempSubdirectory("talvovia-game-").FullName, keptRoot = Assets.Root;
         Assets.Root = root;
         string shot = Path.Combine(root, "frame.png");
         var calls = new List<string>();
@@ -27,7 +27,7 @@ public sealed class GameTests
         // The driver scripts the run: a real X key press and release, a screenshot, the exit.
         registry.Register("driver", _ => new Driver(frame =>
         {
-            Game game = Game.ActiveGame!;
+            global::TalvoVia.Game game = global::TalvoVia.Game.ActiveGame!;
             keys.Add((frame, game.IsKeyPressed(Keyboard.Key.Space), game.IsKeyDown(Keyboard.Key.Space)));
             if (frame == 3) FakeSpace(true);
             if (frame == 20) FakeSpace(false);
@@ -36,10 +36,11 @@ public sealed class GameTests
         }));
         WriteScene(root);
 
-        var game = new Game(DataRoomData.Load(registry), Width, Height, "TalvoVia test");
+        var game = new global::TalvoVia.Game(DataRoomData.Load(registry), Width, Height, "TalvoVia test");
         game.LoadRoom("arena");
         FakePointer((int)VideoMode.DesktopMode.Width / 2, (int)VideoMode.DesktopMode.Height / 2);
         game.Run();
+        Assets.Root = keptRoot;
 
         // Each frame loops, then draws, both in depth order (back 10, front -10), not creation order.
         Assert.Equal(["back.Loop", "front.Loop", "back.Draw", "front.Draw"], calls.Take(4));

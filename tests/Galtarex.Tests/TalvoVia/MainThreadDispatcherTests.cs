@@ -1,6 +1,6 @@
 using TalvoVia;
 
-namespace Galtarex.Tests.TalvoVia;
+namespace Galtarex.Tests.Engine;
 
 public sealed class MainThreadDispatcherTests
 {

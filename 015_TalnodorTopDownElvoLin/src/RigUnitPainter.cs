@@ -330,8 +330,9 @@ public sealed partial class RigUnitPainter : IDisposable
             if (TryPaintPieces(rig, selection.Kit, shared, in paint, ppm, false))
                 return true;
         }
-        // Without the debug overlay a failed piece paint draws nothing, and the caller sees false.
-        if (!DrawDiagnosticBones) return false;
+        // A figure with no kit (no presentation catalog, or the flat-bones selection) is drawn as flat
+        // bones. Without the debug overlay a failed kit paint draws nothing, and the caller sees false.
+        if (!DrawDiagnosticBones && selection.Kit != null) return false;
 
         EnsureBatch();
         _bones.PixelsPerMetre = ppm;

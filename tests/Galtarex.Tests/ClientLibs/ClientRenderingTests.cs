@@ -73,9 +73,10 @@ public sealed class ClientRenderingTests
         Assert.Equal(new Color(103, 105, 91), floor);
         Assert.NotEqual(floor, At(player.X, player.Y));
         Assert.NotEqual(floor, At(agent.X, agent.Z));
-        // Both were posed through the humanoid rig before the painter drew them.
+        // Both were posed through the humanoid rig and painted as figures, neither as a fallback disc.
         Assert.Equal(2, actors.Diagnostics.Visible);
         Assert.True(actors.Diagnostics.Posed >= 2);
+        Assert.Equal(0, actors.Diagnostics.Fallback);
     }
 
     [Fact]

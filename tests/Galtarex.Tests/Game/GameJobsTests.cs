@@ -237,6 +237,7 @@ public sealed class GameJobsTests
 
         Assert.Equal(0, lab);
         Assert.Equal([0, 1], pages);
+        Assert.Equal(0, Client.RigLabScreen.BrokenPoses);
         Assert.Equal(0, review);
         Assert.Equal(120, Directory.GetFiles(sequence, "????.png").Length);
         Assert.True(File.Exists(Path.Combine(sequence, "0119.png")));

@@ -13,7 +13,8 @@ public sealed record LightingProfile(int MaxLights);
 
 /// <summary>
 /// A world layer that lights the scene: the world is dimmed to <c>ambient</c> and each light of
-/// <see cref="LightProvider"/> is added as a radial glow.
+/// <see cref="LightProvider"/> adds back, as a radial glow, at most what the ambient took, so a lit
+/// spot is never brighter than the world as drawn.
 /// </summary>
 public class LightingLayer : GameObject
 {
@@ -58,7 +59,8 @@ public class LightingLayer : GameObject
         foreach (Light light in lights)
         {
             float pulse = light.PulseHz > 0f ? 0.85f + 0.15f * MathF.Sin(Engine.ElapsedSeconds * light.PulseHz * MathF.Tau) : 1f;
-            float strength = Math.Clamp(light.Intensity * intensity * pulse, 0f, 1f);
+            float strength = Math.Clamp(light.Intensity * intensity * pulse, 0f, 1f) * (1f - ambient);
+            if (strength <= 0f) continue;
             Glow(light, strength);
             target.Draw(glow, PrimitiveType.Triangles, additive);
         }

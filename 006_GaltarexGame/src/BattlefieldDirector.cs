@@ -820,7 +820,7 @@ public sealed class BattlefieldDirector : GameObject
     private void StepLoginPanel()
     {
         if (Engine.IsKeyPressed(Keyboard.Key.Escape)) { _accounts.CancelSignIn(); LoginOpen = false; return; }
-        if (Account.Phase != AccountPhase.SigningIn && Engine.IsKeyPressed(Keyboard.Key.L))
+        if (Account.Phase != AccountPhase.SigningIn && Engine.IsKeyPressed(ControlLegend.SignIn.Keys[0]))
             StartTextEntry(TextTarget.LoginCode, string.Empty);
     }
 

@@ -17,7 +17,8 @@ public static class HudText
     {
         MatchPhase.Lobby => Loc.T("phase.title.lobby"),
         MatchPhase.Briefing => Loc.T("phase.title.prep"),
-        MatchPhase.Countdown => Loc.T("phase.title.intro", ("wave", waveIndex + 1), ("waves", waveCount)),
+        // During the countdown the index is still the last wave's (-1 before the first): the title names the next one.
+        MatchPhase.Countdown => Loc.T("phase.title.intro", ("wave", waveIndex + 2), ("waves", waveCount)),
         MatchPhase.Fighting => Loc.T(isBossWave ? "phase.title.boss" : "phase.title.wave", ("wave", waveIndex + 1), ("waves", waveCount)),
         MatchPhase.Ready => Loc.T("phase.title.breather"),
         MatchPhase.GameOver => Loc.T("phase.title.result"),

@@ -90,7 +90,7 @@ public static class Program
                 var loaded = ScenarioLoader.TryLoadByName(options.ScenarioName ?? BattlefieldDefaults.ScenarioName);
                 if (loaded.Scenario is not { } scenario)
                 {
-                    Console.Error.WriteLine("Galtarex.Game: " + loaded.TechnicalDetail + " " + loaded.RecoveryText);
+                    Console.Error.WriteLine("Galtarex.Game: " + loaded.TechnicalDetail + Environment.NewLine + "  " + loaded.RecoveryText);
                     return 1;
                 }
                 rooms = Fixtures(new MatchRooms(scenario, options.Seed, config.Telemetry, options.Pot, config.Social,

@@ -125,12 +125,15 @@ public sealed class GameJobsTests
         int step = 0, wait = 0, finishedAt = 0, budgetBefore = 0, trapsBefore = 0;
         bool spawned = false, trapped = false, possessed = false;
         string? refusal = null;
+        (string Title, string? Banner)? countdown = null;
         Func<(float X, float Z)?>? aim = null;
         var pointer = new SFML.System.Vector2f(640, 360);
         var exit = GameClient.Run(["--scenario", "proving-ground", "--seed", "5", "--smoke", "240"], (frame, game) =>
         {
             var director = ((Client.MatchRooms)game.RoomData).Director!;
             match = director;
+            if (director.MatchPhase == MatchPhase.Countdown)
+                countdown ??= (Client.HudText.PhaseTitle(director.MatchPhase, director.WaveIndex, director.WaveCount, director.IsBossWave), director.Banner);
             if (frame == 5) GameClient.Point(game, 640, 360);
             spawned |= step == 1 && director.LiveBudget < budgetBefore;
             trapped |= step == 2 && director.Traps.Count > trapsBefore;
@@ -192,6 +195,8 @@ public sealed class GameJobsTests
         Assert.True(match.IsFinished, "the match did not reach its result");
         Assert.NotEqual(MatchOutcome.InProgress, match.Outcome);
         Assert.NotNull(match.Result);
+        // The countdown's title names the wave that its banner announces ("Wave 1 of 3").
+        Assert.Equal(countdown?.Banner?.Replace(" of ", "/") + " is coming", countdown?.Title);
     }
 
     [Fact]

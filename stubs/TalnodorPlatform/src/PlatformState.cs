@@ -62,6 +62,8 @@ public sealed class PlatformState(long startingBalance = 0)
         public TaskCompletionSource<System.Net.WebSockets.WebSocket> Worker { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public TaskCompletionSource Done { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public bool Claimed { get; set; }
+        /// <summary>Opened by the creator while its room still spawns, before the worker has it.</summary>
+        public bool Early { get; init; }
     }
 
     // ---- accounts -------------------------------------------------------------------------
@@ -346,7 +348,9 @@ public sealed class PlatformState(long startingBalance = 0)
                 return GaltarexResponse<GaltarexAdmissionTicket>.Refused("release_unsupported", "The room runs another release.");
             GaltarexSeat? seat = room.Value.Seats.FirstOrDefault(value => value.UserId == user.Id && value.Role == request.Role && !value.Departed);
             if (seat is null) return GaltarexResponse<GaltarexAdmissionTicket>.Refused("seat_required", "You hold no seat of this role in the room.");
-            if (room.Value.State is not (GaltarexRoomState.Lobby or GaltarexRoomState.Running))
+            // The creator takes its master seat at once; the relay pairs it once the worker has opened the room.
+            if (room.Value.State is not (GaltarexRoomState.Lobby or GaltarexRoomState.Running)
+                && (room.Value.State, seat.Role) != (GaltarexRoomState.Spawning, "master"))
                 return GaltarexResponse<GaltarexAdmissionTicket>.Refused("reservation_pending", "The room is not open yet. Retry this room.");
             Worker worker = _workers[(environment, room.WorkerId)];
             if (request.ClientKind != "galtarex" && worker.Heartbeat?.BridgeReady != true)
@@ -409,10 +413,10 @@ public sealed class PlatformState(long startingBalance = 0)
         lock (_gate)
         {
             if (!_tickets.Remove(ticket, out Ticket? entry) || entry.Environment != environment || entry.Expires <= DateTimeOffset.UtcNow
-                || !_rooms.TryGetValue(entry.RoomId, out Room? room) || room.Value.State is not (GaltarexRoomState.Lobby or GaltarexRoomState.Running))
+                || !_rooms.TryGetValue(entry.RoomId, out Room? room) || room.Value.State is not (GaltarexRoomState.Spawning or GaltarexRoomState.Lobby or GaltarexRoomState.Running))
                 return null;
             var offer = new GaltarexRelayOffer(Guid.NewGuid(), entry.RoomId, entry.SeatId, DateTimeOffset.UtcNow.AddSeconds(30));
-            var connection = new RelayConnection(offer, entry, room.WorkerId);
+            var connection = new RelayConnection(offer, entry, room.WorkerId) { Early = room.Value.State == GaltarexRoomState.Spawning };
             _connections[offer.ConnectionId] = connection;
             return connection;
         }

@@ -31,6 +31,10 @@ internal static class Relay
                 context.Response.StatusCode = StatusCodes.Status401Unauthorized;
                 return;
             }
+            // A creator's socket opened while its room spawns is answered when the worker takes it, at the latest after
+            // one worker heartbeat: the worker takes the offer only on the heartbeat after the one that opens the room,
+            // and the player's connect and its handshake each wait ten seconds.
+            if (connection.Early) await Task.WhenAny(connection.Worker.Task, Task.Delay(TimeSpan.FromSeconds(5)));
             using WebSocket player = await context.WebSockets.AcceptWebSocketAsync();
             try
             {

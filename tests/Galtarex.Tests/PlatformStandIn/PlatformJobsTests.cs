@@ -120,26 +120,28 @@ public sealed class PlatformJobsTests : IAsyncLifetime
 
         bool asked = master.CreateRoom(new RoomCreateSpec { RoomName = "Yard", ScenarioName = "proving-ground", Pot = 50, EntryFee = 10 });
         RoomDescriptor created = await UntilAsync(() => master.CreatedRoom, master);
-        GaltarexWorkerAssignment assignment = Assert.Single((await worker.HeartbeatAsync(Beat(release: release), default)).Value!.Rooms);
-        RoomDescriptor listed = await UntilAsync(() => fighter.Rooms.FirstOrDefault(room => room.State == "lobby"), fighter);
-        var admissions = new[]
-        {
-            await master.AdmitAsync(created, "master", true, default),
-            await fighter.AdmitAsync(listed, "challenger", true, default),
-        };
         var dispatcher = new MainThreadDispatcher();
         var players = new List<PeerConnection>();
         var relayed = new List<(GaltarexVerifiedSeat Seat, byte[] FirstBytes)>();
-        foreach (GaltarexAdmissionTicket ticket in admissions.Select(admission => admission.Value!))
+        async Task<GaltarexWorkerWork> RelayAsync(GaltarexAdmissionTicket ticket)
         {
             PeerConnection player = await PeerConnection.ConnectRelayAsync(ticket.RelayUri, ticket.Ticket, dispatcher, TimeSpan.FromSeconds(10));
             players.Add(player);
             player.Start();
             player.Send(WireProtocol.EncodeClientHello(new ClientHello { WireVersion = 2 }));
-            GaltarexRelayOffer offer = Assert.Single((await worker.HeartbeatAsync(Beat(release: release), default)).Value!.Connections);
-            (ClientWebSocket socket, GaltarexVerifiedSeat seat) = await worker.ConnectAsync(offer, default);
+            GaltarexWorkerWork work = (await worker.HeartbeatAsync(Beat(release: release), default)).Value!;
+            (ClientWebSocket socket, GaltarexVerifiedSeat seat) = await worker.ConnectAsync(Assert.Single(work.Connections), default);
             relayed.Add((seat, await ReceiveAsync(socket)));
+            return work;
         }
+        // As the game does, the creator asks for its master ticket and goes on the relay at once, while the room still spawns;
+        // the worker's next heartbeat opens the room and takes the connection.
+        var admitted = await master.AdmitAsync(created, "master", true, default);
+        Assert.True(admitted.IsSuccess, admitted.Error?.Message);
+        GaltarexWorkerAssignment assignment = Assert.Single((await RelayAsync(admitted.Value!)).Rooms);
+        RoomDescriptor listed = await UntilAsync(() => fighter.Rooms.FirstOrDefault(room => room.State == "lobby"), fighter);
+        var admissions = new[] { admitted, await fighter.AdmitAsync(listed, "challenger", true, default) };
+        await RelayAsync(admissions[1].Value!);
         var started = await ada.Matches.StartAsync(Guid.Parse(created.RoomId), Guid.NewGuid());
         GaltarexWorkerAssignment running = Assert.Single((await worker.HeartbeatAsync(Beat(release: release), default)).Value!.Rooms);
         GaltarexVerifiedSeat fighterSeat = relayed[1].Seat;
@@ -151,7 +153,7 @@ public sealed class PlatformJobsTests : IAsyncLifetime
         players.ForEach(player => player.Dispose());
 
         Assert.True(asked);
-        Assert.Equal(("Yard", 50, 10), (created.RoomName, created.Pot, created.EntryFee));
+        Assert.Equal(("Yard", 50, 10, "spawning"), (created.RoomName, created.Pot, created.EntryFee, created.State));
         Assert.Equal(GaltarexRoomState.Lobby, assignment.Room.State);
         Assert.All(admissions, admission => Assert.True(admission.IsSuccess, admission.Error?.Message));
         Assert.Equal([("master", "Ada"), ("challenger", "Bo")], relayed.Select(value => (value.Seat.Role, value.Seat.DisplayName)));

@@ -248,6 +248,9 @@ public sealed class GameJobsTests
         Assert.True(File.Exists(Path.Combine(sequence, "0119.png")));
         Assert.Equal(0, effectLab);
         Assert.True(new FileInfo(effects).Length > 0);
+        // A row whose skill has no family (recipe "None") draws nothing.
+        var rows = (object[])typeof(Talnodor.TopDown.ElvoLin.SkillEffectSheet).GetField("Rows", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.GetValue(null)!;
+        Assert.All(rows, row => Assert.NotEqual(Talnodor.TopDown.Aldeto.SkillVisualFamily.None, Talnodor.TopDown.Aldeto.SkillVisualProfiles.Family((int)row.GetType().GetProperty("Skill")!.GetValue(row)!)));
         Directory.Delete(sequence, true);
     }
 

@@ -78,10 +78,21 @@ public enum SkillPresentationFamily
 {
     None,
     Blast,
+    FireDome,
+    FireColumn,
+    Beam,
+    ArcBeam,
     Projectile,
-    Cleave,
+    Burst,
     Aura,
+    Cleave,
     Guard,
+    Lightning,
+    Poison,
+    Blink,
+    Dive,
+    Meteors,
+    Summon,
 }
 
 public enum SkillVisualTheme

@@ -112,6 +112,7 @@ public sealed partial class PublicBattlefieldWorker
             RoomName = room.Name,
             ScenarioName = scenario.Name,
             Pot = room.MasterStake,
+            Seats = string.Join(",", room.Seats.Where(seat => seat.Role == "challenger").Select(seat => seat.Bot ? "bot" : "open")),
         }, token);
         if (reply.Kind == RoomDirectoryVerbs.Created)
             return true;

@@ -83,7 +83,7 @@ public sealed class PublicWorkerJobsTests : IAsyncLifetime
 
         GaltarexScenario scenario = await EventuallyAsync(async () => (await owner.ScenariosAsync()).Value?.FirstOrDefault());
         var request = new GaltarexCreateRoomRequest(Guid.NewGuid(), "Yard", scenario.Id, scenario.Revision,
-            scenario.Sha256, ownerId, 0, 0, [.. Enumerable.Repeat("open", scenario.ChallengerSlots)], release);
+            scenario.Sha256, ownerId, 0, 0, ["open", "bot"], release);
         // The room is refused until the worker's first heartbeat has reported it ready.
         GaltarexRoom room = await EventuallyAsync(async () => (await owner.CreateAsync(request)).Value);
         GaltarexAdmissionTicket ticket = await EventuallyAsync(async () => (await owner.TicketAsync(room.Id, new GaltarexTicketRequest("master", release))).Value);
@@ -102,6 +102,8 @@ public sealed class PublicWorkerJobsTests : IAsyncLifetime
         Assert.Equal(("match", MatchSimulation.SimCoreToken), (hello.ServerKind, hello.SimCoreToken));
         Assert.Equal(0, exit);
         Assert.DoesNotContain("Public worker stopped", output);
+        // The room server seats what the platform room holds, not the scenario's challenger slots.
+        Assert.Contains("scenario=proving-ground pot=0 seats=open,bot", output);
     }
 
     [Fact]

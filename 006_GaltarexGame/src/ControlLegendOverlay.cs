@@ -26,15 +26,18 @@ public sealed class ControlLegendOverlay : GameObject
     private readonly Func<string> _notice;
     /// <summary>Optional text shown instead of the verb rows.</summary>
     private readonly Func<string?> _contents;
+    /// <summary>True while a text field is open: H is typed into it and does not open the help.</summary>
+    private readonly Func<bool>? _typing;
     private readonly UiWidgets _widgets = new();
 
     public ControlLegendOverlay(Func<ControlAudience> audience, Action<bool>? onPauseChanged = null,
-        Func<string>? notice = null, Func<string>? help = null) : base("", false)
+        Func<string>? notice = null, Func<string>? help = null, Func<bool>? typing = null) : base("", false)
     {
         _audience = audience;
         _changed = onPauseChanged;
         _notice = notice;
         _contents = help;
+        _typing = typing;
         Depth = -1100;
         _open = UiReview.State == "legend";
         // The capture maquette draws no overlay background, so its light
@@ -55,7 +58,7 @@ public sealed class ControlLegendOverlay : GameObject
     public override void Loop()
     {
         // Gameplay observes H itself. This UI edge only displays the legend.
-        if (Engine.IsKeyPressed(ControlLegend.Help.Keys[0])) Toggle();
+        if (Engine.IsKeyPressed(ControlLegend.Help.Keys[0]) && _typing?.Invoke() != true) Toggle();
         if (!_open) return;
         // Scrolls three lines per wheel event, whatever the delta's size. The value is left
         // unclamped here; DrawGUI clamps it before use.

@@ -223,7 +223,7 @@ public sealed class MatchRooms : RoomData
             PutInstance(battlefield, -1000);
             PutInstance(screen, -800);
             var legend = new ControlLegendOverlay(() => ControlAudience.Battlefield,
-                help: () => battlefield.ControlHelp);
+                help: () => battlefield.ControlHelp, typing: () => battlefield.TextEntryActive);
             battlefield.Legend = legend;
             PutInstance(legend, -1100);
             return;

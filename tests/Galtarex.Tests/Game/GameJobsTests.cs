@@ -65,6 +65,24 @@ public sealed class GameJobsTests
     }
 
     [Fact]
+    public void A_sign_in_code_with_an_h_is_typed_whole()
+    {
+        string? typed = null;
+        // Tab five times reaches Sign in, Space opens its code field, then q h d h are typed: one key every 10 frames.
+        uint[] keys = [0xff09, 0xff09, 0xff09, 0xff09, 0xff09, ' ', 'q', 'h', 'd', 'h'];
+        var exit = GameClient.Run(["--smoke", "30"], (frame, game) =>
+        {
+            if (frame == 5) GameClient.Point(game, 640, 360);
+            var step = frame / 10 - 2;
+            if (step >= 0 && step < keys.Length && frame % 10 is 0 or 3) GameClient.Key(keys[step], frame % 10 == 0);
+            if (frame == 130) { typed = ((Client.MatchRooms)game.RoomData).BattlefieldDirector?.TextBuffer; game.Close(); }
+        });
+
+        Assert.Equal(0, exit);
+        Assert.Equal("qhdh", typed);
+    }
+
+    [Fact]
     public void Solo_as_fighter_moves_attacks_casts_and_plays_to_the_result()
     {
         Client.MatchDirector? match = null;

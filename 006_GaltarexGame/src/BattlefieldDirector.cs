@@ -652,7 +652,6 @@ public sealed class BattlefieldDirector : GameObject
             JoinSelected("master");
         if (Engine.IsKeyPressed(ControlLegend.Create.Keys[0])) { OpenCreateForm(); return; }
         if (Engine.IsKeyPressed(ControlLegend.CycleClass.Keys[0])) _classIndex = (_classIndex + 1) % ClassChoices.Length;
-        if (Engine.IsKeyPressed(ControlLegend.LocalRole.Keys[0])) ToggleLocalRole();
         if (Engine.IsKeyPressed(ControlLegend.Settings.Keys[0])) { OpenSettings(); return; }
         if (Engine.IsKeyPressed(ControlLegend.SignIn.Keys[0]))
         {
@@ -665,7 +664,7 @@ public sealed class BattlefieldDirector : GameObject
         if (Engine.IsKeyPressed(ControlLegend.RenameGuest.Keys[0]) && Account.Identity.Kind == "guest")
         { StartTextEntry(TextTarget.GuestName, Account.Identity.DisplayName); return; }
         // Escape goes home; the other exit keys quit.
-        if (ControlLegend.ExitBattlefield.Keys.Any(Engine.IsKeyPressed))
+        if (Engine.IsKeyPressed(Keyboard.Key.Escape) || ControlLegend.ExitBattlefield.Keys.Any(Engine.IsKeyPressed))
         {
             if (Legend is { IsOpen: true }) Legend.Toggle();
             else if (Engine.IsKeyPressed(Keyboard.Key.Escape)) DispatchButton("home");

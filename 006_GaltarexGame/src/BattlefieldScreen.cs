@@ -554,7 +554,7 @@ public sealed class BattlefieldScreen : GameObject
         _widgets.Toggle(new UiButton { Id = "toggle-class", Label = Loc.T("rooms.class", ("class", _director.ChosenClass.Length > 0 ? HudText.ClassName(_director.ChosenClass) : Loc.T("solo.class.default"))), KeyCap = ControlLegend.CycleClass.Chord }, x, y, fullW);
         y += 52;
         _widgets.Toggle(new UiButton { Id = "create", Label = Loc.T("rooms.create"), KeyCap = "C", DisabledReason = BattlefieldActions.CreateBlock(client.Phase) }, x, y, halfW);
-        _widgets.Toggle(new UiButton { Id = "refresh", Label = Loc.T(client.Phase == ConnectionPhase.Failed ? "rooms.retry" : "rooms.refresh"), KeyCap = "R" }, x + halfW + 8, y, halfW);
+        _widgets.Toggle(new UiButton { Id = "refresh", Label = Loc.T(client.Phase == ConnectionPhase.Failed ? "rooms.retry" : "rooms.refresh"), KeyCap = ControlLegend.Refresh.Chord }, x + halfW + 8, y, halfW);
         y += 42;
         _widgets.Toggle(new UiButton { Id = "join-coop", Label = Loc.T("rooms.changeAddress"), KeyCap = "J" }, x, y, halfW);
         _widgets.Toggle(new UiButton { Id = "home", Label = Loc.T("action.home"), KeyCap = "Esc" }, x + halfW + 8, y, halfW);

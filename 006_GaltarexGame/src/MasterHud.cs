@@ -1174,7 +1174,7 @@ public sealed class MasterHud : TalvoVia.GameObject
             }
         }
 
-        actions.Add(new UiButton { Id = "leave", Label = Loc.T(_battlefieldLaunched ? "action.home" : "action.close"), KeyCap = "Esc" });
+        actions.Add(new UiButton { Id = "leave", Label = Loc.T(_battlefieldLaunched ? "action.home" : "action.close"), KeyCap = ControlLegend.ExitMatch.Chord });
         const float spacing = 8f;
         // Buttons split the footer evenly with 8 px gaps. Three buttons in 500 px get (500 - 16) /
         // 3 ≈ 161.3 px each.

@@ -60,8 +60,8 @@ public sealed class MasterInput : GameObject
         // Lower-priority exits defer while a drag, modal, or pause owns input.
         if (Engine.IsKeyPressed(ControlLegend.ExitMatch.Keys[0]))
         {
-            // Escape peels one layer per press: a drag, then the legend, then an inspection panel,
-            // and only then leaves the match.
+            // The exit key peels one layer per press: a drag, then the legend, then an inspection
+            // panel, and only then leaves the match.
             if (_paletteDrag.Active) { CancelPaletteDrag(); return; }
             if (_legend is { IsOpen: true }) { _legend.Toggle(); return; }
             if (_hud?.Inspection.Dismiss() != true)
@@ -135,7 +135,7 @@ public sealed class MasterInput : GameObject
         if (_view.IsFinished)
         {
             // Rematch or head home: the only two things a finished match is for.
-            if (Engine.IsKeyPressed(ControlLegend.PrimaryAction.Keys[0]))
+            if (Engine.IsKeyPressed(Keyboard.Key.R) || Engine.IsKeyPressed(ControlLegend.PrimaryAction.Keys[0]))
                 _rooms.Navigate(MatchNavigationAction.Replay, _view.Outcome);
             else if (Engine.IsKeyPressed(ControlLegend.ExitMatch.Keys[0]))
                 _rooms.Navigate(MatchNavigationAction.ReplayAsMaster, _view.Outcome);

@@ -52,11 +52,11 @@ public sealed class BattlefieldRoomTests
                     if (lingering is not null && watcher.Rooms.Count == 0) { closed = true; game.Close(); }
                 }
                 if (frame == 5) GameClient.Point(game, 640, 360);
-                // Tab opens the create form once the browser is connected, Enter sends it.
+                // C opens the create form once the browser is connected, Enter sends it.
                 if (rooms.BattlefieldDirector is { } browser && frame % 20 == 0)
                 {
                     if (browser.Mode == Client.BattlefieldMode.Create) Tap(GameClient.Return);
-                    else if (browser.Mode == Client.BattlefieldMode.Browse && joined is null) Tap(0xff09);
+                    else if (browser.Mode == Client.BattlefieldMode.Browse && joined is null) Tap('c');
                 }
                 if (rooms.Remote is { } remote)
                 {
@@ -122,11 +122,11 @@ public sealed class BattlefieldRoomTests
                 }
                 watcher?.Pump();
                 if (watcher?.Phase == ConnectionPhase.DirectoryVerified && frame % 10 == 0) watcher.RequestListing();
-                // The host creates a room (Tab, Enter) and joins it as its owner.
+                // The host creates a room (C, Enter) and joins it as its owner.
                 if (rooms.BattlefieldDirector is { HostingHint: not null } browser && frame % 20 == 0)
                 {
                     if (browser.Mode == Client.BattlefieldMode.Create) Tap(GameClient.Return);
-                    else if (browser.Mode == Client.BattlefieldMode.Browse) Tap(0xff09);
+                    else if (browser.Mode == Client.BattlefieldMode.Browse) Tap('c');
                 }
                 owner ??= rooms.Remote;
                 // The friend joins the listed room by its address, as the master.

@@ -14,7 +14,7 @@ public class HostJobsTests
 {
     private static readonly string ScenarioDirectory = Path.Combine(AppContext.BaseDirectory, "content", "scenarios");
 
-    private static (int Exit, string Out, string Err) Host(params string[] args)
+    internal static (int Exit, string Out, string Err) Host(params string[] args)
     {
         var entry = typeof(HostOptions).Assembly.EntryPoint!;
         TextWriter oldOut = Console.Out, oldErr = Console.Error;

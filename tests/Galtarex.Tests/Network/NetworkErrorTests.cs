@@ -1,6 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
-using Galtarex.Host;
+using Galtarex.Tests.Host;
 using Galtarex.Net;
 using TalvoVia;
 
@@ -10,25 +10,6 @@ namespace Galtarex.Tests.Network;
 [Collection("GameClient")]
 public sealed class NetworkErrorTests
 {
-    private static (int Exit, string Out, string Err) Host(params string[] args)
-    {
-        var entry = typeof(HostOptions).Assembly.EntryPoint!;
-        TextWriter oldOut = Console.Out, oldErr = Console.Error;
-        var output = new StringWriter();
-        var error = new StringWriter();
-        Console.SetOut(output);
-        Console.SetError(error);
-        try
-        {
-            return ((int)entry.Invoke(null, [args])!, output.ToString(), error.ToString());
-        }
-        finally
-        {
-            Console.SetOut(oldOut);
-            Console.SetError(oldErr);
-        }
-    }
-
     [Fact]
     public void A_port_in_use_and_a_wrong_scenario_exit_1_with_their_message()
     {
@@ -36,9 +17,9 @@ public sealed class NetworkErrorTests
         taken.Start();
         var port = ((IPEndPoint)taken.LocalEndpoint).Port.ToString();
 
-        var serve = Host("--serve", "--port", port);
-        var battlefield = Host("--battlefield", "--port", port);
-        var scenario = Host("--serve", "--port", "0", "--scenario", "no-such-arena");
+        var serve = HostJobsTests.Host("--serve", "--port", port);
+        var battlefield = HostJobsTests.Host("--battlefield", "--port", port);
+        var scenario = HostJobsTests.Host("--serve", "--port", "0", "--scenario", "no-such-arena");
 
         Assert.Equal(1, serve.Exit);
         Assert.Contains($"Cannot listen on port {port}: AddressAlreadyInUse", serve.Err);

@@ -347,7 +347,7 @@ public sealed class BattlefieldScreen : GameObject
         Write(_body, noteLines, left, y0, UiTheme.TextMuted);
         y0 += noteLines.Split('\n').Length * 22f + 12;
 
-        _widgets.Toggle(new UiButton { Id = "cycle-scenario", Label = Loc.T("solo.arena", ("name", _director.LocalScenarioDisplayName)), KeyCap = "PgDn" }, left, y0, inner);
+        _widgets.Toggle(new UiButton { Id = "cycle-scenario", Label = Loc.T("solo.arena", ("name", _director.LocalScenarioDisplayName)), KeyCap = "→" }, left, y0, inner);
         y0 += 42;
         Write(_body, summary, left, y0, UiTheme.Text);
         y0 += summary.Split('\n').Length * 22f + 2;

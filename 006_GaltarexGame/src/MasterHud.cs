@@ -995,7 +995,7 @@ public sealed class MasterHud : TalvoVia.GameObject
             KeyCap = "Enter",
             Primary = true
         }, layout.Footer.X, footerY, slot);
-        _widgets.Button(new UiButton { Id = "leave", Label = Loc.T(_battlefieldLaunched ? "action.home" : "action.close"), KeyCap = "Esc" },
+        _widgets.Button(new UiButton { Id = "leave", Label = Loc.T(_battlefieldLaunched ? "action.home" : "action.close"), KeyCap = ControlLegend.ExitMatch.Chord },
             layout.Footer.X + slot + 8f, footerY, slot);
     }
 

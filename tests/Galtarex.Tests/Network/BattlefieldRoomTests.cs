@@ -16,7 +16,7 @@ public sealed class BattlefieldRoomTests
     private static readonly string Config = Path.Combine(AppContext.BaseDirectory, "galtarex.config.json");
 
     [Fact]
-    public void The_browser_lists_rooms_creates_one_that_announces_itself_joins_it_and_the_room_closes_after_its_last_player_leaves()
+    public void The_browser_renames_the_guest_lists_rooms_creates_one_that_announces_itself_joins_it_and_the_room_closes_after_its_last_player_leaves()
     {
         var kept = File.Exists(Config) ? File.ReadAllText(Config) : null;
         var output = new StringWriter();
@@ -36,7 +36,9 @@ public sealed class BattlefieldRoomTests
             Client.RemoteMatchDirector? joined = null;
             RoomDescriptor? listedLobby = null, lingering = null;
             bool listedEmpty = false, leaving = false, closed = false;
-            int joinedAt = 0, listedAt = 0;
+            int joinedAt = 0, listedAt = 0, renameStep = 0;
+            uint[] rename = [0xffbf, 'z', 'e', 'd', GameClient.Return];
+            string? slip = null;
             var exit = GameClient.Run(["--directory", $"127.0.0.1:{battlefield.BoundPort}", "--smoke", "90"], (frame, game) =>
             {
                 var rooms = (Client.MatchRooms)game.RoomData;
@@ -52,10 +54,13 @@ public sealed class BattlefieldRoomTests
                     if (lingering is not null && watcher.Rooms.Count == 0) { closed = true; game.Close(); }
                 }
                 if (frame == 5) GameClient.Point(game, 640, 360);
-                // C opens the create form once the browser is connected, Enter sends it.
+                // F2 renames the guest (zed is typed after the name, Enter keeps it) and the identity slip is drawn
+                // again to read its text; then C opens the create form and Enter sends it.
                 if (rooms.BattlefieldDirector is { } browser && frame % 20 == 0)
                 {
-                    if (browser.Mode == Client.BattlefieldMode.Create) Tap(GameClient.Return);
+                    if (renameStep < rename.Length) Tap(rename[renameStep++]);
+                    else if (slip is null) slip = IdentitySlip(browser);
+                    else if (browser.Mode == Client.BattlefieldMode.Create) Tap(GameClient.Return);
                     else if (browser.Mode == Client.BattlefieldMode.Browse && joined is null) Tap('c');
                 }
                 if (rooms.Remote is { } remote)
@@ -68,6 +73,7 @@ public sealed class BattlefieldRoomTests
             });
 
             Assert.Equal(0, exit);
+            Assert.EndsWith("zed · guest", slip);
             Assert.True(listedEmpty, "the empty battlefield was not listed first");
             Assert.NotNull(joined);
             Assert.Equal("challenger", joined!.SeatRole);
@@ -93,6 +99,13 @@ public sealed class BattlefieldRoomTests
         }
 
         static void Tap(uint key) { GameClient.Key(key, true); GameClient.Key(key, false); }
+        static string IdentitySlip(Client.BattlefieldDirector browser)
+        {
+            const System.Reflection.BindingFlags Private = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            var screen = typeof(Client.BattlefieldDirector).GetProperty("Screen", Private)!.GetValue(browser)!;
+            screen.GetType().GetMethod("DrawIdentity", Private)!.Invoke(screen, [1280f]);
+            return ((TalvoVia.TextLabel)screen.GetType().GetField("_strong", Private)!.GetValue(screen)!).Value;
+        }
     }
 
     [Fact]

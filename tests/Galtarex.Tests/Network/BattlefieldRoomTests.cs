@@ -19,6 +19,9 @@ public sealed class BattlefieldRoomTests
     public void The_browser_renames_the_guest_lists_rooms_creates_one_that_announces_itself_joins_it_and_the_room_closes_after_its_last_player_leaves()
     {
         var kept = File.Exists(Config) ? File.ReadAllText(Config) : null;
+        // The rename is kept in the guest file; the guest's own name comes back afterwards.
+        var guest = Path.Combine(new GaltarexConfig().Accounts.ResolveDirectory(), Galtarex.Accounts.GuestProfileStore.FileName);
+        var keptGuest = File.Exists(guest) ? File.ReadAllText(guest) : null;
         var output = new StringWriter();
         var oldOut = Console.Out;
         Console.SetOut(output);
@@ -96,6 +99,8 @@ public sealed class BattlefieldRoomTests
             Console.SetOut(oldOut);
             if (kept is null) File.Delete(Config);
             else File.WriteAllText(Config, kept);
+            if (keptGuest is null) File.Delete(guest);
+            else File.WriteAllText(guest, keptGuest);
         }
 
         static void Tap(uint key) { GameClient.Key(key, true); GameClient.Key(key, false); }

@@ -122,7 +122,8 @@ public sealed class PlatformJobsTests : IAsyncLifetime
         RoomDescriptor created = await UntilAsync(() => master.CreatedRoom, master);
         var dispatcher = new MainThreadDispatcher();
         var players = new List<PeerConnection>();
-        var relayed = new List<(GaltarexVerifiedSeat Seat, byte[] FirstBytes)>();
+        // The worker's sockets are held to the end: a collected socket would close its relay seat.
+        var relayed = new List<(GaltarexVerifiedSeat Seat, byte[] FirstBytes, ClientWebSocket Socket)>();
         async Task<GaltarexWorkerWork> RelayAsync(GaltarexAdmissionTicket ticket)
         {
             PeerConnection player = await PeerConnection.ConnectRelayAsync(ticket.RelayUri, ticket.Ticket, dispatcher, TimeSpan.FromSeconds(10));
@@ -131,7 +132,7 @@ public sealed class PlatformJobsTests : IAsyncLifetime
             player.Send(WireProtocol.EncodeClientHello(new ClientHello { WireVersion = 2 }));
             GaltarexWorkerWork work = (await worker.HeartbeatAsync(Beat(release: release), default)).Value!;
             (ClientWebSocket socket, GaltarexVerifiedSeat seat) = await worker.ConnectAsync(Assert.Single(work.Connections), default);
-            relayed.Add((seat, await ReceiveAsync(socket)));
+            relayed.Add((seat, await ReceiveAsync(socket), socket));
             return work;
         }
         // As the game does, the creator asks for its master ticket and goes on the relay at once, while the room still spawns;
@@ -151,6 +152,7 @@ public sealed class PlatformJobsTests : IAsyncLifetime
         bo.SignOut();
         await UntilAsync(() => !fighter.IdentityVerified, fighter);
         players.ForEach(player => player.Dispose());
+        relayed.ForEach(value => value.Socket.Dispose());
 
         Assert.True(asked);
         Assert.Equal(("Yard", 50, 10, "spawning"), (created.RoomName, created.Pot, created.EntryFee, created.State));

@@ -17,6 +17,7 @@ public sealed class AnimController
     private bool _justStarted;
     private IReadOnlyDictionary<string, BoneTarget>? _targetPose;
     private Dictionary<string, BoneTarget> _startPose = new();
+    private readonly Dictionary<int, Dictionary<string, BoneTarget>> _phaseStartPoses = new();
     private Dictionary<string, float>? _events;
     private HashSet<string> _firedEvents = [];
     private bool _crossfading;
@@ -60,6 +61,7 @@ public sealed class AnimController
         _events = null;
         _loopCount = 0;
         _pendingDiscontinuity = PlaybackDiscontinuity.Started;
+        _phaseStartPoses.Clear();
         ApplyPhase();
         UpdateCurrentState();
     }
@@ -108,6 +110,7 @@ public sealed class AnimController
         _events = events;
         _loopCount = 0;
         _pendingDiscontinuity = PlaybackDiscontinuity.Crossfaded;
+        _phaseStartPoses.Clear();
 
         ApplyPhase();
         UpdateCurrentState();
@@ -491,7 +494,13 @@ public sealed class AnimController
             }
         }
 
+        _phaseStartPoses.TryGetValue(_phaseIndex, out var recordedStart);
         ApplyPhase();
+        if (recordedStart is not null)
+        {
+            _startPose = recordedStart;
+            _phaseStartPoses[_phaseIndex] = recordedStart;
+        }
         var current = _clip.Phases[_phaseIndex];
         _phaseElapsed = current.Fraction * _duration;
     }
@@ -513,6 +522,7 @@ public sealed class AnimController
                 bone.LocalPosition);
         }
 
+        _phaseStartPoses[_phaseIndex] = _startPose;
         var phase = _clip.Phases[_phaseIndex];
         _targetPose = phase.Pose;
         _phaseElapsed = 0f;

@@ -54,6 +54,7 @@ public sealed class AnimController
     private Dictionary<string, float>? _events;
 
     private Dictionary<string, BoneTarget> _startPose = new();
+    private readonly Dictionary<int, Dictionary<string, BoneTarget>> _phaseStartPoses = new();
     private bool _crossfading;
     private float _crossfadeDuration;
     private float _crossfadeElapsed;
@@ -109,6 +110,7 @@ public sealed class AnimController
         _events = null;
         _loopCount = 0;
         _pendingDiscontinuity = PlaybackDiscontinuity.Started;
+        _phaseStartPoses.Clear();
         // The first phase eases from whatever pose the skeleton holds now, because ApplyPhase
         // snapshots it as the start pose.
         ApplyPhase();
@@ -165,6 +167,7 @@ public sealed class AnimController
         _events = events;
         _loopCount = 0;
         _pendingDiscontinuity = PlaybackDiscontinuity.Crossfaded;
+        _phaseStartPoses.Clear();
 
         // Initialize pose targets before the first crossfade blend update.
         ApplyPhase();
@@ -595,7 +598,14 @@ public sealed class AnimController
             }
         }
 
+        _phaseStartPoses.TryGetValue(_phaseIndex, out var recordedStart);
         ApplyPhase();
+        if (recordedStart != null)
+        {
+            // Stepping back eases from the pose the phase started from, not its own end pose.
+            _startPose = recordedStart;
+            _phaseStartPoses[_phaseIndex] = recordedStart;
+        }
         _phaseElapsed = _clip.Phases[_phaseIndex].Fraction * _duration;
     }
 
@@ -614,6 +624,7 @@ public sealed class AnimController
             _startPose[bone.Name] = new BoneTarget(bone.LocalRotation, bone.LocalPosition);
         }
 
+        _phaseStartPoses[_phaseIndex] = _startPose;
         var phase = _clip.Phases[_phaseIndex];
         _targetPose = phase.Pose;
         _phaseElapsed = 0f;

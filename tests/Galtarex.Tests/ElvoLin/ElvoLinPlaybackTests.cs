@@ -51,6 +51,24 @@ public class ElvoLinPlaybackTests
     }
 
     [Fact]
+    public void ReversedPlaybackAnimatesBackThroughAnEarlierPhase()
+    {
+        var project = ElvoLinProjectTests.Arm();
+        var skeleton = SkeletonBuilder.BuildFromProject(project);
+        var controller = new AnimController(skeleton);
+        controller.Play(AnimClipCompiler.Compile("wave", project), 1f);
+        // 0.75 s in: half way back down in phase 1 (raised -> idle).
+        for (var i = 0; i < 45; i++) controller.Update(1f / 60f);
+        Assert.Equal(1, controller.CurrentState.PhaseIndex);
+        controller.Reverse();
+        // 0.5 s back lands a quarter into the clip, half way up in phase 0 (idle -> raised).
+        for (var i = 0; i < 30; i++) controller.Update(1f / 60f);
+        Assert.Equal(0, controller.CurrentState.PhaseIndex);
+        var angle = 2 * MathF.Acos(MathF.Abs(skeleton["upper"]!.LocalRotation.W)) * 180 / MathF.PI;
+        Assert.InRange(angle, 40f, 50f);
+    }
+
+    [Fact]
     public void AttackPhasesComeFromMetadataOrFallBack()
     {
         var clip = new ClipData { TotalDur = 1, AttackPhases = new AttackPhaseMetadata { WindupFraction = .3f, StrikeFraction = .2f, RecoveryFraction = .5f, HitFraction = .4f } };

@@ -96,7 +96,7 @@ public static class HumanoidBoneMapResolver
         candidates ??= [];
 
         // Pass 1: the spec's own name, then each alias — exact on the literal source name.
-        if (exact.TryGetValue(target, out var direct))
+        if (exact.TryGetValue(target, out var direct) && string.Equals(direct, target, StringComparison.Ordinal))
         {
             return direct;
         }

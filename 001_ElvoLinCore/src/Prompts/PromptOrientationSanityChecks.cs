@@ -23,7 +23,7 @@ internal static class PromptOrientationSanityChecks
 			"platform_humanoid" =>
 				"Canonical platform (side-view) rigs use l_* for model-left bones, normally on +X, and r_* for model-right bones, normally on -X. Mirror axis is X.",
 			"top_down_humanoid" =>
-				"Canonical top-down rigs face +X with the body bone extending along +X. Because the X-Y plane is the floor, model-left bones (l_*) sit on +Y and model-right bones (r_*) sit on -Y; mirror axis is Y, so mirroring keeps rx, sign-flips ry/rz/py, and keeps px/pz.",
+				"Canonical top-down rigs face +X with the body bone extending along +X. Because the X-Y plane is the floor, model-left bones (l_*) sit on +Y and model-right bones (r_*) sit on -Y; mirror axis is Y, so mirroring keeps ry, sign-flips rx/rz/py, and keeps px/pz.",
 			_ =>
 				"If a custom rig uses l_/r_ names, treat them as model-left/model-right landmarks and preserve their current axis signs unless changing the rig convention."
 		};
@@ -43,9 +43,9 @@ internal static class PromptOrientationSanityChecks
 			"platform_humanoid" =>
 				"using the canonical convention - keep rx, sign-flip ry, sign-flip rz, sign-flip px, keep py and pz",
 			"top_down_humanoid" =>
-				"using the top-down convention - keep rx, sign-flip ry, sign-flip rz, sign-flip py, keep px and pz",
+				"using the top-down convention - keep ry, sign-flip rx, sign-flip rz, sign-flip py, keep px and pz",
 			_ =>
-				"across the axis that separates the sides - sides on X: keep rx, sign-flip ry, rz and px; sides on Y: keep rx, sign-flip ry, rz and py"
+				"across the axis that separates the sides - sides on X: keep rx, sign-flip ry, rz and px; sides on Y: keep ry, sign-flip rx, rz and py"
 		};
 
 		var mirrorOppositeAxisShort = templateId switch

@@ -109,10 +109,11 @@ public static class OrientationCanonicalizer
         IReadOnlyCollection<BoneDefinition> bones,
         IReadOnlyCollection<(string LeftName, string RightName)> sidePairs)
     {
-        // ToDictionary throws if two bones share a trimmed name that differs only by case.
+        // Bones that share a trimmed name differing only by case resolve to the first such bone.
         var bonesByName = bones
             .Where(static bone => !string.IsNullOrWhiteSpace(bone.Name))
-            .ToDictionary(static bone => bone.Name.Trim(), StringComparer.OrdinalIgnoreCase);
+            .GroupBy(static bone => bone.Name.Trim(), StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(static group => group.Key, static group => group.First(), StringComparer.OrdinalIgnoreCase);
 
         var votes = 0;
         foreach (var (leftName, rightName) in sidePairs)
@@ -161,6 +162,11 @@ public static class OrientationCanonicalizer
         IDictionary<string, StanceData> stances,
         IReadOnlyCollection<(string LeftName, string RightName)> sidePairs)
     {
+        if (stances == null)
+        {
+            return;
+        }
+
         foreach (var (_, stance) in stances)
         {
             if (stance == null)

@@ -80,6 +80,16 @@ public class ElvoLinProjectTests
     }
 
     [Fact]
+    public void ImportAnalysisKeepsABraceInAStanceNameWhoseKeysAreCanonicalized()
+    {
+        var project = Arm();
+        project.Stances["wave{up}"] = new StanceData { D3 = { ["UPPER"] = new() { Rz = 45 } } };
+        var result = ProjectImportAnalyzer.Analyze(project);
+        Assert.Contains(result.Issues, i => i.Code == "stance_bone_canonicalized" && i.Message.Contains("'wave{up}'"));
+        Assert.True(result.NormalizedProject.Stances["wave{up}"].D3.ContainsKey("upper"));
+    }
+
+    [Fact]
     public void RigContractAcceptsItsProjectAndRejectsADriftedRig()
     {
         var project = Arm();

@@ -119,15 +119,14 @@ public static class RigHierarchyValidator
             {
                 if (state == 1)
                 {
-                    // The stack enumerates newest first, so the reversal gives oldest-to-newest
-                    // order. The bones after the first occurrence of boneName are kept, then
-                    // boneName is appended, so the message reads a -> b -> a.
+                    // The stack enumerates newest first, so the bones pushed after boneName are
+                    // taken and then reversed into oldest-to-newest order. boneName is put in
+                    // front and appended in the message, so the message reads a -> b -> a.
                     var cyclePath = chain
-                        .Reverse()
                         .TakeWhile(name => !name.Equals(boneName, StringComparison.OrdinalIgnoreCase))
                         .Reverse()
                         .ToList();
-                    cyclePath.Add(boneName);
+                    cyclePath.Insert(0, boneName);
                     if (cycleStarts.Add(boneName))
                     {
                         issues.Add(ImportValidationIssueFactory.Error(

@@ -143,7 +143,7 @@ public sealed class AnimController
         }
         ApplyPreviewPose();
         Speed = previousSpeed;
-        _crossfading = wasCrossfading;
+        _crossfading = wasCrossfading && Playing && _clip is not null;
         _crossfadeElapsed = savedCrossfadeElapsed;
         if (_crossfading)
         {
@@ -596,7 +596,11 @@ public sealed class AnimController
                 continue;
             }
 
-            _firedEvents.Add(eventName);
+            // Only events in the iteration reached now count as fired for that iteration.
+            if (loopSpan == 0 || (loopSpan > 0 ? eventTime <= toTime : eventTime >= toTime))
+            {
+                _firedEvents.Add(eventName);
+            }
             _firedEventsThisUpdate.Add(eventName);
             OnAnimEvent?.Invoke(eventName);
         }

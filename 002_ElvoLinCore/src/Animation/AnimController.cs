@@ -206,7 +206,7 @@ public sealed class AnimController
         ApplyPreviewPose();
         Speed = cachedSpeed;
 
-        _crossfading = isCrossfading;
+        _crossfading = isCrossfading && Playing && _clip != null;
         _crossfadeElapsed = crossfadeElapsedCache;
 
         if (_crossfading)
@@ -701,7 +701,11 @@ public sealed class AnimController
                 continue;
             }
 
-            _firedEvents.Add(evtName);
+            // Only events in the iteration reached now count as fired for that iteration.
+            if (loopSpan == 0 || (loopSpan > 0 ? evtTime <= end : evtTime >= end))
+            {
+                _firedEvents.Add(evtName);
+            }
             _firedEventsThisUpdate.Add(evtName);
             OnAnimEvent?.Invoke(evtName);
         }

@@ -69,6 +69,37 @@ public class ElvoLinPlaybackTests
     }
 
     [Fact]
+    public void LoopEventCrossedJustBeforeTheWrapFiresAgainNextIteration()
+    {
+        var project = ElvoLinProjectTests.Arm();
+        var controller = new AnimController(SkeletonBuilder.BuildFromProject(project));
+        var fired = 0;
+        controller.OnAnimEvent = name => { if (name == "late") fired++; };
+        controller.Play(AnimClipCompiler.Compile("wave", project), 1f, new Dictionary<string, float> { ["late"] = 0.97f });
+        for (var i = 0; i < 19; i++) controller.Update(0.05f);
+        // One update from 0.95 past 0.97 wraps into the next iteration.
+        controller.Update(0.05f + 1f / 60f);
+        Assert.Equal(1, controller.Cursor.LoopCount);
+        Assert.Equal(1, fired);
+        // The next iteration reaches 0.97 again without wrapping; the event fires there too.
+        for (var i = 0; i < 70 && controller.Cursor.NormalizedTime < 0.975f; i++) controller.Update(1f / 60f);
+        Assert.Equal(1, controller.Cursor.LoopCount);
+        Assert.Equal(2, fired);
+    }
+
+    [Fact]
+    public void CrossfadeAtTimePastTheEndOfAOneShotClipEndsTheCrossfade()
+    {
+        var project = ElvoLinProjectTests.Arm();
+        project.Clips["wave"].Loop = false;
+        var controller = new AnimController(SkeletonBuilder.BuildFromProject(project));
+        controller.CrossfadeAtTime(AnimClipCompiler.Compile("wave", project), 1f, 0.2f, 1.5f);
+        for (var i = 0; i < 30; i++) controller.Update(1f / 60f);
+        Assert.False(controller.CurrentState.Playing);
+        Assert.False(controller.CurrentState.IsCrossfading);
+    }
+
+    [Fact]
     public void AttackPhasesComeFromMetadataOrFallBack()
     {
         var clip = new ClipData { TotalDur = 1, AttackPhases = new AttackPhaseMetadata { WindupFraction = .3f, StrikeFraction = .2f, RecoveryFraction = .5f, HitFraction = .4f } };

@@ -28,7 +28,7 @@ public static class AnimationConventions
 
     /// <summary>
     /// Bands leave gaps (4-5, 12-15, 35-40); BandFor returns the first band whose closed range
-    /// holds the value, so 4.5 falls through all of them to Extreme.
+    /// holds the value, else the nearest band, so 4.5 lands in Micro.
     /// </summary>
     public static IReadOnlyList<MagnitudeBand> MagnitudeBands { get; } = new[]
     {
@@ -93,21 +93,30 @@ public static class AnimationConventions
     }
 
     /// <summary>
-    /// Sign is dropped, so -20 and 20 both land in Medium. NaN fails every comparison and also
-    /// falls to Extreme.
+    /// Sign is dropped, so -20 and 20 both land in Medium. A value between bands lands in the
+    /// nearest band; NaN fails every comparison and falls to Extreme.
     /// </summary>
     public static MagnitudeBand BandFor(float magnitudeDeg)
     {
         var a = Math.Abs(magnitudeDeg);
+        var nearest = MagnitudeBands[^1];
+        var nearestGap = float.PositiveInfinity;
         foreach (var band in MagnitudeBands)
         {
             if (a >= band.MinDeg && a <= band.MaxDeg)
             {
                 return band;
             }
+
+            var gap = a < band.MinDeg ? band.MinDeg - a : a - band.MaxDeg;
+            if (gap < nearestGap)
+            {
+                nearestGap = gap;
+                nearest = band;
+            }
         }
 
-        return MagnitudeBands[^1]; // fallback: Extreme (open-ended by design)
+        return nearest; // NaN keeps the Extreme fallback
     }
 
     /// <summary>

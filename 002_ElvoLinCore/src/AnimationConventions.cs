@@ -98,22 +98,30 @@ public static class AnimationConventions
     }
 
     /// <summary>The band a magnitude (degrees) falls in: the first band whose closed range contains the
-    /// absolute value, else the last (Extreme) band.</summary>
+    /// absolute value, else the nearest band (the last, Extreme, band for NaN).</summary>
     public static MagnitudeBand BandFor(float magnitudeDeg)
     {
         // The sign is dropped, so -20 and 20 both land in Medium.
         float abs = MathF.Abs(magnitudeDeg);
+        MagnitudeBand nearest = MagnitudeBands[^1];
+        float nearestGap = float.PositiveInfinity;
         foreach (MagnitudeBand band in MagnitudeBands)
         {
             // Bounds are inclusive at both ends. Values between bands, such as 4.5 or 13, match no
             // band here.
             if (abs >= band.MinDeg && abs <= band.MaxDeg)
                 return band;
+            float gap = abs < band.MinDeg ? band.MinDeg - abs : abs - band.MaxDeg;
+            if (gap < nearestGap)
+            {
+                nearestGap = gap;
+                nearest = band;
+            }
         }
 
-        // Reached for values in the gaps between bands and for NaN, since every comparison with
-        // NaN is false. Both map to Extreme.
-        return MagnitudeBands[^1];
+        // Reached for values in the gaps between bands, which map to the nearest band, and for NaN,
+        // since every comparison with NaN is false; NaN maps to Extreme.
+        return nearest;
     }
 
     /// <summary>The magnitude-band table as one line: all five bands as "Name N-M deg (usage)",

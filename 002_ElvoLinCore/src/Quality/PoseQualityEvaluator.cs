@@ -163,7 +163,8 @@ public static class PoseQualityEvaluator
                             {
                                 // Authored proxies cannot establish physical overlap by
                                 // themselves.
-                                if (pose.Surfaces.TryGetValue(rule.A.Surface, out var sa) && pose.Surfaces.TryGetValue(rule.B.Surface, out var sb)
+                                if (rule.A.Surface is not null && rule.B.Surface is not null
+                                    && pose.Surfaces.TryGetValue(rule.A.Surface, out var sa) && pose.Surfaces.TryGetValue(rule.B.Surface, out var sb)
                                     && QualityGeometry.ValidSurface(sa) && QualityGeometry.ValidSurface(sb))
                                 {
                                     // Points near an allowed contact joint, or owned by another

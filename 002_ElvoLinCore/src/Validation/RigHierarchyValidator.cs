@@ -129,11 +129,10 @@ public static class RigHierarchyValidator
                 }
 
                 var cycleNames = chain
-                    .Reverse()
                     .TakeWhile(name => !name.Equals(boneName, StringComparison.OrdinalIgnoreCase))
                     .Reverse()
                     .ToList();
-                cycleNames.Add(boneName);
+                cycleNames.Insert(0, boneName);
 
                 // Each bone where a loop is re-entered is reported at most once.
                 if (cycleStarts.Add(boneName))

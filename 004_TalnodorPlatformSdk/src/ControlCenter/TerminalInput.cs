@@ -5,10 +5,6 @@ using System.Text.Json.Serialization;
 
 namespace Talnodor.Platform.Sdk.ControlCenter;
 
-public sealed record TerminalInputChallengeRequest(string RequestId, string Revision, string DeviceId, string AnswerDigest);
-public sealed record TerminalInputChallenge(bool Ok, string RequestId, string Revision, string TargetDigest, string DeviceId, string AnswerDigest, string Nonce, DateTimeOffset ExpiresUtc);
-public sealed record TerminalInputResult(bool Ok, string Code);
-
 public static class TerminalInputOwnerPayload
 {
     public const string Version = "awp-input-owner-answer-v1";

@@ -125,7 +125,8 @@ public sealed class DocumentationControlClient(
         // With a base address the leading slash is trimmed so the path is appended to the base
         // path rather than replacing it; without one the relative URI relies on the HttpClient's
         // own base address.
-        using var message = new HttpRequestMessage(method, baseAddress is null ? new Uri(path, UriKind.Relative) : new Uri(baseAddress, path.TrimStart('/')));
+        using var message = new HttpRequestMessage(method, baseAddress is null ? new Uri(path, UriKind.Relative)
+            : new Uri(baseAddress.AbsoluteUri.EndsWith('/') ? baseAddress : new Uri(baseAddress.AbsoluteUri + "/"), path.TrimStart('/')));
         // The caller hook runs before the bearer header is set, so a non-empty access token
         // overrides any Authorization it adds.
         configureRequest?.Invoke(message);

@@ -76,7 +76,7 @@ public sealed class DocumentationControlClient(HttpClient http, Uri? baseAddress
 
     private async Task<TResponse> SendAsync<TRequest, TResponse>(HttpMethod method, string path, TRequest? payload, System.Text.Json.Serialization.Metadata.JsonTypeInfo<TRequest> requestType, System.Text.Json.Serialization.Metadata.JsonTypeInfo<TResponse> responseType, string? accessToken, CancellationToken ct)
     {
-        using var message = new HttpRequestMessage(method, baseAddress is null ? new Uri(path, UriKind.Relative) : new Uri(baseAddress, path.TrimStart('/')));
+        using var message = new HttpRequestMessage(method, baseAddress is null ? new Uri(path, UriKind.Relative) : new Uri(baseAddress.AbsoluteUri.EndsWith('/') ? baseAddress : new Uri(baseAddress.AbsoluteUri + "/"), path.TrimStart('/')));
         // Runs before the bearer header is set, so an explicit access token overrides any
         // Authorization the callback adds.
         configureRequest?.Invoke(message);
@@ -128,7 +128,7 @@ public sealed class DocumentationControlClient(HttpClient http, Uri? baseAddress
         => HistoryRequest<DocumentationHistorySyncPreference, DocumentationHistorySyncReceipt>(HttpMethod.Post, HistoryPath("sync", project), null, accessToken, cancellationToken);
     private async Task<TResponse> HistoryRequest<TRequest, TResponse>(HttpMethod method, string path, TRequest? value, string? token, CancellationToken ct)
     {
-        var uri = baseAddress is null ? new Uri(path, UriKind.Relative) : new Uri(baseAddress, path.TrimStart('/'));
+        var uri = baseAddress is null ? new Uri(path, UriKind.Relative) : new Uri(baseAddress.AbsoluteUri.EndsWith('/') ? baseAddress : new Uri(baseAddress.AbsoluteUri + "/"), path.TrimStart('/'));
         const long maximumResponse = 6_553_600;
         using var request = new HttpRequestMessage(method, uri);
         configureRequest?.Invoke(request);

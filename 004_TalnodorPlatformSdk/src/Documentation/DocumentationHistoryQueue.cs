@@ -52,7 +52,7 @@ private void ExpireImportedCopies(Guid record){ExpireKnownCopiesOnly(record);Exp
 /// Without a record, only expiry time or an existing tombstone triggers. Entries already stripped
 /// are not rewritten.
 /// </summary>
-private void ExpireOpaqueCopies(Guid? record=null){var directory=Path.Combine(root,"quarantine-raw");if(!Directory.Exists(directory))return;foreach(var path in Directory.EnumerateFiles(directory,"*.json")){var value=Read<DocumentationHistoryOpaqueImport>(path);if(record==value.RecordId||value.ExpiresUtc<=clock.GetUtcNow()||File.Exists(PathFor("tombstones",value.RecordId))){WriteOnce(PathFor("tombstones",value.RecordId),new DocumentationHistoryCheckpoint("expired"));ExpireKnownCopiesOnly(value.RecordId);if(value.RawJson!=null||value.Reason!="expired-opaque-payload")Write(path,value with{RawJson=null,Reason="expired-opaque-payload"});}}}
+private void ExpireOpaqueCopies(Guid? record=null){var directory=Path.Combine(root,"quarantine-raw");if(!Directory.Exists(directory))return;foreach(var path in Directory.EnumerateFiles(directory,"*.json")){var value=Read<DocumentationHistoryOpaqueImport>(path);if(record==value.RecordId||value.ExpiresUtc<=clock.GetUtcNow()||File.Exists(PathFor("tombstones",value.RecordId))){WriteOnce(PathFor("tombstones",value.RecordId),new DocumentationHistoryCheckpoint("expired"));ExpireKnownCopiesOnly(value.RecordId);if(value.Reason!="reprocessed"&&(value.RawJson!=null||value.Reason!="expired-opaque-payload"))Write(path,value with{RawJson=null,Reason="expired-opaque-payload"});}}}
 /// <summary>
 /// Only copies that still hold a question or answer are rewritten.
 /// </summary>

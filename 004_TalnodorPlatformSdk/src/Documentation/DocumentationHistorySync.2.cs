@@ -208,12 +208,28 @@ public sealed partial class DocumentationHistorySyncWorker : IAsyncDisposable
         {
             // The first cycle runs at once; later ones follow every 60 seconds on the injected
             // clock.
-            await SynchronizeAsync(lifetime.Token).ConfigureAwait(false);
+            await RunCycleAsync().ConfigureAwait(false);
             using var timer = new PeriodicTimer(TimeSpan.FromSeconds(60), clock);
             while (await timer.WaitForNextTickAsync(lifetime.Token).ConfigureAwait(false))
-                await SynchronizeAsync(lifetime.Token).ConfigureAwait(false);
+                await RunCycleAsync().ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (lifetime.IsCancellationRequested)
+        {
+        }
+    }
+
+    // A failed scheduled cycle is already recorded in health; the schedule carries on.
+    private async Task RunCycleAsync()
+    {
+        try
+        {
+            await SynchronizeAsync(lifetime.Token).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) when (lifetime.IsCancellationRequested)
+        {
+            throw;
+        }
+        catch (Exception failure) when (failure is not OutOfMemoryException)
         {
         }
     }

@@ -143,7 +143,8 @@ public sealed class PossessionService
 
         // Half a lease is the renewal point — short enough that releasing the
         // keys hands control back within a second, long enough to cost nothing.
-        if (tick + _leaseTicks / 2 >= _leaseExpiresAtTick)
+        // Only a held direction is renewed; a released steer (0, 0) lets the lease lapse.
+        if ((_destX != 0f || _destZ != 0f) && tick + _leaseTicks / 2 >= _leaseExpiresAtTick)
         {
             Issue(tick);
         }

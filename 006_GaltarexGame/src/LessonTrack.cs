@@ -67,7 +67,7 @@ public sealed class LessonTrack
         Current = !_moved ? LessonStep.Move
             : !_attacked ? LessonStep.Attack
             : !_cast ? LessonStep.Skill
-            : seconds - _bossSince >= BossSeconds ? null
+            : _bossSeen && seconds - _bossSince >= BossSeconds ? null
             : LessonStep.Boss;
     }
 }

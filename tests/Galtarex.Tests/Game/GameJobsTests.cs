@@ -218,6 +218,20 @@ public sealed class GameJobsTests
     }
 
     [Fact]
+    public void The_masters_lesson_waits_for_the_boss_after_move_attack_and_cast()
+    {
+        var lesson = new Client.LessonTrack();
+        lesson.Observe(0f, 0f, false, false, false, 1f);
+        lesson.Observe(3f, 0f, false, false, false, 2f);
+        lesson.Observe(3f, 0f, true, false, false, 3f);
+        lesson.Observe(3f, 0f, false, true, false, 4f);
+        Assert.Equal(Client.LessonStep.Boss, lesson.Current);
+        lesson.Observe(3f, 0f, false, false, true, 5f);
+        lesson.Observe(3f, 0f, false, false, true, 5f + Client.LessonTrack.BossSeconds);
+        Assert.Null(lesson.Current);
+    }
+
+    [Fact]
     public void Learn_opens_the_guided_run_from_the_home_screen()
     {
         Client.MatchDirector? guided = null;

@@ -117,6 +117,7 @@ public static class Loc
 
     public static void SetLanguage(string? tag)
     {
+        EnsureInitialized();
         lock (Sync)
         {
             SelectedTag = GameLanguages.Normalize(tag);

@@ -145,7 +145,7 @@ public sealed class MasterInput : GameObject
         // Announcements and page-change outcomes own the seat. No command may mutate a world that
         // has already finished or stop semantics while the learner is still reading them.
         if (_legend is not { IsOpen: true } &&
-            _view is not MatchDirector { Practice.Frozen: true } &&
+            _view is MatchDirector { Practice.Frozen: true } &&
             !PracticeControlsReleased())
         {
             CancelPaletteDrag();

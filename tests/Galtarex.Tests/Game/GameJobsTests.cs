@@ -142,6 +142,8 @@ public sealed class GameJobsTests
         Client.MatchDirector? match = null;
         int step = 0, wait = 0, finishedAt = 0, budgetBefore = 0, trapsBefore = 0;
         bool spawned = false, trapped = false, possessed = false;
+        int heldFrom = 0, possessedId = 0;
+        float startX = 0f, walked = 0f;
         string? refusal = null;
         (string Title, string? Banner)? countdown = null;
         Func<(float X, float Z)?>? aim = null;
@@ -197,6 +199,19 @@ public sealed class GameJobsTests
                     aim = () => director.Snapshot?.Agents.FirstOrDefault(a => a.EntityId == mine && a.IsAlive) is { EntityId: > 0 } unit
                         ? (unit.X, unit.Z) : null;
                     break;
+                case 3: // D held walks the possessed unit east.
+                    possessedId = director.PossessedEntityId;
+                    if (snapshot.Agents.FirstOrDefault(a => a.EntityId == possessedId && a.IsAlive) is not { EntityId: > 0 } body) return;
+                    (startX, heldFrom) = (body.X, director.CurrentTick);
+                    GameClient.Key('d', true);
+                    step++;
+                    return;
+                case 4:
+                    if (director.CurrentTick < heldFrom + 75) return;
+                    GameClient.Key('d', false);
+                    walked = snapshot.Agents.FirstOrDefault(a => a.EntityId == possessedId).X - startX;
+                    step++;
+                    return;
                 default:
                     return;
             }
@@ -210,6 +225,7 @@ public sealed class GameJobsTests
         Assert.True(spawned, "the click did not spawn");
         Assert.True(trapped, "the click did not set a trap");
         Assert.True(possessed, "the click did not possess: " + refusal);
+        Assert.True(walked > 1f, $"the possessed unit walked {walked} m while D was held");
         Assert.True(match.IsFinished, "the match did not reach its result");
         Assert.NotEqual(MatchOutcome.InProgress, match.Outcome);
         Assert.NotNull(match.Result);

@@ -133,7 +133,7 @@ public sealed class TrapLayer : GameObject
         || !_artCatalog.TryTrap(kind, out var part))
       return;
     // Never under 18 px across, and 10% wider than the ring.
-    var diameter = MathF.Max(18f, WorldView.ToPixels(radiusMetres) * 1.1f);
+    var diameter = MathF.Max(18f, WorldView.ToPixels(radiusMetres) * 2f * 1.1f);
     var center = WorldView.ToScreen(worldX, worldZ);
     // One sprite is shared by every trap and the ghost, so every property is set again on each
     // call.

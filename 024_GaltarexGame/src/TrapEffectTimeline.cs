@@ -172,7 +172,7 @@ public sealed class TrapLayer : GameObject
         }
         // At least 18 pixels wide so small traps stay visible; otherwise 1.1 times the ring
         // diameter.
-        float diameter = MathF.Max(18f, WorldView.ToPixels(radiusMetres) * 1.1f);
+        float diameter = MathF.Max(18f, WorldView.ToPixels(radiusMetres) * 2f * 1.1f);
         Vector2f screen = WorldView.ToScreen(worldX, worldZ);
         _trapSprite.TextureRect = part.Source;
         _trapSprite.Origin = new Vector2f(part.Width * 0.5f, part.Height * 0.5f);

@@ -382,11 +382,14 @@ public sealed class BotPilotBrain
         // also weighs what is right next to it: a ranged pilot backs off from both, a melee
         // one goes in, whichever of them is the real threat.
         float nearestThreat = distance;
+        float threatX = offsetX, threatZ = offsetZ;
         // With one enemy the target is the nearest, so its distance is reused.
         if (view.Enemies.Count > 1)
         {
             var closest = Nearest(view.Enemies, view.Self.X, view.Self.Z);
             nearestThreat = MathF.Sqrt(DistanceSq(view.Self, closest));
+            threatX = closest.X - view.Self.X;
+            threatZ = closest.Z - view.Self.Z;
         }
 
         float moveX = 0f, moveZ = 0f;
@@ -397,7 +400,7 @@ public sealed class BotPilotBrain
         {
             // Too close for a bow and staff: not a rout back to the rally point, but a step
             // away while the cast goes off.
-            (moveX, moveZ) = DeflectOffWalls(view, Normalize(-offsetX, -offsetZ));
+            (moveX, moveZ) = DeflectOffWalls(view, Normalize(-threatX, -threatZ));
             strafing = true;
         }
         else if (distance > desired)

@@ -369,10 +369,14 @@ public sealed class BotPilotBrain
         // rather than from the picked target.
         var preferredRange = occluded ? 1.5f : _kit.PreferredRangeMeters;
         var acquireDistance = directDistance;
+        var awayX = toTargetX;
+        var awayZ = toTargetZ;
         if (view.Enemies.Count > 1)
         {
             var nearestBody = Nearest(view.Enemies, view.Self.X, view.Self.Z);
             acquireDistance = MathF.Sqrt(DistanceSq(view.Self, nearestBody));
+            awayX = nearestBody.X - view.Self.X;
+            awayZ = nearestBody.Z - view.Self.Z;
         }
 
         var moveX = 0f;
@@ -383,8 +387,8 @@ public sealed class BotPilotBrain
         // range, the pilot retreats once any body is nearer than 4.8 m.
         if (!_kit.IsMelee && acquireDistance < preferredRange * 0.6f)
         {
-            // A ranged pilot with a body too close backs away from its target.
-            (moveX, moveZ) = DeflectOffWalls(view, Normalize(-toTargetX, -toTargetZ));
+            // A ranged pilot with a body too close backs away from the nearest body.
+            (moveX, moveZ) = DeflectOffWalls(view, Normalize(-awayX, -awayZ));
             backingOff = true;
         }
         else if (directDistance > preferredRange)

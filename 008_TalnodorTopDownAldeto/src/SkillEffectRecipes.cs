@@ -178,7 +178,8 @@ public static class SkillEffectRecipes
 
         //  Only the families that reach ahead key on range.
         var wantsRange = cast.Family is SkillVisualFamily.Projectile
-            or SkillVisualFamily.Cone or SkillVisualFamily.Cleave or SkillVisualFamily.Blink;
+            or SkillVisualFamily.Cone or SkillVisualFamily.Cleave or SkillVisualFamily.Blink
+            or SkillVisualFamily.Beam or SkillVisualFamily.ArcBeam;
         // Range is zeroed for the non-reaching families so it cannot split their cache entries.
         // NaN or infinity counts as 0, and the result is held to 0–64 m in half-metre steps.
         float range = wantsRange ? MathF.Round(Math.Clamp(Finite(cast.RangeMetres, 0f), 0f, 64f) * 2f) / 2f : 0f;

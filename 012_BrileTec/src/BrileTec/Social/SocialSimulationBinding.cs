@@ -61,7 +61,10 @@ public sealed class SocialSimulationBinding : IDisposable
                 // Dead or unspawned agents are skipped and never marked as seen, so a known agent
                 // that dies or despawns is closed by RemoveUnseen rather than here.
                 ReconcileAgent(tick, agent.EntityId, agent.ArenaIndex, agent.TeamId, agent.IsAlive && agent.IsSpawned, agent.Courage);
-                ObserveBraveMusters(tick, agent);
+                if (agent.IsAlive && agent.IsSpawned)
+                {
+                    ObserveBraveMusters(tick, agent);
+                }
             }
 
             // This must follow the whole agent pass; run earlier, it would close agents that are
@@ -285,6 +288,7 @@ public sealed class SocialSimulationBinding : IDisposable
             // Removing the agent here keeps RemoveUnseen from sending a second despawn for it on
             // the next tick.
             _knownAgents.Remove(deadEntityId);
+            _braveCyclesSeen.Remove(deadEntityId);
         }
         catch (Exception exception)
         {

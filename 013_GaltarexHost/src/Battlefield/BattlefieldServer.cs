@@ -95,6 +95,8 @@ public sealed partial class BattlefieldServer : IDisposable
             ? IPAddress.Loopback
             : IPAddress.Parse(_options.BindAddress);
         _listener = new TcpListener(bindAddress, _options.Port);
+        // The IPv6 wildcard also accepts IPv4, so a child's loopback announce can reach it.
+        if (bindAddress.Equals(IPAddress.IPv6Any)) _listener.Server.DualMode = true;
         _listener.Start();
         // Read after Start, so asking for port 0 yields the real port.
         BoundPort = ((IPEndPoint)_listener.LocalEndpoint).Port;

@@ -178,4 +178,17 @@ public sealed class BattlefieldRoomTests
 
         static void Tap(uint key) { GameClient.Key(key, true); GameClient.Key(key, false); }
     }
+
+    [Fact]
+    public void A_battlefield_bound_to_the_IPv6_wildcard_also_takes_an_IPv4_loopback_connection()
+    {
+        // A room child announces back to 127.0.0.1 when the battlefield binds "::".
+        var options = BattlefieldOptions.Parse(["--bind", "::", "--port", "0"], 0, new GaltarexConfig());
+        using var battlefield = new BattlefieldServer(options,
+            new RoomProcessGateway(Path.Combine(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "Galtarex.Host.exe" : "Galtarex.Host")));
+        battlefield.Start();
+        using var tcp = new System.Net.Sockets.TcpClient();
+        tcp.Connect(System.Net.IPAddress.Loopback, battlefield.BoundPort);
+        Assert.True(tcp.Connected);
+    }
 }

@@ -11,7 +11,7 @@ public sealed record PublicRoomBootstrap(string Environment, Guid RoomId, string
     GaltarexReleaseIdentity Release, string ScenarioHash)
 {
     public string? EvidenceDirectory { get; init; }
-    [JsonIgnore] public GaltarexLoadoutPolicyBinding? LoadoutPolicy { get; init; }
+    public GaltarexLoadoutPolicyBinding? LoadoutPolicy { get; init; }
     public Guid ChildExecutionId { get; init; }
     /// <summary>
     /// Replaces the generated record ToString, which would print every property including

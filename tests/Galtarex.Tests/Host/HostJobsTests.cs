@@ -148,4 +148,17 @@ public class HostJobsTests
             File.Delete(Path.Combine(ScenarioDirectory, broken + ".json"));
         }
     }
+
+    [Fact]
+    public void A_public_room_bootstrap_carries_its_loadout_policy_through_the_parent_pipe()
+    {
+        var policy = new Talnodor.Platform.Sdk.Galtarex.GaltarexLoadoutPolicyBinding(1, "standard-kit", "kit-1", 1,
+            new string('a', 64), "eligible-1", new string('b', 64), "normal-1", new string('c', 64));
+        var sent = new Galtarex.Host.Serve.PublicRoomBootstrap("dev", Guid.NewGuid(), new string('0', 64), null!, new string('d', 64))
+        { LoadoutPolicy = policy, ChildExecutionId = Guid.NewGuid() };
+        // The parent writes the line with PublicRoomControl.Json and the child reads it back with the same options.
+        var line = JsonSerializer.Serialize(sent, Galtarex.Host.Serve.PublicRoomControl.Json);
+        var read = JsonSerializer.Deserialize<Galtarex.Host.Serve.PublicRoomBootstrap>(line, Galtarex.Host.Serve.PublicRoomControl.Json)!;
+        Assert.Equal(policy, read.LoadoutPolicy);
+    }
 }

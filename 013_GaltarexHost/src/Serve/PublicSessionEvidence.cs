@@ -159,6 +159,7 @@ public sealed partial class PublicSeatPlanEvidence
         if (!PublicCommandEvidenceProjection.Properties(
                 payload,
                 ["schemaVersion", "entries"]) ||
+            payload.GetProperty("schemaVersion").ValueKind != JsonValueKind.Number ||
             !payload.GetProperty("schemaVersion").TryGetInt32(out int schemaVersion) ||
             schemaVersion != 1 ||
             payload.GetProperty("entries").ValueKind != JsonValueKind.Array) return false;

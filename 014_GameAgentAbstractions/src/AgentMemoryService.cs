@@ -37,7 +37,7 @@ public static class AgentMemoryOperations
         if (request.ExpectedRevision != current.Revision || request.ExpectedGeneration != current.Generation) return Failure("stale_revision");
         // Expired entries are dropped from every successful result.
         var retained = current.Entries.Where(e => e.ExpiresUtc is null || e.ExpiresUtc > now).ToArray();
-        if (request.Operation == AgentMemoryOperation.Replace && retained.Any(e => e.Id == request.Id && e.Protected)) return Failure("protected_entry");
+        if (request.Operation is AgentMemoryOperation.Replace or AgentMemoryOperation.Forget && retained.Any(e => e.Id == request.Id && e.Protected)) return Failure("protected_entry");
         // Save removes nothing, Replace and Forget remove only the given id, and Clear removes the
         // category except protected entries and ids starting with "@native:".
         var removed = request.Operation == AgentMemoryOperation.Save ? new HashSet<string>(StringComparer.Ordinal) :

@@ -170,7 +170,8 @@ public static class ArmPoseIk
             return frame;
 
         if (!TrySolve(P(support.Shoulder), P(support.Elbow), P(support.Wrist), oldSupport, target,
-            1, wristLimit, out var elbow, out var wrist))
+            Pole(P(support.Shoulder), P(support.Elbow), P(support.Wrist), support == ArmBoneBinding.Left ? 1 : -1),
+            wristLimit, out var elbow, out var wrist))
             return frame;
 
         var bones = frame.Bones.ToArray();
@@ -388,7 +389,8 @@ public static class ArmPoseIk
                 // Assigning side here fixes it for every later candidate in this call, since side
                 // is a captured local.
                 if (!float.IsFinite(side) && continuation is not null && float.IsFinite(continuation.ReliableSide))
-                    side = continuation.ReliableSide;
+                    side = continuation.ReliableSide *
+                        (global::ElvoLin.Core.Math.Vec3.Dot(continuation.PlaneNormal, global::ElvoLin.Core.Math.Vec3.UnitZ) < 0 ? -1 : 1);
                 if (!float.IsFinite(side))
                     side = PivotRelationSignal.SignedSideOfAxis(new(shoulder.X, shoulder.Y, 0), new(previousElbow.X, previousElbow.Y, 0), new(end.X, end.Y, 0),
                         global::ElvoLin.Core.Math.Vec3.UnitZ);

@@ -155,9 +155,9 @@ public sealed class GripTally
                     pair.Key.Family,
                     pair.Key.Clip,
                     pair.Value[(int)GripOutcome.Held],
+                    pair.Value[(int)GripOutcome.Refused],
                     pair.Value[(int)GripOutcome.OffSettled],
-                    pair.Value[(int)GripOutcome.OffBlending],
-                    pair.Value[(int)GripOutcome.Refused]))];
+                    pair.Value[(int)GripOutcome.OffBlending]))];
         }
     }
 

@@ -628,7 +628,7 @@ public sealed class SnapshotActorLayer : IClientLayer, IDisposable
     }
 
     private static float Recoil(in ActorRenderState state, float now)
-        => 7f * CharacterMotion.Reaction(ref state.DamageReaction, now);
+        => 7f * CharacterMotion.Reaction(in state.DamageReaction, now);
 
     private static float Breath(int actorId, float now)
         => CharacterMotion.Breath(actorId, now, 0f);

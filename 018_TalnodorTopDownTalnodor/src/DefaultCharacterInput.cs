@@ -15,7 +15,7 @@ public sealed class DefaultCharacterInput(InputBindings? bindings = null) : ICha
         // The cursor is converted to world space first, so aim is measured in the same space as
         // actorWorld.
         var mouse = projection.ToWorld(game.MouseWorldPosition);
-        var aim = CharacterMotion.Aim(new Vector2(actorWorld.X, actorWorld.Y), new Vector2(mouse.X, mouse.Y));
+        var aim = CharacterMotion.Aim(new Vector2(actorWorld.X, actorWorld.Y), new Vector2(mouse.X, mouse.Z));
         // Opposite keys cancel to 0; each axis stays in -1..1 and diagonals are not normalised
         // here, so W+D gives (1, -1).
         var moveX = (game.IsKeyDown(_bindings.Right) ? 1f : 0f) - (game.IsKeyDown(_bindings.Left) ? 1f : 0f);

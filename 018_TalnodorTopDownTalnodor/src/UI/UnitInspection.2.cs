@@ -214,11 +214,11 @@ public sealed class UnitInspection
             var desired = new System.Numerics.Vector2(width2, State.Selected is not null ? 124f : 76f);
             UiRect placed;
             // A selected card is pinned top-right; a hover card follows the unit and is skipped
-            // when it doesn't fit, which also skips the help widget this frame.
+            // when it doesn't fit.
             if (State.Selected is not null)
                 placed = new UiRect(area.X + area.Width - desired.X - 8f, area.Y + 8f, desired.X, desired.Y);
             else if (!UiLayout.TryPlace(new System.Numerics.Vector2(body.Center.X, body.Y),
-                desired, area, Array.Empty<UiRect>(), out placed)) return;
+                desired, area, Array.Empty<UiRect>(), out placed)) goto help;
             _card = new FloatRect(placed.X, placed.Y, placed.Width, placed.Height);
             _widgets.Surface(_card, true);
             _widgets.Caption(placed.X + 14f, placed.Y + 10f, target.Name, _theme.Text);
@@ -234,6 +234,7 @@ public sealed class UnitInspection
                 }, placed.X + 10f, placed.Y + 70f, placed.Width - 20f);
         }
 
+        help:
         var help = Game.Camera.Viewport;
         _widgets.Help("inspection", help.Left * Game.UiSize.X + 10f, help.Top * Game.UiSize.Y + 8f,
             "Hover a unit for health. Alt + left click selects without attacking or using a tool. Select again to clear. Follow is available to the Master and to fallen challengers watching a teammate. Home restores your camera. Wheel zooms only over the arena.");

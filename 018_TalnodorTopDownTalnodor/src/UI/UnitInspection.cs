@@ -133,11 +133,11 @@ public sealed class UnitInspection(
         // narrows the view, keeping aspect: 38 m · 32 = 1216 px.
         if (master() && _appliedTarget != unit.Key)
         {
-            var zoom = Math.Min(Game.Camera.Size.X, FollowWidthMetres * 32);
+            var zoom = Math.Min(Game.Camera.Size.X, FollowWidthMetres * PixelsPerMetre);
             Game.Camera.Size = new(zoom, zoom * Game.Camera.Size.Y / Math.Max(1, Game.Camera.Size.X));
         }
         _appliedTarget = unit.Key;
-        Game.Camera.Position = new(unit.Position.X * 32, unit.Position.Y * 32);
+        Game.Camera.Position = new(unit.Position.X * PixelsPerMetre, unit.Position.Y * PixelsPerMetre);
         return true;
     }
 
@@ -177,7 +177,7 @@ public sealed class UnitInspection(
             // when it cannot fit.
             if (State.Selected is not null) card = new(area.X + area.Width - size.X - 8, area.Y + 8, size.X, size.Y);
             else if (!UiLayout.TryPlace(new(selected.Body.Center.X, selected.Body.Y), size, area, []
-                , out card)) return;
+                , out card)) goto help;
             _card = new(card.X, card.Y, card.Width, card.Height);
             _widgets.Surface(_card, true);
             _widgets.Caption(card.X + 14, card.Y + 10, selected.Name, theme.Text);
@@ -189,6 +189,7 @@ public sealed class UnitInspection(
                 DisabledReason = CameraFollowState.CanFollow(selected, master(), localAlive()) ? null : strings.FollowBlocked,
             }, card.X + 10, card.Y + 70, card.Width - 20);
         }
+        help:
         if (ShowHelp)
         {
             var help = HelpBounds; _widgets.Help("inspection", help.Left, help.Top, UiStrings.Current.InspectionHelp);

@@ -167,7 +167,7 @@ public sealed class AldetoPeerConnection : IAldetoBridgeClient, IAsyncDisposable
         // The TCS must exist before the receive loop starts, or an early ack could arrive with
         // nothing to complete.
         _handshakeAckTcs = new TaskCompletionSource<PeerHandshakeAck>(TaskCreationOptions.RunContinuationsAsynchronously);
-        _receiveCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        _receiveCts = new CancellationTokenSource();
         // The loop starts before the handshake is sent so the ack cannot be missed.
         _receiveTask = Task.Run(() => ReceiveLoopAsync(_receiveCts.Token), CancellationToken.None);
 

@@ -93,6 +93,28 @@ public sealed class AldetoHandshakeTests : IAsyncDisposable
     }
 
     [Fact]
+    public async Task ConnectAsync_KeepsTheConnectionWhenTheConnectTokenFiresAfterAdmission()
+    {
+        await using var peer = new AldetoPeerConnection(Options());
+        var snapshot = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
+        peer.SnapshotReceived += (_, args) => snapshot.TrySetResult(args.Tick);
+        using var connectTimeout = new CancellationTokenSource();
+
+        var connecting = peer.ConnectAsync(connectTimeout.Token);
+        using var server = await _relay.AcceptTcpClientAsync();
+        var stream = server.GetStream();
+        await ReceiveHandshakeAsync(stream);
+        await SendAsync(stream, LockstepMessageType.HandshakeV2, Encoding.UTF8.GetBytes("""{"accepted":true}"""));
+        await connecting;
+        // The connect timeout only bounds the connect; firing later must not end the admitted connection.
+        connectTimeout.Cancel();
+
+        Assert.True(peer.IsConnected);
+        await SendAsync(stream, LockstepMessageType.Snapshot, [1, 2, 3]);
+        Assert.Equal(0, await snapshot.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    [Fact]
     public async Task ConnectAsync_ThrowsTheServersRejectReason()
     {
         await using var peer = new AldetoPeerConnection(Options());

@@ -114,7 +114,7 @@ public static class ClientSettingsStore
           movementKeys = KeyboardLayout.Normalize(keys);
       }
     }
-    catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException) { }
+    catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException or InvalidOperationException) { }
     // Window size and fullscreen always come from config, never from the client section read here.
     return new ClientSettings(
       config.WindowWidth,
@@ -135,7 +135,7 @@ public static class ClientSettingsStore
           && root["client"]?["language"] is JsonValue l && l.TryGetValue<string>(out var language))
         return GameLanguages.Normalize(language);
     }
-    catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException) { }
+    catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException or InvalidOperationException) { }
     return null;
   }
 
@@ -150,7 +150,7 @@ public static class ClientSettingsStore
           && root["client"]?["movementKeys"] is JsonValue k && k.TryGetValue<string>(out var keys))
         return KeyboardLayout.Normalize(keys);
     }
-    catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException) { }
+    catch (Exception e) when (e is IOException or JsonException or UnauthorizedAccessException or InvalidOperationException) { }
     return null;
   }
 

@@ -18,7 +18,7 @@ public static class ClientSettingsStore{
                 var saved=root["client"]?["directory"]?.GetValue<string>();
                 if(!string.IsNullOrWhiteSpace(saved))directory=saved.Trim();
             }
-        }catch(Exception exception) when(exception is IOException or JsonException or UnauthorizedAccessException){}
+        }catch(Exception exception) when(exception is IOException or JsonException or UnauthorizedAccessException or InvalidOperationException){}
         // Window size and fullscreen always come from the config, never from the saved file.
         return new ClientSettings(config.WindowWidth,config.WindowHeight,config.Fullscreen,directory);
     }

@@ -316,6 +316,17 @@ public sealed class GameJobsTests
         File.Delete(shot);
     }
 
+    [Fact]
+    public void Saved_settings_with_a_non_string_directory_or_a_non_object_client_keep_the_defaults()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("galtarex-settings-").FullName, "galtarex.config.json");
+        File.WriteAllText(path, """{"client":{"directory":5}}""");
+        Assert.Equal("boot:7000", Client.ClientSettingsStore.Load(path, new GaltarexClientConfig(), "boot:7000").Directory);
+        File.WriteAllText(path, """{"client":"lobby"}""");
+        Assert.Null(Client.ClientSettingsStore.LoadLanguage(path));
+        Assert.Equal("boot:7000", Client.ClientSettingsStore.Load(path, new GaltarexClientConfig(), "boot:7000").Directory);
+    }
+
     private static (int Exit, string Out, string Err) Console(string[] args)
     {
         var (output, error) = (new StringWriter(), new StringWriter());

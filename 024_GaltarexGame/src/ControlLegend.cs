@@ -31,7 +31,7 @@ public static class ControlLegend
             "Hold melee", "Space", "Hold for a stronger release. Keep holding to swing repeatedly."),
         new("challenger-primary", Everywhere, new[] { Keyboard.Key.Z },
             "Primary", "Z", "Hold for a stronger release. Keep holding to fire or thrust repeatedly."),
-        new("release", Everywhere, new[] { Keyboard.Key.Z },
+        new("release", Everywhere, new[] { Keyboard.Key.Up },
             "Release", "Up", "Jump to release phage · while possessed to escape."),
         new("triggers", Everywhere, new[] { Keyboard.Key.C, Keyboard.Key.V, Keyboard.Key.X },
             "Use three", "C/V/X", "Use the three slots listed on each action."),

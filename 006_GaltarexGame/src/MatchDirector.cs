@@ -90,6 +90,10 @@ public sealed class MatchDirector : GameObject, IMatchView, IMasterVerbs, IChall
             // the mode.
             _failure = Loc.T("error.match.start");
             Log.Error($"Match failed to start: {ex.GetType().Name}: {ex.Message}");
+            _monitor?.Dispose();
+            _monitor = null;
+            _session?.Dispose();
+            _session = null!;
         }
     }
 

@@ -86,6 +86,10 @@ public sealed class MatchDirector : GameObject, IMatchView, IMasterVerbs, IChall
             // falls back to its default when the session is null.
             _failure = error.Message;
             Log.Error($"Match failed to start: {error.Message}");
+            _monitor?.Dispose();
+            _monitor = null;
+            _session?.Dispose();
+            _session = null;
         }
     }
 

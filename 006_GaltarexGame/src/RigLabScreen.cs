@@ -380,7 +380,7 @@ namespace Galtarex.Game
             var watch = Stopwatch.GetTimestamp();
             int drawn = 0;
             _painter.BeginFrame(Engine.Target, new(0, 0, size.X, size.Y));
-            for (int index = 0; index < 200; index++)
+            for (int index = 0; index < 200 && _benchmarkRows.Length > 0; index++)
             {
                 var row = _benchmarkRows[index % _benchmarkRows.Length];
                 if (row.Selection.Rig is { } rig)

@@ -330,7 +330,7 @@ public sealed class RigLabScreen : GameObject
         long start = Stopwatch.GetTimestamp();
         int rigs = 0;
         _painter.BeginFrame(Engine.Target, new FloatRect(0, 0, size.X, size.Y));
-        for (int index = 0; index < 200; index++)
+        for (int index = 0; index < 200 && _benchmarkRows.Length > 0; index++)
         {
             var row = _benchmarkRows[index % _benchmarkRows.Length];
             var rig = row.Selection.Rig;

@@ -124,6 +124,7 @@ public sealed class PublicMatchEvidence : IDisposable
             throw new IOException("Public match evidence exceeded its storage bound.");
         stream.Write(line);
         stream.WriteByte((byte)'\n');
+        stream.Flush(flushToDisk: true);
     }
     /// <summary>Seals the journal and atomically publishes its authoritative outcome.</summary>
     public PublicMatchResult Complete(PublicMatchResult result)

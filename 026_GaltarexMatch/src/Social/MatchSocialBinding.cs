@@ -68,7 +68,7 @@ public sealed class MatchSocialBinding : IDisposable
             _seenScratch.Add(player.PlayerId);
             _maxHealth[player.PlayerId] = player.MaxHealth;
             if (_known.Add(player.PlayerId))
-                _worker.ObserveSpawn(player.PlayerId, teamId: 0, isChallenger: true);
+                _worker.ObserveSpawn(player.PlayerId, 0, true);
         }
 
         foreach (BrileTec.Simulation.AI.AIAgentSnapshot agent in snapshot.Agents)
@@ -80,7 +80,7 @@ public sealed class MatchSocialBinding : IDisposable
             _seenScratch.Add(agent.EntityId);
             _maxHealth[agent.EntityId] = agent.MaxHealth;
             if (_known.Add(agent.EntityId))
-                _worker.ObserveSpawn(agent.EntityId, agent.TeamId, isChallenger: false);
+                _worker.ObserveSpawn(agent.EntityId, agent.TeamId, false);
         }
 
         // Departure is absence from the snapshot, not a death. The departed

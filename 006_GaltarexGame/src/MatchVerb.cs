@@ -1,7 +1,7 @@
 namespace Galtarex.Game;
 
 /// <summary>
-/// One menu verb offered in the match client's bottom bar (issue #194). It couples a
+/// One menu verb offered in the match client's bottom bar. It couples a
 /// key hint — a keycap label plus the chord it stands for, as <see cref="ControlLegend"/>
 /// spells it — with the goal it achieves.
 /// </summary>
@@ -12,7 +12,7 @@ public sealed record MatchVerb(string Id, string KeyCap, string Label, bool Clic
 
 /// <summary>
 /// The bottom-bar policy: which labelled verbs a client holds, per seat and per active
-/// master tool, in a stable, readable order (issue #194). It does not know about drawing,
+/// master tool, in a stable, readable order. It does not know about drawing,
 /// so the rule stays testable while the layouts move.
 /// </summary>
 public static class MatchVerbBar
@@ -34,19 +34,19 @@ public static class MatchVerbBar
         if (!isMaster)
         {
             // A challenger presses keys — the legend's row, in its order: move, run,
-            // jump, the challenger's primary (the sword swing, issue #255) and cast.
+            // jump, the challenger's primary (the sword swing) and cast.
             // None of these is a clickable verb.
             verbs.Add(new MatchVerb("move", ControlLegend.Move.Chord, Loc.T("verb.move"), false));
             verbs.Add(new MatchVerb("run", ControlLegend.Run.Chord, Loc.T("verb.run"), false));
             verbs.Add(new MatchVerb("jump", ControlLegend.Jump.Chord, Loc.T("verb.jump"), false));
             verbs.Add(new MatchVerb("swing", ControlLegend.ChallengerPrimary.Chord, Loc.T("verb.swing"), false));
             verbs.Add(new MatchVerb("cast", ControlLegend.Cast.Chord, Loc.T("verb.cast"), false));
-            // The camera belongs to seeing, so both seats carry the same keys (issue #218).
+            // The camera belongs to seeing, so both seats carry the same keys.
             verbs.Add(new MatchVerb("camera", Loc.T("verb.camera.keys"), Loc.T("verb.camera"), false));
         }
         else
         {
-            // The chosen characters, each addressed by its one-based number (issue #204),
+            // The chosen characters, each addressed by its one-based number,
             // in the campaign section's order.
             int triggers = Math.Min(creatorSlots.Count, ControlLegend.Triggers.Keys.Count);
             // The count is the smaller of slot count and trigger keys, so characters beyond the
@@ -78,7 +78,7 @@ public static class MatchVerbBar
             verbs.Add(new MatchVerb("swing", ControlLegend.MasterAttack.Chord, Loc.T("verb.swing"), false));
             verbs.Add(new MatchVerb("camera", Loc.T("verb.camera.keys"), Loc.T("verb.camera"), false));
             verbs.Add(new MatchVerb("tool", ControlLegend.Tool.Chord, Loc.T("verb.tool"), true));
-            // The campaign picker (issue #217): cycle the campaign charge you will plant.
+            // The campaign picker: cycle the campaign charge you will plant.
             verbs.Add(new MatchVerb("pick-prev", "PgUp", Loc.T("verb.previous"), true));
             verbs.Add(new MatchVerb("pick-next", "PgDn", Loc.T("verb.next"), true));
         }

@@ -6,7 +6,7 @@ using Galtarex.Contracts;
 namespace Galtarex.Game;
 
 /// <summary>
-/// Draws an arena's scenery — the blockers a match declares (issue #219): the
+/// Draws an arena's scenery — the blockers a match declares: the
 /// obstacle props, casting their shadows on the ground. Reads the view's obstacles
 /// and draws at a fixed floor depth.
 /// </summary>
@@ -60,7 +60,7 @@ public sealed class ObstacleLayer : GameObject
             {
                 Box(anchor + new Vector2f(2f, 3f), pixelW, pixelD, Shadow, default, 0f);
                 Box(anchor, pixelW, pixelD, fill, outline, MathF.Min(2f, MathF.Min(pixelW, pixelD) * 0.2f));
-                // The top plane's light edge, then the planks on larger props (issue #240).
+                // The top plane's light edge, then the planks on larger props.
                 float cap = MathF.Min(4f, pixelD * 0.3f);
                 // Shifting up by half the depth less half the cap puts the strip's top flush with
                 // the box's top edge; the cap is at most 4 px or 30% of the depth.
@@ -97,7 +97,7 @@ public sealed class ObstacleLayer : GameObject
     }
 
     /// <summary>
-    /// The props drawn as round (issue #240) — by kind (barrels, pottery, braziers,
+    /// The props drawn as round — by kind (barrels, pottery, braziers,
     /// wells), else by footprint: a small, roughly square block reads as round.
     /// Everything else stays a box.
     /// </summary>
@@ -121,7 +121,7 @@ public sealed class ObstacleLayer : GameObject
         return longer < 0.8f && shorter > longer * 0.7f;
     }
 
-    /// <summary>The top-down material recipe by prop kind (issue #240).</summary>
+    /// <summary>The top-down material recipe by prop kind.</summary>
     private static (Color fill, Color outline) Material(string kind)
     {
         // Checks run in order and the first match wins, so a kind naming both brazier and rubble

@@ -5,7 +5,7 @@ using SFML.System;
 namespace Galtarex.Game;
 
 /// <summary>
-/// Resolves a palette item's icon out of the world-art catalog (issue #227); an item
+/// Resolves a palette item's icon out of the world-art catalog; an item
 /// without art falls back to a labelled monogram. The catalog rides in the build's
 /// data folder; a missing catalog or atlas yields the fallback alone.
 /// </summary>

@@ -1,7 +1,7 @@
 namespace Galtarex.Game;
 
 /// <summary>
-/// A battle-palette press-and-drag gesture (issue #218): a press becomes a drag once
+/// A battle-palette press-and-drag gesture: a press becomes a drag once
 /// the cursor leaves the press of origin, and a drag releasing over the battlefield
 /// names that character and tool for a plant. A press that stays put is a click and
 /// yields no drop.
@@ -85,7 +85,7 @@ public sealed class PaletteDragGesture
 }
 
 /// <summary>
-/// A resolved palette drop (issue #218): the dragged cell's charge index and the master
+/// A resolved palette drop: the dragged cell's charge index and the master
 /// tool it was pressed for.
 /// </summary>
 public readonly record struct PaletteDrop(int Index, MasterTool Tool);

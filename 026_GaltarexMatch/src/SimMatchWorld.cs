@@ -53,7 +53,7 @@ public sealed class SimMatchWorld : IMatchWorld
     private readonly HashSet<int> _botSeatIds = new();
     // Challengers who walked out through the portal.
     private readonly HashSet<int> _departedSeats = new();
-    // Seat id -> tick the matching match-server pilot attached; set through MarkSeatPiloted (#30).
+    // Seat id -> tick the matching match-server pilot attached; set through MarkSeatPiloted.
     private readonly Dictionary<int, int> _pilotedFromTick = new();
 
     /// <summary>
@@ -68,7 +68,7 @@ public sealed class SimMatchWorld : IMatchWorld
     }
 
     /// <summary>
-    /// Seat a connected client as a journey-arena pilot (#18): a player avatar the
+    /// Seat a connected client as a journey-arena pilot: a player avatar the
     /// pilot's commands steer, recorded as a bot seat.
     /// </summary>
     public void SeatPilot(int playerId, string displayName)
@@ -185,7 +185,7 @@ public sealed class SimMatchWorld : IMatchWorld
     public void IssueSelectClass(int seatId, string classId)
     {
         // Blank class ids are dropped before a command id is consumed.
-        if (string.IsNullOrWhiteSpace(classId)) return;   // nothing to change to yet; not an applied command (#31)
+        if (string.IsNullOrWhiteSpace(classId)) return;   // nothing to change to yet; not an applied command
         _simulation.Enqueue(new SelectClassInputCommand(
             NextApplicableTick(_simulation.CurrentTick), seatId, classId, _simulation.NextCommandId()));
     }
@@ -238,7 +238,7 @@ public sealed class SimMatchWorld : IMatchWorld
         // Agents are not listed here, so bot bodies never appear in these ids.
         if (snapshot == null) return ids;
         foreach (var p in snapshot.Players)
-            if (p.IsAlive && !IsAbsent(p.PlayerId) && Arena.Contains(p.X, p.Y)) ids.Add(p.PlayerId);  // challenger-team bodies (#66)
+            if (p.IsAlive && !IsAbsent(p.PlayerId) && Arena.Contains(p.X, p.Y)) ids.Add(p.PlayerId);  // challenger-team bodies
         ids.Sort();                                 // ascending seat id, deterministic without trimming
         return ids;
     }
@@ -357,7 +357,7 @@ public sealed class SimMatchWorld : IMatchWorld
     {
         // Source 0 carries no attribution and is not tallied.
         if (sourceId == 0) return;
-        // Only damage dealt to the master's units counts toward scoring (#46).
+        // Only damage dealt to the master's units counts toward scoring.
         if (!IsMasterUnit(targetId)) return;
         _damageBySource[sourceId] = _damageBySource.GetValueOrDefault(sourceId) + amount;
     }

@@ -23,8 +23,7 @@ public sealed record ProjectRoomControlCenterIdentity
 
 /// <summary>
 /// The trail state a Codex App site decision lands as. <c>applied</c> and
-/// <c>dismissed</c> are terminal; <c>keep-in-inbox</c> re-enters the cycle
-/// (#15 D7).
+/// <c>dismissed</c> are terminal; <c>keep-in-inbox</c> re-enters the cycle.
 /// </summary>
 public static class ProjectRoomRehydrateOutcomes
 {
@@ -41,7 +40,7 @@ public static class ProjectRoomRehydrateOutcomes
 
 /// <summary>
 /// One decided row, enveloped by its site decision. <c>Text</c> is
-/// widened durable evidence (#15 D4) — the applier appends exactly these
+/// widened durable evidence — the applier appends exactly these
 /// bytes, never regenerates them. <c>ProjectSlug</c> is the D3 ingest-time
 /// project signal (the keying site's slug).
 /// </summary>
@@ -63,9 +62,9 @@ public sealed record ProjectRoomRehydrateItem
 
 /// <summary>
 /// The site-mediated rehydrate request Train's
-/// <c>IProjectRoomRehydrateSource</c> ships to the binding (#15 D6). Train
+/// <c>IProjectRoomRehydrateSource</c> ships to the binding. Train
 /// builds it through <c>ProjectRoomRehydrateLink</c>; this is the room-side
-/// upper bound on the composite payload (#11 C6).
+/// upper bound on the composite payload.
 /// </summary>
 public sealed record ProjectRoomRehydrateRequest
 {

@@ -6,8 +6,8 @@ namespace Galtarex.Game;
 public readonly record struct TrapBurst(TrapView Trap, int Tick);
 
 /// <summary>
-/// Tracks snapshot-visible trap removal without creating simulation state. Immediate mine
-/// detonations and lifetime expiry both start one deterministic 18-tick burst.
+/// Tracks snapshot-visible trap removal without creating simulation state. An immediate mine
+/// detonation starts one deterministic 18-tick burst; a trap that lapses at its expiry shows none.
 /// </summary>
 public sealed class TrapEffectTimeline
 {

@@ -553,7 +553,11 @@ public sealed class SimulationContext
         {
             agent.State = AIState.Returning;
             agent.TargetEntityId = 0;
-            MoveAgentToward(agent, steer.DestX, steer.DestZ, 0.3f);
+            // A manual steer holds a direction (zero stands still); a move holds a destination.
+            if (steer.Mode == AgentControlMode.ManualSteer)
+                MoveAgentToward(agent, agent.X + steer.DestX, agent.Z + steer.DestZ, 0f);
+            else
+                MoveAgentToward(agent, steer.DestX, steer.DestZ, 0.3f);
             return;
         }
 

@@ -293,8 +293,8 @@ public sealed class AldetoPeerConnection : IAldetoBridgeClient, IAsyncDisposable
         await _writeLock.WaitAsync(ct).ConfigureAwait(false);
         try
         {
-            // 15 is LockstepEnvelope.HeaderSize; the whole frame is written in a single call.
-            using var ms = new MemoryStream(15 + payload.Length);
+            // The whole frame is written in a single call.
+            using var ms = new MemoryStream(LockstepEnvelope.HeaderSize + payload.Length);
             LockstepEnvelope.Write(ms, type, NextSequence(), tick, payload);
             var frame = ms.ToArray();
             await stream.WriteAsync(frame, ct).ConfigureAwait(false);

@@ -126,7 +126,7 @@ public sealed class GaltarexBridgeDecoder
         message = null;
         if (Failed) return false;
         // Fixed header fields are checked before any scalar is read from the frame.
-        bool bad = frame.Length < 103 || frame.Length > 103 + 16_384 || frame[0] != 1 ||
+        bool bad = frame.Length < GaltarexBridgeProtocol.HeaderBytes || frame.Length > GaltarexBridgeProtocol.HeaderBytes + GaltarexBridgeProtocol.FragmentBytes || frame[0] != 1 ||
             new Guid(frame.Slice(2, 16)) != binding.RoomId || new Guid(frame.Slice(18, 16)) != binding.SeatId ||
             new Guid(frame.Slice(34, 16)) != binding.AdmissionId || !GaltarexBridgeProtocol.Permitted(frame[1], fromMatch, binding.Role) ||
             frame[70] != (binding.Environment == "prod" ? 1 : 2) || !frame.Slice(71, 32).SequenceEqual(releaseHash);
@@ -139,7 +139,7 @@ public sealed class GaltarexBridgeDecoder
         // be full-size except the last. For example, a 20,000-byte body arrives as 16,384 bytes at
         // offset 0, then 3,616 bytes at offset 16,384.
         bad |= sequence != nextSequence || bodyLength < 0 || bodyLength > GaltarexBridgeProtocol.MaximumBodyBytes ||
-            fragmentOffset != offset || count < 0 || count != frame.Length - 103 || count > bodyLength - offset ||
+            fragmentOffset != offset || count < 0 || count != frame.Length - GaltarexBridgeProtocol.HeaderBytes || count > bodyLength - offset ||
             count != Math.Min(GaltarexBridgeProtocol.FragmentBytes, bodyLength - offset);
         // The first fragment fixes the body length and opcode and starts a two-second deadline.
         // Later fragments must match that length and opcode and arrive before the deadline.
@@ -149,7 +149,7 @@ public sealed class GaltarexBridgeDecoder
         }
         else bad |= pending is not null && (bodyLength != pending.Length || pendingOpcode != frame[1] || time.GetUtcNow() >= deadline);
         if (bad) return Refuse();
-        frame.Slice(103).CopyTo(pending.AsSpan(offset)); offset += count;
+        frame.Slice(GaltarexBridgeProtocol.HeaderBytes).CopyTo(pending.AsSpan(offset)); offset += count;
         if (offset == pending.Length)
         {
             message = new GaltarexBridgeMessage(pendingOpcode, pending);

@@ -55,13 +55,13 @@ public static class ControlCenterMobileRoutePolicy
             // the ">= 3" guard above.
             var capabilities = m == "GET" && normalized == "/api/agent-sessions/capabilities";
             var intakeOrList = segments.Length == 3 && segments[2] == "operations" && m is "GET" or "POST";
-            var themeOrRead = segments.Length == 4 && segments[2] == "operations" && m == "GET";
-            var serverPage = segments.Length == 5
+            var operationRead = segments.Length == 4 && segments[2] == "operations" && m == "GET";
+            var operationEventsOrCancel = segments.Length == 5
                 && segments[2] == "operations"
                 && ((segments[4] == "events" && m == "GET") || (segments[4] == "cancel" && m == "POST"));
             // Any other "/api/agent-sessions/..." path returns false here and never falls through
             // to the later route groups.
-            return capabilities || intakeOrList || themeOrRead || serverPage;
+            return capabilities || intakeOrList || operationRead || operationEventsOrCancel;
         }
         if (m == "GET" && normalized is "/health" or "/status" or "/projects") return true;
         if (normalized.StartsWith("/api/input/", StringComparison.Ordinal))

@@ -46,9 +46,9 @@ public sealed class EmpireNameProvider
             return named[Mod(slot, named.Count)];
         }
 
-        if (_pools.Pools.TryGetValue(DefaultPoolKey, out var zone) && zone.Count > 0)
+        if (_pools.Pools.TryGetValue(DefaultPoolKey, out var defaultPool) && defaultPool.Count > 0)
         {
-            return zone[Mod(slot, zone.Count)];
+            return defaultPool[Mod(slot, defaultPool.Count)];
         }
 
         return DefaultColorArmies[Mod(slot, DefaultColorArmies.Count)];

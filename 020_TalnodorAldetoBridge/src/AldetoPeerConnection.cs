@@ -266,8 +266,8 @@ public sealed class AldetoPeerConnection : IAldetoBridgeClient, IAsyncDisposable
         var commandId = Interlocked.Increment(ref _commandId);
         // Commands are stamped with the last tick received from the server, so before any frame
         // arrives they carry tick 0.
-        var v2 = new GameCommandEnvelopeV2(opcode, commandId, _lastTick, bytes);
-        await SendFrameAsync(LockstepMessageType.GameCommandV2, _lastTick, v2.ToBytes(), cancellationToken).ConfigureAwait(false);
+        var envelope = new GameCommandEnvelopeV2(opcode, commandId, _lastTick, bytes);
+        await SendFrameAsync(LockstepMessageType.GameCommandV2, _lastTick, envelope.ToBytes(), cancellationToken).ConfigureAwait(false);
     }
 
     public Task SendGameMessageAsync(string verb, ReadOnlyMemory<byte> data, CancellationToken cancellationToken = default) =>
@@ -280,8 +280,8 @@ public sealed class AldetoPeerConnection : IAldetoBridgeClient, IAsyncDisposable
     public Task SendRtsRawAsync(GameCommandTypeV2 opcode, ReadOnlyMemory<byte> payload, CancellationToken cancellationToken = default)
     {
         var commandId = Interlocked.Increment(ref _commandId);
-        var v2 = new GameCommandEnvelopeV2(opcode, commandId, _lastTick, payload.ToArray());
-        return SendFrameAsync(LockstepMessageType.GameCommandV2, _lastTick, v2.ToBytes(), cancellationToken);
+        var envelope = new GameCommandEnvelopeV2(opcode, commandId, _lastTick, payload.ToArray());
+        return SendFrameAsync(LockstepMessageType.GameCommandV2, _lastTick, envelope.ToBytes(), cancellationToken);
     }
 
     private async Task SendFrameAsync(LockstepMessageType type, int tick, byte[] payload, CancellationToken ct)

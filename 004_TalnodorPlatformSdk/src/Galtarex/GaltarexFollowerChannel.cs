@@ -113,10 +113,9 @@ public sealed class GaltarexFollowerChannel : IDisposable
                 }
             }
 
-            var binding = Binding;
             // Incremented under the writer semaphore; checked makes overflow throw, which closes
             // the channel.
-            var frames = GaltarexBridgeProtocol.Encode(binding, checked(++sequence), opcode, body, false);
+            var frames = GaltarexBridgeProtocol.Encode(Binding, checked(++sequence), opcode, body, false);
             foreach (var frame in frames)
             {
                 await send(frame, deadline.Token).ConfigureAwait(false);

@@ -17,7 +17,7 @@ public sealed record ScenarioCatalogIssue(
         return new ScenarioCatalogIssue(
             string.Empty,
             path,
-            "SCENARIO_CATALOG_UNAVAILABLE",
+            ScenarioLoadErrorCodes.CatalogUnavailable,
             "Build the project so content/scenarios is copied beside the game.",
             $"Scenario directory '{path}' does not exist.");
     }
@@ -32,8 +32,8 @@ public sealed record ScenarioCatalogIssue(
             string.Empty,
             path,
             ex is UnauthorizedAccessException
-                ? "SCENARIO_ACCESS_DENIED"
-                : "SCENARIO_IO_FAILURE",
+                ? ScenarioLoadErrorCodes.AccessDenied
+                : ScenarioLoadErrorCodes.IoFailure,
             "Check that the scenario folder is readable, then retry.",
             ex.Message);
     }

@@ -60,7 +60,7 @@ public sealed class GaltarexBridgeSession : IAsyncDisposable
             await link.ConnectAsync(deadline.Token).ConfigureAwait(false);
             // The capability is matched by exact ordinal case. A server without it ends the
             // session before it becomes active.
-            if (!link.NegotiatedCapabilities.Contains("galtarex.match.v1", StringComparer.Ordinal)) throw new IOException("The Aldeto server does not support this match bridge.");
+            if (!link.NegotiatedCapabilities.Contains(GaltarexBridgeProtocol.Capability, StringComparer.Ordinal)) throw new IOException("The Aldeto server does not support this match bridge.");
             // Taking the lock means Fail cannot cancel between the final checks and activation.
             // The admission is checked again because the connect may have outlasted its validity.
             lock (lifecycle)

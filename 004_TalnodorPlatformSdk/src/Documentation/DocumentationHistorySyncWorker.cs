@@ -198,7 +198,7 @@ public sealed partial class DocumentationHistorySyncWorker : IAsyncDisposable
         catch (Exception failure) when (failure is not OutOfMemoryException)
         {
             lock (stateLock)
-                health = health with { ObservationFailureCode = "history-observation-unavailable" };
+                health = health with { ObservationFailureCode = DocumentationHistoryProducerMonitoring.ObservationUnavailable };
         }
     }
 

@@ -82,7 +82,7 @@ public static class MemorizedStrategyValidator
                     return "strategy_step";
                 }
                 if (capabilities is not null && IsCast(step.Kind)
-                    && !capabilities.Contains("skill.cast_slot"))
+                    && !capabilities.Contains(ActionKind.SkillCastSlot))
                 {
                     return "strategy_skill_unavailable";
                 }

@@ -47,7 +47,7 @@ public sealed class GltfBinaryWriter
         _accessors.Add(new GltfAccessor
         {
             BufferView = view,
-            ComponentType = 5126,
+            ComponentType = GltfComponentType.Float,
             Count = count,
             Type = type,
             Min = min,
@@ -69,7 +69,7 @@ public sealed class GltfBinaryWriter
         _accessors.Add(new GltfAccessor
         {
             BufferView = view,
-            ComponentType = 5123,
+            ComponentType = GltfComponentType.UnsignedShort,
             Count = values.Length / components,
             Type = type
         });
@@ -86,7 +86,7 @@ public sealed class GltfBinaryWriter
         _accessors.Add(new GltfAccessor
         {
             BufferView = view,
-            ComponentType = 5125,
+            ComponentType = GltfComponentType.UnsignedInt,
             Count = values.Length,
             Type = "SCALAR"
         });
@@ -103,7 +103,7 @@ public sealed class GltfBinaryWriter
         _accessors.Add(new GltfAccessor
         {
             BufferView = view,
-            ComponentType = 5126,
+            ComponentType = GltfComponentType.Float,
             Count = values.Length / 16,
             Type = "MAT4"
         });

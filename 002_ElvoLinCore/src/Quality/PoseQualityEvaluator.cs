@@ -508,7 +508,7 @@ public static class PoseQualityEvaluator
     public static void ValidateProfile(PoseQualityProfile p)
     {
         if (!Identifier(p.Id) || p.Family is not ("humanoid" or "quadruped" or "spider" or "custom") || !double.IsFinite(p.MaxSampleGapSeconds) || p.MaxSampleGapSeconds <= 0
-            || p.MaxSweepDepth is < 0 or > 12 || p.MaxSurfaceTests is < 1 or > 200_000_000 || p.Segments is null || p.Collisions is null || p.Bends is null || p.Rotations is null || p.SwingTwists is null || p.Contacts is null || p.Balance is null || p.Segments.Count + p.Collisions.Count + p.Bends.Count + p.Rotations.Count + p.SwingTwists.Count + p.Contacts.Count + p.Balance.Count > 512) throw new ArgumentException("Invalid quality profile or limits.");
+            || p.MaxSweepDepth is < 0 or > 12 || p.MaxSurfaceTests is < 1 or > PoseQualityProfile.SurfaceTestCeiling || p.Segments is null || p.Collisions is null || p.Bends is null || p.Rotations is null || p.SwingTwists is null || p.Contacts is null || p.Balance is null || p.Segments.Count + p.Collisions.Count + p.Bends.Count + p.Rotations.Count + p.SwingTwists.Count + p.Contacts.Count + p.Balance.Count > 512) throw new ArgumentException("Invalid quality profile or limits.");
         // Surface-only rules cannot be exact primitives and need both surface names. Capsule rules
         // need valid capsules.
         if (p.Segments.Any(r => r is null || !Identifier(r.Start) || !Identifier(r.End) || !Positive(r.RestLength) || !Positive(r.Tolerance) || !Phases(r.Stages))

@@ -643,7 +643,7 @@ public static class MotionRequirementEvaluator
             // Requested stages missing from the sequence add no work.
             long stageCount = stages is { Count: > 0 } ? stages.Count(sequence.StageOrder.Contains) : sequence.StageOrder.Count;
             long checkWork = r?.Check?.Kind == "mirror" ? (long)(r.Check.Pairs?.Count ?? 0) * (r.Check.CheckOrientation ? (set.Parents.Count + 1) * 4 : 1) : 1;
-            long evaluatedFrames = (long)checkWork * sequence.Frames.Count;
+            long evaluatedFrames = checkWork * sequence.Frames.Count;
             long observationBudget = evaluatedFrames + (r?.Check?.Kind == "event-order" ? context.Observations?.Count ?? 0 : 0);
             return stageCount * observationBudget;
         }

@@ -45,8 +45,7 @@ public sealed class AnimationRigContract
         // culture and rounding effects, and it also means that 0 and -0 hash differently.
         static void AddFloat(float value, IncrementalHash hash) => Add(BitConverter.SingleToInt32Bits(value).ToString("x8", CultureInfo.InvariantCulture), hash);
         Add(AssetKey, hash); Add(TargetRigId, hash);
-        int contractVersion = ContractVersion;
-        Add(contractVersion.ToString(CultureInfo.InvariantCulture), hash);
+        Add(ContractVersion.ToString(CultureInfo.InvariantCulture), hash);
         foreach (var bone in TargetSkeleton)
         {
             Add(bone.Name, hash);
@@ -58,8 +57,7 @@ public sealed class AnimationRigContract
             foreach (var value in bone.RestRotationDegrees ?? Array.Empty<float>()) AddFloat(value, hash);
             int exactLength = bone.Length is { } lengthValue ? BitConverter.SingleToInt32Bits(lengthValue) : 0;
             Add(bone.Length is null ? null : exactLength.ToString("x8", CultureInfo.InvariantCulture), hash);
-            contractVersion = bone.RenderOrder;
-            Add(contractVersion.ToString(CultureInfo.InvariantCulture), hash);
+            Add(bone.RenderOrder.ToString(CultureInfo.InvariantCulture), hash);
         }
         // Dictionaries and sets are hashed in ordinal key order so insertion order cannot change
         // the fingerprint. Phases, review clips and angles are hashed in list order, so their
@@ -82,8 +80,7 @@ public sealed class AnimationRigContract
         Add(RuntimeLimits.MaxProjectBytes.ToString(CultureInfo.InvariantCulture), hash);
         Add(RuntimeLimits.MaxSourceFileBytes.ToString(CultureInfo.InvariantCulture), hash);
         Add(RuntimeLimits.MaxExtractedArchiveBytes.ToString(CultureInfo.InvariantCulture), hash);
-        contractVersion = RuntimeLimits.MaxArchiveEntries;
-        Add(contractVersion.ToString(CultureInfo.InvariantCulture), hash);
+        Add(RuntimeLimits.MaxArchiveEntries.ToString(CultureInfo.InvariantCulture), hash);
         return Convert.ToHexString(hash.GetHashAndReset()).ToLowerInvariant();
     }
 

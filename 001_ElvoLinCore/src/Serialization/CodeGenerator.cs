@@ -145,14 +145,14 @@ public static class CodeGenerator
 		sb.AppendLine("/* ── Usage Example ──");
 		sb.AppendLine();
 		string? exampleMaskConstant = null;
-		string? domainBakeMaskName = null;
+		string? overlayClipExpression = null;
 		if (boneMasks is not null && boneMasks.Count > 0)
 		{
 			// This repeats the ordering and reservation used for the BoneMaskIds class, so the
 			// example names the same identifier as the first mask constant.
 			var firstMaskEntry = BuildIdentifierEntries(boneMasks.Keys.OrderBy(name => name, StringComparer.Ordinal), "BoneMaskIds").First();
 			exampleMaskConstant = $"BoneMaskIds.{firstMaskEntry.Identifier}";
-			domainBakeMaskName = ToCSharpStringLiteral(clipName);
+			overlayClipExpression = ToCSharpStringLiteral(clipName);
 		}
 
 		foreach (var line in RuntimeIntegrationExampleBuilder.BuildExampleLines(
@@ -160,7 +160,7 @@ public static class CodeGenerator
 			ToCSharpStringLiteral(clipName),
 			$"project.Clips[{ToCSharpStringLiteral(clipName)}]",
 			exampleMaskConstant,
-			domainBakeMaskName))
+			overlayClipExpression))
 		{
 			sb.AppendLine(line);
 		}

@@ -208,8 +208,8 @@ public static class RigImporter
             report.StructuralClassifierUsed = true;
             // These are the target names already resolved by explicit entries. Classifier hits
             // below overwrite a chainTargets entry with the same target name.
-            var stillMissing = chainTargets.Keys.Concat(explicitLegs.Keys).ToList();
-            var classification = StructuralClassifier.Classify(graph, map, stillMissing);
+            var alreadyMapped = chainTargets.Keys.Concat(explicitLegs.Keys).ToList();
+            var classification = StructuralClassifier.Classify(graph, map, alreadyMapped);
             report.ClassifierNotes.AddRange(classification.Notes);
 
             foreach (var (target, jointIndex) in classification.ByTarget)

@@ -106,18 +106,18 @@ public static class LegacyEulerCompat
         float m10 = 2f * (x * y + z * w);
         float m11 = 1f - 2f * (x * x + z * z);
         float m12 = 2f * (y * z - x * w);
-        float m20 = 1f - 2f * (x * x + y * y);
+        float m22 = 1f - 2f * (x * x + y * y);
 
         // The clamp keeps float drift just past ±1 from making Asin return NaN.
-        float ySin = MathF.Asin(Math.Clamp(m02, -1f, 1f));
+        float ry = MathF.Asin(Math.Clamp(m02, -1f, 1f));
         float rx;
         float rz;
         // When cos(ry) <= 0.01 (ry within about 0.57° of ±90°), X and Z turn about the same axis.
         // Rx is then pinned to 0 and all twist goes into rz, so angles read back there can differ
         // from the ones stored.
-        if (MathF.Cos(ySin) > 0.01f)
+        if (MathF.Cos(ry) > 0.01f)
         {
-            rx = MathF.Atan2(-m12, m20);
+            rx = MathF.Atan2(-m12, m22);
             rz = MathF.Atan2(-m01, m00);
         }
         else
@@ -125,7 +125,7 @@ public static class LegacyEulerCompat
             rx = 0f;
             rz = MathF.Atan2(m10, m11);
         }
-        return (rx, ySin, rz);
+        return (rx, ry, rz);
     }
 
     public static (float Rx, float Ry, float Rz) ExtractXyzDegrees(Quaternion q)
@@ -146,16 +146,16 @@ public static class LegacyEulerCompat
         float m02 = 2f * (x * z + y * w);
         float m10 = 2f * (x * y + z * w);
         float m11 = 1f - 2f * (x * x + z * z);
-        float m12 = 2f * (x * z - y * w);
-        float m20 = 1f - 2f * (x * x + y * y);
+        float m20 = 2f * (x * z - y * w);
+        float m22 = 1f - 2f * (x * x + y * y);
         float m21 = 2f * (y * z + x * w);
 
-        float ySin = MathF.Asin(Math.Clamp(-m12, -1f, 1f));
+        float ry = MathF.Asin(Math.Clamp(-m20, -1f, 1f));
         float rx;
         float rz;
-        if (MathF.Cos(ySin) > 0.01f)
+        if (MathF.Cos(ry) > 0.01f)
         {
-            rx = MathF.Atan2(m21, m20);
+            rx = MathF.Atan2(m21, m22);
             rz = MathF.Atan2(m10, m00);
         }
         else
@@ -163,7 +163,7 @@ public static class LegacyEulerCompat
             rx = 0f;
             rz = MathF.Atan2(-m01, m11);
         }
-        return (rx, ySin, rz);
+        return (rx, ry, rz);
     }
 
     public static (float Rx, float Ry, float Rz) LegacyDegreesFromQuaternion(Quaternion q)

@@ -155,13 +155,13 @@ public static class TwoBoneIk
         float root = MathF.Sqrt(discriminant);
         // The lower bound is cut at zero so the grip never crosses to the other side of
         // shaftGripPoint.
-        float maximum = MathF.Max(0f, -along - root);
-        float minimum = MathF.Min(requestedSeparation, -along + root);
+        float lowerBound = MathF.Max(0f, -along - root);
+        float upperBound = MathF.Min(requestedSeparation, -along + root);
         // Fails when every reachable separation is negative or larger than the request.
-        if (minimum < maximum) return false;
+        if (upperBound < lowerBound) return false;
         // Example: a grip 0.5 ahead along a unit shaft, separation 0.3, maxReach 0.6. Then root =
         // 0.6, the interval is [0, 0.1], and the result is 0.1.
-        clampedSeparation = MathF.Min(minimum, requestedSeparation);
+        clampedSeparation = MathF.Min(upperBound, requestedSeparation);
         return true;
     }
 

@@ -173,14 +173,14 @@ internal static class QualityGeometry {
 			Vec3 center = sum * (1f / kept.Count);
 			// The reported point is the kept hit nearest the mean of the kept hits. Only the first
 			// 4096 hits feed the mean, while Crossings and Span use every hit.
-			Vec3 title = kept[0];
+			Vec3 nearest = kept[0];
 			foreach (Vec3 p in kept)
 				if ((p - center).LengthSquared()
-						< (title - center).LengthSquared())
-					title = p;
+						< (nearest - center).LengthSquared())
+					nearest = p;
 			// Used is the work at the first crossing. Measured is false when the extra budget ran
 			// out, so Crossings and Span may cover only part of the contact.
-			return new(true, true, title, firstWork, crossings,
+			return new(true, true, nearest, firstWork, crossings,
 					(high - low).Length(), !Exceeded());
 		}
 		// No crossing was found before the budget ran out, so the result is incomplete.

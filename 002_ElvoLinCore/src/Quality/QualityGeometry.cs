@@ -45,12 +45,12 @@ internal static class QualityGeometry {
 		float sign = b.W < 0 ? -1 : 1;
 		Vec3 axis = new Vec3(
 				b.X, b.Y, b.Z) * sign;
-		float vector = axis.Length();
-		if (vector < 1e-8f)
+		float axisLength = axis.Length();
+		if (axisLength < 1e-8f)
 			return Vec3.Zero;
 		float angle = (float)(2 * Math.Atan2(
-				vector, b.W * sign)
-				* 180 / Math.PI / (dt * vector));
+				axisLength, b.W * sign)
+				* 180 / Math.PI / (dt * axisLength));
 		// The result is in degrees per unit of dt along the axis. For example, 90° about Z over dt
 		// 0.5 gives (0, 0, 180).
 		return axis * angle;
@@ -196,13 +196,13 @@ internal static class QualityGeometry {
 		Bounds aRange = Bounds.From(av), bRange = Bounds.From(bv);
 		// Each surface's vertices are tested against the other surface, and only when that other
 		// surface is closed.
-		foreach (var (point, owner, vertices, closed, range) in new (
+		foreach (var (points, owner, vertices, closed, range) in new (
 				Vec3[], QualitySurface, Vec3[], bool, Bounds)[] {
 			(av, b, bv, bClosed, bRange),
 			(bv, a, av, aClosed, aRange) }) {
 			if (!closed)
 				continue;
-			foreach (Vec3 p in point) {
+			foreach (Vec3 p in points) {
 				if (!range.Contains(p) || allowed(p))
 					continue;
 				double winding = 0;

@@ -28,7 +28,7 @@ public static class BoneMaskHierarchy
 
         // A negative falloff acts as zero, keeping the anchors only; a falloff above one acts as
         // one.
-        float drop = System.Math.Clamp(falloff, 0f, 1f);
+        float conservedFraction = System.Math.Clamp(falloff, 0f, 1f);
         // A negative depth acts as zero, so only anchors are returned.
         int depthLimit = System.Math.Max(0, maxDepth);
         var parentByBone = new Dictionary<string, string?>(StringComparer.Ordinal);
@@ -67,13 +67,13 @@ public static class BoneMaskHierarchy
         // Breadth-first spread from every anchor. A bone is queued again whenever it gets a
         // strictly higher weight, so each bone keeps its best weight over all paths. Example:
         // anchor 1.0 with falloff 0.5 gives child 0.5 and grandchild 0.25.
-        while (drop > 0f && depthLimit > 0 && queue.Count > 0)
+        while (conservedFraction > 0f && depthLimit > 0 && queue.Count > 0)
         {
             string current = queue.Dequeue();
             int currentDistance = distance[current];
             // Depth is counted from the anchor that produced the bone's current best weight.
             if (currentDistance >= depthLimit) continue;
-            float candidate = result[current] * drop;
+            float candidate = result[current] * conservedFraction;
             // Spreading stops once an inherited weight would fall to 0.0001 or below.
             if (candidate <= WeightEpsilon) continue;
             int nextDistance = currentDistance + 1;

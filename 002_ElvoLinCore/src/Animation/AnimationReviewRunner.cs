@@ -237,7 +237,7 @@ public static class AnimationReviewRunner
                 // Each term is the excess beyond tolerance divided by the limit, with the divisor
                 // floored to avoid dividing by zero. For a band with Max 10 and a value of 12, the
                 // term is (12 − 10) / 10 = 0.2.
-                double value = s.Value!.Value, value2 = definition.Kind switch
+                double value = s.Value!.Value, sampleLoss = definition.Kind switch
                 {
                     "mirror" => Math.Max(Math.Max(0, value - definition.Tolerance) / Math.Max(definition.Tolerance, .000001), definition.CheckOrientation && s.Other is not null ? Math.Max(0, s.Other.Value - definition.RotationToleranceDegrees) / Math.Max(definition.RotationToleranceDegrees, .001) : 0),
                     "band" or "ratio" or "correlation" => Math.Max(definition.Min is null ? 0 : Math.Max(0, definition.Min.Value - value) / Math.Max(Math.Abs(definition.Min.Value), .001), definition.Max is null ? 0 : Math.Max(0, value - definition.Max.Value) / Math.Max(Math.Abs(definition.Max.Value), .001)),
@@ -246,7 +246,7 @@ public static class AnimationReviewRunner
                     _ => s.Flag == 0 ? 1 : 0
                 };
                 // A requirement's loss is its worst sample, not the sum over samples.
-                loss = Math.Max(loss, value2);
+                loss = Math.Max(loss, sampleLoss);
             }
             // The loss is capped at 1e9, then weighted ×10 for major and ×0.1 for non-established.
             // A major established requirement with loss 0.2 adds 2.

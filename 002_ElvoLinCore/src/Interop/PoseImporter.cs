@@ -134,8 +134,7 @@ public static class PoseImporter
             // its inverse to change basis into the target frame. Quaternion products do not
             // commute, so this order must stay.
             Quaternion deltaWorldInTargetFrame = fix * animated * rest.Conjugated() * fixInv;
-            Quaternion delta = deltaWorldInTargetFrame.Normalized();
-            deltas[bone.Name] = delta;
+            deltas[bone.Name] = deltaWorldInTargetFrame.Normalized();
             mapped.Add(bone.Name);
         }
 

@@ -919,7 +919,7 @@ public static class RigImporter
         // These arrays are reused across frames; every frame overwrites every entry before they
         // are read.
         var worldRotation = new Quaternion[rig.Bones.Count];
-        var restWorld = new Vec3[rig.Bones.Count];
+        var worldPosition = new Vec3[rig.Bones.Count];
         for (var f = 0; f < frameCount; f++)
         {
             var poses = animation.Graph.SampleWorldPose(animation.AnimationIndex, f * step);
@@ -930,7 +930,7 @@ public static class RigImporter
                 {
                     // The synthesized origin and utility bones stay at rest.
                     worldRotation[i] = Quaternion.Identity;
-                    restWorld[i] = bone.RestWorld;
+                    worldPosition[i] = bone.RestWorld;
                     continue;
                 }
 
@@ -940,7 +940,7 @@ public static class RigImporter
                 if (sourceJoint < 0)
                 {
                     worldRotation[i] = Quaternion.Identity;
-                    restWorld[i] = bone.RestWorld;
+                    worldPosition[i] = bone.RestWorld;
                     continue;
                 }
 
@@ -950,7 +950,7 @@ public static class RigImporter
                 // by conjugating with the forward fix. When the pose equals the rest pose this is
                 // identity, which is why the rest stance can be all zeros.
                 worldRotation[i] = (forwardFix * poseRotation * sourceRest.Conjugated() * forwardInverse).Normalized();
-                restWorld[i] = forwardFix.Rotate(poseTranslation) * scale;
+                worldPosition[i] = forwardFix.Rotate(poseTranslation) * scale;
             }
 
             // This is a second pass so that every bone's world rotation and position for this
@@ -962,13 +962,13 @@ public static class RigImporter
                 // and the world origin, which is the origin's own rest.
                 var noParent = bone.Parent is null || string.Equals(bone.Parent, rig.OriginName, StringComparison.OrdinalIgnoreCase);
                 var parentRotation = noParent ? Quaternion.Identity : worldRotation[targetIndexOf[bone.Parent!]];
-                var parentRest = noParent ? Vec3.Zero : restWorld[targetIndexOf[bone.Parent!]];
+                var parentPosition = noParent ? Vec3.Zero : worldPosition[targetIndexOf[bone.Parent!]];
 
                 // Rotation relative to the parent's world rotation; leg bones carry no rotation.
                 rotationOf[bone.Name][f] = bone.IsLeg ? Quaternion.Identity : (parentRotation.Conjugated() * worldRotation[i]).Normalized();
 
                 // The point the pose puts at our rest offset, taken back into the parent's local frame.
-                var actualOffset = parentRotation.Conjugated().Rotate(restWorld[i] - parentRest);
+                var actualOffset = parentRotation.Conjugated().Rotate(worldPosition[i] - parentPosition);
                 deltaOf[bone.Name][f] = actualOffset - bone.Offset;
             }
         }

@@ -103,17 +103,17 @@ public static class ClipSampler
         var frames = new List<SampledFrame>(frameSpan * recordedCycles + 1);
         // The first capture has normalized time 0 and no fired events.
         frames.Add(CaptureFrame(skeleton, project, controller, 0f, duration * recordedCycles, Array.Empty<string>()));
-        var interval = new List<string>();
+        var intervalEvents = new List<string>();
         int frameCount = frameSpan * recordedCycles;
         for (int frame = 1; frame <= frameCount; frame++)
         {
             // The list is reused between frames. ToArray gives each frame its own copy.
-            interval.Clear();
-            Advance(controller, sampleInterval, interval);
+            intervalEvents.Clear();
+            Advance(controller, sampleInterval, intervalEvents);
             // Time comes from the frame index, not a running sum, so float error does not build up
             // across thousands of frames.
             float seconds = frame * sampleInterval;
-            frames.Add(CaptureFrame(skeleton, project, controller, seconds, duration * recordedCycles, interval.ToArray()));
+            frames.Add(CaptureFrame(skeleton, project, controller, seconds, duration * recordedCycles, intervalEvents.ToArray()));
         }
 
         return new SampledClip(resolvedClip, fps, duration, animClip.Loop, recordedCycles, CollectBoneNames(skeleton), frames);

@@ -41,7 +41,7 @@ public sealed class PivotContinuation
     public void Reset()
     {
         ReliableSide = float.NaN;
-        ReliableRelation = 0;
+        ReliableRelation = RelativeAxisSide.Unknown;
         ReliableReferenceOffset = null;
         PlaneNormal = Vec3.UnitZ;
     }

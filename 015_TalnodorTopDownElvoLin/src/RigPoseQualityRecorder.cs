@@ -150,8 +150,8 @@ public sealed class RigPoseQualityRecorder : IDisposable
 
         // Stored work stays under 250,000 joint-samples and rule-samples. For example, a 512-joint
         // rig stops after 488 samples because 489 × 512 = 250,368.
-        if (_samples.Count >= MaximumFrames || ((long)(_samples.Count + 1) * frame.Bones.Count) > 250_000 ||
-            ((long)(_samples.Count + 1) * _ruleCount) > 250_000)
+        if (_samples.Count >= MaximumFrames || ((long)(_samples.Count + 1) * frame.Bones.Count) > RigPoseQualityAdapter.MaximumJointSamples ||
+            ((long)(_samples.Count + 1) * _ruleCount) > RigPoseQualityAdapter.MaximumJointSamples)
         {
             Stop("capture_limit_reached");
             return;

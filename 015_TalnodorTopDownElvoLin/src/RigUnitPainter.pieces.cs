@@ -89,7 +89,7 @@ public sealed partial class RigUnitPainter
             {
                 // The cadence is a sine of the travel phase, weighted by speed up to full strength
                 // at 6. Hair sway is capped at 3 degrees and cloth sway at 2.
-                var cadence = System.MathF.Sin((state.State.TravelPhase - .08f) * 6.2831855f)
+                var cadence = System.MathF.Sin((state.State.TravelPhase - .08f) * System.MathF.Tau)
                               * Math.Clamp(state.State.Speed / 6f, 0, 1);
                 var sway = part.SecondaryMotion
                            ?? (selected.ItemSlot == "hair" ? "hair" : selected.ItemSlot == "chest" ? "cloth" : null);

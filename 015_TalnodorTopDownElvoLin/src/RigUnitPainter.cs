@@ -255,10 +255,9 @@ public sealed partial class RigUnitPainter : IDisposable
             ?? rig.TryPose(actorId, new RigPlaybackRequest(clip.Fallback, swing, clip.GroundSpeed), deltaSeconds);
         if (authored != null)
         {
-            var naturalized = NaturalPose.Apply(authored, rig.BoneIndices, natural.State, Presentation, clip, swing)
+            authored = NaturalPose.Apply(authored, rig.BoneIndices, natural.State, Presentation, clip, swing)
                 with { ActorId = actorId, FrameSequence = ++_poseSequence, DeltaSeconds = deltaSeconds,
                     EvaluationSeconds = natural.EvaluationSeconds };
-            authored = naturalized;
             if (Presentation.Motion.Enabled && BodyMotion.Applies(rig.BoneIndices))
             {
                 float target = authored.BodyTwistDegrees;
@@ -678,10 +677,8 @@ public sealed partial class RigUnitPainter : IDisposable
 
     void DrawBowString(in PlacedPiece piece, Vector2f nock, float thickness, byte alpha, float draw)
     {
-        ref readonly var localPiece = ref piece;
-        var topLocal = BendBowPoint(in localPiece, RigObjectPlacement.Point(piece.Part, piece.Place, "limbTop"), draw);
-        ref readonly var bottomPiece = ref piece;
-        var bottomLocal = BendBowPoint(in bottomPiece, RigObjectPlacement.Point(piece.Part, piece.Place, "limbBottom"), draw);
+        var topLocal = BendBowPoint(in piece, RigObjectPlacement.Point(piece.Part, piece.Place, "limbTop"), draw);
+        var bottomLocal = BendBowPoint(in piece, RigObjectPlacement.Point(piece.Part, piece.Place, "limbBottom"), draw);
         var asset = new Numerics.Vector2(piece.Position.X - piece.Place.OffsetX, piece.Position.Y - piece.Place.OffsetY);
         var colour = new Color(218, 211, 178, alpha);
         var vertices = new Vertex[8];

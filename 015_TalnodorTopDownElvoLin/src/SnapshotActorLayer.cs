@@ -634,8 +634,7 @@ public sealed partial class SnapshotActorLayer : IClientLayer, IDisposable
             // An alive body outside the arena keeps its identity and is only skipped for drawing;
             // culling uses the raw position, drawing the interpolated one.
             if (!arena.Contains(agent.X, agent.Z)) continue;
-            var interpolated = _scene.Timeline.AgentPosition(agent.EntityId, agent.X, agent.Z, alpha);
-            var (drawX, drawZ) = interpolated;
+            var (drawX, drawZ) = _scene.Timeline.AgentPosition(agent.EntityId, agent.X, agent.Z, alpha);
             _order.Add((drawZ, drawX, drawZ, index, false));
         }
         for (var index = 0; index < snapshot.Players.Count; index++)
@@ -647,9 +646,8 @@ public sealed partial class SnapshotActorLayer : IClientLayer, IDisposable
             if (!player.IsAlive) { _dead.Add(playerId); continue; }
             _alive.Add(playerId);
             if (!arena.Contains(player.X, player.Y)) continue;
-            var interpolated = _scene.Timeline.PlayerPosition(
+            var (drawX, drawZ) = _scene.Timeline.PlayerPosition(
                 player.PlayerId, player.X, player.Y, alpha);
-            var (drawX, drawZ) = interpolated;
             _order.Add((drawZ, drawX, drawZ, index, true));
         }
         // Ascending Z draws bodies lower on screen later, so they overlap the ones behind.

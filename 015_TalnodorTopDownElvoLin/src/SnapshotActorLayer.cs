@@ -230,18 +230,18 @@ public sealed partial class SnapshotActorLayer : IClientLayer, IDisposable
                 // Target id 0 is kept as a loose arrow fixed at its world position with no actor.
                 if (impact.TargetEntityId != 0 && actorId is null) continue; // The authoritative target has already vanished.
                 Vector2 offset = worldCenter;
-                var locomotionAxis = planarAxis;
+                var arrowAxis = planarAxis;
                 if (actorId is { } id)
                 {
                     // A target that has neither a live body nor a corpse cannot carry the arrow.
-                    if (!TryArrowAnchor(id, out var anchor, out var dying)) continue;
+                    if (!TryArrowAnchor(id, out var anchor, out var facing)) continue;
                     // The offset and axis are turned by minus the target's facing, so they are
                     // stored in the body's own frame.
-                    offset = ArrowAttachmentStore.Rotate(worldCenter - anchor, -dying);
-                    locomotionAxis = ArrowAttachmentStore.Rotate(locomotionAxis, -dying);
+                    offset = ArrowAttachmentStore.Rotate(worldCenter - anchor, -facing);
+                    arrowAxis = ArrowAttachmentStore.Rotate(arrowAxis, -facing);
                 }
                 _attachedArrows.Add(new(impact.ProjectileId, actorId, offset,
-                    locomotionAxis, impact.Tick));
+                    arrowAxis, impact.Tick));
                 // Once stuck, the arrow no longer eases from its launch offset.
                 _launchOffsets.Remove(impact.ProjectileId);
             }
@@ -254,10 +254,10 @@ public sealed partial class SnapshotActorLayer : IClientLayer, IDisposable
             var localAxis = arrow.Axis;
             if (arrow.ActorId is { } id)
             {
-                if (!TryArrowAnchor(id, out var anchor, out var dying)) continue;
+                if (!TryArrowAnchor(id, out var anchor, out var facing)) continue;
                 // Stored offsets are in the target's own facing frame, so they turn with the body.
-                world = anchor + ArrowAttachmentStore.Rotate(world, dying);
-                localAxis = ArrowAttachmentStore.Rotate(localAxis, dying);
+                world = anchor + ArrowAttachmentStore.Rotate(world, facing);
+                localAxis = ArrowAttachmentStore.Rotate(localAxis, facing);
             }
             // Attached arrows preserve the physical length that flew, independent of the current tuning.
             var attachedLength = _arrowLengths.TryGetValue(arrow.ProjectileId, out var l) ? l : ToPixels(0.88f);

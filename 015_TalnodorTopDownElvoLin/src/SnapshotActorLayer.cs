@@ -188,8 +188,8 @@ public sealed partial class SnapshotActorLayer : IClientLayer, IDisposable
         var lift = ArrowFlight.LiftPixels(projectile.Position.Y, look.ReleaseHeight, pixels);
         var simulatedNock = ArrowFlight.Nock(new(screen.X, screen.Y - lift), velocity, arrowLength, pixels);
         Vector2 drawn = simulatedNock;
-        if (_launchOffsets.TryGetValue(id, out var measuredNock))
-            drawn = ArrowFlight.Eased(simulatedNock, measuredNock, _presentation.Tick - look.ReleaseTick);
+        if (_launchOffsets.TryGetValue(id, out var launchOffset))
+            drawn = ArrowFlight.Eased(simulatedNock, launchOffset, _presentation.Tick - look.ReleaseTick);
         _arrowPainter.Draw(Engine.Target, drawn, velocity, arrowLength);
         if (_style.SkillParticles)
             _particles.TrailAt(id, drawn, velocity, projectile.SourceSkillId, projectile.SourceEntityId);

@@ -450,8 +450,8 @@ public sealed class SkillEffectLayer : IDisposable
             for (int p = 0; p < burst.Count; p++)
             {
                 uint seed = Seed(rain.InstanceId * 397 ^ rain.ImpactTick, 5 + p);
-                EffectHandle at = _world.Play(burst[p].Effect, seed, new EffectAnchor(Pixels(rain.ImpactX, rain.ImpactZ), 0, PixelScale));
-                if (at.IsNone) continue;
+                EffectHandle handle = _world.Play(burst[p].Effect, seed, new EffectAnchor(Pixels(rain.ImpactX, rain.ImpactZ), 0, PixelScale));
+                if (handle.IsNone) continue;
                 Played++;
                 started = true;
             }

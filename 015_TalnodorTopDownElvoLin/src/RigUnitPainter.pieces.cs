@@ -143,10 +143,10 @@ public sealed partial class RigUnitPainter
                     piece.Place.ScaleX, piece.Place.ScaleY, piece.Rotation, shadow, piece.Part.AtlasPage);
             }
         }
-        var body = RigArtStyle.OutlineWidth(paint.RadiusPixels, catalog.OutlineOfRadius);
+        var outlineWidth = RigArtStyle.OutlineWidth(paint.RadiusPixels, catalog.OutlineOfRadius);
         // The joined body outline goes beneath every piece. Held items get their own silhouettes
         // later so they outline over the body.
-        DrawConnectedOutline(body, paint.Alpha);
+        DrawConnectedOutline(outlineWidth, paint.Alpha);
         var black = WithAlpha(Color.Black, paint.Alpha);
         foreach (var piece in _placed.Where(p => !p.Held))
             DrawSilhouette(in piece, catalog.OutlinePixels, black);

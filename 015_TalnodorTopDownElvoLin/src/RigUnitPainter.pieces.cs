@@ -108,9 +108,9 @@ public sealed partial class RigUnitPainter
             // the facing.
             if (held && paint.Fallen)
             {
-                var (grooveX, grooveY) = RigPartPlacement.DroppedWeaponOffset(
+                var (droppedX, droppedY) = RigPartPlacement.DroppedWeaponOffset(
                     paint.RadiusPixels, selected.BoneSlot == "weapon-left", paint.FacingDegrees);
-                placed = placed with { OffsetX = grooveX, OffsetY = grooveY,
+                placed = placed with { OffsetX = droppedX, OffsetY = droppedY,
                     RotationDegrees = paint.FacingDegrees + 65f };
             }
             else if (held)

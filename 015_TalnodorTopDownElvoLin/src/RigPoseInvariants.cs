@@ -234,12 +234,12 @@ public static class RigPoseInvariants
             {
                 // These families always take the farther-forward hand. Every other family may be
                 // sent to the hand that wields its weapon.
-                var striding = family == "greatsword" || family == "axe"
+                var foundStrikingHand = family == "greatsword" || family == "axe"
                                || family == "spear" || family == "staff"
                                || family == "crossbow"
                     ? TryStrikingHand(pose, out var wieldingSide, out var strikingHand)
                     : TryStrikingHand(pose, family, out wieldingSide, out strikingHand);
-                if (!striding)
+                if (!foundStrikingHand)
                     return RigPoseFinding.Unknown("the pose has no striking hand");
                 // Positive X is forward throughout this class. With an arm length of 10, the
                 // striking hand needs an X of at least 4.5.

@@ -106,38 +106,38 @@ public static class ArmPoseIk
                     upper, lower, pole, out solvedElbow, out solvedWrist) ||
                     Vector2.Distance(wristTarget, new(solvedWrist.X, solvedWrist.Y)) >= 1e-4f)
                     continue;
-                var solution = new Vector2(solvedElbow.X, solvedElbow.Y);
-                var solvedPalm = new Vector2(solvedWrist.X, solvedWrist.Y);
+                var elbowPoint = new Vector2(solvedElbow.X, solvedElbow.Y);
+                var wristPoint = new Vector2(solvedWrist.X, solvedWrist.Y);
                 if (bodyReference is { } reference && PivotRelationSignal.ClassifyRelative(
-                    new(shoulder.X, shoulder.Y, 0), new(solution.X, solution.Y, 0),
-                    new(solvedPalm.X, solvedPalm.Y, 0), new(reference.X, reference.Y, 0),
+                    new(shoulder.X, shoulder.Y, 0), new(elbowPoint.X, elbowPoint.Y, 0),
+                    new(wristPoint.X, wristPoint.Y, 0), new(reference.X, reference.Y, 0),
                     global::ElvoLin.Core.Math.Vec3.UnitZ, 0.02f) == RelativeAxisSide.Coincident)
                     continue;
-                float handAngle = MathF.Atan2(solvedPalm.Y - solvedElbow.Y, solvedPalm.X - solvedElbow.X);
+                float forearmAngle = MathF.Atan2(wristPoint.Y - solvedElbow.Y, wristPoint.X - solvedElbow.X);
                 // Wrapped angle between the requested hand direction and the solved forearm
                 // (elbow→wrist), in [0, π]. It is the wrist bend that maximumWristRadians caps.
-                float overshoot = MathF.Abs(MathF.Atan2(MathF.Sin(requestedHand - handAngle), MathF.Cos(requestedHand - handAngle)));
+                float overshoot = MathF.Abs(MathF.Atan2(MathF.Sin(requestedHand - forearmAngle), MathF.Cos(requestedHand - forearmAngle)));
                 if (overshoot > maximumWristRadians + 1e-4f)
                     continue;
                 // With no body bone, the first candidate that passes wins. Because the previous
                 // hand angle is tried first, an unchanged pose is kept whenever it still fits.
                 if (bodyReference is null)
                 {
-                    nextElbow = solution;
-                    nextWrist = solvedPalm;
+                    nextElbow = elbowPoint;
+                    nextWrist = wristPoint;
                     return true;
                 }
                 var deviation = MathF.Atan2(MathF.Sin(requestedHand - previousHand), MathF.Cos(requestedHand - previousHand));
                 // Prefers the least elbow travel. Turning the hand away from its previous angle
                 // adds hand² · deviation² · 0.05. For example, hand 10 turned by 0.5 rad adds
                 // 1.25.
-                var score = Vector2.DistanceSquared(solution, previousElbow ?? elbow) + hand * hand * deviation * deviation * 0.05f;
+                var score = Vector2.DistanceSquared(elbowPoint, previousElbow ?? elbow) + hand * hand * deviation * deviation * 0.05f;
                 if (score < best)
                 {
                     best = score;
                     found = true;
-                    nextElbow = solution;
-                    nextWrist = solvedPalm;
+                    nextElbow = elbowPoint;
+                    nextWrist = wristPoint;
                 }
             }
         }

@@ -55,10 +55,10 @@ public static class ArmPoseIk
         if (!TwoBoneIk.Solve(new(shoulder.X, shoulder.Y, 0), new(target.X, target.Y, 0), upper, lower,
             new global::ElvoLin.Core.Math.Vec3(-unitDirection.Y * side, unitDirection.X * side, 0), out e, out w))
             throw new ArgumentOutOfRangeException(nameof(upper), "Arm segments must be finite and positive.");
-        Vector2 elbow = new(e.X, e.Y), wrist = new(w.X, w.Y);
+        Vector2 elbow = new(e.X, e.Y), end = new(w.X, w.Y);
         // The solved end becomes the palm, and the wrist sits hand-length back along the elbow→end
         // line.
-        return (elbow, wrist - Vector2.Normalize(wrist - elbow) * hand, wrist);
+        return (elbow, end - Vector2.Normalize(end - elbow) * hand, end);
     }
 
     public static bool TrySolve(

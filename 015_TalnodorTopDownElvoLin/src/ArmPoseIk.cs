@@ -224,10 +224,10 @@ public static class ArmPoseIk
                 new(P(support.Wrist).X, P(support.Wrist).Y, 0),
                 new(P("body").X, P("body").Y, 0),
                 global::ElvoLin.Core.Math.Vec3.UnitZ, 0.02f) == RelativeAxisSide.Coincident;
-        var oldHand = Vector2.Normalize(P(support.Wrist) - P(support.Elbow));
-        var oldGrip = Vector2.Normalize(oldPalm - P(support.Wrist));
+        var oldForearm = Vector2.Normalize(P(support.Wrist) - P(support.Elbow));
+        var oldHandAxis = Vector2.Normalize(oldPalm - P(support.Wrist));
         // A zero-length segment normalizes to NaN, which fails this test and forces a re-solve.
-        bool alreadyReaching = Vector2.Dot(oldHand, oldGrip) >= MathF.Cos(maximumWristRadians);
+        bool alreadyReaching = Vector2.Dot(oldForearm, oldHandAxis) >= MathF.Cos(maximumWristRadians);
         // Success without solving only when the palm already sits on the target, the arm does not
         // read Coincident with the body, and the wrist bend is within the limit.
         if (Vector2.DistanceSquared(oldPalm, target) < 1e-8f && !staleCrossing && alreadyReaching)

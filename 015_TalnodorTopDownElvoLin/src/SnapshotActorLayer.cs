@@ -1134,7 +1134,7 @@ public sealed partial class SnapshotActorLayer : IClientLayer, IDisposable
             var screen = _projection.ToScreen(drawX, drawZ);
             // Arrows draw themselves; only the rest fall through to the streak and core.
             if (DrawArrowProjectile(projectile, screen)) continue;
-            var team = projectile.TeamId == _style.FriendlyTeam ? ChallengerColor : MasterColor;
+            var teamColor = projectile.TeamId == _style.FriendlyTeam ? ChallengerColor : MasterColor;
             var vx = projectile.Velocity.X;
             var vz = projectile.Velocity.Z;
             // A projectile with speed under 0.001 shows only its core.
@@ -1146,7 +1146,7 @@ public sealed partial class SnapshotActorLayer : IClientLayer, IDisposable
                 _projectileStreak.Position = screen;
                 // The streak points opposite the velocity, so it trails behind the core.
                 _projectileStreak.Rotation = MathF.Atan2(-vz, -vx) * 180f / MathF.PI;
-                _projectileStreak.FillColor = new Color(team.R, team.G, team.B, 120);
+                _projectileStreak.FillColor = new Color(teamColor.R, teamColor.G, teamColor.B, 120);
                 Engine.Target.Draw(_projectileStreak);
             }
             // Never under 2 px; 0.12 m is 3.84 px at 32 px per metre.
@@ -1156,7 +1156,7 @@ public sealed partial class SnapshotActorLayer : IClientLayer, IDisposable
             _projectileCore.Position = screen;
             _projectileCore.FillColor = new Color(255, 244, 190);
             _projectileCore.OutlineThickness = 0f;
-            _projectileCore.OutlineColor = new Color(team.R, team.G, team.B, 200);
+            _projectileCore.OutlineColor = new Color(teamColor.R, teamColor.G, teamColor.B, 200);
             Engine.Target.Draw(_projectileCore);
         }
     }

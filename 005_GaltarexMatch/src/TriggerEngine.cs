@@ -197,7 +197,7 @@ public sealed class TriggerEngine
     {
         // found is set by any matching trigger, even if all of its actions are rejected.
         bool found = false;
-        TriggerRejection worst = TriggerRejection.None;
+        TriggerRejection lastRejection = TriggerRejection.None;
 
         // Every matching trigger runs, and one rejected action does not stop the rest.
         foreach (ScenarioTrigger candidate in _scenario.Triggers)
@@ -209,13 +209,13 @@ public sealed class TriggerEngine
             foreach (ScenarioAction action in candidate.Do)
             {
                 TriggerRejection result = Execute(action, tick, cursor, charge);
-                // worst holds the last rejection seen, not the most severe one.
-                if (result != TriggerRejection.None) worst = result;
+                // lastRejection holds the last rejection seen, not the most severe one.
+                if (result != TriggerRejection.None) lastRejection = result;
             }
         }
 
         if (!found) return TriggerRejection.NoSuchTrigger;
-        return worst;
+        return lastRejection;
     }
 
     private TriggerRejection Execute(ScenarioAction action, int tick, (float X, float Z)? cursor, bool charge)

@@ -223,7 +223,7 @@ public sealed class TriggerEngine
         GaltarexTriggerEventRef trigger, int tick, (float X, float Z)? cursor, bool charge)
     {
         bool matched = false;
-        TriggerRejection worst = TriggerRejection.None;
+        TriggerRejection lastRejection = TriggerRejection.None;
 
         // Every row whose event matches runs, in table order, and a rejection in one action does
         // not stop the actions after it.
@@ -237,15 +237,15 @@ public sealed class TriggerEngine
             foreach (GaltarexScenarioAction action in row.Do)
             {
                 TriggerRejection rejected = Execute(action, tick, cursor, charge);
-                // "worst" is really the last rejection seen, not the most severe one: a later
+                // lastRejection is the last rejection seen, not the most severe one: a later
                 // rejection overwrites an earlier one.
-                if (rejected != TriggerRejection.None) worst = rejected;
+                if (rejected != TriggerRejection.None) lastRejection = rejected;
             }
         }
 
         // NoSuchTrigger only when no row matched; rows that matched but did nothing still return
         // None.
-        return matched ? worst : TriggerRejection.NoSuchTrigger;
+        return matched ? lastRejection : TriggerRejection.NoSuchTrigger;
     }
 
     private TriggerRejection Execute(

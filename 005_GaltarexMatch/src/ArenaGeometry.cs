@@ -22,13 +22,13 @@ public sealed record ArenaGeometry(int ArenaIndex, float CenterX, float CenterZ,
         && MathF.Abs(z - CenterZ) <= HalfExtentZ + margin;
 
     /// <summary>
-    /// Moves a point onto the floor, keeping it <paramref name="microArenaClamp"/> metres inside the
+    /// Moves a point onto the floor, keeping it <paramref name="inset"/> metres inside the
     /// walls. An inset larger than a half-extent puts the point on that centre line.
     /// </summary>
-    public (float X, float Z) Clamp(float x, float z, float microArenaClamp = 0f)
+    public (float X, float Z) Clamp(float x, float z, float inset = 0f)
     {
-        var insetX = MathF.Max(0f, HalfExtentX - microArenaClamp);
-        var insetZ = MathF.Max(0f, HalfExtentZ - microArenaClamp);
+        var insetX = MathF.Max(0f, HalfExtentX - inset);
+        var insetZ = MathF.Max(0f, HalfExtentZ - inset);
         return (Math.Clamp(x, CenterX - insetX, CenterX + insetX),
                 Math.Clamp(z, CenterZ - insetZ, CenterZ + insetZ));
     }

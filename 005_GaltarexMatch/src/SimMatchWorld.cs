@@ -162,7 +162,7 @@ public sealed class SimMatchWorld : IMatchWorld
         return Arena.Clamp(
             Arena.CenterX + x0 * scale,
             Arena.CenterZ + z0 * scale,
-            microArenaClamp: 1.5f);
+            inset: 1.5f);
     }
 
     // Seat-presence rules (Aldeto.md §11). Departure marks the seat departed; piloting records
@@ -221,7 +221,7 @@ public sealed class SimMatchWorld : IMatchWorld
     public void SpawnCreature(int creatureTemplateId, float x, float z, int teamId, int tick)
     {
         // Clamped into the hold before the spawn is enqueued.
-        var (cx, cz) = Arena.Clamp(x, z, microArenaClamp: 1.5f);
+        var (cx, cz) = Arena.Clamp(x, z, inset: 1.5f);
         // Dated from the caller's tick, but never earlier than one step after the simulation's
         // current tick.
         _simulation.Enqueue(new SpawnCreatureCommand(

@@ -38,7 +38,7 @@ public static class SpawnPointResolver
                 _ => (arena.CenterX, arena.CenterZ),
             },
         };
-        return arena.Clamp(x, z, microArenaClamp: 1.5f);
+        return arena.Clamp(x, z, inset: 1.5f);
     }
 
     /// <summary>
@@ -58,6 +58,6 @@ public static class SpawnPointResolver
         var memberX = x + ((column - ((columns - 1) * 0.5f)) * FormationSpacing);
         var memberZ = z + ((row - ((rows - 1) * 0.5f)) * FormationSpacing);
         // Clamped again because formation offsets can push a member past the edge.
-        return arena.Clamp(memberX, memberZ, microArenaClamp: 1.5f);
+        return arena.Clamp(memberX, memberZ, inset: 1.5f);
     }
 }

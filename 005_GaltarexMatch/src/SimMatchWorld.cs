@@ -141,9 +141,9 @@ public sealed class SimMatchWorld : IMatchWorld
 
     private (float X, float Z) PullIntoAcquisitionRange(float x, float z)
     {
-        var x0 = x - Arena.CenterX;
-        var z0 = z - Arena.CenterZ;
-        var distance = MathF.Sqrt(x0 * x0 + z0 * z0);
+        var offsetX = x - Arena.CenterX;
+        var offsetZ = z - Arena.CenterZ;
+        var distance = MathF.Sqrt(offsetX * offsetX + offsetZ * offsetZ);
         // A point on the centre is already in range, and returning here keeps distance out of the
         // divisor below.
         if (distance <= 0f) return (x, z);
@@ -160,8 +160,8 @@ public sealed class SimMatchWorld : IMatchWorld
         // scale 0.75, landing the point 30 out.
         var scale = reachable / distance;
         return Arena.Clamp(
-            Arena.CenterX + x0 * scale,
-            Arena.CenterZ + z0 * scale,
+            Arena.CenterX + offsetX * scale,
+            Arena.CenterZ + offsetZ * scale,
             inset: 1.5f);
     }
 

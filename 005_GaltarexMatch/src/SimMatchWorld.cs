@@ -101,7 +101,7 @@ public sealed class SimMatchWorld : IMatchWorld
         var (x, z) = SpawnPointResolver.ResolveMember(new PlacementRef(PlacementKind.Region, "south"),
             Arena, seatOrdinal, 4);
         (x, z) = PullIntoAcquisitionRange(x, z);
-        SpawnCreature(creatureTemplateId, x, z, teamId: 0, tick);
+        SpawnCreature(creatureTemplateId, x, z, teamId: MatchTeams.Challengers, tick);
         // The entity id isn't known until the (deferred) spawn command applies next tick — the host's
         // PostTick reconciliation adopts it then, via AdoptBotSeats.
     }
@@ -123,7 +123,7 @@ public sealed class SimMatchWorld : IMatchWorld
             // Picks the nearest living team-1 agent in this arena. Ties go to the lowest entity
             // id, so every run picks the same target.
             var enemy = snapshot.Agents
-                .Where(enemy => enemy.IsAlive && enemy.TeamId == 1 && Arena.Contains(enemy.X, enemy.Z))
+                .Where(enemy => enemy.IsAlive && enemy.TeamId == MatchTeams.Master && Arena.Contains(enemy.X, enemy.Z))
                 .OrderBy(enemy => { var dx = enemy.X - agent.X; var dz = enemy.Z - agent.Z; return dx * dx + dz * dz; })
                 .ThenBy(enemy => enemy.EntityId)
                 .FirstOrDefault();
@@ -185,7 +185,7 @@ public sealed class SimMatchWorld : IMatchWorld
         if (snapshot is null) return;
         foreach (var agent in snapshot.Agents)
         {
-            if (agent.TeamId != 0 || !agent.IsAlive) continue;
+            if (agent.TeamId != MatchTeams.Challengers || !agent.IsAlive) continue;
             if (!Arena.Contains(agent.X, agent.Z)) continue;
             // HashSet.Add returns false for a known id, so re-running never adds a seat twice. A
             // bot that later dies keeps its seat.
@@ -234,7 +234,7 @@ public sealed class SimMatchWorld : IMatchWorld
         if (snapshot is null) return 0;
         var count = 0;
         foreach (var agent in snapshot.Agents)
-            if (agent.IsAlive && agent.TeamId == 1 && Arena.Contains(agent.X, agent.Z)) count++;
+            if (agent.IsAlive && agent.TeamId == MatchTeams.Master && Arena.Contains(agent.X, agent.Z)) count++;
         return count;
     }
 
@@ -251,7 +251,7 @@ public sealed class SimMatchWorld : IMatchWorld
             if (player.IsAlive && !IsAbsent(player.PlayerId) && Arena.Contains(player.X, player.Y)) count++;
         }
         foreach (var agent in snapshot.Agents)
-            if (agent.IsAlive && agent.TeamId == 0 && Arena.Contains(agent.X, agent.Z)) count++;
+            if (agent.IsAlive && agent.TeamId == MatchTeams.Challengers && Arena.Contains(agent.X, agent.Z)) count++;
         return count;
     }
 
@@ -298,7 +298,7 @@ public sealed class SimMatchWorld : IMatchWorld
         // Template id 0 never names a boss.
         if (snapshot is null || creatureTemplateId == 0) return false;
         foreach (var agent in snapshot.Agents)
-            if (agent.IsAlive && agent.TeamId == 1 && agent.CreatureTemplateId == creatureTemplateId && Arena.Contains(agent.X, agent.Z)) return true;
+            if (agent.IsAlive && agent.TeamId == MatchTeams.Master && agent.CreatureTemplateId == creatureTemplateId && Arena.Contains(agent.X, agent.Z)) return true;
         return false;
     }
 
@@ -380,7 +380,7 @@ public sealed class SimMatchWorld : IMatchWorld
         foreach (var player in snapshot.Players)
             if (player.IsAlive && WithinSquared(player.X, player.Y, x, z, radiusSquared)) visit(player.PlayerId);
         foreach (var agent in snapshot.Agents)
-            if (agent.IsAlive && agent.TeamId == 0 && WithinSquared(agent.X, agent.Z, x, z, radiusSquared))
+            if (agent.IsAlive && agent.TeamId == MatchTeams.Challengers && WithinSquared(agent.X, agent.Z, x, z, radiusSquared))
                 visit(agent.EntityId);
     }
 
@@ -420,7 +420,7 @@ public sealed class SimMatchWorld : IMatchWorld
         {
             _masterUnitIds.Clear();
             foreach (var agent in snapshot.Agents)
-                if (agent.TeamId == 1) _masterUnitIds.Add(agent.EntityId);
+                if (agent.TeamId == MatchTeams.Master) _masterUnitIds.Add(agent.EntityId);
             _masterUnitsFrom = snapshot;
         }
         return _masterUnitIds.Contains(entityId);

@@ -13,8 +13,6 @@ namespace Galtarex.Match;
 /// </summary>
 public sealed class TriggerEngine
 {
-    private const int MasterSlot = 1;
-
     private readonly ScenarioDefinition _scenario;
     private readonly IMatchWorld _world;
     private readonly TrapRunner _traps;
@@ -114,7 +112,7 @@ public sealed class TriggerEngine
         if (cost > LiveBudget) return TriggerRejection.LiveBudgetExhausted;
 
         (float sx, float sz) = _world.Arena.Clamp(x, z, 1.5f);
-        _world.SpawnCreature(unit.CreatureId, sx, sz, MasterSlot, tick);
+        _world.SpawnCreature(unit.CreatureId, sx, sz, MatchTeams.Master, tick);
         Charge(cost);
         return TriggerRejection.None;
     }
@@ -246,7 +244,7 @@ public sealed class TriggerEngine
             for (int i = 0; i < spawn.Count; i++)
             {
                 (float sx, float sz) = SpawnPointResolver.ResolveMember(placement, _world.Arena, i, spawn.Count, cursor);
-                _world.SpawnCreature(unit.CreatureId, sx, sz, MasterSlot, tick);
+                _world.SpawnCreature(unit.CreatureId, sx, sz, MatchTeams.Master, tick);
             }
             // Charge(0) returns early, so uncharged spawns raise no LiveBudgetSpent.
             Charge(total);

@@ -11,8 +11,6 @@ public sealed class WaveRunner
     /// <summary>Ticks after a spawn before the wave can be declared clear — spawns must register as live.</summary>
     public const int SpawnSettleTicks = 4;
 
-    private const int MasterSlot = 1;
-
     private readonly ScenarioDefinition _scenario;
     private readonly IMatchWorld _world;
     private readonly List<ScenarioWave> _waves;
@@ -120,7 +118,7 @@ public sealed class WaveRunner
             {
                 LiveBossCreatureId = boss.CreatureId;
                 (float x, float z) = SpawnPointResolver.ResolveAnchor(ResolvePlacement("region:center"), _world.Arena);
-                _world.SpawnCreature(boss.CreatureId, x, z, MasterSlot, tick);
+                _world.SpawnCreature(boss.CreatureId, x, z, MatchTeams.Master, tick);
             }
         }
 
@@ -141,7 +139,7 @@ public sealed class WaveRunner
         for (int i = 0; i < spawn.Count; i++)
         {
             (float x, float z) = SpawnPointResolver.ResolveMember(placement, _world.Arena, i, spawn.Count);
-            _world.SpawnCreature(unit.CreatureId, x, z, MasterSlot, tick);
+            _world.SpawnCreature(unit.CreatureId, x, z, MatchTeams.Master, tick);
         }
     }
 

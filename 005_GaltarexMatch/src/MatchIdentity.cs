@@ -101,7 +101,7 @@ namespace Galtarex.Match
                 ContentVersion:         contentVersion,
                 ContentSchemaVersion:   contentSchema,
                 Seed:                   seed,
-                TickRate:               50,
+                TickRate:               MatchSimulation.TickRate,
                 Simulation:             SimulationIdentity.Capture(
                                             seed,
                                             armyCombat: true,

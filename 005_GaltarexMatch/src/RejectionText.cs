@@ -35,7 +35,7 @@ namespace Galtarex.Match
             PossessionRejection.None => string.Empty,
             PossessionRejection.AlreadyPossessing => "already possessing — right-click to release first",
             PossessionRejection.CoolingDown => cooldownTicks > 0
-                ? $"possession cools down for {(cooldownTicks / 50) + 1}s"
+                ? $"possession cools down for {(cooldownTicks / MatchSimulation.TickRate) + 1}s"
                 : "possession is cooling down",
             PossessionRejection.BossWaveLocked => "no possession while the boss lives",
             PossessionRejection.NoSuchUnit => "no unit there to possess",

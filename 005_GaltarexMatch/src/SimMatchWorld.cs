@@ -74,7 +74,7 @@ public sealed class SimMatchWorld : IMatchWorld
     public int ArenaIndex { get; }
     public ArenaGeometry Arena { get; }
     // The lockstep rate briletec clients already run at.
-    public int TickRate => 50;
+    public int TickRate => MatchSimulation.TickRate;
     public int CurrentTick => _simulation.CurrentTick;
     public IReadOnlyList<ChallengerSeat> Seats => _seats;
 

@@ -66,7 +66,7 @@ public sealed class MatchServer : IDisposable
     private long _publicFundedPot;
     private long _publicStartDeadlineTick;
     private readonly PublicMatchEvidence? _evidence;
-    private readonly MatchClock _clock = new(50);
+    private readonly MatchClock _clock = new(MatchSimulation.TickRate);
     private RoomAnnouncer? _announcer;
     private TcpListener? _listener;
     private readonly MatchIdentity _identity;
@@ -156,10 +156,10 @@ public sealed class MatchServer : IDisposable
         _identity = MatchIdentity.Load(AppContext.BaseDirectory, options.Seed ?? scenario.Arena.RngSeed);
         // Each timeout is converted from seconds to ticks at the same 50 Hz rate as _clock. Zero
         // or negative silence and handshake timeouts disable those drops; see DropStaleClients.
-        _silenceTimeoutTicks = MatchClock.SecondsToTicks((float)options.SilenceTimeoutSeconds, 50);
-        _handshakeTimeoutTicks = MatchClock.SecondsToTicks((float)options.HandshakeTimeoutSeconds, 50);
-        _lanOwnerJoinTimeoutTicks = MatchClock.SecondsToTicks((float)options.LanOwnerJoinTimeoutSeconds, 50);
-        _startDelayTicks = MatchClock.SecondsToTicks((float)options.StartDelaySeconds, 50);
+        _silenceTimeoutTicks = MatchClock.SecondsToTicks((float)options.SilenceTimeoutSeconds, MatchSimulation.TickRate);
+        _handshakeTimeoutTicks = MatchClock.SecondsToTicks((float)options.HandshakeTimeoutSeconds, MatchSimulation.TickRate);
+        _lanOwnerJoinTimeoutTicks = MatchClock.SecondsToTicks((float)options.LanOwnerJoinTimeoutSeconds, MatchSimulation.TickRate);
+        _startDelayTicks = MatchClock.SecondsToTicks((float)options.StartDelaySeconds, MatchSimulation.TickRate);
         if (options.PublicBootstrap?.EvidenceDirectory is { } evidenceDirectory)
         {
             _evidence = new PublicMatchEvidence(evidenceDirectory,
@@ -1117,7 +1117,7 @@ public sealed class MatchServer : IDisposable
             CanStartMatch = _lanOwner is null ? client.IsMaster : client.IsLanOwner,
             SeatId = client.SeatId,
             Role = client.Role,
-            TickRate = 50,
+            TickRate = MatchSimulation.TickRate,
             SnapshotEveryTicks = _options.SnapshotIntervalTicks,
             ScenarioId = _scenario.Id,
             ScenarioRevision = _scenario.Revision,

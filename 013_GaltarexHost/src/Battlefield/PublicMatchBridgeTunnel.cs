@@ -15,7 +15,7 @@ public static class PublicMatchBridgeTunnel
         await using var bridge = new GaltarexBridgeSession(link, binding);
         var hello = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         await WriteAsync(WireProtocol.EncodeClientHello(
-            new ClientHello { WireVersion = 2 }));
+            new ClientHello { WireVersion = WireProtocol.Version }));
         await bridge.ConnectAsync(stop.Token).ConfigureAwait(false);
         var receive = ReceiveAsync(); var inputs = ForwardAsync();
         // Whichever pump ends first has its result or exception observed here; the finally block
@@ -76,7 +76,7 @@ public static class PublicMatchBridgeTunnel
                     {
                         var value = frame.Code == 'h'
                             ? WireProtocol.ReadObjectFrame<ServerHello>(frame) : null;
-                        if (value is null || !value.Accepted || value.WireVersion != 2 ||
+                        if (value is null || !value.Accepted || value.WireVersion != WireProtocol.Version ||
                             value.ServerKind != "match" || value.SimCoreToken != binding.Release.SimulationToken)
                             throw new IOException("The match child has an incompatible release.");
                         authenticated = true;

@@ -969,12 +969,12 @@ public sealed class MatchServer : IDisposable
         }
         // Only wire version 2 is accepted. A refused hello still gets a full ServerHello, so the
         // client can report the mismatch.
-        bool accepted = hello.WireVersion == 2;
+        bool accepted = hello.WireVersion == WireProtocol.Version;
         client.Connection.Send(WireProtocol.EncodeServerHello(new ServerHello
         {
             Accepted = accepted,
             Reason = accepted ? null : "server speaks wire version 2",
-            WireVersion = 2,
+            WireVersion = WireProtocol.Version,
             SimCoreToken = MatchSimulation.SimCoreToken,
             SimCoreVersion = MatchSimulation.SimCoreVersion,
             ScenarioId = _scenario.Id,
@@ -1013,7 +1013,7 @@ public sealed class MatchServer : IDisposable
         // transport-free harness drives the identical gate. What stays here is
         // only what a seat grant does to THIS server's own state.
         var report = JoinGate.Evaluate(request, new ServerIdentity(
-            2, MatchSimulation.SimCoreToken, _scenario.Id, _scenario.Revision,
+            WireProtocol.Version, MatchSimulation.SimCoreToken, _scenario.Id, _scenario.Revision,
             // A LAN room reserved for its owner as master keeps the master seat for the grant holder.
             MasterSeatFree: !_clients.Any(c => c.Phase == ClientPhase.Joined && c.IsMaster) &&
                             (_lanOwner?.IsClaimed != false || _options.LanBootstrap?.Role != "master" || request.LanOwnerGrant != null),

@@ -143,7 +143,7 @@ public sealed class RoomAnnouncer : IDisposable
             connection.FrameReceived += OnFrame;
             connection.Closed += OnClosed;
             connection.Start();
-            connection.Send(WireProtocol.EncodeClientHello(new ClientHello { WireVersion = 2 }));
+            connection.Send(WireProtocol.EncodeClientHello(new ClientHello { WireVersion = WireProtocol.Version }));
         });
     }
 

@@ -13,10 +13,10 @@ public sealed record BattlefieldOptions
     public string BindAddress { get; init; } = "0.0.0.0";
     public bool ParentStdin { get; init; }
     /// <summary>
-    /// Parse replaces this with the configured battlefield port. The literal only applies when the
+    /// Parse replaces this with the configured battlefield port. This default only applies when the
     /// record is built directly.
     /// </summary>
-    public int Port { get; init; } = 47778;
+    public int Port { get; init; } = GaltarexServerConfig.DefaultBattlefieldPort;
     public bool ManagedOnly { get; init; }
     public int MaxRooms { get; init; } = 8;
     public double RoomLingerSeconds { get; init; } = 30d;

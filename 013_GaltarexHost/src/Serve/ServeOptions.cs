@@ -14,7 +14,7 @@ public sealed record ServeOptions
     /// Parse overwrites this default with the config value, so it only applies to instances built
     /// some other way. The same holds for SnapshotIntervalTicks, MaxClients and HeartbeatSeconds.
     /// </summary>
-    public int Port { get; init; } = 47777;
+    public int Port { get; init; } = GaltarexServerConfig.DefaultPort;
     public bool LoopbackOnly { get; init; }
 
     public PublicAdmissionGate PublicAdmission { get; init; }

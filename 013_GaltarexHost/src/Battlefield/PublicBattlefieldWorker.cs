@@ -281,7 +281,7 @@ public sealed partial class PublicBattlefieldWorker : IDisposable
         await using FileStream journal = File.OpenRead(Path.Combine(directory, "journal.jsonl"));
         // A missing journal throws FileNotFoundException, which is an IOException. Journals over
         // 256 MiB are rejected before hashing.
-        if (journal.Length > 256L * 1024 * 1024
+        if (journal.Length > PublicMatchEvidence.MaximumBytes
             || Convert.ToHexStringLower(await SHA256.HashDataAsync(journal, cancellationToken)) != result.EvidenceHash)
         {
             throw new IOException("Public match evidence integrity failed.");

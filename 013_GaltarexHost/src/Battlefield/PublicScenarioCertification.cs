@@ -38,7 +38,7 @@ public static class PublicScenarioCertification
             await using var journal = File.OpenRead(Path.Combine(evidenceDirectory, "journal.jsonl"));
             // The journal is capped at 256 MiB, and its SHA-256 must equal the certificate's
             // evidence hash.
-            if (journal.Length > 256L * 1024 * 1024 ||
+            if (journal.Length > PublicMatchEvidence.MaximumBytes ||
                 Convert.ToHexStringLower(await SHA256.HashDataAsync(journal, cancellationToken)) != proof.EvidenceHash)
                 throw new IOException("Scenario clear evidence integrity failed.");
             PublicMatchEvidence.RequireReplayComplete(journal);

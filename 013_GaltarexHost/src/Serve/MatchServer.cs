@@ -113,12 +113,12 @@ public sealed class MatchServer : IDisposable
         var loadoutPolicy = options.PublicAdmission?.Policy;
         if (loadoutPolicy?.Kind == "mmo-loadout")
         {
-            var acknowledgement = options.PublicAdmission.TransferAuthority;
+            var transferAuthority = options.PublicAdmission.TransferAuthority;
             // The import path needs an importer with a positive payload schema version, the
             // transfer authority, a non-empty child execution id, and a bootstrap carrying the
             // same loadout policy.
             if (avatarImporter?.SupportedPayloadSchemaVersion is > 0 &&
-                acknowledgement != null && options.PublicBootstrap?.ChildExecutionId is { } child &&
+                transferAuthority != null && options.PublicBootstrap?.ChildExecutionId is { } child &&
                 child != Guid.Empty && options.PublicBootstrap.LoadoutPolicy == loadoutPolicy)
             {
                 // The core is linked in and the matching transfer authority is present. If
@@ -127,7 +127,7 @@ public sealed class MatchServer : IDisposable
                 _avatarImporter = avatarImporter;
                 _importStart = new PublicImportStartGate(
                     options.PublicBootstrap.RoomId, child, loadoutPolicy,
-                    acknowledgement);
+                    transferAuthority);
             }
             else throw new InvalidOperationException("MMO loadout preparation requires the real core import adapter and current transfer authority.");
         }
@@ -1661,7 +1661,7 @@ public sealed class MatchServer : IDisposable
         {
             // Every challenger with a positive award must have a verified participant entry, or
             // the lookup throws. Amounts beyond int range throw from checked.
-            var award = settlement.Awards.Where(a => a.Amount > 0).Select(a =>
+            var awards = settlement.Awards.Where(a => a.Amount > 0).Select(a =>
             {
                 var participant = _publicParticipants[a.ChallengerId];
                 return new PublicMatchAward(participant.SeatId, participant.UserId, checked((int)a.Amount));
@@ -1670,7 +1670,7 @@ public sealed class MatchServer : IDisposable
             publicEvidence.Complete(new PublicMatchResult(
                 bootstrap.Environment, bootstrap.RoomId, bootstrap.Release, bootstrap.ScenarioHash,
                 Outcome.ToString().ToLowerInvariant(), _session.CurrentTick,
-                _session.Simulation.LastStateHash.ToString("x16"), checked((int)settlement.Pot), award,
+                _session.Simulation.LastStateHash.ToString("x16"), checked((int)settlement.Pot), awards,
                 checked((int)settlement.ReturnedToMaster), "", DateTimeOffset.UtcNow));
         }
         Console.WriteLine($"OUTCOME {Outcome} waves={_session.Match.Waves.WavesCleared}/{_scenario.Waves.Count} " +

@@ -413,13 +413,13 @@ class Program
         HostOptions options, GaltarexTelemetryConfig telemetry,
         GaltarexSocialConfig social, GaltarexPilotsConfig pilots)
     {
-        var text = options.ScenarioName;
+        var scenarioName = options.ScenarioName;
         var seed = options.Seed;
         var pot = options.Pot;
         var maxTicks = options.MaxTicks;
         var verbose = options.Verbose;
         ScenarioDefinition scenario;
-        try { scenario = ScenarioLoader.LoadByName(text); }
+        try { scenario = ScenarioLoader.LoadByName(scenarioName); }
         catch (Exception e) when (e is ScenarioFormatException or FileNotFoundException
                                      or IOException or UnauthorizedAccessException)
         {
@@ -496,7 +496,7 @@ class Program
         else outcome = session.Run(maxTicks);
 
         // The pot is settled whatever the outcome, so prizes and balances print for every result.
-        var awards = session.Match.Settle(pot);
+        var settlement = session.Match.Settle(pot);
         if (verbose)foreach (var result in session.World.BuildChallengerResults())
                 Console.WriteLine(
                     $"  SEAT #{result.ChallengerId} {result.DisplayName} " +
@@ -505,11 +505,11 @@ class Program
         Console.WriteLine(
             $"OUTCOME {outcome} waves={session.Match.Waves.WavesCleared}/{scenario.Waves.Count} " +
             $"ticks={session.CurrentTick} hash={session.Simulation.LastStateHash:x16}");
-        foreach (var award in awards.Awards)
+        foreach (var award in settlement.Awards)
             Console.WriteLine($"  PRIZE #{award.ChallengerId} {award.Amount} — {award.Reason}");
         Console.WriteLine(
-            $"  POT {awards.Pot} returned={awards.ReturnedToMaster} " +
-            $"burned={awards.Burned} balances={awards.Balances}");
+            $"  POT {settlement.Pot} returned={settlement.ReturnedToMaster} " +
+            $"burned={settlement.Burned} balances={settlement.Balances}");
         Console.WriteLine("  " + identity.ToTranscriptLine());
 
         if (telemetry.Enabled)
@@ -517,7 +517,7 @@ class Program
             // Challenger results are built again here, from the session state after settlement.
             var summaryPath = monitor.WriteSummary(
                 telemetry.ResolveDirectory(), scenario, seed,
-                session.World.BuildChallengerResults(), awards, identity);
+                session.World.BuildChallengerResults(), settlement, identity);
             if (summaryPath != null)Console.WriteLine("  SUMMARY " + summaryPath);
         }
 

@@ -55,11 +55,11 @@ public static class PublicMatchBridgeTunnel
             var authenticated = false;
             while (true)
             {
-                using var stream = CancellationTokenSource.CreateLinkedTokenSource(stop.Token);
+                using var readDeadline = CancellationTokenSource.CreateLinkedTokenSource(stop.Token);
                 // Each read may take 10 seconds before the hello and 30 after it; a longer silence
                 // cancels the read and ends the relay.
-                stream.CancelAfter(TimeSpan.FromSeconds(authenticated ? 30 : 10));
-                var count = await child.ReadAsync(buffer, stream.Token).ConfigureAwait(false);
+                readDeadline.CancelAfter(TimeSpan.FromSeconds(authenticated ? 30 : 10));
+                var count = await child.ReadAsync(buffer, readDeadline.Token).ConfigureAwait(false);
                 // A zero-byte read means the child closed its stream, so the tunnel ends normally.
                 if (count == 0) return;
                 reader.Append(buffer, count);

@@ -27,8 +27,8 @@ public static class PublicScenarioCertification
                 throw new IOException("Invalid scenario certificate size.");
             var proof = JsonSerializer.Deserialize<GaltarexScenarioClear>(
                 await File.ReadAllBytesAsync(certificatePath, cancellationToken), PublicRoomControl.Json);
-            var scenario = await File.ReadAllTextAsync(entry.Path, cancellationToken);
-            var scenarioHash = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(scenario)));
+            var scenarioJson = await File.ReadAllTextAsync(entry.Path, cancellationToken);
+            var scenarioHash = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(scenarioJson)));
             // The proof must match the installed scenario's id, revision and content hash and this
             // release, and it must record a victory after at least one tick.
             if (proof is null || proof.ScenarioId != entry.Scenario.Id ||
@@ -42,7 +42,7 @@ public static class PublicScenarioCertification
                 Convert.ToHexStringLower(await SHA256.HashDataAsync(journal, cancellationToken)) != proof.EvidenceHash)
                 throw new IOException("Scenario clear evidence integrity failed.");
             PublicMatchEvidence.RequireReplayComplete(journal);
-            publications.Add(new GaltarexScenarioPublication(scenario, release, proof));
+            publications.Add(new GaltarexScenarioPublication(scenarioJson, release, proof));
         }
         // Any catalogue size other than four is refused.
         if (publications.Count != 4)

@@ -493,8 +493,7 @@ public sealed partial class BattlefieldServer : IDisposable
 
     private void HandleList(DirectoryClient client)
     {
-        PeerConnection connection = client.Connection;
-        Send(connection, new RoomDirectoryReply
+        Send(client.Connection, new RoomDirectoryReply
         {
             Kind = RoomDirectoryVerbs.Listing,
             Rooms = new List<RoomDescriptor>(

@@ -204,10 +204,9 @@ public sealed partial class PublicBattlefieldWorker : IDisposable
                 await using GaltarexBinaryWebSocketStream wire = new(socket);
                 if (seat.BridgeGrant is not null)
                 {
-                    string? workerSecret = peerSecret;
                     // The secret must be at least 32 characters, and every binding field must
                     // agree with the seat, the offer and this worker.
-                    if (workerSecret is null || workerSecret.Length < 32
+                    if (peerSecret is null || peerSecret.Length < 32
                         || seat.BridgeGrant.WorkerId != workerId
                         || seat.BridgeGrant.Binding.UserId != seat.UserId || seat.BridgeGrant.Binding.Environment != environment
                         || seat.BridgeGrant.Binding.RoomId != offer.RoomId || seat.BridgeGrant.Binding.SeatId != seat.SeatId

@@ -498,8 +498,8 @@ public sealed class RelationshipWorker : IDisposable
     {
         // The full pairwise scan costs n² hint lookups, so above MaxFactRosterSize only the last
         // attacker feeds grudge and confidence, and bonds stay empty.
-        bool computeAgentOnly = roster.EmitScratch.Count <= MaxFactRosterSize;
-        if (!computeAgentOnly)
+        bool scanAllPairs = roster.EmitScratch.Count <= MaxFactRosterSize;
+        if (!scanAllPairs)
         {
             FactsTruncated = true;
             Interlocked.Increment(ref _rosterTruncationCount);
@@ -514,7 +514,7 @@ public sealed class RelationshipWorker : IDisposable
             fact.RecentBetrayal = roster.BetrayalUntilTick.TryGetValue(agent, out int until) && currentTick < until;
             double confidenceSum = 0d;
             int confidenceCount = 0;
-            if (computeAgentOnly)
+            if (scanAllPairs)
             {
                 foreach (int other in roster.EmitScratch)
                 {

@@ -29,7 +29,7 @@ public class DoorPresentation(DoorDefinition definition)
     public (float X, float Z, float Width, float Angle) Leaf(bool right)
     {
         // The panel span along whichever axis the door runs.
-        float kind = Definition.SpansX ? Definition.Size.X : Definition.Size.Z;
+        float span = Definition.SpansX ? Definition.Size.X : Definition.Size.Z;
         float sign = right ? 1f : -1f;
         var state = State;
         float panelAngle = ArenaGateRuntime.ResolveLeafAngle(in state) * 180f / MathF.PI;
@@ -37,9 +37,9 @@ public class DoorPresentation(DoorDefinition definition)
         // but never under 0.2; a span of 4 gives 1.94. Doors along Z turn 90 degrees, and the
         // right leaf mirrors the left's angle as 180 minus it.
         return (
-            Definition.Center.X + (Definition.SpansX ? sign * kind * 0.5f : 0f),
-            Definition.Center.Z + (Definition.SpansX ? 0f : sign * kind * 0.5f),
-            MathF.Max(0.2f, kind * 0.5f - 0.06f),
+            Definition.Center.X + (Definition.SpansX ? sign * span * 0.5f : 0f),
+            Definition.Center.Z + (Definition.SpansX ? 0f : sign * span * 0.5f),
+            MathF.Max(0.2f, span * 0.5f - 0.06f),
             (Definition.SpansX ? 0f : 90f) + (right ? 180f - panelAngle : panelAngle));
     }
 }

@@ -33,15 +33,15 @@ public sealed class AuthoritativeSlots : IActionStateSource, IEquipmentStateSour
     _playerId=playerId; _lastTick=snapshot?.Tick??-1;
     // A UI state that lacks this player clears the cache instead of keeping old data.
     var s=snapshot?.PlayerUiState; if(s!=null){_lastState=null;foreach(var p in s.Players)if(p.PlayerId==playerId){_lastState=p;break;}}
-    var p2=_lastState; var captions=_classes.ForClass(classId);
+    var state=_lastState; var captions=_classes.ForClass(classId);
     var list=new List<ActionSlotState>(bindings.Count);
     // Hotbar id 0 marks an emptied slot: it is named Empty and never ready. Cooldown ticks become
     // seconds, so 25 ticks at 50 give 0.5, and negative counts are ignored. Ready is false only
     // when the slot is empty or cooling down; otherwise it is null.
-    for(int slot=0;slot<bindings.Count;slot++){var id=p2?.SkillHotbar is {} h&&slot<h.Count?h[slot]:(int?)null;var cap=captions.FirstOrDefault(s=>s.Slot==slot);var info=id is > 0?_skills.GetValueOrDefault(id.Value):null;var ticksLeft=p2?.SkillCooldownTicks is {} cd&&slot<cd.Count&&cd[slot]>=0?(float?)cd[slot]/tickRate:null;var ready=id is 0||ticksLeft is > 0f?(bool?)false:null;list.Add(new(slot,id is 0?"Empty":info?.Name??cap?.Name??"Empty",bindings[slot],info?.Icon,info?.Description??cap?.Description,ready,ticksLeft,info?.Cooldown,info?.Cost));}
+    for(int slot=0;slot<bindings.Count;slot++){var id=state?.SkillHotbar is {} h&&slot<h.Count?h[slot]:(int?)null;var cap=captions.FirstOrDefault(s=>s.Slot==slot);var info=id is > 0?_skills.GetValueOrDefault(id.Value):null;var ticksLeft=state?.SkillCooldownTicks is {} cd&&slot<cd.Count&&cd[slot]>=0?(float?)cd[slot]/tickRate:null;var ready=id is 0||ticksLeft is > 0f?(bool?)false:null;list.Add(new(slot,id is 0?"Empty":info?.Name??cap?.Name??"Empty",bindings[slot],info?.Icon,info?.Description??cap?.Description,ready,ticksLeft,info?.Cooldown,info?.Cost));}
     Actions=list;
     // Unknown templates yield a default tuple, so the name falls back to Item.
-    Equipment=[.. (p2?.Equipment??[]).Select(e=>{var t=_items.GetValueOrDefault(e.ItemTemplateId);return new EquipmentSlotState(e.Slot.ToString(),e.IsEmpty?"Empty":t.Name??"Item",e.IsEmpty?null:e.ItemTemplateId.ToString(CultureInfo.InvariantCulture),t.Icon);})];
+    Equipment=[.. (state?.Equipment??[]).Select(e=>{var t=_items.GetValueOrDefault(e.ItemTemplateId);return new EquipmentSlotState(e.Slot.ToString(),e.IsEmpty?"Empty":t.Name??"Item",e.IsEmpty?null:e.ItemTemplateId.ToString(CultureInfo.InvariantCulture),t.Icon);})];
   }
   private static string? Text(JsonElement e,string n)=>e.TryGetProperty(n,out var v)&&v.ValueKind==JsonValueKind.String?v.GetString():null;
   private static float? Number(JsonElement e,string n)=>e.TryGetProperty(n,out var v)&&v.TryGetSingle(out var x)&&float.IsFinite(x)?x:null;

@@ -42,16 +42,16 @@ public sealed record PilotKit
     {
         get
         {
-            // Despite its name, this keeps the shortest range among damage skills longer than 6 m.
+            // This keeps the shortest range among damage skills longer than 6 m.
             // For example, ranges 8 and 12 give 8 * 0.7 = 5.6 m. With no such skill the kit falls
             // back to melee reach.
-            var longest = float.MaxValue;
+            var shortest = float.MaxValue;
             foreach (var skill in Skills)
                 if (skill.DealsDamage && skill.RangeMeters > RangedThresholdMeters)
-                    longest = MathF.Min(longest, skill.RangeMeters);
-            return longest == float.MaxValue
+                    shortest = MathF.Min(shortest, skill.RangeMeters);
+            return shortest == float.MaxValue
                 ? MeleeReachMeters
-                : longest * 0.7f;
+                : shortest * 0.7f;
         }
     }
 
@@ -186,16 +186,16 @@ public static class PilotKitCatalog
                 // For example, a phase starting at tick 100 with a 40-tick windup, read at tick
                 // 125, has 15 ticks left and holds. From tick 128 it steps out.
                 var dx = player.X - enemyView.X;
-                var z = player.Y - enemyView.Z;
-                var distance = MathF.Sqrt(dx * dx + z * z);
+                var dz = player.Y - enemyView.Z;
+                var distance = MathF.Sqrt(dx * dx + dz * dz);
                 var reach = MeleeGeometry.ResolveAIMeleeReach(enemy.EquippedWeaponType, enemy.Agent.AttackRange, player.Radius);
                 // The 0.2 m margin lets the player leave just before reaching the edge of the
                 // strike.
                 if (distance <= reach + 0.2f)
                 {
-                    if (distance < 0.01f) { dx = 1f; z = 0f; distance = 1f; }
+                    if (distance < 0.01f) { dx = 1f; dz = 0f; distance = 1f; }
                     var destX = player.X + dx / distance * 1.5f;
-                    var destZ = player.Y + z / distance * 1.5f;
+                    var destZ = player.Y + dz / distance * 1.5f;
                     // A missing grid counts as walkable.
                     if (core.Context.GetGridForArena(player.ArenaIndex)?.IsWalkable(destX, destZ) != false)
                         return (destX, destZ);
@@ -268,21 +268,21 @@ public static class PilotKitCatalog
         float fallbackZ = 0f)
     {
         var dx = player.X - hazardX;
-        var z = player.Y - hazardZ;
-        var distance = MathF.Sqrt(dx * dx + z * z);
+        var dz = player.Y - hazardZ;
+        var distance = MathF.Sqrt(dx * dx + dz * dz);
         // Outside radius + 0.25 m there is nothing to dodge.
         if (distance > radius + 0.25f)
             return null;
         if (distance < 0.01f)
         {
             dx = fallbackX;
-            z = fallbackZ;
+            dz = fallbackZ;
             distance = 1f;
         }
         // The step lands radius + 0.8 m from the hazard centre along the away direction. A radius
         // of 2 puts it 2.8 m out.
         var step = (hazardX + dx / distance * (radius + 0.8f),
-                    hazardZ + z / distance * (radius + 0.8f));
+                    hazardZ + dz / distance * (radius + 0.8f));
         // An unwalkable step returns null, letting the caller try the next threat.
         return core.Context.GetGridForArena(player.ArenaIndex)?.IsWalkable(step.Item1, step.Item2) != false
             ? step : null;

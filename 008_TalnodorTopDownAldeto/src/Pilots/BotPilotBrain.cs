@@ -102,17 +102,17 @@ public sealed class BotPilotBrain
         // cave or a dungeon room falls apart one pull at a time.
         if (view.EscapeDestination is (var escapeX, var escapeZ))
         {
-            var escapeX2 = escapeX - view.Self.X;
-            var escapeZ2 = escapeZ - view.Self.Z;
-            var escapeLength = MathF.Sqrt(escapeX2 * escapeX2 + escapeZ2 * escapeZ2);
+            var toEscapeX = escapeX - view.Self.X;
+            var toEscapeZ = escapeZ - view.Self.Z;
+            var escapeLength = MathF.Sqrt(toEscapeX * toEscapeX + toEscapeZ * toEscapeZ);
             // Within a centimeter of the destination there is nowhere to head, so the seat falls
             // through to the normal fight logic.
             if (escapeLength > 0.01f)
             {
                 return PilotIntent.Idle with
                 {
-                    MoveX = escapeX2 / escapeLength,
-                    MoveZ = escapeZ2 / escapeLength,
+                    MoveX = toEscapeX / escapeLength,
+                    MoveZ = toEscapeZ / escapeLength,
                     // The full run, gated by energy so an empty pool does not drift.
                     Run = _energy > 50f,
                     // The route to the member is the route with walls in it, not a
@@ -209,9 +209,9 @@ public sealed class BotPilotBrain
             if (action.Readiness is not (ActionReadiness.Ready or ActionReadiness.AutoAttacking)) return false;
             // This is an extra wait after the reported cooldown ends. A 100-tick cooldown at
             // aggressiveness 0.7 holds the skill 30 more ticks; at 1 it adds none.
-            var shorten = (action.CooldownDurationTicks ?? 0) * (1f - Math.Clamp(_difficulty.SkillAggressiveness, 0f, 1f));
+            var extraWait = (action.CooldownDurationTicks ?? 0) * (1f - Math.Clamp(_difficulty.SkillAggressiveness, 0f, 1f));
             // A missing or non-positive cooldown end means no cooldown at all.
-            return action.CooldownUntilTick is not > 0 || view.Tick >= action.CooldownUntilTick.Value + shorten;
+            return action.CooldownUntilTick is not > 0 || view.Tick >= action.CooldownUntilTick.Value + extraWait;
         }
 
         return false;
@@ -227,11 +227,11 @@ public sealed class BotPilotBrain
         _castReadyAtTick = tick + Math.Max(1, skill.CastTicks);
         // Aggressiveness is eagerness: the more aggressive the seat, the closer its own
         // cooldown estimate gets to the skill's real one.
-        var cooldown = 2f - Math.Clamp(_difficulty.SkillAggressiveness, 0f, 1f);
+        var cooldownScale = 2f - Math.Clamp(_difficulty.SkillAggressiveness, 0f, 1f);
         // The multiplier runs from 2 at aggressiveness 0 down to 1 at aggressiveness 1. A 100-tick
         // cooldown is booked as 170 ticks under Easy (0.3) and 100 under Hard, and never less than
         // one tick.
-        _slotReadyAtTick[skill.HotbarSlot] = tick + Math.Max(1, (int)(skill.CooldownTicks * cooldown));
+        _slotReadyAtTick[skill.HotbarSlot] = tick + Math.Max(1, (int)(skill.CooldownTicks * cooldownScale));
     }
 
     /// <summary>No enemies anywhere in view: head for the seat's post.</summary>
@@ -418,10 +418,10 @@ public sealed class BotPilotBrain
             var toAnchorZ = anchorZ - view.Self.Z;
             if (toAnchorX * toAnchorX + toAnchorZ * toAnchorZ > _difficulty.CohesionRadiusMeters * _difficulty.CohesionRadiusMeters)
             {
-                var (awayX, awayZ) = Normalize(toAnchorX, toAnchorZ);
+                var (anchorDirX, anchorDirZ) = Normalize(toAnchorX, toAnchorZ);
                 // Bend toward the group, but never so much that the bot stops closing on
                 // its own target.
-                (moveX, moveZ) = Normalize(moveX + awayX, moveZ + awayZ);
+                (moveX, moveZ) = Normalize(moveX + anchorDirX, moveZ + anchorDirZ);
                 // When the two directions nearly cancel (a squared length under 0.1), a seat still
                 // out of range heads straight for its target instead.
                 if (moveX * moveX + moveZ * moveZ < 0.1f && distance > desired)

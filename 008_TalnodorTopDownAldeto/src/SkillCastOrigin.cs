@@ -25,7 +25,7 @@ public static class SkillCastOrigin
                     // choosing one.
                     return null;
                 }
-                found = new Vector2((float)player.X, (float)player.Y);
+                found = new Vector2(player.X, player.Y);
             }
         }
 
@@ -38,7 +38,7 @@ public static class SkillCastOrigin
                     return null;
                 }
                 // Agents use Z as the second plane axis.
-                found = new Vector2((float)agent.X, (float)agent.Z);
+                found = new Vector2(agent.X, agent.Z);
             }
         }
 

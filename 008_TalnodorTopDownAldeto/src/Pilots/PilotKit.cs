@@ -108,8 +108,7 @@ public static class PilotKitCatalog
             Actions = actions,
             IsAirborne = player.IsAirborne,
         };
-        var charge = player.SeismicCharge;
-        enriched = enriched with { PlungeArmed = charge.IsArmed(core.CurrentTick) };
+        enriched = enriched with { PlungeArmed = player.SeismicCharge.IsArmed(core.CurrentTick) };
         enriched = enriched with { PlungeWeaponEligible = core.Systems.Attack.PlungeWeaponEligible(player) };
         // A destination already posted on the view is kept, so an escape is worked out only when
         // none is set.

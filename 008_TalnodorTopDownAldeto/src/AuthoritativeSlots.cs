@@ -25,7 +25,7 @@ public sealed class AuthoritativeSlots : IActionStateSource, IEquipmentStateSour
     using var i=JsonDocument.Parse(File.ReadAllText(Path.Combine(gameDataRoot,"items.json")),new(){AllowTrailingCommas=true,CommentHandling=JsonCommentHandling.Skip});
     foreach(var x in i.RootElement.EnumerateArray())_items.Add(x.GetProperty("templateId").GetInt32(),(Text(x,"name")??"Item",x.TryGetProperty("visual",out var v)?Text(v,"iconAsset"):null));
   }
-  public void Read(WorldStateSnapshot? snapshot,int playerId,string classId,IReadOnlyList<string> bindings,int tickRate=50) {
+  public void Read(WorldStateSnapshot? snapshot,int playerId,string classId,IReadOnlyList<string> bindings,int tickRate=AldetoSession.TickRate) {
     if(tickRate<=0)throw new ArgumentOutOfRangeException(nameof(tickRate));
     // The cached player state survives snapshots that carry no UI state. It is dropped when the
     // snapshot is missing, the tick goes backwards or the player changes.

@@ -22,7 +22,7 @@ public class DoorPresentation(DoorDefinition definition)
         int elapsed = _lastTick is { } last ? Math.Clamp(tick - last, 0, 10) : 1;
         _lastTick = tick;
         var door = Definition;
-        State = ArenaGateRuntime.Advance(State, in door, probes, elapsed, 50);
+        State = ArenaGateRuntime.Advance(State, in door, probes, elapsed, AldetoSession.TickRate);
     }
 
     /// <summary>Left/right hinge center, panel size, and render-left-handed yaw.</summary>

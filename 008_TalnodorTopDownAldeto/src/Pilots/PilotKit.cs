@@ -243,8 +243,8 @@ public static class PilotKitCatalog
                 role,
                 readout?.Range ?? geometry.Range,
                 geometry.Radius,
-                readout?.CooldownDurationTicks ?? Math.Max(1, (int)(geometry.CooldownSeconds * 50f)),
-                Math.Max(0, (int)(geometry.CastTimeSeconds * 50f)),
+                readout?.CooldownDurationTicks ?? Math.Max(1, (int)(geometry.CooldownSeconds * AldetoSession.TickRate)),
+                Math.Max(0, (int)(geometry.CastTimeSeconds * AldetoSession.TickRate)),
                 readout?.ResourceCost ?? (geometry.EnergyCost > 0f ? maxEnergy * geometry.EnergyCost / 100f : geometry.ManaCost),
                 geometry.WeaponRequirement == SkillWeaponRequirement.Ranged));
         }

@@ -27,10 +27,10 @@ public sealed record AppearanceCatalog
   if(SchemaVersion!=1||Materials==null||Appearances==null||Mappings==null) throw new InvalidDataException("Invalid appearance catalog.");
   var mats=new HashSet<string>(StringComparer.Ordinal);
   foreach(MaterialStyle m in Materials) if(m==null||string.IsNullOrWhiteSpace(m.Id)||!mats.Add(m.Id)||!Color(m.Base)||(m.Shade!=null&&!Color(m.Shade))||(m.Highlight!=null&&!Color(m.Highlight))) throw new InvalidDataException("Materials need a unique ID and RGB base, with optional shade and highlight.");
-  var asset=new HashSet<string>(StringComparer.Ordinal);
+  var appearanceIds=new HashSet<string>(StringComparer.Ordinal);
   foreach(AppearanceDefinition a in Appearances)
   {
-   if(a==null||string.IsNullOrWhiteSpace(a.Id)||!asset.Add(a.Id)||a.Parts==null) throw new InvalidDataException("Invalid or duplicate appearance.");
+   if(a==null||string.IsNullOrWhiteSpace(a.Id)||!appearanceIds.Add(a.Id)||a.Parts==null) throw new InvalidDataException("Invalid or duplicate appearance.");
    foreach(AppearancePart p in a.Parts)
    {
     if(p==null||string.IsNullOrWhiteSpace(p.Slot)||string.IsNullOrWhiteSpace(p.Asset)||!float.IsFinite(p.UnitsPerPixel)||p.UnitsPerPixel<=0||!assets.TryResolve(p.Asset,out ResolvedAsset ra))
@@ -41,7 +41,7 @@ public sealed record AppearanceCatalog
    }
   }
   // Find follows a mapping one step only, so each must name an appearance directly.
-  foreach(KeyValuePair<string,string> m in Mappings) if(string.IsNullOrWhiteSpace(m.Key)||!asset.Contains(m.Value)) throw new InvalidDataException("Unresolved appearance mapping: "+m.Key+".");
+  foreach(KeyValuePair<string,string> m in Mappings) if(string.IsNullOrWhiteSpace(m.Key)||!appearanceIds.Contains(m.Value)) throw new InvalidDataException("Unresolved appearance mapping: "+m.Key+".");
  }
  /// <summary>
  /// Only "#RRGGBB" passes: exactly seven characters, with no alpha and no three-digit form.

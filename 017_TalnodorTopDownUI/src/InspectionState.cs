@@ -30,11 +30,11 @@ public sealed partial class InspectionState
         // Each frame adds at most 0.25 s and non-finite times add nothing, so one stall cannot end
         // the grace at once.
         _absence+=float.IsFinite(seconds)?Math.Clamp(seconds,0,.25F):0;
-        bool source=Hovered is {} h&&units.Any(u=>u.Key==h&&u.Alive);
+        bool hoverable=Hovered is {} h&&units.Any(u=>u.Key==h&&u.Alive);
         // 144 is 12 squared, so staying within 12*scale of the last hit keeps hover for 0.44 s
         // instead of 0.14 s.
         float grace=Vector2.DistanceSquared(point,_rest)<=144*scale*scale?HoverGraceSeconds:0;
-        if(!source||_absence>=grace+DepartureSeconds)Hovered=null;
+        if(!hoverable||_absence>=grace+DepartureSeconds)Hovered=null;
     }
     public void Select(UnitKey? key)=>Selected=key==Selected?null:key;
     /// <summary>

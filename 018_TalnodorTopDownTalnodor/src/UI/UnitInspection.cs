@@ -85,14 +85,14 @@ public sealed class UnitInspection(
         if (State.Synchronize((epoch ?? (() => 0L))())) Camera.Reset();
         _lastSize = Game.UiSize;
         _units = source();
-        var rcShortcut = Game.IsKeyDown(SFML.Window.Keyboard.Key.LAlt) || Game.IsKeyDown(SFML.Window.Keyboard.Key.RAlt);
+        var alt = Game.IsKeyDown(SFML.Window.Keyboard.Key.LAlt) || Game.IsKeyDown(SFML.Window.Keyboard.Key.RAlt);
         var mouseDown = Game.IsMouseButtonDown(SFML.Window.Mouse.Button.Left);
         var mousePressed = Game.IsMouseButtonPressed(SFML.Window.Mouse.Button.Left);
-        var repeatedClick = _gesture.Update(rcShortcut, mousePressed, mouseDown);
+        var suppressed = _gesture.Update(alt, mousePressed, mouseDown);
         var mouse = Game.MouseUiPosition;
         var point = new System.Numerics.Vector2(mouse.X, mouse.Y);
         State.Update(_units, point, Game.DeltaSeconds, modal || overHud(mouse) || changed, Game.UiScale);
-        Consumption = InputConsumption.Resolve(OverUi(mouse), false, modal || changed, repeatedClick);
+        Consumption = InputConsumption.Resolve(OverUi(mouse), false, modal || changed, suppressed);
         if (modal || changed) return;
         if (Game.IsKeyPressed(SFML.Window.Keyboard.Key.Tab))
         {
@@ -102,8 +102,8 @@ public sealed class UnitInspection(
             if (State.Selected is not null || MoveHudFocus is null) _widgets.MoveFocus(direction);
             else MoveHudFocus(direction);
         }
-        // A repeated click triggers no widget.
-        var action = mousePressed && !repeatedClick ? _widgets.Hits.FirstOrDefault(h => h.Bounds.Contains(mouse.X, mouse.Y)).Id : null;
+        // A click the Alt gesture takes triggers no widget.
+        var action = mousePressed && !suppressed ? _widgets.Hits.FirstOrDefault(h => h.Bounds.Contains(mouse.X, mouse.Y)).Id : null;
         // Enter overrides any click action in the same frame.
         if (Game.IsKeyPressed(SFML.Window.Keyboard.Key.Enter))
             action = _widgets.FocusedAction;
@@ -113,7 +113,7 @@ public sealed class UnitInspection(
             if (target is not null) Camera.Follow(target, master(), localAlive());
         }
         // Alt+click selects the unit under the pointer; when Pick finds nothing, null is passed.
-        if (mousePressed && rcShortcut && !OverUi(mouse))
+        if (mousePressed && alt && !OverUi(mouse))
             State.Select(InspectionState.Pick(_units, point)?.Key);
         if (Game.IsKeyPressed(SFML.Window.Keyboard.Key.Home)) Camera.Reset();
     }

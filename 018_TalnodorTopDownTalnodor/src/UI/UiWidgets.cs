@@ -376,10 +376,10 @@ public class UiWidgets
         if (valueX > x)
             Panel(x, track.Top, valueX - x, track.Height, accent);
         // Ticks at each step, darker where the fill has passed them.
-        int ticks = Math.Max(1, step);
+        int stepSize = Math.Max(1, step);
         // A step of 0 or less is treated as 1. With step 25, ticks fall at 25, 50 and 75; 100 is
         // the track end and gets none.
-        for (int tick = ticks; tick < 100; tick += ticks)
+        for (int tick = stepSize; tick < 100; tick += stepSize)
         {
             float tickX = x + w * tick / 100f;
             Panel(tickX, track.Top + 2, 1, track.Height - 4, tick <= value

@@ -1,4 +1,5 @@
 using SFML.Graphics;
+using Talnodor.TopDown.Core;
 
 namespace Talnodor.TopDown.Talnodor;
 
@@ -27,7 +28,7 @@ public static class EffectTextures
     /// <summary>Soft annulus around radius .88.</summary>
     public static float RingAlpha(float x, float y)
     {
-        var distance = MathF.Abs(MathF.Sqrt(x * x + y * y) - .88f);
+        var distance = MathF.Abs(MathF.Sqrt(x * x + y * y) - EffectTexture.RingRadius);
         // Alpha is non-zero only within 0.09 of radius 0.88, that is 0.79 to 0.97, so the ring
         // stays inside the texture.
         var feather = MathF.Max(0, 1 - distance / .09f);
@@ -54,7 +55,7 @@ public static class EffectTextures
     /// <summary>Uniform-energy blink area.</summary>
     public static float DiscAlpha(float x, float y)
     {
-        const float featherFraction = 1 - .9f;
+        const float featherFraction = 1 - EffectTexture.DiscRadius;
         // The feather fraction of 0.1 doubles to 0.2: alpha is 1 out to radius 0.8 and falls to 0
         // at 1.
         return Math.Clamp((1 - MathF.Sqrt(x * x + y * y)) / (2 * featherFraction), 0, 1);
@@ -69,15 +70,15 @@ public static class EffectTextures
         var sourceY = y * .5f;
         var radius = MathF.Sqrt(sourceX * sourceX + sourceY * sourceY);
         // Spread reaches 1 at 60° from the axis; beyond that alpha is 0.
-        var spread = MathF.Abs(MathF.Atan2(sourceY, sourceX)) / (MathF.PI / 3);
+        var spread = MathF.Abs(MathF.Atan2(sourceY, sourceX)) / EffectTexture.ArcHalfAngle;
         if (spread >= 1) return 0;
         var fade = 1 - spread * spread * spread;
         var halfFeather = .2f * fade;
         // The inner edge feathers over at most 0.2 inside radius 0.55, narrowing toward the ends.
         // The outer edge drops to 0 within 0.02.
-        var alpha = radius <= .55f
-            ? Math.Clamp(1 - (.55f - radius) / MathF.Max(.001f, halfFeather), 0, 1)
-            : Math.Clamp(1 - (radius - .55f) / .02f, 0, 1);
+        var alpha = radius <= EffectTexture.ArcRadius
+            ? Math.Clamp(1 - (EffectTexture.ArcRadius - radius) / MathF.Max(.001f, halfFeather), 0, 1)
+            : Math.Clamp(1 - (radius - EffectTexture.ArcRadius) / .02f, 0, 1);
         return alpha * alpha * fade;
     }
 

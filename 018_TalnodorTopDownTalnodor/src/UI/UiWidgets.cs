@@ -478,11 +478,11 @@ public class UiWidgets
         bool actionable = enabled && id is not null;
         bool hot = actionable && (FocusedId == id || new FloatRect(x, y, width, VerbChipHeight).Contains(_mouse.X, _mouse.Y));
         if (_theme.Rounded)
-            Face(new FloatRect(x, y + 2, keyWidth, 22), hot ? _theme.ButtonHover : _theme.KeyWell,
+            Face(new FloatRect(x, y + 2, keyWidth, KeyCapHeight), hot ? _theme.ButtonHover : _theme.KeyWell,
                 radius: _theme.BadgeRadius, ring: FocusedId == id ? WidgetTheme.WithAlpha(_theme.Accent, 140) : null);
         else
         {
-            _rect.Size = new Vector2f(keyWidth, 22);
+            _rect.Size = new Vector2f(keyWidth, KeyCapHeight);
             _rect.Position = new Vector2f(x, y + 2);
             _rect.FillColor = hot ? _theme.ButtonHover : _theme.KeyWell;
             _rect.OutlineColor = enabled ? _theme.Accent : _theme.TextDisabled;

@@ -43,7 +43,7 @@ sealed class SpriteReviewSession : IDisposable {
                 using var image = new Image(bytes);
                 // Each image must match both its declared width and height and the shared target
                 // size.
-                if ((long)image.Size.X != candidate.Width || (long)image.Size.Y != candidate.Height || image.Size != required) {
+                if (image.Size.X != candidate.Width || image.Size.Y != candidate.Height || image.Size != required) {
                     throw new InvalidOperationException($"SPRITE_REVIEW_DIMENSION_REJECTED: {candidate.NodeId} is {image.Size.X}x{image.Size.Y}; expected {required.X}x{required.Y}.");
                 }
                 candidates.Add((candidate, new Texture(image)));

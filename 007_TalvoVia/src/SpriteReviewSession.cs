@@ -138,11 +138,10 @@ sealed class SpriteReviewSession : IDisposable {
             if (target.Sprite != original) target.Sprite.Dispose();
             // The transform, tint and texture rect are copied from the original, so only the
             // texture changes.
-            var sprite = new Sprite(texture) {
+            target.Sprite = new Sprite(texture) {
                 Position = original.Position, Rotation = original.Rotation, Scale = original.Scale,
                 Origin = original.Origin, Color = original.Color, TextureRect = original.TextureRect
             };
-            target.Sprite = sprite;
         }
     }
     public void Dispose() => Clear();

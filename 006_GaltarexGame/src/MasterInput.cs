@@ -161,9 +161,9 @@ public sealed class MasterInput : GameObject
             if (_paletteDrag.Active) CancelPaletteDrag();
         }
 
-        var triggerName = _view.CreatorSlots;
+        var creatorSlots = _view.CreatorSlots;
         // A slot must exist in the creator's list and have a bound key; each fires at the cursor.
-        for (var slot = 0; slot < triggerName.Count && slot < BoundTriggerSlots; slot++)
+        for (var slot = 0; slot < creatorSlots.Count && slot < BoundTriggerSlots; slot++)
             if (Engine.IsKeyPressed(ControlLegend.Triggers.Keys[slot]))
                 _verbs.FireTrigger(slot, _view.Cursor.X, _view.Cursor.Z);
 
@@ -268,8 +268,8 @@ public sealed class MasterInput : GameObject
         {
             case "start-match": if (_remote is { InLobby: true, CanStartMatch: true }) _remote.SendStartMatch(); break;
             case "practice-start" or "practice-ready" or "practice-resume":
-                if (_view is MatchDirector verb)
-                    DispatchPractice(verb);
+                if (_view is MatchDirector local)
+                    DispatchPractice(local);
                 break;
             case "pause": if (_view is MatchDirector pause) { CancelPaletteDrag(); pause.TogglePause(); } break;
             case "tool": CycleTool(); break;

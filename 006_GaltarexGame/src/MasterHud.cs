@@ -566,7 +566,7 @@ public sealed class MasterHud : TalvoVia.GameObject
         for (var i = 0; i < mainTools.Length; i++)
         {
             var tool = mainTools[i];
-            var available2 = tool switch
+            var toolAvailable = tool switch
             {
                 MasterTool.Possess => true,
                 MasterTool.Spawn => _view.SpawnPalette.Count > 0,
@@ -577,7 +577,7 @@ public sealed class MasterHud : TalvoVia.GameObject
                 Id = "tool-" + tool.ToString().ToLowerInvariant(),
                 Label = mainLabels[i],
                 Selected = _view.ActiveTool == tool,
-                DisabledReason = !active ? Loc.T("tool.matchOver") : available2 ? null : Loc.T("tool.empty")
+                DisabledReason = !active ? Loc.T("tool.matchOver") : toolAvailable ? null : Loc.T("tool.empty")
             }, x, y, mainWidths[i]);
             x += mainWidths[i] + 8f;
         }
@@ -864,7 +864,7 @@ public sealed class MasterHud : TalvoVia.GameObject
         {
             version = Loc.T("footer.solo");
         }
-        else if (_view is RemoteMatchDirector hostedFooter && hostedFooter.IsPublic)
+        else if (_view is RemoteMatchDirector remote && remote.IsPublic)
         {
             version = Loc.T("footer.public");
         }
@@ -1102,17 +1102,17 @@ public sealed class MasterHud : TalvoVia.GameObject
     {
         // True for local play. Local results show the practice note instead of payouts and the
         // pot.
-        var masterSeat = _view is MatchDirector || _rooms.ActiveLocalPlan is not null;
+        var localPlay = _view is MatchDirector || _rooms.ActiveLocalPlan is not null;
         var rows = new List<(string Text, SFML.Graphics.Color Color)>();
         rows.Add((MatchResultText.Reason(_view.Outcome, _view.IsMasterSeat, result.WavesCleared, _view.WaveCount), UiTheme.Text));
         rows.Add((Loc.N("result.wavesCleared", result.WavesCleared, ("total", _view.WaveCount)), UiTheme.TextMuted));
-        if (masterSeat)
+        if (localPlay)
         {
             rows.Add((Loc.T("result.practice.solo"), UiTheme.TextDim));
         }
         else
         {
-            if (_view is RemoteMatchDirector hostedResult && !hostedResult.IsPublic)
+            if (_view is RemoteMatchDirector remote && !remote.IsPublic)
             {
                 rows.Add((Loc.T("result.practice.lan"), UiTheme.TextDim));
             }

@@ -89,19 +89,19 @@ public sealed class TrapLayer : GameObject
 
     foreach (var trap in _view.Traps)
     {
-      var visible = tick >= trap.ArmedAtTick;
+      var armed = tick >= trap.ArmedAtTick;
       var color = !trap.Telegraph ? HiddenColor
-          : visible ? ArmedColor : ArmingColor;
+          : armed ? ArmedColor : ArmingColor;
       // An arming trap shows a ring still closing in on its radius.
       var armT = Math.Clamp(Math.Max(0, trap.ArmedAtTick - tick) / 50f, 0f, 1f);
       // Arming ring scale is 1 + 1.4 × (ticks left ÷ 50), capped at 50 ticks. With 25 ticks left
       // it draws at 1.7× the radius, with 50 or more at 2.4×, and from ArmedAtTick on at exactly
       // the radius.
-      var radius = visible ? trap.RadiusMeters : trap.RadiusMeters * (1f + 1.4f * armT);
+      var radius = armed ? trap.RadiusMeters : trap.RadiusMeters * (1f + 1.4f * armT);
       // White keeps the art's own colours for a telegraphed trap.
       DrawTrapArt(trap.Kind, trap.X, trap.Z, trap.RadiusMeters,
           trap.Telegraph ? Color.White : HiddenColor);
-      DrawRing(trap.X, trap.Z, radius, color, visible);
+      DrawRing(trap.X, trap.Z, radius, color, armed);
     }
 
     // Ghost under the cursor while a trap is selected.
@@ -166,11 +166,11 @@ public sealed class TrapLayer : GameObject
     // A burst lasts 18 ticks. At 9 ticks t = 0.5, so the ring is 0.8× the trap radius with alpha
     // 110. From 18 ticks on it stays at 1.15× with alpha 0.
     var t = Math.Clamp((tick - burst.Tick) / 18f, 0f, 1f);
-    var diameter = WorldView.ToPixels(burst.Trap.RadiusMeters * (0.45f + 0.7f * t));
+    var radius = WorldView.ToPixels(burst.Trap.RadiusMeters * (0.45f + 0.7f * t));
     var alpha = (byte)(220 * (1f - t));
     // Origin at (r, r) centres the circle on the trap.
-    ring.Radius = diameter;
-    ring.Origin = new Vector2f(diameter, diameter);
+    ring.Radius = radius;
+    ring.Origin = new Vector2f(radius, radius);
     ring.Position = WorldView.ToScreen(burst.Trap.X, burst.Trap.Z);
     // Only the first quarter of the burst (under 4.5 ticks) is filled, at a third of the outline
     // alpha.

@@ -66,12 +66,12 @@ public static class CameraGeometry
         framing = MathF.Max(framing, 0.0001f);
 
         Vector2f size = new(world.Width / framing, world.Height / framing);
-        Vector2f viewportCenter = new(safe.Left + safe.Width * 0.5f, safe.Top + safe.Height * 0.5f);
+        Vector2f safeCenter = new(safe.Left + safe.Width * 0.5f, safe.Top + safe.Height * 0.5f);
         Vector2f worldCenter = new(world.Left + world.Width * 0.5f, world.Top + world.Height * 0.5f);
         // The offset of the safe-area centre from the world-viewport centre is converted to world
         // units and subtracted, so the arena's centre lands on the safe area's centre.
         Vector2f cameraCenter = new Vector2f(arena.Left + arena.Width * 0.5f,
-            arena.Top + arena.Height * 0.5f) - (viewportCenter - worldCenter) / framing;
+            arena.Top + arena.Height * 0.5f) - (safeCenter - worldCenter) / framing;
         // The bounds equal the full framed view, so the largest view cannot pan, while a zoomed-in
         // view pans within them.
         FloatRect bounds = new(cameraCenter.X - size.X / 2, cameraCenter.Y - size.Y / 2, size.X, size.Y);

@@ -315,8 +315,8 @@ public sealed class BattlefieldScreen : GameObject
         var tagHeight = tagline.Split('\n').Length * 38f;
         // Example: one tagline line and three blurb lines give 36 + 38 + 8 + 66 = 148 px. The box
         // is placed so its bottom sits 62 px above the screen bottom.
-        var briefBox = 36 + tagHeight + 8 + briefText.Split('\n').Length * 22f;
-        var blurbBox = new FloatRect(width - Edge - briefW, height - 62 - briefBox, briefW, briefBox);
+        var briefHeight = 36 + tagHeight + 8 + briefText.Split('\n').Length * 22f;
+        var blurbBox = new FloatRect(width - Edge - briefW, height - 62 - briefHeight, briefW, briefHeight);
         _widgets.Face(blurbBox, UiTheme.Surface, 18f);
         Write(_display, tagline, blurbBox.Left + Edge, blurbBox.Top + 16, UiTheme.TextHeader);
         Write(_body, briefText, blurbBox.Left + Edge, blurbBox.Top + 20 + tagHeight + 6, UiTheme.TextMuted);
@@ -639,7 +639,7 @@ public sealed class BattlefieldScreen : GameObject
     /// With neither class nor difficulty set, the chip shows the generic bot label. Otherwise it
     /// shows the class (or "any"), followed by the difficulty when one is set.
     /// </summary>
-    private string BotChipText(int slot) { var role = _director.ChipClass(slot); var difficulty = _director.ChipDifficulty(slot); return role.Length == 0 && difficulty.Length == 0 ? Loc.T("chip.bot") : (role.Length == 0 ? Loc.T("chip.botAny") : HudText.ClassName(role)) + (difficulty.Length == 0 ? "" : " · " + HudText.Difficulty(difficulty)); }
+    private string BotChipText(int slot) { var botClass = _director.ChipClass(slot); var difficulty = _director.ChipDifficulty(slot); return botClass.Length == 0 && difficulty.Length == 0 ? Loc.T("chip.bot") : (botClass.Length == 0 ? Loc.T("chip.botAny") : HudText.ClassName(botClass)) + (difficulty.Length == 0 ? "" : " · " + HudText.Difficulty(difficulty)); }
 
     private void DrawJoiningOverlay()
     {

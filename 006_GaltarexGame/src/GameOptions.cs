@@ -266,7 +266,7 @@ public sealed record GameOptions
         // The directory a lab sequence renders from; it must be absolute.
         case "--lab-sequence":
           {
-            if (!TryValue(args, ref i, arg, out var directory, out var error2)
+            if (!TryValue(args, ref i, arg, out var directory, out var error)
                 || !Path.IsPathFullyQualified(directory))
               return o with { Error = "--lab-sequence needs an absolute directory" };
             o = o with { LabSequence = directory };
@@ -276,7 +276,7 @@ public sealed record GameOptions
         // The clock the sequence renders at.
         case "--lab-time":
           {
-            if (!TryValue(args, ref i, arg, out var raw, out var error2)
+            if (!TryValue(args, ref i, arg, out var raw, out var error)
                 || !float.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out var time)
                 || !float.IsFinite(time)
                 || time is < 0f or > 600f)
@@ -287,7 +287,7 @@ public sealed record GameOptions
 
         case "--lab-scale":
           {
-            if (!TryValue(args, ref i, arg, out var raw, out var error2)
+            if (!TryValue(args, ref i, arg, out var raw, out var error)
                 || !float.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out var scale)
                 || !float.IsFinite(scale)
                 || scale is < 0.5f or > 4f)
@@ -302,7 +302,7 @@ public sealed record GameOptions
 
         case "--smoke-ui":
           {
-            if (!TryValue(args, ref i, arg, out var raw, out var error2) || raw is not ("expanded" or "briefing" or "help" or "inspect" or "invalid" or "follow" or "legend" or "paused"))
+            if (!TryValue(args, ref i, arg, out var raw, out var error) || raw is not ("expanded" or "briefing" or "help" or "inspect" or "invalid" or "follow" or "legend" or "paused"))
               return o with { Error = "--smoke-ui needs expanded, help, inspect, follow, invalid, legend, briefing or paused" };
             o = o with { SmokeUi = raw };
             break;
@@ -310,7 +310,7 @@ public sealed record GameOptions
 
         case "--ui-scale":
           {
-            if (!TryValue(args, ref i, arg, out var raw, out var error2)
+            if (!TryValue(args, ref i, arg, out var raw, out var error)
                 || !float.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out var scale)
                 || !float.IsFinite(scale)
                 || scale is < 1f or > 1.5f)
@@ -331,7 +331,7 @@ public sealed record GameOptions
 
         case "--smoke-leave":
           {
-            if (!TryValue(args, ref i, arg, out var raw, out var error2)
+            if (!TryValue(args, ref i, arg, out var raw, out var error)
                 || !float.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out var leave)
                 || !float.IsFinite(leave)
                 || leave is < 0f or > 600f)
@@ -346,7 +346,7 @@ public sealed record GameOptions
 
         case "--smoke-slot":
           {
-            if (!TryValue(args, ref i, arg, out var raw, out var error2)
+            if (!TryValue(args, ref i, arg, out var raw, out var error)
                 || !int.TryParse(raw, NumberStyles.None, CultureInfo.InvariantCulture, out var slot)
                 || slot is < 0 or > 4)
               return o with { Error = "--smoke-slot needs a skill slot from 0 to 4" };
@@ -356,7 +356,7 @@ public sealed record GameOptions
 
         case "--smoke-shot":
           {
-            if (!TryValue(args, ref i, arg, out var raw, out var error2))
+            if (!TryValue(args, ref i, arg, out var raw, out var error))
               return o with { Error = "--smoke-shot needs arrow, skill or trap, optionally :<seconds>" };
             // There are at most three parts, and any further colons stay in the third. So
             // "hit:1:2:3" fails because "2:3" is not a number.
@@ -386,7 +386,7 @@ public sealed record GameOptions
 
         case "--smoke":
           {
-            if (!TryValue(args, ref i, arg, out var raw, out var error2))
+            if (!TryValue(args, ref i, arg, out var raw, out var error))
               return o with { Error = arg + " needs a number of seconds" };
             // Zero and negative durations are rejected.
             if (!float.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds) || seconds <= 0f)
@@ -397,7 +397,7 @@ public sealed record GameOptions
 
         case "--smoke-tool":
           {
-            if (!TryValue(args, ref i, arg, out var raw, out var error2))
+            if (!TryValue(args, ref i, arg, out var raw, out var error))
               return o with { Error = arg + " needs a tool name" };
             if (!Enum.TryParse<MasterTool>(raw, ignoreCase: true, out var tool))
               return o with { Error = arg + " expects possess, spawn, or trap, got '" + raw + "'" };
@@ -407,7 +407,7 @@ public sealed record GameOptions
 
         case "--smoke-panel":
           {
-            if (!TryValue(args, ref i, arg, out var raw, out var error2))
+            if (!TryValue(args, ref i, arg, out var raw, out var error))
               return o with { Error = arg + " needs a panel name" };
             if (raw is not ("settings" or "create" or "admission" or "solo" or "friends"))
               return o with { Error = arg + " expects settings, create, admission, solo or friends, got '" + raw + "'" };
@@ -417,16 +417,16 @@ public sealed record GameOptions
 
         case "--screenshot":
           {
-            if (!TryValue(args, ref i, arg, out var path, out var error2))
-              return o with { Error = error2 };
+            if (!TryValue(args, ref i, arg, out var path, out var error))
+              return o with { Error = error };
             o = o with { Screenshot = path };
             break;
           }
 
         case "--rig-override":
           {
-            if (!TryValue(args, ref i, arg, out var path, out var error2))
-              return o with { Error = error2 };
+            if (!TryValue(args, ref i, arg, out var path, out var error))
+              return o with { Error = error };
             // The extension compare ignores case, so ".JSON" passes.
             if (!Path.IsPathFullyQualified(path)
                 || !string.Equals(Path.GetExtension(path), ".json", StringComparison.OrdinalIgnoreCase))
@@ -438,8 +438,8 @@ public sealed record GameOptions
 
         case "--resolution":
           {
-            if (!TryValue(args, ref i, arg, out var raw, out var error2))
-              return o with { Error = error2 };
+            if (!TryValue(args, ref i, arg, out var raw, out var error))
+              return o with { Error = error };
             if (!TryResolution(raw, out var width, out var height))
               return o with { Error = arg + " expects at least 1280x720 and no dimension above 16384, got '" + raw + "'" };
             o = o with { WindowWidth = width, WindowHeight = height };
@@ -458,7 +458,7 @@ public sealed record GameOptions
 
         case "--language":
           {
-            if (!TryValue(args, ref i, arg, out var raw, out var error2))
+            if (!TryValue(args, ref i, arg, out var raw, out var error))
               return o with { Error = arg + " needs en, tr, fr or auto" };
             var language = raw.Trim().ToLowerInvariant();
             if (language != "auto" && !GameLanguages.IsSupported(language))

@@ -189,7 +189,7 @@ public sealed class MatchRooms : RoomData
     /// <summary>Fixture only: hold until the named world count reports
     /// (skill/trap/swing/hit/arrows), or "skill=N" for that exact cast in flight;
     /// MaxS bounds the wait.</summary>
-    public (string Entry, float MaxS, int Frame, string Name)? SmokeShot { get; set; }
+    public (string Entry, float MaxS, int Nth, string Screenshot)? SmokeShot { get; set; }
     public System.Func<(int Attack, int AttackFrames)>? AttackCueFrames { get; private set; }
     public GripTally? Grips { get; private set; }
     public SkillEffectLayer? SkillEffects { get; private set; }
@@ -406,7 +406,7 @@ public sealed class MatchRooms : RoomData
         SkillEffects = unitLayer.Effects;
         AttackCueFrames = () => unitLayer.AttackCueFrames;
         Grips = unitLayer.Grips;
-        if (SmokeShot is (var entry, var maxS, var frame, var name))
+        if (SmokeShot is (var entry, var maxS, var nth, var screenshot))
         {
             // "skill=12" waits for skill 12. A suffix that is not an integer makes int.Parse
             // throw. "skill=0" gives 0, which falls through to the switch and, not being "skill",
@@ -421,13 +421,13 @@ public sealed class MatchRooms : RoomData
                         && cast.State == BrileTec.Shared.Networking.SkillCastVisualState.Active)
                 : entry switch
                 {
-                    "skill" => () => unitLayer.Effects.Impacts >= frame,
-                    "trap" => () => trapLayer.Detonations >= frame,
-                    "swing" => () => unitLayer.AttackCueFrames.Item2 >= frame,
-                    "hit" => HitCounter(view, frame),
-                    _ => () => unitLayer.ArrowLaunches.Player + unitLayer.ArrowLaunches.Monster >= frame,
+                    "skill" => () => unitLayer.Effects.Impacts >= nth,
+                    "trap" => () => trapLayer.Detonations >= nth,
+                    "swing" => () => unitLayer.AttackCueFrames.Item2 >= nth,
+                    "hit" => HitCounter(view, nth),
+                    _ => () => unitLayer.ArrowLaunches.Player + unitLayer.ArrowLaunches.Monster >= nth,
                 };
-            PutInstance(new SmokeShotTrigger(entry, predicate, maxS, name), -1200);
+            PutInstance(new SmokeShotTrigger(entry, predicate, maxS, screenshot), -1200);
         }
         PutInstance(hud, -800);
         PutInstance(localLegend, -1100);

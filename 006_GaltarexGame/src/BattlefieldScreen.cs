@@ -651,7 +651,7 @@ public sealed class BattlefieldScreen : GameObject
         var ribbon = new FloatRect(layout.Body.X, layout.Body.Y + 10 + lines.Split('\n').Length * 22, layout.Body.Width, 18);
         // The ribbon animation is advanced by the frame delta, so its speed does not depend on
         // frame rate.
-        _loadingRibbon.Draw(Engine.Window, (float)Engine.DeltaSeconds, ribbon);
+        _loadingRibbon.Draw(Engine.Window, Engine.DeltaSeconds, ribbon);
         _widgets.Caption(layout.Footer.X, layout.Footer.Y + 6, Loc.T("joining.stop"), UiTheme.TextMuted);
     }
 

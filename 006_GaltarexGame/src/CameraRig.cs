@@ -132,7 +132,7 @@ public sealed class CameraRig : GameObject
         // A challenger's camera eases toward the last followed center on every rendered frame.
         if (!_view.IsMasterSeat && _lastChallengerCenter is { } followed)
         {
-            float now = (float)_view.PresentationSeconds;
+            float now = _view.PresentationSeconds;
             float delta = float.IsFinite(_followSeconds) ? now - _followSeconds : 0f;
             _followSeconds = now;
             var goal = Talnodor.TopDown.Core.CameraFollow.Step(
@@ -250,7 +250,7 @@ public sealed class CameraRig : GameObject
         return false;
     }
 
-    private float PresentationClock() => (float)_view.PresentationSeconds;
+    private float PresentationClock() => _view.PresentationSeconds;
 
     private FloatRect ActiveViewportBounds() => CameraGeometry.HudBounds(
         WorldView.ArenaRect(_view.Arena), ResponsiveHudLayout.ForView(Engine.UiSize, _view), Engine.Camera.Size);

@@ -387,7 +387,7 @@ namespace Galtarex.Game
                 {
                     string clip = Pick(rig, UnitClipSelector.Locomotion("walk", row.Family));
                     // Each rig's phase is offset by 0.037 so the walk cycles are not in sync.
-                    float time = ((float)Engine.ElapsedSeconds + index * .037f) % 1;
+                    float time = (Engine.ElapsedSeconds + index * .037f) % 1;
                     if (rig.Sample(clip, time) is { } frame)
                     {
                         // The 200 rigs sit in a 20 × 10 grid below the header.

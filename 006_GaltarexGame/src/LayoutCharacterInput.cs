@@ -18,10 +18,8 @@ internal sealed class LayoutCharacterInput : ICharacterInput
 
     public CharacterInput Read(TalvoVia.Game game, Vector2f actorWorld, WorldProjection projection, bool pointerOverUi)
     {
-        var move = KeyboardLayout.Move;
-        var arrows = KeyboardLayout.Arrows;
-        var letters = Bound(move, Keyboard.Key.LControl).Read(game, actorWorld, projection, pointerOverUi);
-        var arrowed = Bound(arrows, Keyboard.Key.RControl).Read(game, actorWorld, projection, pointerOverUi);
+        var letters = Bound(KeyboardLayout.Move, Keyboard.Key.LControl).Read(game, actorWorld, projection, pointerOverUi);
+        var arrowed = Bound(KeyboardLayout.Arrows, Keyboard.Key.RControl).Read(game, actorWorld, projection, pointerOverUi);
         return letters with
         {
             X = Math.Clamp(letters.X + arrowed.X, -1f, 1f),

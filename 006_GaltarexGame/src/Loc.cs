@@ -125,8 +125,7 @@ public static class Loc
             // system" while Language still gets a concrete tag.
             Language = SelectedTag ?? GameLanguages.DetectSystem();
             // A language without a catalog gets Empty, so every lookup falls through to English.
-            var active = _catalogs.TryGetValue(Language, out var language) ? language : Empty;
-            _active = active;
+            _active = _catalogs.TryGetValue(Language, out var language) ? language : Empty;
             Culture = CultureFor(Language);
             // Bumping Version invalidates the Template cache and tells consumers to refresh cached
             // strings.

@@ -488,14 +488,13 @@ public sealed class MasterHud : TalvoVia.GameObject
         {
             string full = Loc.Source(action.Name);
             fullNames[action.Binding] = full;
-            var shown = action with
+            return action with
             {
                 Name = FitSkillName(full, ActionCellWidth - 12f),
                 Description = action.Description is { Length: > 0 }
                     ? Loc.Source(action.Description)
                     : action.Description,
             };
-            return shown;
         }).ToArray();
         _actionBar.Draw(Engine, actions,
             new Talnodor.TopDown.UI.UiRect(rect.Left + 12f, healthRect.Top + healthRect.Height + 8f, rect.Width - 24f, 96f),

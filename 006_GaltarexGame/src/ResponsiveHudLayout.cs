@@ -109,9 +109,8 @@ public readonly record struct ResponsiveHudLayout(
         else
         {
             int count = 5;
-            float gap = Gap;
             // Five cells: 5 * 96 + 4 * 8 + 24 = 536 wide and 96 + 52 = 148 tall.
-            float width = count * SkillCell + (count - 1) * gap + 24f;
+            float width = count * SkillCell + (count - 1) * Gap + 24f;
             float height = SkillCell + 52f;
             palette = new FloatRect((size.X - width) * .5f, size.Y - Edge - height, width, height);
         }

@@ -104,7 +104,7 @@ public sealed partial class PublicRoomDirectory(AccountService accounts) : IRoom
     private RoomDescriptor Describe(GaltarexRoom room)
     {
         var scenario=_scenarios.SingleOrDefault(value=>value.Id==room.ScenarioId && value.Revision==room.ScenarioRevision);
-        var descriptor=new RoomDescriptor{ServerOwned=true,RoomId=room.Id.ToString("D"),RoomName=room.Name,ScenarioId=room.ScenarioId,
+        return new RoomDescriptor{ServerOwned=true,RoomId=room.Id.ToString("D"),RoomName=room.Name,ScenarioId=room.ScenarioId,
             ScenarioRevision=room.ScenarioRevision,ScenarioName=scenario?.Name??room.ScenarioId,WaveCount=scenario?.WaveCount??0,
             State=room.State switch {GaltarexRoomState.Lobby=>"lobby",GaltarexRoomState.Running=>"running",GaltarexRoomState.Spawning=>"spawning",GaltarexRoomState.Dead=>"dead",_=>"finished"},
             // Seat count covers challenger seats only; open seats are challenger seats with no user
@@ -118,7 +118,6 @@ public sealed partial class PublicRoomDirectory(AccountService accounts) : IRoom
             MasterSeated=room.Seats.Any(seat=>seat.Role=="master" && seat.Connected),
             Pot=room.MasterStake,
             EntryFee=room.EntryFee};
-        return descriptor;
     }
 
     private static bool Compatible(GaltarexReleaseIdentity offered)

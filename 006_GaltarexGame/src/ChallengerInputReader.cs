@@ -41,7 +41,7 @@ public sealed class ChallengerInputReader : GameObject
         _input = new CharacterInputController(
             new DelegateCommandSink<PlayerAction>(Dispatch),
             5,
-            new BowDrawInput(new LayoutCharacterInput(), SeatIsDrawingBow, 225f),
+            new BowDrawInput(new LayoutCharacterInput(), SeatIsDrawingBow, BowDrawInput.HalfStrikeReaim),
             null);
         Depth = -900;
     }

@@ -311,12 +311,12 @@ public sealed class MasterHud : TalvoVia.GameObject
                 continue;
             }
 
-            if (shown >= 4)
+            if (shown >= ResponsiveHudLayout.MaximumPartyRows)
             {
                 break;
             }
 
-            var rowY = rect.Top + 10f + shown * 26f;
+            var rowY = rect.Top + 10f + shown * ResponsiveHudLayout.PartyRowHeight;
             // Local director views never mark a row as "you".
             var self = _view is not MatchDirector
                        && player.PlayerId == _view.SeatId;

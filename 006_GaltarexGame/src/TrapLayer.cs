@@ -165,7 +165,7 @@ public sealed class TrapLayer : GameObject
   {
     // A burst lasts 18 ticks. At 9 ticks t = 0.5, so the ring is 0.8× the trap radius with alpha
     // 110. From 18 ticks on it stays at 1.15× with alpha 0.
-    var t = Math.Clamp((tick - burst.Tick) / 18f, 0f, 1f);
+    var t = Math.Clamp((tick - burst.Tick) / (float)TrapEffectTimeline.DurationTicks, 0f, 1f);
     var radius = WorldView.ToPixels(burst.Trap.RadiusMeters * (0.45f + 0.7f * t));
     var alpha = (byte)(220 * (1f - t));
     // Origin at (r, r) centres the circle on the trap.

@@ -347,7 +347,7 @@ namespace Galtarex.Game
                         int burst = visible * 3;
                         // Cell centres are scaled by 1/32 into the trap view. Each visible row
                         // shows a later burst tick: 0, 3, 6, and so on.
-                        var view = new TrapView { X = (x + column * .5f) / 32f, Z = (y + band * .5f) / 32f, RadiusMeters = .8f };
+                        var view = new TrapView { X = (x + column * .5f) / CameraGeometry.MetreToWorld, Z = (y + band * .5f) / CameraGeometry.MetreToWorld, RadiusMeters = .8f };
                         TrapLayer.PaintBurst(Engine.Target, _ring, new TrapBurst(view, 0), burst);
                         Text(_label, 9, $"trap burst {burst}t", x + 3, y + band - 14, new(210, 200, 180));
                         continue;

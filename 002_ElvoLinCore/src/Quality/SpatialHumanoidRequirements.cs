@@ -62,14 +62,14 @@ public static class SpatialHumanoidRequirements
         // Both symmetry checks below share this one pair list, so changing it changes both.
         var pairs = new[] { "upperarm", "forearm", "hand", "thigh", "shin", "foot" }
             .Select(n => new MotionJointPair { Left = "l_" + n, Right = "r_" + n }).ToList();
-        // Unlike the gait check, this applies to every loadout and also compares orientations
+        // Like the gait check, this applies only unarmed; unlike it, it also compares orientations
         // within 3 degrees.
         set.Requirements.Add(new MotionRequirement
         {
             Id = "idle.neutral-symmetry",
             Explanation = "Unarmed neutral idle has mirrored limbs in the declared model frame.",
             Bundle = "locomotion",
-            AppliesTo = new MotionApplicability { Actions = ["idle_relaxed", "crouch_idle"] },
+            AppliesTo = new MotionApplicability { Actions = ["idle_relaxed", "crouch_idle"], Loadouts = ["unarmed"] },
             Units = "reference",
             Check = new MotionRequirementCheck { Kind = "mirror", Pairs = pairs, CheckOrientation = true,
                 Tolerance = 0.015, RotationToleranceDegrees = 3 }

@@ -190,4 +190,14 @@ public class ElvoLinPlaybackTests
         Assert.Contains(failing.Baseline.Requirements.Results, r => r.RequirementId == "leg_0.too-short" && r.Flag == 0);
         Assert.NotEqual("pass", failing.Status);
     }
+
+    [Fact]
+    public void TheNeutralIdleSymmetryCheckIsLeftOutWhenTheIdleHoldsAWeapon()
+    {
+        var recipe = AnimationReviewSamples.Create("humanoid_3d", "idle_relaxed");
+        recipe.Context.Loadout = "sword";
+        var results = AnimationReviewRunner.Run(recipe).Baseline.Requirements.Results.Where(r => r.RequirementId == "idle.neutral-symmetry").ToList();
+        Assert.NotEmpty(results);
+        Assert.All(results, r => Assert.Equal("excluded_loadout:sword", r.Reason));
+    }
 }

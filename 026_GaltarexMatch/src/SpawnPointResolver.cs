@@ -15,15 +15,15 @@ public static class SpawnPointResolver
     private const float RegionOffsetFraction = 0.72f; // of the arena's inner half extent
     private const float FormationSpacing = 2.5f;      // square-grid centroid spacing
 
-    /// <summary>Anchor point of a placement; <paramref name="cursor"/> is the zero-origin path's current position.</summary>
+    /// <summary>Anchor point of a placement; <paramref name="cursor"/> is the cursor path's current position.</summary>
     public static (float X, float Z) ResolveAnchor(PlacementRef placement, ArenaGeometry arena, (float X, float Z)? cursor = null)
     {
         var dx = arena.HalfExtentX * RegionOffsetFraction;
         var dz = arena.HalfExtentZ * RegionOffsetFraction;
         (float X, float Z) raw = placement.Kind switch
         {
-            PlacementKind.ZeroOrigin => cursor ?? (arena.CenterX, arena.CenterZ),
-            PlacementKind.ExactPosition => (placement.X, placement.Z),
+            PlacementKind.Cursor => cursor ?? (arena.CenterX, arena.CenterZ),
+            PlacementKind.World => (placement.X, placement.Z),
             _ => placement.Region switch
             {
                 "north" => (arena.CenterX, arena.CenterZ - dz),

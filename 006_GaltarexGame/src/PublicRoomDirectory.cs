@@ -189,11 +189,12 @@ public sealed partial class PublicRoomDirectory : IRoomDirectory, IDisposable
                 "Sign in with a verified account.");
         if (role == "challenger")
         {
-            // One join request is kept per room, so retries resend the same Guid with the fee and
-            // forfeiture first given.
-            if (!joins.TryGetValue(room, out GaltarexJoinRoomRequest? request))
-                joins.Add(room, request = new GaltarexJoinRoomRequest(Guid.NewGuid(), user,
-                    offered, descriptor.EntryFee, acceptedForfeiture));
+            // One join request is kept per room, so retries on the same fee and forfeiture resend the
+            // same Guid; other terms replace it with a fresh request.
+            if (!joins.TryGetValue(room, out GaltarexJoinRoomRequest? request) ||
+                request.AcceptedEntryFee != descriptor.EntryFee || request.AcceptedForfeiture != acceptedForfeiture)
+                joins[room] = request = new GaltarexJoinRoomRequest(Guid.NewGuid(), user,
+                    offered, descriptor.EntryFee, acceptedForfeiture);
             GaltarexResponse<GaltarexRoom> joined = await df.Matches.JoinAsync(
                 room, request, cancellationToken).ConfigureAwait(false);
             if (!joined.IsSuccess)

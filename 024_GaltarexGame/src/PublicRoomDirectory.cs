@@ -89,9 +89,9 @@ public sealed partial class PublicRoomDirectory(AccountService accounts) : IRoom
         if (_release is null || !Guid.TryParse(descriptor.RoomId,out var roomId) || _accounts.Snapshot.Identity.TalnodorUserId is not {} accountId) return GaltarexResponse<GaltarexAdmissionTicket>.Refused("sign_in_required","Sign in with a verified account.");
         if (role=="challenger")
         {
-            // The join intent is kept per room and reused, so retrying the same room sends the
-            // same intent id instead of a fresh one.
-            if (!_joins.TryGetValue(roomId,out var intent)) _joins.Add(roomId,intent=new(Guid.NewGuid(),accountId,_release,descriptor.EntryFee,acceptedForfeiture));
+            // The join intent is kept per room and reused, so retrying the same room on the same fee and
+            // forfeiture sends the same intent id; other terms replace it with a fresh one.
+            if (!_joins.TryGetValue(roomId,out var intent) || intent.AcceptedEntryFee!=descriptor.EntryFee || intent.AcceptedForfeiture!=acceptedForfeiture) _joins[roomId]=intent=new(Guid.NewGuid(),accountId,_release,descriptor.EntryFee,acceptedForfeiture);
             var joined=await _accounts.Matches.JoinAsync(roomId,intent,cancellationToken);
             if (!joined.IsSuccess) return new GaltarexResponse<GaltarexAdmissionTicket>(null,joined.Error);
             // A successful join whose room is missing or not in the lobby state yields no ticket;

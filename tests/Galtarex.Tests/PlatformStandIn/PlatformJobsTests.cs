@@ -167,6 +167,29 @@ public sealed class PlatformJobsTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task PublicRoom_AChallengerWhoRetriesAcceptingTheForfeitureIsAdmitted()
+    {
+        GaltarexReleaseIdentity release = StandIn.ThisBuild();
+        (PublicWorkerClient worker, _) = await WorkerAsync(release: release);
+        using var owned = worker;
+        using AccountService ada = await SignedInAsync("Ada"), bo = await SignedInAsync("Bo");
+        using var master = new PublicRoomDirectory(ada);
+        using var fighter = new PublicRoomDirectory(bo);
+        master.Connect();
+        fighter.Connect();
+        await UntilAsync(() => master.IdentityVerified && fighter.IdentityVerified, master, fighter);
+        master.CreateRoom(new RoomCreateSpec { RoomName = "Yard", ScenarioName = "proving-ground", Pot = 50, EntryFee = 10 });
+        RoomDescriptor created = await UntilAsync(() => master.CreatedRoom, master);
+        await worker.HeartbeatAsync(Beat(release: release), default);
+
+        var declined = await fighter.AdmitAsync(created, "challenger", false, default);
+        var accepted = await fighter.AdmitAsync(created, "challenger", true, default);
+
+        Assert.Equal("terms_changed", declined.Error?.Code);
+        Assert.True(accepted.IsSuccess, accepted.Error?.Message);
+    }
+
+    [Fact]
     public async Task PublicRoom_AnUnpaidStakeOrAnotherReleaseIsRefused()
     {
         await using StandIn unpaid = await StandIn.StartAsync();

@@ -38,8 +38,9 @@ class Program
                     "Galtarex.Host: the configured log file could not be opened (" + e.Message +
                     "); continuing with console logging only.");
                 // Retries with the file sink removed, so a bad log path downgrades to console
-                // logging instead of stopping the host.
-                LoggingBootstrap.Apply(logging with { File = null }, "host");
+                // logging instead of stopping the host; later re-applies keep the downgrade.
+                logging = logging with { File = null };
+                LoggingBootstrap.Apply(logging, "host");
             }
             foreach (var w in warnings)LoggingBootstrap.Warn(w);
             // Option errors are reported only after logging is up and config warnings are written,
@@ -53,7 +54,7 @@ class Program
                 // A verbose flag given only in the battlefield arguments re-applies logging at
                 // Debug; when --verbose was already given, logging is already at Debug.
                 if (battlefield.Verbose && !opts.Verbose)
-                    LoggingBootstrap.Apply(cfg.Logging with { Level = GaltarexLogLevel.Debug }, "host");
+                    LoggingBootstrap.Apply(logging with { Level = GaltarexLogLevel.Debug }, "host");
                 return await RunBattlefieldAsync(battlefield);
             }
 
@@ -93,7 +94,7 @@ class Program
                 var serve = ServeOptions.Parse(args, opts.ServeArgsFrom, cfg);
                 if (serve.Error != null)return Fail(serve.Error);
                 if (serve.Verbose && !opts.Verbose)
-                    LoggingBootstrap.Apply(cfg.Logging with { Level = GaltarexLogLevel.Debug }, "host");
+                    LoggingBootstrap.Apply(logging with { Level = GaltarexLogLevel.Debug }, "host");
                 return await RunServeAsync(serve, cfg.Telemetry, cfg.Social, cfg.Pilots);
             }
             return Fail();

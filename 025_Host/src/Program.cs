@@ -58,9 +58,9 @@ internal class Program
                     + "opened (" + error.Message + "); continuing with "
                     + "console logging only.");
                 // This retry keeps the configured level but drops the file, so logging goes to the
-                // console only.
-                LoggingBootstrap.Apply(
-                    logging with { File = null }, "host");
+                // console only, also for the sub-command re-applies below.
+                logging = logging with { File = null };
+                LoggingBootstrap.Apply(logging, "host");
             }
 
             // Config notes are written only after logging is configured so they reach the log.
@@ -89,11 +89,11 @@ internal class Program
                         return PrintUsage(battlefield.Error);
                     }
 
-                    // This re-applies logging from config.Logging with the level raised.
+                    // This re-applies the start-up logging settings with the level raised.
                     if (battlefield.Verbose && !options.Verbose)
                     {
                         LoggingBootstrap.Apply(
-                            config.Logging with
+                            logging with
                             {
                                 Level = GaltarexLogLevel.Verbose
                             },
@@ -162,7 +162,7 @@ internal class Program
                     if (serve.Verbose && !options.Verbose)
                     {
                         LoggingBootstrap.Apply(
-                            config.Logging with
+                            logging with
                             {
                                 Level = GaltarexLogLevel.Verbose
                             },

@@ -109,6 +109,27 @@ public class HostJobsTests
     }
 
     [Fact]
+    public void Serve_verbose_keeps_console_logging_when_the_log_file_cannot_be_opened()
+    {
+        var config = Path.Combine(AppContext.BaseDirectory, "galtarex.config.json");
+        var notADirectory = Path.GetTempFileName();
+        File.WriteAllText(config, JsonSerializer.Serialize(new { logging = new { file = Path.Combine(notADirectory, "host.log") } }));
+        try
+        {
+            var serve = Host("--serve", "--scenario", "no-such-scenario", "--verbose");
+
+            Assert.Equal(1, serve.Exit);
+            Assert.Contains("continuing with console logging only.", serve.Err);
+            Assert.Contains("No scenario named 'no-such-scenario'", serve.Err);
+        }
+        finally
+        {
+            File.Delete(config);
+            File.Delete(notADirectory);
+        }
+    }
+
+    [Fact]
     public void List_scenarios_shows_each_one_and_marks_a_broken_one_invalid()
     {
         var broken = WriteBrokenScenario();

@@ -253,14 +253,16 @@ public sealed class SkillEffectLayer : IDisposable
                         && WeaponHead(snapshot, cast.CasterEntityId, moving) is { } head) impactAt = head;
                     // Once comes first, so an impact found more than 6 ticks after the hit spends
                     // its key without a burst and is never retried.
-                    if (Once(cast, Moment.Impact) && frame.Tick - cast.HitTick <= ImpactGraceTicks
+                    bool first = Once(cast, Moment.Impact);
+                    if (first && frame.Tick - cast.HitTick <= ImpactGraceTicks
                         && Start(SkillEffectRecipes.Impact(Request(cast, sample.Family)), cast, impactAt, 97))
                     {
                         Impacts++;
                         // A head impact is recognised by its position differing from the caster's.
                         if (impactAt != caster) AtWeaponHead++;
                     }
-                    if (plan.Sustain && !glide)
+                    // Held from the first impact frame only, so a hold that ends is not restarted.
+                    if (plan.Sustain && !glide && first)
                         Hold(cast, sample.Family, snapshot, caster, plan.HoldSeconds);
                 }
             }

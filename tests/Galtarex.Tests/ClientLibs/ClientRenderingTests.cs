@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using BrileTec.Shared.GameData;
+using BrileTec.Shared.Networking;
 using BrileTec.Simulation.Core;
 using BrileTec.Simulation.Headless;
 using BrileTec.Simulation.Input;
@@ -100,6 +101,40 @@ public sealed class ClientRenderingTests
         var lag = camera.Position - target;
         Assert.True(MathF.Sqrt(lag.X * lag.X + lag.Y * lag.Y) <= 400.5f);
         Assert.True(camera.WorldView.Contains(target.X, target.Y));
+        game.ExitAfter();
+        game.Run();
+    }
+
+    [Fact]
+    public void SkillEffectLayerHoldsASustainedEffectOnlyOncePerCast()
+    {
+        // A warrior raises Guard Stance, held on the caster, and falls at tick 10 while the cast is still shown.
+        Assert.True(GameContentLoader.TryLoadPhase1Content(Path.Combine(AppContext.BaseDirectory, "GameData", "Phase1"), out var message), message);
+        using var core = new HeadlessSimulationCore(7, 50, false, SimulationRuntimeProfile.Arena);
+        core.EnqueueInput(new HostSeatPlayerCommand(1, 1, "first", 0, 0, 1));
+        core.EnqueueInput(new SelectClassInputCommand(1, 1, "Warrior", 2));
+        core.EnqueueInput(new CastSkillInputCommand(2, 1, 1, 0f, 0f, 3));
+        core.EnqueueInput(new HostDamageCommand(10, 1, 0, 1000f, CombatCore.Damage.DamageType.Normal, 4));
+        var timeline = new SnapshotTimeline();
+        using var layer = new SkillEffectLayer();
+        var game = new global::TalvoVia.Game(new Rooms(), Width, Height, "skill effects");
+        var casts = SkillCastStateSnapshot.Empty;
+        int held = 0;
+        for (int tick = 1; tick <= 30; tick++)
+        {
+            core.Step();
+            var s = core.Systems.Snapshot.BuildSnapshot(false, false);
+            // The cast stays as announced (active), as the client's cast section carries it.
+            if (casts.Casts.Count == 0) casts = s.SkillCastState;
+            timeline.Publish(s.WithVisibilityFilter(s.Players, s.Towers, s.Agents, s.Projectiles, s.AgentPaths, s.TowerDebris, s.Npcs,
+                s.WorldPickups, s.GoldDrops, s.LootContainers, s.BuildEnvironment, casts, s.ProjectileImpacts, s.WorldObjectRemovals, s.StormLinkState), tick / 50f);
+            timeline.CaptureFrame(tick / 50f);
+            layer.Draw(game, timeline);
+            if (tick == 9) held = layer.Played; // The hold has started; the caster still stands.
+        }
+        // The hold ended with its caster and is not started again on the frames after.
+        Assert.Equal(1, held);
+        Assert.Equal(held, layer.Played);
         game.ExitAfter();
         game.Run();
     }

@@ -141,6 +141,8 @@ public sealed class PlatformJobsTests : IAsyncLifetime
         Assert.True(admitted.IsSuccess, admitted.Error?.Message);
         GaltarexWorkerAssignment assignment = Assert.Single((await RelayAsync(admitted.Value!)).Rooms);
         RoomDescriptor listed = await UntilAsync(() => fighter.Rooms.FirstOrDefault(room => room.State == "lobby"), fighter);
+        // A first try that does not accept the forfeiture is refused; the retry that does is admitted.
+        var declined = await fighter.AdmitAsync(listed, "challenger", false, default);
         var admissions = new[] { admitted, await fighter.AdmitAsync(listed, "challenger", true, default) };
         await RelayAsync(admissions[1].Value!);
         var started = await ada.Matches.StartAsync(Guid.Parse(created.RoomId), Guid.NewGuid());
@@ -157,6 +159,7 @@ public sealed class PlatformJobsTests : IAsyncLifetime
         Assert.True(asked);
         Assert.Equal(("Yard", 50, 10, "spawning"), (created.RoomName, created.Pot, created.EntryFee, created.State));
         Assert.Equal(GaltarexRoomState.Lobby, assignment.Room.State);
+        Assert.Equal("terms_changed", declined.Error?.Code);
         Assert.All(admissions, admission => Assert.True(admission.IsSuccess, admission.Error?.Message));
         Assert.Equal([("master", "Ada"), ("challenger", "Bo")], relayed.Select(value => (value.Seat.Role, value.Seat.DisplayName)));
         Assert.All(relayed, value => Assert.Equal(WireProtocol.EncodeClientHello(new ClientHello { WireVersion = 2 }), value.FirstBytes));
@@ -164,29 +167,6 @@ public sealed class PlatformJobsTests : IAsyncLifetime
         Assert.Equal([50, 10], running.Participants.Select(participant => participant.ReservedAmount));
         Assert.Equal(GaltarexRoomState.Settled, settled.Value!.State);
         Assert.Empty((await ada.Matches.RoomsAsync()).Value!);
-    }
-
-    [Fact]
-    public async Task PublicRoom_AChallengerWhoRetriesAcceptingTheForfeitureIsAdmitted()
-    {
-        GaltarexReleaseIdentity release = StandIn.ThisBuild();
-        (PublicWorkerClient worker, _) = await WorkerAsync(release: release);
-        using var owned = worker;
-        using AccountService ada = await SignedInAsync("Ada"), bo = await SignedInAsync("Bo");
-        using var master = new PublicRoomDirectory(ada);
-        using var fighter = new PublicRoomDirectory(bo);
-        master.Connect();
-        fighter.Connect();
-        await UntilAsync(() => master.IdentityVerified && fighter.IdentityVerified, master, fighter);
-        master.CreateRoom(new RoomCreateSpec { RoomName = "Yard", ScenarioName = "proving-ground", Pot = 50, EntryFee = 10 });
-        RoomDescriptor created = await UntilAsync(() => master.CreatedRoom, master);
-        await worker.HeartbeatAsync(Beat(release: release), default);
-
-        var declined = await fighter.AdmitAsync(created, "challenger", false, default);
-        var accepted = await fighter.AdmitAsync(created, "challenger", true, default);
-
-        Assert.Equal("terms_changed", declined.Error?.Code);
-        Assert.True(accepted.IsSuccess, accepted.Error?.Message);
     }
 
     [Fact]
